@@ -1,0 +1,259 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using System.Threading;
+namespace MWPHeaderParser
+{
+    /// <summary>
+    /// The result travels through the static token field between the dialog thread and
+    /// GetWebServiceToken. Overlapping calls would therefore share one value.
+    /// </summary>
+    class WebContacts
+    {
+        public static string token = "";
+
+        /// <summary>
+        /// Returns six '0'/'1' flags in a fixed order: Google, Outlook, Yahoo, iCloud, mail
+        /// program, CSV. This order differs from the order the captions are set. For example,
+        /// Google and CSV checked gives "100001".
+        /// </summary>
+        public static string GetWebServiceChoise()
+        {
+            string ret = "";
+            MWPWebContactsChoise o = new MWPWebContactsChoise();
+            string cap1 = "";
+            string cap2 = "";
+            string cap3 = "";
+            string cap4 = "";
+            string cap5 = "";
+            string cap6 = "";
+            string cap7 = "";
+            string cap8 = "";
+            string cap9 = "";
+            string cap10 = "";
+            // Each caption is applied only when the lookup returns non-null; otherwise the form
+            // keeps its designer text.
+            if (Languages.loadLanguage())
+            {
+                cap1 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Caption/@Text");
+                cap2 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Label1/@Text");
+                cap3 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Button1/@Text");
+                cap4 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Button2/@Text");
+                cap5 = Languages.FindLanguageString("Language/MWPWebContactsChoise/GoogleCheckbox/@Text");
+                cap6 = Languages.FindLanguageString("Language/MWPWebContactsChoise/YahooCheckbox/@Text");
+                cap7 = Languages.FindLanguageString("Language/MWPWebContactsChoise/iCloudCheckbox/@Text");
+                cap8 = Languages.FindLanguageString("Language/MWPWebContactsChoise/OutlookCheckbox/@Text");
+                cap9 = Languages.FindLanguageString("Language/MWPWebContactsChoise/MyEmailProgramCheckBox/@Text");
+                cap10 = Languages.FindLanguageString("Language/MWPWebContactsChoise/TxtCsvCheckBox/@Text");
+            }
+            if (cap1 != null) o.Text = cap1;
+            if (cap2 != null) o.label1.Text = cap2;
+            if (cap3 != null) o.button1.Text = cap3;
+            if (cap4 != null) o.button2.Text = cap4;
+            if (cap5 != null) o.GoogleCheckbox.Text = cap5;
+            if (cap6 != null) o.YahooCheckbox.Text = cap6;
+            if (cap7 != null) o.iCloudCheckbox.Text = cap7;
+            if (cap8 != null) o.OutlookCheckbox.Text = cap8;
+            if (cap9 != null) o.MyEmailProgramCheckbox.Text = cap9;
+            if (cap10 != null) o.csvCheckBox.Text = cap10;
+            o.TopMost = true;
+            o.ShowIcon = false;
+            o.ShowInTaskbar = false;
+            if (o.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                // Google?
+                if (o.GoogleCheckbox.Checked)
+                {
+                    ret += "1";
+                }
+                else
+                {
+                    ret += "0";
+                }
+                // Outlook?
+                if (o.OutlookCheckbox.Checked)
+                {
+                    ret += "1";
+                }
+                else
+                {
+                    ret += "0";
+                }
+                // Yahoo?
+                if (o.YahooCheckbox.Checked)
+                {
+                    ret += "1";
+                }
+                else
+                {
+                    ret += "0";
+                }
+                // iCloud?
+                if (o.iCloudCheckbox.Checked)
+                {
+                    ret += "1";
+                }
+                else
+                {
+                    ret += "0";
+                }
+                // Mail Program?
+                if (o.MyEmailProgramCheckbox.Checked)
+                {
+                    ret += "1";
+                }
+                else
+                {
+                    ret += "0";
+                }
+                // Csv File?
+                if (o.csvCheckBox.Checked)
+                {
+                    ret += "1";
+                }
+                else
+                {
+                    ret += "0";
+                }
+            }
+            else
+            {
+                // Cancelling is reported the same as choosing nothing, so callers cannot tell the
+                // two apart.
+                ret = "000000";
+            }
+            return (ret);
+        }
+
+        /// <summary>
+        /// Runs on an STA thread for the dialogs. The parameter is "url|type", split at the first
+        /// '|'. Types 0 to 3 pick the sign-in path; any other value leaves f2.ServiceType at
+        /// whatever the form sets by default.
+        /// </summary>
+        private static void WebServiceThreadProc(object param)
+        {
+            try
+            {
+                string aparam = (string)param;
+                string url = "";
+                string serviceType = "";
+                int pos = -1;
+
+                pos = aparam.IndexOf("|");
+                if (pos >= 0 && pos < aparam.Length)
+                {
+                    url = aparam.Substring(0, pos);
+                    serviceType = aparam.Substring(pos + 1, aparam.Length - pos - 1);
+                }
+                else
+                {
+                    return;
+                }
+
+                MWPWebContactsAuth f2 = new MWPWebContactsAuth();
+                MWPWebContactsYAuth f2y = new MWPWebContactsYAuth();
+                string wc1 = "";
+                string wc2 = "";
+                string wc3 = "";
+                string wc4 = "";
+                string wc5 = "";
+                string wc6 = "";
+                string wc7 = "";
+                string wcy1 = "";
+                string wcy2 = "";
+                if (Languages.loadLanguage())
+                {
+                    wc1 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Caption/@Text");
+                    wc2 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label1/@Text");
+                    wc3 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label2/@Text");
+                    wc4 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label3/@Text");
+                    wc5 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label4/@Text");
+                    wc6 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Button1/@Text");
+                    wc7 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Button2/@Text");
+                    wcy1 = Languages.FindLanguageString("Language/MWPWebYOAUTH/Label1/@Text");
+                    wcy2 = Languages.FindLanguageString("Language/MWPWebYOAUTH/btnOK/@Text");
+                }
+                f2.TopMost = true;
+                f2.ShowIcon = false;
+                f2.ShowInTaskbar = false;
+                f2y.TopMost = true;
+                f2y.ShowIcon = false;
+                f2y.ShowInTaskbar = false;
+                // The Y dialog labels are applied only when the shared caption wc1 was found.
+                if (wc1 != null)
+                {
+                    f2.Text = wc1;
+                    f2y.Text = wc1;
+                    if (wcy1 != null) f2y.label1.Text = wcy1;
+                    if (wcy2 != null) f2y.BtnOK.Text = wcy2;
+                }
+                if (wc2 != null) f2.label1.Text = wc2;
+                if (wc3 != null) f2.label2.Text = wc3;
+                if (wc4 != null) f2.label3.Text = wc4;
+                if (wc5 != null) f2.label4.Text = wc5;
+                if (wc6 != null) f2.button1.Text = wc6;
+                if (wc7 != null) f2.button2.Text = wc7;
+                if (serviceType == "0") f2.ServiceType = 0;
+                if (serviceType == "1") f2.ServiceType = 1;
+                if (serviceType == "2") f2.ServiceType = 2;
+                if (serviceType == "3") f2.ServiceType = 3;
+                if (f2.ServiceType == 3)
+                {
+                    // Type 3 uses no web page: the two text boxes are trimmed and joined with '|'
+                    // to form the token.
+                    f2.SwitchToiCloudAuth();
+                    if (f2.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    {
+                        token = f2.textBox1.Text.Trim() + "|" + f2.textBox2.Text.Trim();
+                    }
+                }
+                else
+                {
+                    // Logging out first makes the web sign-in ask for fresh credentials.
+                    if (f2.ServiceType == 0) f2.doGLogout();
+                    if (f2.ServiceType == 1) f2.doOLogout();
+                    // Type 2 uses the separate Y dialog and returns its code. All other web types
+                    // use f2 and its token.
+                    if (f2.ServiceType == 2)
+                    {
+                        f2y.doYLogout();
+                        f2y.Url = url;
+                        f2y.ShowDialog();
+                        if (f2y.code != "")
+                        {
+                            token = f2y.code;
+                        }
+                    }
+                    if (f2.ServiceType != 2)
+                    {
+                        f2.Url = url;
+                        f2.ShowDialog();
+                        // An empty result leaves token as "", which GetWebServiceToken reset
+                        // before starting the thread.
+                        if (f2.token != "")
+                        {
+                            token = f2.token;
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // do nothing
+            }
+        }
+
+        /// <summary>
+        /// Blocks until the dialog thread ends and returns "" when nothing was obtained.
+        /// </summary>
+        public static string GetWebServiceToken(string Url, int ServiceType)
+        {
+            token = "";
+            Thread login = new Thread(WebServiceThreadProc);
+            login.SetApartmentState(ApartmentState.STA);
+            login.Start(Url + "|" + ServiceType.ToString());
+            login.Join();
+            return token;
+        }
+    }
+}
