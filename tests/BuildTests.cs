@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace MailWasherPro.Tests
+{
+    public class BuildTests
+    {
+        [Fact]
+        public void TestHostRuns()
+        {
+            Assert.True(true);
+        }
+    }
+}
