@@ -110,10 +110,3 @@ namespace Xceed.Wpf.DataGrid.Views
         None
     }
 }
-
-namespace Xceed.Wpf.DataGrid.ThemePack
-{
-    public class Office2007BlackTheme : Views.Theme
-    {
-    }
-}
