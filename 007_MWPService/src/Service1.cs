@@ -132,12 +132,7 @@ namespace MWPService
             {
                 try
                 {
-                    using (var server = new NamedPipeServerStream(
-                        "MWPServicePipe",
-                        PipeDirection.InOut,
-                        1,
-                        PipeTransmissionMode.Message,
-                        PipeOptions.Asynchronous, 4096, 4096, pipeSecurity))
+                    using (var server = CreatePipe(pipeSecurity))
                     {
                         log.Clear();
                         log.Add("Waiting for client connection...");
@@ -185,7 +180,7 @@ namespace MWPService
                                             output = CloseOutlook();
                                             break;
                                         case "openoutlook":
-                                            output = GetOutlookPath();
+                                            output = OpenOutlook();
                                             break;
                                         case "createrules":
                                             output = CreateRules(input);
@@ -210,7 +205,13 @@ namespace MWPService
                                 {
                                     log.Add("No data received from client");
                                 }
-                                server.WaitForPipeDrain();
+                                try
+                                {
+                                    server.WaitForPipeDrain();
+                                }
+                                catch (PlatformNotSupportedException)
+                                {
+                                }
                                 log.Add("Client disconnected");
 
                                 for (int l = 0; l < log.Count; l++)
@@ -243,6 +244,25 @@ namespace MWPService
                 }
             }
         }
+        private static NamedPipeServerStream CreatePipe(PipeSecurity pipeSecurity)
+        {
+            try
+            {
+                return new NamedPipeServerStream(
+                    "MWPServicePipe",
+                    PipeDirection.InOut,
+                    1,
+                    PipeTransmissionMode.Message,
+                    PipeOptions.Asynchronous, 4096, 4096, pipeSecurity);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mono refuses Message mode and any PipeSecurity: the same pipe in byte mode without the ACL
+                return new NamedPipeServerStream("MWPServicePipe", PipeDirection.InOut, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
+            }
+        }
+
         private string GetOutlookPath()
         {
             string ret = "NULL";
