@@ -2,6 +2,8 @@
 using System;
 using System.Runtime.InteropServices;
 
+namespace FTBridge;
+
 public partial class FTBridge : IDisposable
 {
     private unsafe FTManager* m_pftManager;
