@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using System.Xml;
+
+[assembly: InternalsVisibleTo("MailWasherPro.Tests")]
 
 namespace MWP_API
 {
