@@ -9,6 +9,12 @@ namespace MWP_API
     public partial class MWPapi
     {
         /// <summary>
+        /// Rates a fetched message through the spam tools (MWPapi.SpamTools.cs): fills its ratings
+        /// and flags before OnFetchEmail reports it.
+        /// </summary>
+        partial void RateMessage(FetchMailEventArgs message);
+
+        /// <summary>
         /// Checks one account on an engine thread: raises OnFetchEmail for each message (its
         /// headers and the first fetchLines lines, kept in the message cache and rated) and then
         /// OnFetchDone. imapFoldersXml is the account's IMAPFolders XML ("" for the inbox only).
