@@ -30,7 +30,12 @@ namespace MWP_API
             "CREATE TABLE IF NOT EXISTS corpus (idx INTEGER PRIMARY KEY AUTOINCREMENT, spam INTEGER NOT NULL, accountid TEXT, uid TEXT, " +
                 "source TEXT, added TEXT);",
             "CREATE TABLE IF NOT EXISTS cache (accountid TEXT NOT NULL, uid TEXT NOT NULL, source TEXT, xtra TEXT, added TEXT, " +
-                "PRIMARY KEY (accountid, uid));"
+                "PRIMARY KEY (accountid, uid));",
+            "CREATE TABLE IF NOT EXISTS filterstats (name TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, matched INTEGER NOT NULL DEFAULT 0, " +
+                "lastmatch TEXT);",
+            "CREATE TABLE IF NOT EXISTS rblcache (ip TEXT NOT NULL, zone TEXT NOT NULL COLLATE NOCASE, listed INTEGER NOT NULL, added TEXT, " +
+                "PRIMARY KEY (ip, zone));",
+            "CREATE TABLE IF NOT EXISTS facache (item TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, rule TEXT, added TEXT);"
         };
 
         private readonly object upgradeLock = new object();
@@ -102,7 +107,7 @@ namespace MWP_API
 
         /// <summary>
         /// Rebuilds the database on an engine thread. Each argument is 0 to keep that table's rows
-        /// or -1 to let them go; the friends' categories are always kept. Progress is reported
+        /// or -1 to let them go; the friends' categories and the filter statistics are always kept. Progress is reported
         /// through OnDatabaseUpgradeEvent, the message naming the table.
         /// </summary>
         public void DatabaseUpgrade(int cache, int corpus, int friends, int blacklist)
@@ -113,6 +118,7 @@ namespace MWP_API
             if (corpus == 0) keep.Add(CorpusTable);
             if (cache == 0) keep.Add(CacheTable);
             keep.Add("friendscategories");
+            keep.Add("filterstats");
 
             RunOnEngineThread("MWP database upgrade", () =>
             {

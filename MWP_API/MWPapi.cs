@@ -21,7 +21,7 @@ namespace MWP_API
             "<SETTINGS><MaxCacheDays>7</MaxCacheDays><MaxRBLthreads>5</MaxRBLthreads></SETTINGS>";
         private const string RBLknobsDefault =
             "<RBLknobs><RBLenable>0</RBLenable><RBLcacheEnable>1</RBLcacheEnable><RBLmaxCacheDays>3</RBLmaxCacheDays>" +
-            "<RBLservices /><RejectedIPs /></RBLknobs>";
+            "<RBLservices /><RejectedIPs /><DNSserver /></RBLknobs>";
         private const string FirstAlertKnobsDefault =
             "<FAknobs><FAenable>0</FAenable><FAcacheEnable>1</FAcacheEnable><FAmaxCacheDays>3</FAmaxCacheDays>" +
             "<FAservices><FAservice><FA_URL /><FA_User /><FA_Pass /></FAservice></FAservices></FAknobs>";

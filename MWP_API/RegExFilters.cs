@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace MWP_API
@@ -63,13 +62,13 @@ namespace MWP_API
         /// <summary>Makes AllFilters and Groups the filters every checked message is rated by.</summary>
         public void SyncAllFilters()
         {
-            throw new NotImplementedException("Filter evaluation (issue 12)");
+            api.SetFilterSet(false, new FilterSet(AllFilters, Groups));
         }
 
         /// <summary>Makes TestFilters and TestGroups the set FilterTest runs.</summary>
         public void SyncTestFilter()
         {
-            throw new NotImplementedException("Filter evaluation (issue 12)");
+            api.SetFilterSet(true, new FilterSet(TestFilters, TestGroups));
         }
     }
 }
