@@ -74,7 +74,7 @@ namespace MWP_API
             return message;
         }
 
-        private void Rate(FetchMailEventArgs message, bool countStats)
+        internal void Rate(FetchMailEventArgs message, bool countStats)
         {
             MessageFields fields = MessageFields.From(message);
             XmlDocument bayesKnobs = GetBayesianKnobsXml();

@@ -92,14 +92,12 @@ namespace FirstAlertStandIn
             listener.Close();
         }
 
-        /// <summary>FirstAlertStandIn.exe PREFIX ENTRIES-FILE: serves until Enter is pressed.</summary>
+        /// <summary>FirstAlertStandIn.exe PREFIX ENTRIES-FILE: serves until the process is ended.</summary>
         public static void Main(string[] args)
         {
-            using (new FirstAlertService(args[0], File.ReadAllLines(args[1])))
-            {
-                Console.WriteLine("First Alert stand-in at " + args[0]);
-                Console.ReadLine();
-            }
+            new FirstAlertService(args[0], File.ReadAllLines(args[1]));
+            Console.WriteLine("First Alert stand-in at " + args[0]);
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

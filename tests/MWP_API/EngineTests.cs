@@ -138,10 +138,12 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.Equal(new[]
             {
                 "UPGRADE_START ", "EXPORT_START ", "EXPORT_TABLE_START friendslist", "EXPORT_TABLE_DONE friendslist",
-                "EXPORT_TABLE_START friendscategories", "EXPORT_TABLE_DONE friendscategories", "EXPORT_DONE ",
+                "EXPORT_TABLE_START friendscategories", "EXPORT_TABLE_DONE friendscategories",
+                "EXPORT_TABLE_START filterstats", "EXPORT_TABLE_DONE filterstats", "EXPORT_DONE ",
                 "MAKE_DB_START ", "MAKE_DB_DONE ", "IMPORT_START ", "IMPORT_TABLE_START friendslist",
                 "IMPORT_PROGRESS friendslist", "IMPORT_TABLE_DONE friendslist", "IMPORT_TABLE_START friendscategories",
-                "IMPORT_TABLE_DONE friendscategories", "IMPORT_DONE ", "UPGRADE_DONE "
+                "IMPORT_TABLE_DONE friendscategories", "IMPORT_TABLE_START filterstats", "IMPORT_TABLE_DONE filterstats",
+                "IMPORT_DONE ", "UPGRADE_DONE "
             }, events.Actions);
             MWPdatabaseMetrics metrics = api.GetDatabaseMetrics();
             Assert.Equal(12, metrics.FriendsCount);
