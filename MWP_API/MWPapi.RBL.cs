@@ -52,11 +52,12 @@ namespace MWP_API
 
             int days = GetSettingInt(knobs, "RBLknobs/RBLcacheEnable", 1) == 1 ? GetSettingInt(knobs, "RBLknobs/RBLmaxCacheDays", 3) : 0;
             LookupClient client = CreateResolver((knobs.SelectSingleNode("RBLknobs/DNSserver")?.InnerText ?? "").Trim());
-            string[] results = new string[lookups.Count];
+            bool[] listed = new bool[lookups.Count];
+            bool[] cached = new bool[lookups.Count];
             ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, GetSettingInt(GetSettingXml(), "SETTINGS/MaxRBLthreads", 5)) };
-            Parallel.For(0, lookups.Count, options, i => results[i] = LookupRBL(client, lookups[i].Item1, lookups[i].Item2, days));
+            Parallel.For(0, lookups.Count, options, i => listed[i] = LookupRBL(client, lookups[i].Item1, lookups[i].Item2, days, out cached[i]));
 
-            int hit = Array.FindIndex(results, r => r != null);
+            int hit = Array.IndexOf(listed, true);
             if (hit < 0)
             {
                 return null;
@@ -67,9 +68,9 @@ namespace MWP_API
                 Uid = uid,
                 IP = lookups[hit].Item1,
                 Server = lookups[hit].Item2,
-                FromCache = results[hit] == "1"
+                FromCache = cached[hit]
             });
-            return lookups[hit].Item1 + ";" + lookups[hit].Item2 + (results[hit] == "1" ? ";1" : "");
+            return lookups[hit].Item1 + ";" + lookups[hit].Item2 + (cached[hit] ? ";1" : "");
         }
 
         private static LookupClient CreateResolver(string server)
@@ -90,11 +91,12 @@ namespace MWP_API
         }
 
         /// <summary>
-        /// Returns null when ip is not listed in zone (or the look-up failed), "1" when it is
-        /// listed by the cache and "" when listed by a fresh look-up.
+        /// Whether ip is listed in zone (false when the look-up failed); fromCache tells that the
+        /// answer came from the cache.
         /// </summary>
-        private string LookupRBL(LookupClient client, string ip, string zone, int cacheDays)
+        private bool LookupRBL(LookupClient client, string ip, string zone, int cacheDays, out bool fromCache)
         {
+            fromCache = false;
             if (cacheDays > 0)
             {
                 using (SQLiteConnection connection = OpenDatabase())
@@ -103,7 +105,8 @@ namespace MWP_API
                         ip, zone, DbDate(DateTime.Now.AddDays(-cacheDays)));
                     if (cached != null)
                     {
-                        return Convert.ToInt32(cached) == 1 ? "1" : null;
+                        fromCache = true;
+                        return Convert.ToInt32(cached) == 1;
                     }
                 }
             }
@@ -115,7 +118,7 @@ namespace MWP_API
             }
             catch (DnsResponseException)
             {
-                return null;
+                return false;
             }
             if (cacheDays > 0)
             {
@@ -125,7 +128,7 @@ namespace MWP_API
                         ip, zone, listed ? 1 : 0, DbDate(DateTime.Now));
                 }
             }
-            return listed ? "" : null;
+            return listed;
         }
 
         /// <summary>The IPv4 addresses of the sending hosts in the Received headers, nearest first, each once.</summary>

@@ -27,9 +27,17 @@ namespace MWP_API
             Match blank = Regex.Match(Source, @"\r?\n\r?\n");
             HeaderBlock = blank.Success ? Source.Substring(0, blank.Index) : Source;
             RawBody = blank.Success ? Source.Substring(blank.Index + blank.Length) : "";
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(Source)))
+            try
             {
-                message = MimeMessage.Load(stream);
+                using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(Source)))
+                {
+                    message = MimeMessage.Load(stream);
+                }
+            }
+            catch (FormatException)
+            {
+                // Headers that cannot be read leave only the raw text to rate.
+                message = new MimeMessage();
             }
             Body = message.TextBody ?? message.HtmlBody ?? RawBody;
             MailboxAddress sender = message.From.Mailboxes.FirstOrDefault();
