@@ -310,21 +310,30 @@ namespace MailWasherPro
                 resources[path + "/@" + attribute.Name] = attribute.Value.Trim();
             }
             HashSet<string> seen = new HashSet<string>();
-            bool hasChildElements = false;
             foreach (XmlNode child in element.ChildNodes)
             {
                 XmlElement childElement = child as XmlElement;
-                if (childElement != null)
-                {
-                    hasChildElements = true;
-                    if (seen.Add(childElement.Name))
-                        PublishLanguageNode(childElement, path + "/" + childElement.Name);
-                }
+                if (childElement != null && seen.Add(childElement.Name))
+                    PublishLanguageNode(childElement, path + "/" + childElement.Name);
             }
-            if (!hasChildElements)
+            resources[path] = OwnText(element).Trim();
+        }
+
+        /// <summary>
+        /// An element's own text, without that of the elements inside it (an entry such as
+        /// "Progress/Exporting" has its own text and entries of its own).
+        /// </summary>
+        private static string OwnText(XmlNode node)
+        {
+            if (!(node is XmlElement) || !node.HasChildNodes || node.SelectSingleNode("*") == null)
+                return node.InnerText;
+            StringBuilder text = new StringBuilder();
+            foreach (XmlNode child in node.ChildNodes)
             {
-                resources[path] = element.InnerText.Trim();
+                if (child is XmlText || child is XmlCDataSection)
+                    text.Append(child.Value);
             }
+            return text.ToString();
         }
 
         /// <summary>
@@ -340,7 +349,7 @@ namespace MailWasherPro
                     XmlNode node = LanguageDocument.SelectSingleNode(path);
                     if (node != null)
                     {
-                        lang = node.InnerText.Trim();
+                        lang = OwnText(node).Trim();
                     }
                 }
             }

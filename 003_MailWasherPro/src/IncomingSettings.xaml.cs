@@ -280,7 +280,7 @@ namespace MailWasherPro
 						txtblkYahooSignin.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF757575");
 						BitmapImage imageSource = new BitmapImage();
 						imageSource.BeginInit();
-						imageSource.UriSource = new Uri("pack://application:,,/ProgramIcons/yahooicon.png");
+						imageSource.UriSource = new Uri("pack://application:,,,/ProgramIcons/yahooicon.png");
 						imageSource.EndInit();
 						ImageBrush imbr = new ImageBrush(imageSource);
 						rectYahooSignin.Fill = imbr;
@@ -303,7 +303,7 @@ namespace MailWasherPro
 						txtblkAOLSignin.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF757575");
 						BitmapImage imageSource = new BitmapImage();
 						imageSource.BeginInit();
-						imageSource.UriSource = new Uri("pack://application:,,/ProgramIcons/aol.png");
+						imageSource.UriSource = new Uri("pack://application:,,,/ProgramIcons/aol.png");
 						imageSource.EndInit();
 						ImageBrush imbr = new ImageBrush(imageSource);
 						rectAOLSignin.Fill = imbr;
@@ -326,7 +326,7 @@ namespace MailWasherPro
 						txtblkOutlookSignin.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF757575");
 						BitmapImage imageSource = new BitmapImage();
 						imageSource.BeginInit();
-						imageSource.UriSource = new Uri("pack://application:,,/ProgramIcons/outlook2016.png");
+						imageSource.UriSource = new Uri("pack://application:,,,/ProgramIcons/outlook2016.png");
 						imageSource.EndInit();
 						ImageBrush imbr = new ImageBrush(imageSource);
 						rectOutlookSignin.Fill = imbr;
@@ -2412,7 +2412,7 @@ namespace MailWasherPro
                         txtblkYahooSignin.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF757575");
                         BitmapImage imageSource = new BitmapImage();
                         imageSource.BeginInit();
-                        imageSource.UriSource = new Uri("pack://application:,,/ProgramIcons/yahooicon.png");
+                        imageSource.UriSource = new Uri("pack://application:,,,/ProgramIcons/yahooicon.png");
                         imageSource.EndInit();
                         ImageBrush imbr = new ImageBrush(imageSource);
                         rectYahooSignin.Fill = imbr;
@@ -2435,7 +2435,7 @@ namespace MailWasherPro
                         txtblkAOLSignin.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF757575");
                         BitmapImage imageSource = new BitmapImage();
                         imageSource.BeginInit();
-                        imageSource.UriSource = new Uri("pack://application:,,/ProgramIcons/aol.png");
+                        imageSource.UriSource = new Uri("pack://application:,,,/ProgramIcons/aol.png");
                         imageSource.EndInit();
                         ImageBrush imbr = new ImageBrush(imageSource);
                         rectAOLSignin.Fill = imbr;
@@ -2457,7 +2457,7 @@ namespace MailWasherPro
                         txtblkOutlookSignin.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FF757575");
                         BitmapImage imageSource = new BitmapImage();
                         imageSource.BeginInit();
-                        imageSource.UriSource = new Uri("pack://application:,,/ProgramIcons/outlook2016.png");
+                        imageSource.UriSource = new Uri("pack://application:,,,/ProgramIcons/outlook2016.png");
                         imageSource.EndInit();
                         ImageBrush imbr = new ImageBrush(imageSource);
                         rectOutlookSignin.Fill = imbr;

@@ -252,14 +252,14 @@ namespace MailWasherPro.SettingsControls.SpamTools
 			OutlookImage.BeginInit();
 			// The icon URIs are resolved when EndInit runs, so a missing resource throws here and
 			// stops the remaining labels from being set.
-			OutlookImage.UriSource = new Uri( "pack://application:,,/ProgramIcons/outlook2016.png" );
+			OutlookImage.UriSource = new Uri( "pack://application:,,,/ProgramIcons/outlook2016.png" );
 			OutlookImage.EndInit();
 			ImageBrush img_outlook = new ImageBrush( OutlookImage );
 			this.rectOutlook.Fill = img_outlook;
 
 			BitmapImage YahooImage = new BitmapImage();
 			YahooImage.BeginInit();
-			YahooImage.UriSource = new Uri( "pack://application:,,/ProgramIcons/yahooicon.png" );
+			YahooImage.UriSource = new Uri( "pack://application:,,,/ProgramIcons/yahooicon.png" );
 			YahooImage.EndInit();
 			ImageBrush img_yahoo = new ImageBrush( YahooImage );
 			this.rectYahoo.Fill = img_yahoo;
