@@ -1,16 +1,14 @@
 using System;
-using System.IO;
 using System.Threading;
 
 namespace MailWasherPro
 {
     /// <summary>
-    /// The engine the program drives: its events, its filters and its start.
+    /// The engine the program drives and its filters.
     /// </summary>
     public partial class App
     {
         public static MWP_API.MWPapi MailAPI = null;
-        public static APIEvents MailAPIEvents = null;
         public static MWP_API.RegExFilters FiltersAPI = null;
         /// <summary>
         /// True when the engine's database file was held by another process at start.
@@ -33,19 +31,6 @@ namespace MailWasherPro
                     LogExceptionError(ex);
                 }
             });
-        }
-
-        /// <summary>
-        /// The engine keeps its database and stores under the user data folder.
-        /// </summary>
-        partial void StartEngine()
-        {
-            MailAPIEvents = new APIEvents();
-            WatchDatabaseUpgrade();
-            MailAPI = new MWP_API.MWPapi(MailAPIEvents, MWPUserAppDataDirectory);
-            FiltersAPI = new MWP_API.RegExFilters(MailAPI);
-            databaseFileLocked = DatabaseUpgrade.IsFileLocked(MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar + "MWP.db3");
-            MailAPI.Start();
         }
     }
 }

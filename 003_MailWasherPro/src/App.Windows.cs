@@ -28,8 +28,13 @@ namespace MailWasherPro
             MWPSettings.MWPSpamTools.LoadAppSettings();
         }
 
+        /// <summary>
+        /// Runs before the engine opens its database (cache\MWP.db3 under the user data folder),
+        /// so a lock found here is another process's.
+        /// </summary>
         partial void WatchDatabaseUpgrade()
         {
+            databaseFileLocked = DatabaseUpgrade.IsFileLocked(MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar + "MWP.db3");
             MailAPIEvents.APIDatabaseUpgrade += MailAPIEvents_APIDatabaseUpgrade;
         }
 

@@ -998,7 +998,7 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// App.Engine.cs: creates and starts the engine.
+        /// App.Events.cs: creates and starts the engine.
         /// </summary>
         partial void StartEngine();
 
