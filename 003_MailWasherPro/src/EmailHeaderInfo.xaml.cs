@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MailWasherPro.Data;
-using MailWasherPro.Data.EmailDataSetTableAdapters;
 
 namespace MailWasherPro
 {

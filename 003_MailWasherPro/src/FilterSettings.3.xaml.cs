@@ -1,4 +1,3 @@
-using Helpers;
 using Microsoft.Win32;
 using MWP_Spam;
 using MWP_API;

@@ -1,6 +1,5 @@
 using MailWasherPro.Data;
 using MailWasherPro.FilterItems.dataGridFilterSetting;
-using MailWasherPro.Helpers;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

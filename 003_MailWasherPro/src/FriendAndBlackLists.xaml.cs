@@ -19,7 +19,6 @@ using MWP_MCL.ESETLicense;
 using MWP_MCL.MWPAccount;
 using MWP_MCL.ServiceAuthenticator;
 using System.Web;
-using LocalAppSettingsManager;
 using MWP_MCL.Web;
 
 namespace MailWasherPro

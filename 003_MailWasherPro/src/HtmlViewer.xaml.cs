@@ -1,4 +1,3 @@
-using MailWasherPro.Properties;
 using mshtml;
 using System;
 using System.IO;

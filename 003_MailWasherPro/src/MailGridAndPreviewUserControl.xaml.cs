@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using MailWasherPro.Data.EmailDataSetTableAdapters;
 using MWPBayes.Context;
 using Xceed.Wpf.DataGrid;
 using Xceed.Wpf.DataGrid.Converters;

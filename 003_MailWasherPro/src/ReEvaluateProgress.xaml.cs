@@ -1,4 +1,3 @@
-using MailWasherProCommon;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,4 +1,3 @@
-using Component;
 using Microsoft.WindowsAPICodePack.Shell;
 using System.Collections.Generic;
 using System.Security.Cryptography;

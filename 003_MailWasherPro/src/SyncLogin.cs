@@ -14,7 +14,6 @@ using Newtonsoft.Json;
 
 namespace MailWasherPro
 {
-    using Helpers;
     using System.Net;
     using System.Net.Http;
     using System.Threading.Tasks;
