@@ -1,0 +1,36 @@
+namespace MailWasherPro.Data
+{
+    public partial class EmailDataSet
+    {
+        /// <summary>
+        /// The list a message's sender matched: the friend tag, the blacklist tag, or null when
+        /// neither list matched. A friends-list match wins over a blacklist match.
+        /// </summary>
+        public static string GetRowStatus(EmailTableRow row)
+        {
+            if (!row.IsFriendMatchNull())
+            {
+                return EmailClassificationText.FriendTag;
+            }
+            if (!row.IsBlacklistMatchNull())
+            {
+                return EmailClassificationText.BlackedTag;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The account with the given ID from the main window's account list, or null.
+        /// </summary>
+        public static EmailAccount GetAccount(string accountID)
+        {
+            return MWPMainWindow.FindAccountByUID(accountID);
+        }
+
+        public static string GetAccountName(string accountID)
+        {
+            EmailAccount account = GetAccount(accountID);
+            return account != null ? account.AccountName : null;
+        }
+    }
+}
