@@ -322,7 +322,7 @@ namespace MailWasherPro
       }
           
 
-      if (filter.TextColour == TextColours.White)
+      if (filter.TextColour == Filter.FilterTextColour.White)
       {
         this.RdoBtnTxtColourWhite.IsChecked = true;
       }

@@ -17,21 +17,15 @@ namespace MailWasherPro
     /// </summary>
     public partial class FilterSettings : UserControl
     {
-        private const int RuleLimit = 500;
 
-        private ObservableCollection<ListBoxItem> ruleItems;
 
         private ObservableCollection<ListBoxItem> ruleItems1;
 
-        private ObservableCollection<ListBoxItem> groupItems;
 
         private ObservableCollection<ComboBoxItem> accountItems;
 
-        private static List<string> defaultTLDs;
 
-        private static readonly string FiltersFile;
 
-        private Filter loadedFilter;
 
         private MailWasherPro.Data.EmailDataSet.EmailTableDataTable inboxTable;
 
@@ -596,7 +590,7 @@ namespace MailWasherPro
         /// </summary>
         /// <param name="pos">the index position of our item</param>
         /// <returns>new rule item</returns>
-        private RulesListItem CreateNewRule(int pos)
+        private RulesListItem CreateNewRule(int pos = 0)
         {
             // Every created rule subscribes to GotFocus and DeleteClicked. This instance's
             // handlers stay attached for as long as the item lives.
@@ -624,7 +618,7 @@ namespace MailWasherPro
         /// </summary>
         /// <param name="pos">the index position of our item</param>
         /// <returns>new charset rule item</returns>
-        private CharSetRuleItem CreateNewCharSetRule(int pos)
+        private CharSetRuleItem CreateNewCharSetRule(int pos = 0)
         {
             CharSetRuleItem newItem = new CharSetRuleItem() { RulePosition = pos };
             newItem.GotFocus += this.RuleItem_GotFocus;
@@ -637,7 +631,7 @@ namespace MailWasherPro
         /// </summary>
         /// <param name="pos">the index position of our item</param>
         /// <returns>new spam tool rule item</returns>
-        private SpamToolRuleItem CreateNewSpamToolRule(int pos)
+        private SpamToolRuleItem CreateNewSpamToolRule(int pos = 0)
         {
             SpamToolRuleItem newItem = new SpamToolRuleItem() { RulePosition = pos };
             newItem.GotFocus += this.RuleItem_GotFocus;
@@ -650,7 +644,7 @@ namespace MailWasherPro
         /// </summary>
         /// <param name="pos">the index position of our item</param>
         /// <returns>new file type rule item</returns>
-        private FileTypeRuleItem CreateNewFileTypeRule(int pos)
+        private FileTypeRuleItem CreateNewFileTypeRule(int pos = 0)
         {
             FileTypeRuleItem newItem = new FileTypeRuleItem() { RulePosition = pos };
             newItem.GotFocus += this.RuleItem_GotFocus;

@@ -69,7 +69,7 @@ namespace MailWasherPro
                 LstBxEmailList.ItemsSource = emailAddressList;
             }
 
-            if (type == ListType.WhiteList)
+            if (type == ListType.FriendsList)
             {
                 emailAddressListLV.Clear();
                 lstvwEmailList.ItemsSource = null;
@@ -328,7 +328,7 @@ namespace MailWasherPro
                     return;
                 }
 
-                if (type == ListType.WhiteList)
+                if (type == ListType.FriendsList)
                 {
                     try
                     {

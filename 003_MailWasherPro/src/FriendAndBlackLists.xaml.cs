@@ -125,7 +125,7 @@ namespace MailWasherPro
 
                     return;
                 }
-                else if (type == ListType.Friendslist)
+                else if (type == ListType.FriendsList)
                 {
                     if (emailAddressListLV != null && emailAddressListLV.Count > 0)
                     {
@@ -192,7 +192,7 @@ namespace MailWasherPro
             }
             if (importCsv)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     var dlg = new Microsoft.Win32.OpenFileDialog();
 
@@ -251,7 +251,7 @@ namespace MailWasherPro
 
             if (importMyprogram)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     Dictionary<string, string> emailCollect = new Dictionary<string, string>();
                     ContactImporter.ImportContactsFromEXE(emailCollect);
@@ -322,7 +322,7 @@ namespace MailWasherPro
             }
             if (importOutlook)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     OauthWindow oauth=null;
                     App.MainDispatcher.Invoke(new Action(() =>
@@ -364,7 +364,7 @@ namespace MailWasherPro
             }
             if (importGmail)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     OauthWindow oauth = null;
                     App.MainDispatcher.Invoke(new Action(() =>
@@ -391,7 +391,7 @@ namespace MailWasherPro
             }
             if (importYahoo)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     OauthWindow oauth = null;
                     App.MainDispatcher.Invoke(new Action(() =>
@@ -422,7 +422,7 @@ namespace MailWasherPro
             }
             if (importiCloud)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     // iCloud results skip the duplicate check against emailAddressList; the
                     // HashSet only removes repeats within this import.
@@ -566,7 +566,7 @@ namespace MailWasherPro
                 }
             }
 
-            if (type == ListType.Friendslist)
+            if (type == ListType.FriendsList)
             {
                 string contact = "";
 

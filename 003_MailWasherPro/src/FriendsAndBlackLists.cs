@@ -64,7 +64,7 @@ namespace MailWasherPro
         /// When append is false the import is expected to replace the list.
         /// </summary>
         private delegate System.Xml.XmlDocument ImportFromFile(string filename, bool append);
-        private delegate string PurgeList();
+        private delegate string PurgeListDelegate();
         private delegate string AddToList(string item);
         private delegate string ModifyListItem(string oldItem, string newItem);
         private delegate string DeleteFromList(string item);

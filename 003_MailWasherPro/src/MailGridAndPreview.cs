@@ -21,7 +21,7 @@ namespace MailWasherPro
     /// <summary>
     /// Interaction logic for MailGridAndPreview.xaml
     /// </summary>
-    public partial class MailGridAndPreview : UserControl, IComponentConnector, IStyleConnector
+    public partial class MailGridAndPreview : UserControl
     {
         #region Methods
 

@@ -24,25 +24,6 @@ namespace MailWasherPro
 {
 	public partial class MailGridAndPreview : UserControl
 	{
-		public enum PreviewLayoutTypes
-		{
-			Horizontal,
-			Vertical,
-			Popup
-		}
-
-		public enum GridTheme
-		{
-			Theme3D,
-			ThemeFlat,
-		}
-
-		public enum SidbarPosition
-		{
-			Left,
-			Right,
-		}
-
 		#region Security Declarations
 
 		#endregion
@@ -785,7 +766,7 @@ namespace MailWasherPro
 		#endregion
 	}
 
-	public class DragAdorner : Adorner
+	public partial class DragAdorner : Adorner
 	{
 		private UIElement _child;	// Image
 		private double _offsetLeft;

@@ -42,7 +42,6 @@ namespace MailWasherPro
 
         #region Public interface
 
-        public DataGridControl DataGrid => dataGrid;
 
         private void SetSidebarLeft()
         {
