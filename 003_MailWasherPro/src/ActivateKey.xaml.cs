@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 using System.Threading;
 using System.Windows.Media;
 using Microsoft.VisualBasic;
-using MWPEventDelegates = MWP.MWPEventDelegates;
+using MWP = MailWasherPro;
 
 namespace MailWasherPro
 {

@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 using System.Xaml;
 using System.Threading;
 using System.IO;
-using LimitedTabControl;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.Data.SQLite;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Windows.Media.Media3D;
-using static MailWasherPro.clsPublicFunctions;
 
 namespace MailWasherPro
 {

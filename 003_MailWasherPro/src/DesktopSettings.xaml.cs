@@ -43,28 +43,28 @@ namespace MailWasherPro
 
         public event EventHandler SettingsChanged;
 
-        public event WindowManager.EmailAccountSettingsTabLayout.HelpInfoEventDelegate UpdateHelpInfo;
+        public event EmailAccountSettingsTabLayout.HelpInfoEventDelegate UpdateHelpInfo;
 
         /// <summary>
         /// The event is raised only when a handler is attached. Passing null text with Default or
         /// Reset leaves the handler to decide what help text to show.
         /// </summary>
-        private void InvokeUpdateHelpInfoEvent(WindowManager.EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType modType, string text, bool setAsDefault)
+        private void InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType modType, string text, bool setAsDefault)
         {
             if (UpdateHelpInfo != null)
             {
-                UpdateHelpInfo(new WindowManager.EmailAccountSettingsTabLayout.HelpInfoEventArgs(modType, text, setAsDefault));
+                UpdateHelpInfo(new EmailAccountSettingsTabLayout.HelpInfoEventArgs(modType, text, setAsDefault));
             }
         }
 
         private void DefaultHelpInfo(object sender, MouseEventArgs e)
         {
-            InvokeUpdateHelpInfoEvent(WindowManager.EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Default, null, false);
+            InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Default, null, false);
         }
 
         private void LostFocus_ResetHelpInfo(object sender, RoutedEventArgs e)
         {
-            InvokeUpdateHelpInfoEvent(WindowManager.EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Reset, null, false);
+            InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Reset, null, false);
         }
 
         private void SettingsModified(object sender, RoutedEventArgs e)

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System.Security.Permissions;
 using System.Windows.Threading;
 

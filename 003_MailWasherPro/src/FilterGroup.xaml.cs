@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using MWPEventDelegates;
+using static MailWasherPro.MWPEventDelegates;
 
 namespace MailWasherPro
 {

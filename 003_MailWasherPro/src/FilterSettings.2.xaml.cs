@@ -27,7 +27,6 @@ namespace MailWasherPro
   using Xceed.Wpf.DataGrid.Markup;
   using Xceed.Utils.Collections;
 
-  using HearthCodes;
   using FTBridge;
   using MailWasherPro.API;
   using System.Diagnostics.Contracts;

@@ -1,6 +1,4 @@
-using Helpers;
 using Microsoft.Win32;
-using MWP_Spam;
 using MWP_API;
 using System;
 using System.Collections.Generic;
@@ -26,10 +24,7 @@ using System.Windows.Shapes;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using System.CodeDom;
 using static MailWasherPro.FilterSettings;
-using static MailWasherPro.MWPControlCollection;
 using MailWasherPro.Data;
-using static MailWasherPro.MailWasherForm;
-using Microsoft.WindowsAPICodePack.Shell;
 
 namespace MailWasherPro
 {

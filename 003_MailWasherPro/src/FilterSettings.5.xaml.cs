@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using EAGetMail;
 using MailWasherPro.SettingsControls.SpamTools.Filters;
 using Xceed.Wpf.DataGrid;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows.Threading;
 
 namespace MailWasherPro

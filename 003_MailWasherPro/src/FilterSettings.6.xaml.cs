@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using MailWasher.Extensibility.Filters;
 using System.Net.NetworkInformation;
 using System.Security.AccessControl;
 using System.Windows.Threading;
@@ -15,7 +14,6 @@ using System.Xml.XPath;
 using System.Data.Common;
 
 using System.Windows.Controls.Primitives;
-using DIELib;
 using System.Text.RegularExpressions;
 using MailWasherPro;
 

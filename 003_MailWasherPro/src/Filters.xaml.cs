@@ -16,7 +16,6 @@ using System.Collections.Concurrent;
 using Xceed.Wpf.DataGrid;
 using System.ComponentModel;
 using Newtonsoft.Json;
-using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace MailWasherPro
 {
@@ -1344,7 +1343,7 @@ namespace MailWasherPro
             // restored Filter
             blacklistFilter = new Filter(App.FindLanguageString(defaultFilterKeyName, "Restored", "@Name"));
             blacklistFilter.Description = App.FindLanguageString(defaultFilterKeyName, "Restored");
-            blacklistFilter.Rating = (decimal)200;
+            blacklistFilter.Rating = 200;
             blacklistFilter.Colour = "#FFe5469c";
             blacklistFilter.TextColour = Filter.FilterTextColour.White;
             blacklistFilter.OverrideDelete = false;
@@ -1364,7 +1363,7 @@ namespace MailWasherPro
             blacklistFilter = new Filter(App.FindLanguageString(defaultFilterKeyName, "Attachments", "@Name"));
             blacklistFilter.Description = App.FindLanguageString(defaultFilterKeyName, "Attachments");
             blacklistFilter.Enabled = false;
-            blacklistFilter.Rating = (decimal)-100;
+            blacklistFilter.Rating = -100;
             blacklistFilter.MatchAll = false;
             blacklistFilter.Colour = "#FF529ae0";
             blacklistFilter.TextColour = Filter.FilterTextColour.White;
@@ -1385,7 +1384,7 @@ namespace MailWasherPro
             blacklistFilter = new Filter(App.FindLanguageString(defaultFilterKeyName, "Language", "@Name"));
             blacklistFilter.Description = App.FindLanguageString(defaultFilterKeyName, "Language");
             blacklistFilter.Enabled = false;
-            blacklistFilter.Rating = (decimal)-100;
+            blacklistFilter.Rating = -100;
             blacklistFilter.Colour = "#FF64c67a";
             blacklistFilter.TextColour = Filter.FilterTextColour.White;
 
@@ -1405,7 +1404,7 @@ namespace MailWasherPro
             blacklistFilter.Description = App.FindLanguageString(defaultFilterKeyName, "NotToMe");
             blacklistFilter.MatchAll = true;
             blacklistFilter.Enabled = false;
-            blacklistFilter.Rating = (decimal)-100;
+            blacklistFilter.Rating = -100;
             blacklistFilter.Colour = "#FFfdda2d";
             blacklistFilter.TextColour = Filter.FilterTextColour.White;
 
@@ -1440,7 +1439,7 @@ namespace MailWasherPro
             blacklistFilter.Description = App.FindLanguageString(defaultFilterKeyName, "HideAndDelete");
             blacklistFilter.MatchAll = false;
             blacklistFilter.Enabled = false;
-            blacklistFilter.Rating = (decimal)0;
+            blacklistFilter.Rating = 0;
             blacklistFilter.Colour = "#FFff6048";
             blacklistFilter.TextColour = Filter.FilterTextColour.White;
             rule = new FilterRule();
@@ -1479,7 +1478,7 @@ namespace MailWasherPro
             blacklistFilter = new Filter(App.FindLanguageString(defaultFilterKeyName, "TopLevelDomains", "@Name"));
             blacklistFilter.Enabled = false;
             blacklistFilter.Description = App.FindLanguageString(defaultFilterKeyName, "TopLevelDomains");
-            blacklistFilter.Rating = (decimal)-100;
+            blacklistFilter.Rating = -100;
             blacklistFilter.MatchAll = false;
             blacklistFilter.Colour = "#FFbd469c";
             blacklistFilter.TextColour = Filter.FilterTextColour.White;

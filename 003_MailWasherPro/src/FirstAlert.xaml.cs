@@ -482,8 +482,8 @@ namespace MailWasherPro
             hideEmails = ChkBxHideEmails.IsChecked.Value;
             faNode.SetAttribute("HideEmails", hideEmails.ToString());
             // Any selection other than the "All" item, including no selection, is stored as
-            // Default.
-            hideEmailOption = CmbBxHideEmailsOption.SelectedItem == CmbBxItmHideAll ? MailGridAndPreview.HideEmailOptions.All : MailGridAndPreview.HideEmailOptions.Default;
+            // MarkedForDelete.
+            hideEmailOption = CmbBxHideEmailsOption.SelectedItem == CmbBxItmHideAll ? MailGridAndPreview.HideEmailOptions.All : MailGridAndPreview.HideEmailOptions.MarkedForDelete;
             faNode.SetAttribute("HideEmailOption", hideEmailOption.ToString());
             autoDelete = ChkBxAutoDelete.IsChecked.Value;
             faNode.SetAttribute("AutoDelete", autoDelete.ToString());

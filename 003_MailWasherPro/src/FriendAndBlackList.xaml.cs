@@ -1,9 +1,6 @@
 using FTBridge.ProbabilisticFilter;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.Win32;
 using MWP_API;
-using MwpCenter;
-using MwpCenter.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

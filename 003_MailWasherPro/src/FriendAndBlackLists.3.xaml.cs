@@ -43,6 +43,7 @@ namespace MailWasherPro
 
         private static List<EditFriendWindow.CategoryItem> categoryList = new List<EditFriendWindow.CategoryItem>();
         private static int blacklistCount = 0;
+        public static int BlacklistCount => blacklistCount;
 
         private static bool importMyprogram = false;
         private static bool importOutlook = false;

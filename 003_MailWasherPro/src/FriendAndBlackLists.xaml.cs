@@ -6,7 +6,6 @@ using MailWasherPro.SettingsControls.SpamTools;
 using MailWasherPro.Utils;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -14,13 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MWPAPICLIENT;
-using MWP_MCL.Database;
-using MWP_MCL.ESETLicense;
-using MWP_MCL.MWPAccount;
-using MWP_MCL.ServiceAuthenticator;
 using System.Web;
-using LocalAppSettingsManager;
-using MWP_MCL.Web;
 
 namespace MailWasherPro
 {

@@ -98,7 +98,7 @@ namespace MailWasherPro
                                     RequireDeleteCountUpdate?.Invoke(this);
                                 }
 
-                                if (InboxDisplaySettings.StatusInfo == StatusInfoDetail.SpamGoodDate)
+                                if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusColumnInfo.Basic)
                                     UpdateSpamGoodStatusText(row, "Good");
 
                                 row.EndEdit();
@@ -332,7 +332,7 @@ namespace MailWasherPro
                         // collection and marking.
                         if (row.RowState != DataRowState.Detached)
                         {
-                            if (InboxDisplaySettings.StatusInfo == StatusInfoDetail.SpamGoodDate)
+                            if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusColumnInfo.Basic)
                             {
                                 UpdateSpamGoodStatusText(row, statusString);
                             }
@@ -421,7 +421,7 @@ namespace MailWasherPro
                         }
                         if (row.RowState != DataRowState.Detached)
                         {
-                            if (InboxDisplaySettings.StatusInfo == StatusInfoDetail.SpamGoodDate)
+                            if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusColumnInfo.Basic)
                             {
                                 UpdateSpamGoodStatusText(row, statusString);
                             }

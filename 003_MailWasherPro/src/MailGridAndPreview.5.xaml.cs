@@ -9,9 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Xceed.Wpf.DataGrid;
 using Xceed.Wpf.DataGrid.Views;
-using InterfaceLibrary;
-using Ini;
-using MailWasher;
 using Xceed.Wpf.DataGrid.ValidationRules;
 using Xceed.Wpf.DataGrid.FilteringUI;
 namespace MailWasherPro

@@ -841,7 +841,7 @@ namespace MailWasherPro
                                     }
                                 }
 
-                                if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusInfoType.Status)
+                                if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusColumnInfo.Basic)
                                 {
                                     UpdateSpamGoodStatusText(row, "Spam");
                                 }
@@ -930,7 +930,7 @@ namespace MailWasherPro
                                     RequireDeleteCountUpdate(this);
                                 }
 
-                                if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusInfoType.Status)
+                                if (InboxDisplaySettings.StatusInfo == InboxDisplaySettings.StatusColumnInfo.Basic)
                                 {
                                     UpdateSpamGoodStatusText(row, "Undetermined");
                                 }

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using MailWasherPro.Data.EmailDataSetTableAdapters;
-using MWPBayes.Context;
 using Xceed.Wpf.DataGrid;
 using Xceed.Wpf.DataGrid.Converters;
 using Xceed.Wpf.DataGrid.Interfaces;

@@ -2,8 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Microsoft.WindowsAPICodePack.Dialogs;
-using MWPEventDelegates = MWP.MWPEventDelegates;
+using MWP = MailWasherPro;
 
 namespace MailWasherPro
 {

@@ -7,7 +7,6 @@ using System.Xml;
 
 using Xceed.Wpf.DataGrid;
 
-using EmailAccountSettingsTabLayout = MailWasherPro.EmailAccountSettings.EmailAccountSettings.EmailAccountSettingsTabLayout;
 
 namespace MailWasherPro
 {

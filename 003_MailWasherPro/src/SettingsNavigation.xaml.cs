@@ -1,12 +1,9 @@
-using Component;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Xml.Serialization;
-using THETOOL;
 
 namespace MailWasherPro
 {

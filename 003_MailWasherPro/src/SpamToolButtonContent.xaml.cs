@@ -149,6 +149,8 @@ namespace MailWasherPro
             this.LblValue.Visibility = System.Windows.Visibility.Hidden;
         }
 
+        public void ClearRatingValue() => ClearRatingValue(null);
+
         public void ClearRatingValue(int? clearedContent)
         {
             ClearRatingValue(clearedContent, true);
