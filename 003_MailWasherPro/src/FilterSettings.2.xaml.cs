@@ -28,7 +28,6 @@ namespace MailWasherPro
   using Xceed.Utils.Collections;
 
   using FTBridge;
-  using MailWasherPro.API;
   using System.Diagnostics.Contracts;
   using System.Windows.Threading;
   using System.Security.Cryptography;

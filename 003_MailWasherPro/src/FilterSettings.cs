@@ -1,5 +1,4 @@
 using MailWasherPro.Data;
-using MailWasherPro.FilterItems.dataGridFilterSetting;
 using MailWasherPro.Helpers;
 using Microsoft.Win32;
 using System;
@@ -11,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Xceed.Wpf.DataGrid;
-using MailWasherPro.MWPMiscToolFuncts;
 using System.Windows.Documents;
 using MessageBox = System.Windows.MessageBox;
 using System.Linq.Expressions;

@@ -1,4 +1,3 @@
-using FTBridge.ProbabilisticFilter;
 using Microsoft.Win32;
 using MWP_API;
 using Newtonsoft.Json;

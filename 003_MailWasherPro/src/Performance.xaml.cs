@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Xml;
-using MailWasherPro.MWPNative;
 
 namespace MailWasherPro
 {

@@ -6,11 +6,8 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Diagnostics;
 using N = System.Diagnostics.Debug;
-using MailWasherPro.CommonCode;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
-using MailWasherPro.Extended.MessageController;
-using MailWasherPro.CommonCode.Statics;
 
 namespace MailWasherPro {
     public partial class ReportIcon : UserControl {
