@@ -91,29 +91,6 @@ namespace MailWasherPro
     }
 
     /// <summary>
-    /// Tooltip for a message too old to report: TooOldString when the date given is more than
-    /// SpamReporting.MaxEmailAge days ago, otherwise none.
-    /// </summary>
-    public class ReportingAgeToolTipConverter : IValueConverter
-    {
-        public static string TooOldString;
-
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            if (value is DateTime && (DateTime.Now - (DateTime)value).TotalDays > SpamReporting.MaxEmailAge)
-            {
-                return TooOldString;
-            }
-            return null;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
-    }
-
-    /// <summary>
     /// A friend's name in the tell-a-friend list, or NoNameString when the entry has none.
     /// </summary>
     public class TellAFriendNameConverter : IValueConverter

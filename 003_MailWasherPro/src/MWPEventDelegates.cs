@@ -5,13 +5,12 @@ namespace MailWasherPro
     /// <summary>
     /// The delegate types the controls use for their events and cross-thread calls.
     /// </summary>
-    public static class MWPEventDelegates
+    public static partial class MWPEventDelegates
     {
         public delegate void NoArgEventDelegate(object sender);
         public delegate void BooleanEventDelegate(object sender, bool value);
         public delegate void StringEventDelegate(object sender, string value);
         public delegate void IntEventDelegate(object sender, int value);
-        public delegate void AccountEventDelegate(object sender, EmailAccount account);
         public delegate void ColourEventDelegate(object sender, Color colour);
         /// <summary>
         /// The flag is true when the colour is the default undetermined colour.
