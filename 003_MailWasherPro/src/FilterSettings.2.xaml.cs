@@ -27,9 +27,7 @@ namespace MailWasherPro
   using Xceed.Wpf.DataGrid.Markup;
   using Xceed.Utils.Collections;
 
-  using HearthCodes;
   using FTBridge;
-  using MailWasherPro.API;
   using System.Diagnostics.Contracts;
   using System.Windows.Threading;
   using System.Security.Cryptography;
@@ -322,7 +320,7 @@ namespace MailWasherPro
       }
           
 
-      if (filter.TextColour == TextColours.White)
+      if (filter.TextColour == Filter.FilterTextColour.White)
       {
         this.RdoBtnTxtColourWhite.IsChecked = true;
       }

@@ -43,6 +43,7 @@ namespace MailWasherPro
 
         private static List<EditFriendWindow.CategoryItem> categoryList = new List<EditFriendWindow.CategoryItem>();
         private static int blacklistCount = 0;
+        public static int BlacklistCount => blacklistCount;
 
         private static bool importMyprogram = false;
         private static bool importOutlook = false;
@@ -69,7 +70,7 @@ namespace MailWasherPro
                 LstBxEmailList.ItemsSource = emailAddressList;
             }
 
-            if (type == ListType.WhiteList)
+            if (type == ListType.FriendsList)
             {
                 emailAddressListLV.Clear();
                 lstvwEmailList.ItemsSource = null;
@@ -328,7 +329,7 @@ namespace MailWasherPro
                     return;
                 }
 
-                if (type == ListType.WhiteList)
+                if (type == ListType.FriendsList)
                 {
                     try
                     {

@@ -6,20 +6,13 @@ using MailWasherPro.SettingsControls.SpamTools;
 using MailWasherPro.Utils;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MWPAPICLIENT;
-using MWP_MCL.Database;
-using MWP_MCL.ESETLicense;
-using MWP_MCL.MWPAccount;
-using MWP_MCL.ServiceAuthenticator;
 using System.Web;
-using MWP_MCL.Web;
 
 namespace MailWasherPro
 {
@@ -124,7 +117,7 @@ namespace MailWasherPro
 
                     return;
                 }
-                else if (type == ListType.Friendslist)
+                else if (type == ListType.FriendsList)
                 {
                     if (emailAddressListLV != null && emailAddressListLV.Count > 0)
                     {
@@ -191,7 +184,7 @@ namespace MailWasherPro
             }
             if (importCsv)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     var dlg = new Microsoft.Win32.OpenFileDialog();
 
@@ -250,7 +243,7 @@ namespace MailWasherPro
 
             if (importMyprogram)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     Dictionary<string, string> emailCollect = new Dictionary<string, string>();
                     ContactImporter.ImportContactsFromEXE(emailCollect);
@@ -321,7 +314,7 @@ namespace MailWasherPro
             }
             if (importOutlook)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     OauthWindow oauth=null;
                     App.MainDispatcher.Invoke(new Action(() =>
@@ -363,7 +356,7 @@ namespace MailWasherPro
             }
             if (importGmail)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     OauthWindow oauth = null;
                     App.MainDispatcher.Invoke(new Action(() =>
@@ -390,7 +383,7 @@ namespace MailWasherPro
             }
             if (importYahoo)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     OauthWindow oauth = null;
                     App.MainDispatcher.Invoke(new Action(() =>
@@ -421,7 +414,7 @@ namespace MailWasherPro
             }
             if (importiCloud)
             {
-                if (type == ListType.Friendslist)
+                if (type == ListType.FriendsList)
                 {
                     // iCloud results skip the duplicate check against emailAddressList; the
                     // HashSet only removes repeats within this import.
@@ -565,7 +558,7 @@ namespace MailWasherPro
                 }
             }
 
-            if (type == ListType.Friendslist)
+            if (type == ListType.FriendsList)
             {
                 string contact = "";
 

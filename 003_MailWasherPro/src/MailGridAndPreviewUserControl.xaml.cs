@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using MWPBayes.Context;
 using Xceed.Wpf.DataGrid;
 using Xceed.Wpf.DataGrid.Converters;
 using Xceed.Wpf.DataGrid.Interfaces;
@@ -41,7 +40,6 @@ namespace MailWasherPro
 
         #region Public interface
 
-        public DataGridControl DataGrid => dataGrid;
 
         private void SetSidebarLeft()
         {
