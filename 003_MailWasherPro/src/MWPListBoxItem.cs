@@ -130,6 +130,7 @@ namespace MailWasherPro
 
         public void SetDefaultImage(BitmapImage bmpImg)
         {
+            imgDefaultIcon.Source = bmpImg;
         }
 
         public bool HasDefaultImage

@@ -1,6 +1,3 @@
-using EAGetMail;
-using MailWasherPro.BaseClasses;
-using MailWasherPro.Common.Http;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Net.Http;
