@@ -1,4 +1,3 @@
-using EAGetMail;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -6,7 +5,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Windows.Media.Media3D;
-using static MailWasherPro.clsPublicFunctions;
 
 namespace MailWasherPro
 {

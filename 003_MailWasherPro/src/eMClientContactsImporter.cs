@@ -1,11 +1,9 @@
-using EAGetMail;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Windows.Media.Media3D;
-using static MailWasherPro.clsPublicFunctions;
 
 namespace MailWasherPro
 {
