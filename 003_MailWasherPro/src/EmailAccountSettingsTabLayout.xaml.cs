@@ -247,7 +247,6 @@ namespace MailWasherPro
             {
                 AddAccountItem(account);
             }
-            LstBxAccounts.SelectionChanged += LstBxAccounts_SelectionChanged;
 
             int index = previous == null ? -1 : this.accounts.IndexOf(previous);
             if (index == -1 && this.accounts.Count > 0)
@@ -255,6 +254,7 @@ namespace MailWasherPro
                 index = 0;
             }
             LstBxAccounts.SelectedIndex = index;
+            LstBxAccounts.SelectionChanged += LstBxAccounts_SelectionChanged;
             ShowAccount(index == -1 ? null : this.accounts[index]);
         }
 
@@ -660,8 +660,8 @@ namespace MailWasherPro
         /// <summary>
         /// Writes the accounts file. With saveChanges every account is written as it stands.
         /// Otherwise only changedAccount is written with its unsaved changes; other changed
-        /// accounts are written as they were last saved (their backup), and ones that never held
-        /// valid settings are left out.
+        /// accounts are written as they were last saved (their backup). Accounts without valid
+        /// settings (a new account not yet filled in) are left out.
         /// </summary>
         public static void SaveAccountsToXML(IList<EmailAccount> accounts, bool saveChanges, EmailAccount changedAccount)
         {
@@ -675,12 +675,11 @@ namespace MailWasherPro
                 if (!saveChanges && account.HasChanged && !ReferenceEquals(account, changedAccount))
                 {
                     toSave = account.Backup;
-                    if (toSave == null || !toSave.IsValid())
-                    {
-                        continue;
-                    }
                 }
-                root.AppendChild(toSave.ToXmlElement(doc));
+                if (toSave != null && toSave.IsValid())
+                {
+                    root.AppendChild(toSave.ToXmlElement(doc));
+                }
             }
 
             try
