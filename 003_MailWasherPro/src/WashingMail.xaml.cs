@@ -29,15 +29,8 @@ namespace MailWasherPro
         public event MWPEventDelegates.BooleanEventDelegate SaveStateChanged;
         public event EmailAccountSettingsTabLayout.HelpInfoEventDelegate UpdateHelpInfo;
 
+        // The saved program is shared, so a page made later (the wizard's) starts on it.
         private static DisableAutoChecking.MailProgram selectedProgram = DisableAutoChecking.MailProgram.Unknown;
-
-        /// <summary>
-        /// The saved mail program, which the mail program settings are changed in.
-        /// </summary>
-        public static DisableAutoChecking.MailProgram SelectedProgram
-        {
-            get { return selectedProgram; }
-        }
 
         public WashingMail()
         {
@@ -189,7 +182,7 @@ namespace MailWasherPro
 
         /// <summary>
         /// Stores the page. Outside the wizard, the chosen program's settings are then changed as
-        /// ticked; the wizard does that itself after saving.
+        /// ticked where that program can be changed from here; the wizard does that itself.
         /// </summary>
         public void Save()
         {
@@ -214,7 +207,7 @@ namespace MailWasherPro
                 }
                 xmlDoc.Save(GeneralSettings.GeneralSettingsFile);
 
-                if (!wizardState)
+                if (!wizardState && MailPrefs.IsMailProgramSupported(selectedProgram))
                 {
                     if (TurnOffAutoCheck)
                     {
