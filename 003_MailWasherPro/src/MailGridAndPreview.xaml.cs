@@ -169,6 +169,12 @@ namespace MailWasherPro
 			this.dataGrid.SelectionException += new MWPEventDelegates.NoArgEventDelegate(dataGrid_SelectionException);
 			this.MWPMailPreview.NextEmailRequest += new MWPEventDelegates.NoArgEventDelegate(MWPMailPreview_NextEmailRequest);
 			this.MWPMailPreview.PreviousEmailRequest += new MWPEventDelegates.NoArgEventDelegate(MWPMailPreview_PreviousEmailRequest);
+			// The header with the action buttons sits inside the preview.
+			this.MWPMailPreview.MWPEmailHeaderInfo.ClassificationRequest += EmailHeaderInfo_ClassificationRequest;
+			this.MWPMailPreview.MWPEmailHeaderInfo.AddRemoveFriend += EmailHeaderInfo_AddRemoveFriend;
+			this.MWPMailPreview.MWPEmailHeaderInfo.AddRemoveBlacklist += EmailHeaderInfo_AddRemoveBlacklist;
+			this.MWPMailPreview.MWPEmailHeaderInfo.DeleteRequest += EmailHeaderInfo_DeleteRequest;
+			this.MWPMailPreview.MWPEmailHeaderInfo.IncompleteSettings += EmailHeaderInfo_IncompleteSettings;
 			// The control starts without the preview column. The splitters therefore move to
 			// column 1, which is the sidebar column while the preview column is absent.
 			this.LayoutRoot.ColumnDefinitions.Remove(this.ClmDefPreview);
