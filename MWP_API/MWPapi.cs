@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -66,7 +67,8 @@ namespace MWP_API
 
         /// <summary>
         /// Opens the database (creating it when missing), drops cached messages older than
-        /// MaxCacheDays and raises OnServerReady with the time it took, all on an engine thread.
+        /// MaxCacheDays, starts the watchdog and raises OnServerReady with the time it took, all on
+        /// an engine thread.
         /// </summary>
         public void Start()
         {
@@ -75,9 +77,97 @@ namespace MWP_API
             {
                 using (OpenDatabase()) { }
                 PurgeCache(GetMaxCacheDays());
+                watchDog = new Timer(WatchDogTick, null, 1000, 1000);
                 events.OnServerReady(this, watch.Elapsed);
             });
         }
+
+        #region Watchdog
+
+        /// <summary>Seconds a check or wash may go without progress before the watchdog stops it.</summary>
+        private const int WatchDogSeconds = 120;
+
+        private readonly List<MailOperation> mailOperations = new List<MailOperation>();
+        private Timer watchDog;
+
+        /// <summary>A running exchange with a mail server, which the watchdog can stop.</summary>
+        internal sealed class MailOperation
+        {
+            internal readonly CancellationTokenSource Cancel = new CancellationTokenSource();
+            internal int TimeoutSeconds;
+            internal DateTime LastProgress = DateTime.UtcNow;
+
+            internal CancellationToken Token
+            {
+                get { return Cancel.Token; }
+            }
+
+            internal void Progress()
+            {
+                LastProgress = DateTime.UtcNow;
+            }
+        }
+
+        internal MailOperation BeginMailOperation(int timeoutSeconds)
+        {
+            MailOperation operation = new MailOperation { TimeoutSeconds = timeoutSeconds };
+            lock (mailOperations)
+            {
+                mailOperations.Add(operation);
+            }
+            return operation;
+        }
+
+        internal void EndMailOperation(MailOperation operation)
+        {
+            lock (mailOperations)
+            {
+                mailOperations.Remove(operation);
+            }
+        }
+
+        /// <summary>Runs mail work on an engine thread, watched by the watchdog.</summary>
+        internal void RunMailOperation(string name, int timeoutSeconds, Action<MailOperation> work)
+        {
+            MailOperation operation = BeginMailOperation(timeoutSeconds);
+            RunOnEngineThread(name, () =>
+            {
+                try
+                {
+                    work(operation);
+                }
+                finally
+                {
+                    EndMailOperation(operation);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Each second from Start: raises OnWatchDogTick with whether mail work is running, and
+        /// stops work that made no progress for its timeout, raising OnWatchDogTimeout with the
+        /// seconds it waited.
+        /// </summary>
+        private void WatchDogTick(object state)
+        {
+            MailOperation[] running;
+            lock (mailOperations)
+            {
+                running = mailOperations.ToArray();
+            }
+            events.OnWatchDogTick(this, running.Length > 0);
+            foreach (MailOperation operation in running)
+            {
+                int idle = (int)(DateTime.UtcNow - operation.LastProgress).TotalSeconds;
+                if (idle >= operation.TimeoutSeconds && !operation.Cancel.IsCancellationRequested)
+                {
+                    operation.Cancel.Cancel();
+                    events.OnWatchDogTimeout(this, idle);
+                }
+            }
+        }
+
+        #endregion
 
         /// <summary>
         /// Runs work on a new background thread; an exception is reported through OnException.
