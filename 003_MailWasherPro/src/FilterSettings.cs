@@ -1,5 +1,4 @@
 using MailWasherPro.Data;
-using MailWasherPro.Helpers;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
