@@ -62,32 +62,4 @@ namespace MailWasherPro
             throw new NotSupportedException();
         }
     }
-
-    /// <summary>
-    /// An event log row's Slot as text; as a multi-binding (Slot, Recipient) it gives the
-    /// recipients tooltip.
-    /// </summary>
-    public class SlotConverter : IValueConverter, IMultiValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value == null || value == DBNull.Value ? string.Empty : System.Convert.ToString(value, culture);
-        }
-
-        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
-        {
-            object recipient = values.Length > 1 ? values[1] : null;
-            return recipient == null || recipient == DBNull.Value ? null : recipient.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
-
-        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
-    }
 }
