@@ -1,4 +1,3 @@
-using EAGetMail;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
