@@ -57,6 +57,80 @@ namespace MailWasherPro
                 ThreadPool.QueueUserWorkItem(LoadInboxDataThread);
             }
         }
+
+        /// <summary>
+        /// Copies the inbox's messages into a new table under the inbox table's row lock, then
+        /// shows the copy in the test grid on the UI thread. The test so works on a snapshot that
+        /// checking or washing mail cannot change under it.
+        /// </summary>
+        private void LoadInboxDataThread(object state)
+        {
+            EmailDataSet.EmailTableDataTable newTable = new EmailDataSet.EmailTableDataTable();
+            try
+            {
+                // The inbox table is reached through a row of the inbox grid.
+                DataRowView sampleRow = null;
+                Dispatcher.Invoke(() =>
+                {
+                    ItemCollection inboxItems = App.MWPMainWindow.InboxGridAndPreview.DataGrid.Items;
+                    sampleRow = inboxItems.Count > 0 ? inboxItems[0] as DataRowView : null;
+                });
+                if (sampleRow != null && sampleRow.Row.Table != null)
+                {
+                    DataTable inbox = sampleRow.Row.Table;
+                    lock (inbox.Rows.SyncRoot)
+                    {
+                        foreach (EmailDataSet.EmailTableRow row in inbox.Rows)
+                        {
+                            if (EmailDataSet.RowValid(row))
+                            {
+                                newTable.ImportRow(row);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                App.LogExceptionError(ex);
+            }
+
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                inboxTable = newTable;
+                AttachEmailDataSource(newTable);
+                UpdateInboxDataGridLastColumnWidth();
+                TxtBlcProgress.Text = "";
+                EnableControls(true);
+            }));
+        }
+
+        /// <summary>
+        /// Turns the test controls on or off together: the same set LoadFilter turns back on.
+        /// </summary>
+        private void EnableControls(bool enable)
+        {
+            BtnRunTest.IsEnabled = enable;
+            RdoTestAny.IsEnabled = enable;
+            RdoTestExisting.IsEnabled = enable;
+            dataGrid.IsEnabled = enable;
+            richBoxTest.IsEnabled = enable;
+        }
+
+        /// <summary>
+        /// For a test on any text: an empty text box gets the sample message, so there is a
+        /// message to test on. Text already in the box is kept.
+        /// </summary>
+        private void LoadTestData()
+        {
+            TextRange content = new TextRange(richBoxTest.Document.ContentStart, richBoxTest.Document.ContentEnd);
+            if (string.IsNullOrWhiteSpace(content.Text))
+            {
+                richBoxTest.Document.Blocks.Clear();
+                rPara = new Paragraph(new Run(rawEmailText));
+                richBoxTest.Document.Blocks.Add(rPara);
+            }
+        }
         /// <summary>
         /// Maps the stored padding choice to a row height: 0 is large, 1 is normal and 2 is
         /// condensed. Any other value keeps the default of 20. The result is never below
