@@ -8,7 +8,8 @@ namespace MailWasherPro
         public static APIEvents MailAPIEvents = null;
 
         /// <summary>
-        /// The engine keeps its database and stores under the user data folder.
+        /// The engine keeps its database and stores under the user data folder. It starts once the
+        /// main window has attached its handlers (OnStartup).
         /// </summary>
         partial void StartEngine()
         {
@@ -16,7 +17,6 @@ namespace MailWasherPro
             WatchDatabaseUpgrade();
             MailAPI = new MWP_API.MWPapi(MailAPIEvents, MWPUserAppDataDirectory);
             FiltersAPI = new MWP_API.RegExFilters(MailAPI);
-            MailAPI.Start();
         }
     }
 }

@@ -989,6 +989,7 @@ namespace MailWasherPro
 
             MWPMainWindow = new MWPMainWindow();
             MainWindow = MWPMainWindow;
+            MailAPI.Start();
             LoadSettingsPages();
 
             Splasher.CloseSplash();
@@ -998,7 +999,7 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// App.Events.cs: creates and starts the engine.
+        /// App.Events.cs: creates the engine.
         /// </summary>
         partial void StartEngine();
 
