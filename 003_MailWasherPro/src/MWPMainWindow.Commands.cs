@@ -336,8 +336,7 @@ namespace MailWasherPro
             MWP_API.FetchMailEventArgs rated = App.MailAPI.ReEvaluateEmail(row.AccountID, row["Account"] as string, row.Uid);
             if (rated != null)
             {
-                EmailDataSet.RateRow(row, rated, FilterRating(rated.FilterMatch));
-                ApplySpamToolActions(row);
+                RateRow(row, rated);
                 InboxGridAndPreview.UpdateRowClassification(row);
             }
             UpdateDeleteCount();
@@ -768,7 +767,7 @@ namespace MailWasherPro
         private const int WM_HOTKEY = 0x0312;
         private const int WM_SYSCOMMAND = 0x0112;
         private const int RestoreHotKeyId = 0x4D57;
-        private const uint ExitSysMenuId = 0x4D58;
+        private const uint ExitSysMenuId = 0x4D50;
         private const uint MF_STRING = 0x0;
         private const uint MF_BYCOMMAND = 0x0;
         private bool exitMenuItemAdded;
@@ -867,7 +866,7 @@ namespace MailWasherPro
         private void UpdateRegistrationStatus()
         {
             DateTime installed = App.InstalledDate ?? DateTime.Today;
-            bool registered = !string.IsNullOrEmpty(App.RegKey) && !string.IsNullOrEmpty(App.CertInfo);
+            bool registered = IsRegistered;
             if (App.IsFreeVersion)
             {
                 MWPRegistrationStatus.SetFreeMode();
@@ -910,6 +909,26 @@ namespace MailWasherPro
         }
 
         private bool pirateMode;
+
+        private static bool IsRegistered
+        {
+            get { return !string.IsNullOrEmpty(App.RegKey) && !string.IsNullOrEmpty(App.CertInfo); }
+        }
+
+        /// <summary>
+        /// The trial ended without a key: mail is neither checked nor washed, and the panel to
+        /// buy or activate one shows instead.
+        /// </summary>
+        private bool TrialEnded()
+        {
+            if (App.IsFreeVersion || IsRegistered || App.ExpirationDate == null || App.ExpirationDate.Value >= DateTime.Today)
+            {
+                return false;
+            }
+            MWPTrialCountDown.Visibility = Visibility.Visible;
+            SetStatus(App.FindLanguageString("Language/Registration/StatusBar/Trial/Text", "@Expired"));
+            return true;
+        }
 
         public DateTime? GetInstalledDate()
         {

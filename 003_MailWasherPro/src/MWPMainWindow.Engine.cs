@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using System.Xml;
 using MailWasherPro.Data;
 using MWP_API;
 
@@ -97,7 +98,8 @@ namespace MailWasherPro
         /// </summary>
         public void CheckAccount(EmailAccount account)
         {
-            if (App.MailAPI == null || !account.IsValid() || checkingAccounts.ContainsKey(account.UID) || washingAccounts.Contains(account.UID))
+            if (App.MailAPI == null || !account.IsValid() || checkingAccounts.ContainsKey(account.UID) || washingAccounts.Contains(account.UID)
+                || TrialEnded())
             {
                 return;
             }
@@ -127,10 +129,12 @@ namespace MailWasherPro
         private void AddFetchedMessage(FetchMailEventArgs e)
         {
             HashSet<string> seen;
-            if (checkingAccounts.TryGetValue(e.AccountID, out seen))
+            if (!checkingAccounts.TryGetValue(e.AccountID, out seen))
             {
-                seen.Add(e.Uid);
+                // The check was stopped.
+                return;
             }
+            seen.Add(e.Uid);
             EmailDataSet.EmailTableDataTable table = inboxData.EmailTable;
             EmailDataSet.EmailTableRow row = table.FindMessage(e.AccountID, e.Uid);
             bool added = row == null;
@@ -139,8 +143,7 @@ namespace MailWasherPro
                 row = (EmailDataSet.EmailTableRow)table.NewRow();
                 EmailDataSet.FillRow(row, e);
             }
-            EmailDataSet.RateRow(row, e, FilterRating(e.FilterMatch));
-            ApplySpamToolActions(row);
+            RateRow(row, e);
             if (added)
             {
                 table.Rows.Add(row);
@@ -149,6 +152,38 @@ namespace MailWasherPro
                     newMail.Add(new TrayNotificationMessage { Uid = row.Uid, Text = (row.IsFromNull() ? "" : row.From) + ": " + (row.IsSubjectNull() ? "" : row.Subject) });
                 }
             }
+        }
+
+        /// <summary>
+        /// Rates a row with the engine's findings and the matched filter's rating, applies what
+        /// the spam tools do with it, and names the friends list category of its sender.
+        /// </summary>
+        private void RateRow(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings)
+        {
+            EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch));
+            ApplySpamToolActions(row);
+            string category = row.IsFriendMatchNull() ? null : FriendCategory(row.FriendMatch);
+            row["CategoryName"] = (object)category ?? DBNull.Value;
+        }
+
+        /// <summary>The category of a friends list entry, null for none.</summary>
+        private static string FriendCategory(string entry)
+        {
+            try
+            {
+                foreach (XmlElement item in App.MailAPI.FriendsListGet(0, 0, entry).SelectNodes("LIST/ITEM"))
+                {
+                    if (item["ENTRY"].InnerText == entry)
+                    {
+                        return item["CATEGORY"].InnerText.Length > 0 ? item["CATEGORY"].InnerText : null;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                App.LogExceptionError(ex);
+            }
+            return null;
         }
 
         /// <summary>The spam rating of the filter that matched, 0 when none did.</summary>
@@ -262,7 +297,7 @@ namespace MailWasherPro
         /// </summary>
         public void WashAccount(EmailAccount account)
         {
-            if (App.MailAPI == null || checkingAccounts.ContainsKey(account.UID) || washingAccounts.Contains(account.UID))
+            if (App.MailAPI == null || checkingAccounts.ContainsKey(account.UID) || washingAccounts.Contains(account.UID) || TrialEnded())
             {
                 return;
             }
@@ -629,8 +664,7 @@ namespace MailWasherPro
                     {
                         if (rated != null && EmailDataSet.RowValid(message.Row))
                         {
-                            EmailDataSet.RateRow(message.Row, rated, FilterRating(rated.FilterMatch));
-                            ApplySpamToolActions(message.Row);
+                            RateRow(message.Row, rated);
                         }
                         if (reEvaluateProgress != null)
                         {
@@ -674,8 +708,7 @@ namespace MailWasherPro
                     BayesianValue = row.BayesianValue,
                     BayesianDebug = row.IsBayesianDebugNull() ? null : row.BayesianDebug
                 };
-                EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch));
-                ApplySpamToolActions(row);
+                RateRow(row, findings);
             }
             RefreshInboxGrid();
             UpdateDeleteCount();

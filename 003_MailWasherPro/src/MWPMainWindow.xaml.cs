@@ -90,7 +90,6 @@ namespace MailWasherPro
 
             InboxGridAndPreview.AttachEmailDataSource(inboxData.EmailTable);
             RecycleBinGridAndPreview.AttachEmailDataSource(recycleBinData.EmailTable);
-            RecycleBinGridAndPreview.CanMarkRead = false;
             EventLogGridAndPreview.AttachEventLogDataSource(eventLogData.EventLogTable);
             inboxData.EmailTable.ColumnChanged += InboxTable_ColumnChanged;
 
@@ -273,6 +272,7 @@ namespace MailWasherPro
             SetAlwaysShowEventLog(MnuItmEventLog.IsChecked);
             SetWindowColour(GeneralDisplaySettings.CustomBorderColour);
             InitTrayIconMain(GeneralDisplaySettings.TrayIconNum);
+            InitTrayNewMailIcon(Notifications.NewMailIconNum);
             if (ApplicationSettings.MinimiseOnClose)
             {
                 AddExitSysMenuItem();
