@@ -162,7 +162,6 @@ namespace MailWasherPro
                     if (FindAccountByUID(account.UID) == null)
                     {
                         accounts.Add(account);
-                        account.AccountChanged += Account_AccountChanged;
                     }
                 }
                 EmailAccountSettingsTabLayout.SaveAccountsToXML(accounts, false, null);

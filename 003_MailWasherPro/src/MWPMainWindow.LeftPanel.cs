@@ -133,6 +133,9 @@ namespace MailWasherPro
             bool showEmpty = TabItmRecycleBin.IsSelected ? showEmptyRecycleBinAccounts : showEmptyInboxAccounts;
             foreach (EmailAccount account in accounts)
             {
+                // Accounts added in the accounts tab are followed too.
+                account.AccountChanged -= Account_AccountChanged;
+                account.AccountChanged += Account_AccountChanged;
                 LstItmLeftPanel item = new LstItmLeftPanel { Text = account.AccountName, Key = account.UID, ItemType = LstItmLeftPanel.ItemTypes.Account };
                 if (!showEmpty && CountRows(table, "AccountID", account.UID) == 0)
                 {

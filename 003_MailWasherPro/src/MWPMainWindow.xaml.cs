@@ -316,10 +316,6 @@ namespace MailWasherPro
             {
                 App.LogExceptionError(ex);
             }
-            foreach (EmailAccount account in accounts)
-            {
-                account.AccountChanged += Account_AccountChanged;
-            }
         }
 
         /// <summary>
