@@ -429,7 +429,7 @@ namespace MailWasherPro
             // Each part of this block needs both the main window and the settings object.
             if (App.MWPMainWindow != null && App.MWPSettings != null)
             {
-                MWPDisplaySettings ds = App.MWPSettings.MWPDisplaySettings;
+                DisplaySettingsLayout ds = App.MWPSettings.MWPDisplaySettings;
 
                 // set keyboard shortcuts state
                 ds.UpdateShortcutsButtonState();
