@@ -294,17 +294,26 @@ namespace MailWasherPro
         /// </summary>
         private void Grid_AddRemoveFriend(object sender, bool add)
         {
-            ChangeListEntry(true, add);
+            ChangeListEntry(GridOf(sender), true, add);
         }
 
         private void Grid_AddRemoveBlacklist(object sender, bool add)
         {
-            ChangeListEntry(false, add);
+            ChangeListEntry(GridOf(sender), false, add);
         }
 
-        private void ChangeListEntry(bool friends, bool add)
+        /// <summary>
+        /// The grid an event came from; the header of a preview passes its own events on, so
+        /// for those it is the grid shown.
+        /// </summary>
+        private MailGridAndPreview GridOf(object sender)
         {
-            EmailDataSet.EmailTableRow row = InboxGridAndPreview.GetSelectedRow();
+            return sender as MailGridAndPreview ?? (TabItmRecycleBin.IsSelected ? RecycleBinGridAndPreview : InboxGridAndPreview);
+        }
+
+        private void ChangeListEntry(MailGridAndPreview grid, bool friends, bool add)
+        {
+            EmailDataSet.EmailTableRow row = grid.GetSelectedRow();
             if (row == null || App.MailAPI == null || row.IsNull("Sender"))
             {
                 return;
@@ -336,7 +345,7 @@ namespace MailWasherPro
             if (rated != null)
             {
                 RateRow(row, rated);
-                InboxGridAndPreview.UpdateRowClassification(row);
+                grid.UpdateRowClassification(row);
             }
             UpdateDeleteCount();
         }
