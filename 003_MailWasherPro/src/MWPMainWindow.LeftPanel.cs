@@ -573,7 +573,8 @@ namespace MailWasherPro
         /// </summary>
         public void TabItmInbox_Selected(object sender, RoutedEventArgs e)
         {
-            if (e != null && e.OriginalSource != TabItmInbox)
+            // The first selection comes while the window loads, which does the same itself.
+            if (e != null && e.OriginalSource != TabItmInbox || !hasUILoaded)
             {
                 return;
             }

@@ -282,6 +282,7 @@ namespace MailWasherPro
                 AutoUpdateCheck();
             }
             UpdateDisplaySettings();
+            ApplyViewFilter();
             hasUILoaded = true;
             SetStatus(App.FindLanguageString(LanguageXMLSection, "Status", "Ready"));
             if (ApplicationSettings.StartMinimised)
