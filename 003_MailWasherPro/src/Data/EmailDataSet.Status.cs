@@ -18,19 +18,5 @@ namespace MailWasherPro.Data
             }
             return null;
         }
-
-        /// <summary>
-        /// The account with the given ID from the main window's account list, or null.
-        /// </summary>
-        public static EmailAccount GetAccount(string accountID)
-        {
-            return MWPMainWindow.FindAccountByUID(accountID);
-        }
-
-        public static string GetAccountName(string accountID)
-        {
-            EmailAccount account = GetAccount(accountID);
-            return account != null ? account.AccountName : null;
-        }
     }
 }
