@@ -155,6 +155,7 @@ namespace MailWasherPro
                             
                             await Task.Run(() =>
                             {
+                                modifyDelegate(escapedOldEmail, escapedNewEmail);
                                 UpdateFriendNameCategory(
                                     EscapeEmailChars(updatedFriendName),
                                     EscapeEmailChars(updatedEmail),
@@ -164,6 +165,10 @@ namespace MailWasherPro
                             // 9. UI updates after database completes
                             System.Windows.Application.Current.Dispatcher.Invoke(() =>
                             {
+                                // The sorted list of entries follows the changed address.
+                                emailAddressList.Remove(new FBLModel(friendToEdit.Email));
+                                int at = emailAddressList.BinarySearch(new FBLModel(updatedEmail));
+                                if (at < 0) emailAddressList.Insert(~at, new FBLModel(updatedEmail));
                                 friendToEdit.Name = updatedFriendName;
                                 friendToEdit.Email = updatedEmail;
                                 friendToEdit.Category = updatedCategory;
@@ -516,9 +521,9 @@ namespace MailWasherPro
 
         private void TxtBxEmailAddress_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Return adds the address only for the email-address list type and only while the Add
-            // button is enabled, so a key press cannot get past the button's own rules.
-            if (type == ListType.EmailAddress && e.Key == Key.Return)
+            // Return adds the address only on the blacklist page, which has the box, and only while
+            // the Add button is enabled, so a key press cannot get past the button's own rules.
+            if (type == ListType.Blacklist && e.Key == Key.Return)
                 if (BtnAdd.IsEnabled == true)
                     BtnAdd_Click(null, null);
         }

@@ -81,8 +81,8 @@ namespace MailWasherPro
         public static readonly String SpamToolSettingsFile = App.MWPUserAppDataDirectory + System.IO.Path.DirectorySeparatorChar + @"SpamToolSettings.xml";
         public static readonly String ProfanityFilterSettingsFile = App.MWPUserAppDataDirectory + System.IO.Path.DirectorySeparatorChar + @"ProfanityFilterSettings.xml";
 
-        private static FriendAndBlackLists MWPFriendsSettings = new FriendAndBlackLists();
-        private static FriendAndBlackLists MWPBlacklistSettings = new FriendAndBlackLists();
+        private static FriendAndBlackLists MWPFriendsSettings = new FriendAndBlackLists(FriendAndBlackLists.ListType.FriendsList);
+        private static FriendAndBlackLists MWPBlacklistSettings = new FriendAndBlackLists(FriendAndBlackLists.ListType.Blacklist);
         private static OriginOfSpam MWPOriginOfSpam = new OriginOfSpam();
         private static Filters MWPFilters = new Filters();
         private static SpamReporting MWPSpamReporting = new SpamReporting();
