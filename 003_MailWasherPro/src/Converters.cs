@@ -91,6 +91,23 @@ namespace MailWasherPro
     }
 
     /// <summary>
+    /// True when a grid field holds text (a friends-list or blacklist match), false when it is
+    /// empty or null.
+    /// </summary>
+    public class HasTextConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return !string.IsNullOrEmpty(value as string);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    /// <summary>
     /// A friend's name in the tell-a-friend list, or NoNameString when the entry has none.
     /// </summary>
     public class TellAFriendNameConverter : IValueConverter

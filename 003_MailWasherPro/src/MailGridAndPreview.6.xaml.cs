@@ -120,6 +120,36 @@ namespace MailWasherPro
             }
         }
 
+        private void ColumnManagerRow_Initialized(object sender, EventArgs e)
+        {
+            columnManagerRow = sender as ColumnManagerRow;
+        }
+
+        /// <summary>
+        /// Registers a header's sort icon under its column's field name (carried in Tag, which is
+        /// then cleared for the sort direction).
+        /// </summary>
+        private void RectSortIcon_Initialized(object sender, EventArgs e)
+        {
+            Rectangle rect = sender as Rectangle;
+            string fieldName = rect != null ? rect.Tag as string : null;
+            if (!string.IsNullOrEmpty(fieldName))
+            {
+                columnSortIcons[fieldName] = rect;
+                rect.Tag = null;
+            }
+        }
+
+        private void ChkBxToggleDeleteHeader_Loaded(object sender, RoutedEventArgs e)
+        {
+            chkBxToggleDeleteHeader = sender as CheckBox;
+        }
+
+        private void ChkBxToggleDeleteHeader_Click(object sender, RoutedEventArgs e)
+        {
+            DeleteAll(chkBxToggleDeleteHeader.IsChecked == true);
+        }
+
         private void BtnHiddenEmailStatus_Click(object sender, RoutedEventArgs e)
         {
             int count;

@@ -718,6 +718,7 @@ namespace MailWasherPro
             dataGrid.ItemsSource = dataGridCollectionView;
             dataGridSource = dataGridCollectionView;
             dataGridCollectionView.GroupDescriptions.CollectionChanged += datagrid_GroupDescriptionChanged;
+            AddCustomSorting(dataGridCollectionView);
         }
 
         private void sourceView_QueryItemCount(object sender, QueryItemCountEventArgs e)

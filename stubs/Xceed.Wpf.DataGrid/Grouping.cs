@@ -48,10 +48,18 @@ namespace Xceed.Wpf.DataGrid
     }
 
     /// <summary>
-    /// The grid's settings for its groups. The program sets none.
+    /// The grid's settings for its groups: whether a group starts with its rows shown.
     /// </summary>
     public class GroupConfiguration : DependencyObject
     {
+        public static readonly DependencyProperty InitiallyExpandedProperty =
+            DependencyProperty.Register("InitiallyExpanded", typeof(bool), typeof(GroupConfiguration), new PropertyMetadata(true));
+
+        public bool InitiallyExpanded
+        {
+            get { return (bool)GetValue(InitiallyExpandedProperty); }
+            set { SetValue(InitiallyExpandedProperty, value); }
+        }
     }
 
     /// <summary>
@@ -69,6 +77,7 @@ namespace Xceed.Wpf.DataGrid
         {
             this.grid = grid;
             this.group = group;
+            isExpanded = grid.DefaultGroupConfiguration == null || grid.DefaultGroupConfiguration.InitiallyExpanded;
             ParentGroups = new ReadOnlyCollection<Group>(parentGroups);
         }
 
