@@ -514,7 +514,9 @@ namespace MailWasherPro
         subContent.ParentGroup = groupContent;
 
         // Add the sub group to the master group
-        groupContent.Groups.Add(new ListBoxItem() { BorderBrush = Brushes.Transparent, BorderThickness = new Thickness(0, 0, 0, 0), Content = subContent });
+        ListBoxItem subItem = new ListBoxItem() { BorderBrush = Brushes.Transparent, BorderThickness = new Thickness(0, 0, 0, 0), Content = subContent };
+        subItem.Selected += subItem_Selected;
+        groupContent.Groups.Add(subItem);
       }
 
       groupContent.UpdateBorders();

@@ -284,6 +284,7 @@ namespace MailWasherPro
                 newItem.BorderBrush = System.Windows.Media.Brushes.Transparent;
                 newItem.BorderThickness = new Thickness();
                 newItem.Content = newGroup;
+                newItem.Selected += new RoutedEventHandler(subItem_Selected);
 
                 // The subgroup is kept in the parent's Groups, not in groupItems, so the top-level
                 // list only holds top-level groups.
