@@ -318,6 +318,73 @@ namespace MailWasherPro
         {
             LoadTestData();
         }
+
+        /// <summary>
+        /// Sends the filter being edited as the test filter, then tests each message of the test
+        /// grid on a thread-pool thread; the messages it matches are selected in the grid. The
+        /// engine tests cached messages only, so the "any text" choice runs nothing.
+        /// </summary>
+        private void BtnRunTest_Click(object sender, RoutedEventArgs e)
+        {
+            if (filterTestRunning || inboxTable == null || RdoTestExisting.IsChecked != true)
+            {
+                return;
+            }
+            SendTestFilterToApp();
+            string finalName = GetUpdatedFilter().Base64Name + "_final";
+            emailsIDs.Clear();
+            foreach (EmailDataSet.EmailTableRow row in inboxTable.Rows)
+            {
+                emailsIDs.Add(Tuple.Create(row.AccountID, row.Uid));
+            }
+            filterTestRunning = true;
+            EnableControls(false);
+            dataGrid.SelectedItems.Clear();
+            TxtBlcProgress.Text = App.FindLanguageString("Language/SettingsTab/SpamTools/Filters/FilterTab/FilterProgressRunning", "@Text");
+            updateStatusTimer.Change(500, 500);
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                List<Tuple<string, string>> matched = new List<Tuple<string, string>>();
+                try
+                {
+                    foreach (Tuple<string, string> email in emailsIDs)
+                    {
+                        System.Xml.XmlDocument result = new System.Xml.XmlDocument();
+                        result.LoadXml(App.MailAPI.FilterTest(email.Item1, EmailDataSet.GetAccountName(email.Item1), email.Item2, eFilterTest.RegEx));
+                        // The live filters come first and the test filter last, so the last
+                        // entry of that name is the test filter's own.
+                        bool hit = false;
+                        foreach (System.Xml.XmlNode node in result.SelectNodes("FILTERTEST/REGEX/FILTERS/FILTER[NAME='" + finalName + "']"))
+                        {
+                            hit = node.SelectSingleNode("OUTPUT_SIZE").InnerText != "0";
+                        }
+                        if (hit)
+                        {
+                            matched.Add(email);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    App.LogExceptionError(ex);
+                }
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    updateStatusTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    foreach (DataRowView view in inboxTable.DefaultView)
+                    {
+                        EmailDataSet.EmailTableRow row = (EmailDataSet.EmailTableRow)view.Row;
+                        if (matched.Contains(Tuple.Create(row.AccountID, row.Uid)))
+                        {
+                            dataGrid.SelectedItems.Add(view);
+                        }
+                    }
+                    TxtBlcProgress.Text = "";
+                    filterTestRunning = false;
+                    EnableControls(true);
+                }));
+            });
+        }
         #endregion
         private int GetInsertIndex1()
         {
