@@ -114,6 +114,11 @@ namespace MailWasherPro
 
 			wizardWashingMail.ChkBxAutoCheckOption.IsChecked = MWPWashingMail.TurnOffAutoCheck;
 			wizardWashingMail.ChkBxLeaveMailOption.IsChecked = MWPWashingMail.TurnOffLeaveMail;
+			// The junk option belongs to the settings' checking-mail page, where the IMAP folder
+			// list reads it.
+			CheckingMail checkMail = App.MWPMainWindow?.MWPSettingsNav?.MWPGeneralSettings?.MWPCheckMail;
+			if (checkMail != null)
+				wizardWashingMail.ChkBxJunkOption.IsChecked = checkMail.ChkBxJunkOption.IsChecked;
 			wizardWashingMail.TxtBlkAutoCheckOption.Text = MWPWashingMail.TxtBlkAutoCheckOption.Text;
 			wizardWashingMail.TxtBlkLeaveMailOption.Text = MWPWashingMail.TxtBlkLeaveMailOption.Text;
 
@@ -372,6 +377,12 @@ namespace MailWasherPro
 					if (wizardWashingMail.CmbBxProgramList.Items.Count > 0)
 					{
 						MWPWashingMail.CmbBxProgramList.SelectedIndex = wizardWashingMail.CmbBxProgramList.SelectedIndex;
+					}
+					CheckingMail checkMail = App.MWPMainWindow?.MWPSettingsNav?.MWPGeneralSettings?.MWPCheckMail;
+					if (checkMail != null)
+					{
+						checkMail.ChkBxJunkOption.IsChecked = wizardWashingMail.ChkBxJunkOption.IsChecked;
+						checkMail.Save();
 					}
 				}
 				MWPWashingMail.Save();
