@@ -783,6 +783,10 @@ namespace MailWasherPro
         public static string CertificateFlags = null;
         public static string CertInfo = null;
         /// <summary>
+        /// A key other than the placeholder, with the certificate's details, is registered.
+        /// </summary>
+        public static bool Registered = false;
+        /// <summary>
         /// The first start the program recorded; DateTime.MinValue when none can be read or
         /// written, or when it lies after today, so the trial counts as over.
         /// </summary>
@@ -824,9 +828,9 @@ namespace MailWasherPro
 
             string key = RegKey != null ? Encryption.DecryptRegKey(RegKey) : null;
             string[] details = string.IsNullOrEmpty(CertInfo) ? new string[0] : CertInfo.Split(';');
-            bool registered = !string.IsNullOrEmpty(key) && key != "XXXX-XXXX-XXXX" && details.Length > 1;
+            Registered = !string.IsNullOrEmpty(key) && key != "XXXX-XXXX-XXXX" && details.Length > 1;
             DateTime end;
-            if (!registered)
+            if (!Registered)
             {
                 ExpirationDate = InstalledDate.Value.AddDays(TrialPeriod);
             }

@@ -874,7 +874,7 @@ namespace MailWasherPro
         private void UpdateRegistrationStatus()
         {
             DateTime installed = App.InstalledDate ?? DateTime.Today;
-            bool registered = IsRegistered;
+            bool registered = App.Registered;
             if (App.IsFreeVersion)
             {
                 MWPRegistrationStatus.SetFreeMode();
@@ -918,18 +918,13 @@ namespace MailWasherPro
 
         private bool pirateMode;
 
-        private static bool IsRegistered
-        {
-            get { return !string.IsNullOrEmpty(App.RegKey) && !string.IsNullOrEmpty(App.CertInfo); }
-        }
-
         /// <summary>
         /// The trial ended without a key: mail is neither checked nor washed, and the panel to
         /// buy or activate one shows instead.
         /// </summary>
         private bool TrialEnded()
         {
-            if (App.IsFreeVersion || IsRegistered || App.ExpirationDate == null || App.ExpirationDate.Value >= DateTime.Today)
+            if (App.IsFreeVersion || App.Registered || App.ExpirationDate == null || App.ExpirationDate.Value >= DateTime.Today)
             {
                 return false;
             }
