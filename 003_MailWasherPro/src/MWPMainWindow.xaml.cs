@@ -137,11 +137,6 @@ namespace MailWasherPro
             get { return accounts; }
         }
 
-        public MailGridAndPreview.PreviewLayoutTypes PreviewLayout
-        {
-            get { return InboxGridAndPreview.CurrentLayout; }
-        }
-
         /// <summary>
         /// The settings pages (App.MWPSettings), shown in the settings tab or in SettingsWnd.
         /// </summary>

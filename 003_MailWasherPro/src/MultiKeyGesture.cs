@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Input;
 
 namespace MailWasherPro.Shared
@@ -17,10 +16,6 @@ namespace MailWasherPro.Shared
 
         public MultiKeyGesture(Key[] keys, ModifierKeys modifiers)
         {
-            if (keys == null || keys.Length == 0)
-            {
-                throw new ArgumentException("A key sequence needs at least one key.", "keys");
-            }
             this.keys = keys;
             this.modifiers = modifiers;
         }

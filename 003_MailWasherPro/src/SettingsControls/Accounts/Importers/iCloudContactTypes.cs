@@ -14,19 +14,15 @@ namespace MailWasherPro.SettingsControls.Accounts.Importers
 
     public class Collection
     {
-        public string collectionId { get; set; }
-        public List<string> contactIds { get; set; }
     }
 
     public class Contact
     {
-        public string contactId { get; set; }
         public List<ContactEmailAddress> emailAddresses { get; set; }
     }
 
     public class ContactEmailAddress
     {
-        public string label { get; set; }
         public string field { get; set; }
     }
 }
