@@ -160,7 +160,9 @@ namespace MailWasherPro
         /// </summary>
         private void RateRow(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings)
         {
+            ratingRow = true;
             EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch));
+            ratingRow = false;
             ApplySpamToolActions(row);
             string category = row.IsFriendMatchNull() ? null : FriendCategory(row.FriendMatch);
             row["CategoryName"] = (object)category ?? DBNull.Value;
@@ -581,18 +583,22 @@ namespace MailWasherPro
 
         #region Learning and re-evaluation
 
+        /// <summary>True while RateRow sets a row's classification from the engine's findings.</summary>
+        private bool ratingRow;
+
         /// <summary>
         /// A message the user marks as spam or good is learned as such; taking the mark back
-        /// (undetermined) forgets it. The word counts are compiled again after.
+        /// (undetermined) forgets it. The word counts are compiled again after. The grid sets the
+        /// mark before UserActioned, so any change but RateRow's is the user's.
         /// </summary>
         private void InboxTable_ColumnChanged(object sender, DataColumnChangeEventArgs e)
         {
-            if (e.Column.ColumnName != "SpamFlag" || App.MailAPI == null || !LearningSettings.LearningEnabled)
+            if (e.Column.ColumnName != "SpamFlag" || ratingRow || App.MailAPI == null || !LearningSettings.LearningEnabled)
             {
                 return;
             }
             EmailDataSet.EmailTableRow row = e.Row as EmailDataSet.EmailTableRow;
-            if (row == null || !row.UserActioned)
+            if (row == null)
             {
                 return;
             }
