@@ -11,11 +11,8 @@ namespace MWP_API
         public string AccountID { get; set; }
         public string AccountName { get; set; }
         public string Uid { get; set; }
-        public int MessageNumber { get; set; }
-        public string Folder { get; set; }
         public string From { get; set; }
         public string To { get; set; }
-        public string Cc { get; set; }
         public string Subject { get; set; }
         public DateTime? Sent { get; set; }
         public DateTime Received { get; set; }
@@ -26,10 +23,6 @@ namespace MWP_API
         public string Headers { get; set; }
         /// <summary>The first lines of the body that were fetched.</summary>
         public string Body { get; set; }
-        /// <summary>"Spam", "Good" or "Undetermined".</summary>
-        public string SpamFlag { get; set; }
-        public string Status { get; set; }
-        public bool DeleteFlag { get; set; }
         public bool Bounce { get; set; }
         public string FriendMatch { get; set; }
         public string BlacklistMatch { get; set; }
@@ -40,14 +33,12 @@ namespace MWP_API
         public int BayesianValue { get; set; }
         /// <summary>XML explaining the learning rating.</summary>
         public string BayesianDebug { get; set; }
-        public int TotalValue { get; set; }
     }
 
     /// <summary>A check of one account has ended.</summary>
     public class MWPfetchDoneEventArgs : EventArgs
     {
         public string AccountID { get; set; }
-        public string AccountName { get; set; }
         public int MessageCount { get; set; }
         public bool Success { get; set; }
         public string Error { get; set; }
@@ -66,19 +57,16 @@ namespace MWP_API
     public class MWPdeleteDoneEventArgs : EventArgs
     {
         public string AccountID { get; set; }
-        public int DeletedCount { get; set; }
         public bool Success { get; set; }
         public string Error { get; set; }
     }
 
-    /// <summary>A marked message was washed: deleted, or moved to Folder on IMAP.</summary>
+    /// <summary>A marked message was washed: deleted, or moved to the account's folder on IMAP.</summary>
     public class WashedMailEventArgs : EventArgs
     {
         public string AccountID { get; set; }
         public string Uid { get; set; }
-        public string Folder { get; set; }
         public bool Success { get; set; }
-        public string Error { get; set; }
     }
 
     /// <summary>A wash of one account has ended.</summary>
@@ -87,15 +75,12 @@ namespace MWP_API
         public string AccountID { get; set; }
         public int WashedCount { get; set; }
         public bool Success { get; set; }
-        public string Error { get; set; }
     }
 
     /// <summary>One message of a send list was sent (or failed).</summary>
     public class MWPsentMailEventArgs : EventArgs
     {
-        public string ListID { get; set; }
         public string ListName { get; set; }
-        public int MessageIndex { get; set; }
         public bool Success { get; set; }
         public string Error { get; set; }
     }
@@ -103,10 +88,8 @@ namespace MWP_API
     /// <summary>A send list has been worked through.</summary>
     public class MWPsendDoneEventArgs : EventArgs
     {
-        public string ListID { get; set; }
         public string ListName { get; set; }
         public int SentCount { get; set; }
-        public int FailedCount { get; set; }
         public bool Success { get; set; }
         public string Error { get; set; }
     }
@@ -119,7 +102,6 @@ namespace MWP_API
         }
 
         public eNotifyEventId NotifyID { get; private set; }
-        public string Message { get; set; }
     }
 
     public class MWPexceptionEventArgs : EventArgs
@@ -152,7 +134,6 @@ namespace MWP_API
         public string Uid { get; set; }
         public string IP { get; set; }
         public string Server { get; set; }
-        public bool FromCache { get; set; }
     }
 
     /// <summary>A message matched a First Alert entry.</summary>

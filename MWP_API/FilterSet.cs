@@ -37,11 +37,6 @@ namespace MWP_API
             }
         }
 
-        public bool IsEmpty
-        {
-            get { return entries.Count == 0; }
-        }
-
         /// <summary>Runs every entry in order; returns each entry's name and output size.</summary>
         public List<KeyValuePair<string, int>> Run(MessageFields message, Func<string, bool> onFriendsList, Func<string, bool> onBlacklist)
         {

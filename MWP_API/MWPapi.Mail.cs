@@ -28,12 +28,6 @@ namespace MWP_API
         private readonly List<string[]> sendList = new List<string[]>();
 
         /// <summary>
-        /// Rates a fetched message through the spam tools (MWPapi.SpamTools.cs): fills its ratings
-        /// and flags before OnFetchEmail reports it.
-        /// </summary>
-        partial void RateMessage(FetchMailEventArgs message);
-
-        /// <summary>
         /// Checks one account on an engine thread: raises OnFetchEmail for each message (its
         /// headers and the first fetchLines lines, kept in the message cache and rated) and then
         /// OnFetchDone. imapFoldersXml is the account's IMAPFolders XML ("" for the inbox only).
@@ -75,7 +69,7 @@ namespace MWP_API
                                             text.CopyTo(raw);
                                         }
                                     }
-                                    ReportFetched(operation, accountName, accountId, folderName + ":" + summary.UniqueId.Id, summary.Index + 1, folderName,
+                                    ReportFetched(operation, accountName, accountId, folderName + ":" + summary.UniqueId.Id,
                                         raw.ToArray(), fetchLines, (int)(summary.Size ?? 0), summary.Flags.HasValue && summary.Flags.Value.HasFlag(MessageFlags.Seen),
                                         summary.InternalDate.HasValue ? summary.InternalDate.Value.LocalDateTime : DateTime.Now);
                                     count++;
@@ -100,7 +94,7 @@ namespace MWP_API
                                 {
                                     message.CopyTo(raw);
                                 }
-                                ReportFetched(operation, accountName, accountId, uids[i], i + 1, null, raw.ToArray(), fetchLines, sizes[i], false, DateTime.Now);
+                                ReportFetched(operation, accountName, accountId, uids[i], raw.ToArray(), fetchLines, sizes[i], false, DateTime.Now);
                                 count++;
                             }
                             client.Disconnect(true, operation.Token);
@@ -114,7 +108,7 @@ namespace MWP_API
                 }
                 events.OnFetchDone(this, new MWPfetchDoneEventArgs
                 {
-                    AccountID = accountId, AccountName = accountName, MessageCount = count, Success = error == null, Error = error
+                    AccountID = accountId, MessageCount = count, Success = error == null, Error = error
                 });
             });
         }
@@ -122,8 +116,7 @@ namespace MWP_API
         /// <summary>
         /// Washes the messages uids of one account on an engine thread: deletes them, or on IMAP
         /// moves them to moveToFolder when one is given. Once the server has taken the change it
-        /// raises OnDeleteEmail (gone from the box) and OnWashedEmail (with the folder moved to)
-        /// for each uid, unsuccessful for those no longer there, then OnDeleteDone and OnWashDone.
+        /// raises OnDeleteEmail (gone from the box) and OnWashedEmail for each uid, unsuccessful for those no longer there, then OnDeleteDone and OnWashDone.
         /// </summary>
         public void WashMail(string accountName, string accountId, string host, int port, string user, string passwordOrToken,
             eLoginType loginType, eSSLmode sslMode, bool useOAuth, bool imap, string[] uids, string moveToFolder)
@@ -197,15 +190,15 @@ namespace MWP_API
                     bool done = washed.Contains(uid);
                     string uidError = done ? null : (error ?? "The message is no longer on the server.");
                     events.OnDeleteEmail(this, new DeleteMailEventArgs { AccountID = accountId, Uid = uid, Success = done, Error = uidError });
-                    events.OnWashedEmail(this, new WashedMailEventArgs { AccountID = accountId, Uid = uid, Folder = movedTo, Success = done, Error = uidError });
+                    events.OnWashedEmail(this, new WashedMailEventArgs { AccountID = accountId, Uid = uid, Success = done });
                 }
                 events.OnDeleteDone(this, new MWPdeleteDoneEventArgs
                 {
-                    AccountID = accountId, DeletedCount = washed.Count, Success = error == null, Error = error
+                    AccountID = accountId, Success = error == null, Error = error
                 });
                 events.OnWashDone(this, new MWPwashDoneEventArgs
                 {
-                    AccountID = accountId, WashedCount = washed.Count, Success = error == null, Error = error
+                    AccountID = accountId, WashedCount = washed.Count, Success = error == null
                 });
             });
         }
@@ -300,7 +293,7 @@ namespace MWP_API
                             }
                             events.OnSentEmail(this, new MWPsentMailEventArgs
                             {
-                                ListID = listId, ListName = listName, MessageIndex = i, Success = messageError == null, Error = messageError
+                                ListName = listName, Success = messageError == null, Error = messageError
                             });
                             operation.Progress();
                         }
@@ -314,7 +307,7 @@ namespace MWP_API
                 }
                 events.OnSendDone(this, new MWPsendDoneEventArgs
                 {
-                    ListID = listId, ListName = listName, SentCount = sent, FailedCount = messages.Count - sent,
+                    ListName = listName, SentCount = sent,
                     Success = error == null && sent == messages.Count, Error = error
                 });
             });
@@ -359,8 +352,7 @@ namespace MWP_API
         /// Keeps a fetched message (its header block and first lines) in the message cache, rates
         /// it and raises OnFetchEmail.
         /// </summary>
-        private void ReportFetched(MailOperation operation, string accountName, string accountId, string uid, int number, string folder,
-            byte[] raw, int fetchLines, int size, bool isRead, DateTime received)
+        private void ReportFetched(MailOperation operation, string accountName, string accountId, string uid, byte[] raw, int fetchLines, int size, bool isRead, DateTime received)
         {
             // The header block ends at the first empty line; the body lines follow it.
             int headerLength = raw.Length;
@@ -395,11 +387,8 @@ namespace MWP_API
                 AccountID = accountId,
                 AccountName = accountName,
                 Uid = uid,
-                MessageNumber = number,
-                Folder = folder,
                 From = message.From.ToString(),
                 To = message.To.ToString(),
-                Cc = message.Cc.ToString(),
                 Subject = message.Subject ?? "",
                 Sent = message.Headers.Contains(HeaderId.Date) ? message.Date.LocalDateTime : (DateTime?)null,
                 Received = received,
@@ -408,10 +397,9 @@ namespace MWP_API
                 Attachment = message.Body != null && message.Body.ContentType.IsMimeType("multipart", "mixed"),
                 IsRead = isRead,
                 Headers = headers,
-                Body = body,
-                SpamFlag = "Undetermined"
+                Body = body
             };
-            RateMessage(e);
+            Rate(e, true);
             events.OnFetchEmail(this, e);
             operation.Progress();
         }

@@ -67,8 +67,7 @@ namespace MWP_API
                 AccountID = accountId,
                 Uid = uid,
                 IP = lookups[hit].Item1,
-                Server = lookups[hit].Item2,
-                FromCache = cached[hit]
+                Server = lookups[hit].Item2
             });
             return lookups[hit].Item1 + ";" + lookups[hit].Item2 + (cached[hit] ? ";1" : "");
         }

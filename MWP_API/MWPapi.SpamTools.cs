@@ -14,15 +14,6 @@ namespace MWP_API
     /// </summary>
     public partial class MWPapi
     {
-        // The points of each hit and the thresholds of the total: the defaults of the program's
-        // spam ratings page. A filter's own rating is the program's: the engine names the filter.
-        private const int FriendsListWeight = 200;
-        private const int BlacklistWeight = -200;
-        private const int FirstAlertWeight = -150;
-        private const int RBLWeight = -50;
-        private const int GoodThreshold = 50;
-        private const int SpamThreshold = -50;
-
         private readonly object filterLock = new object();
         private FilterSet liveFilters = new FilterSet(new RegExFilter[0], new string[0]);
         private FilterSet testFilters = new FilterSet(new RegExFilter[0], new string[0]);
@@ -41,11 +32,6 @@ namespace MWP_API
                     liveFilters = set;
                 }
             }
-        }
-
-        partial void RateMessage(FetchMailEventArgs message)
-        {
-            Rate(message, true);
         }
 
         /// <summary>
@@ -74,6 +60,7 @@ namespace MWP_API
             return message;
         }
 
+        /// <summary>Fills the spam tools' findings of a message; countStats counts a filter match in its statistics.</summary>
         internal void Rate(FetchMailEventArgs message, bool countStats)
         {
             MessageFields fields = MessageFields.From(message);
@@ -85,15 +72,6 @@ namespace MWP_API
             message.RBLHit = CheckRBL(fields, message.AccountID, message.Uid);
             message.FirstAlertHit = CheckFirstAlert(fields, message.AccountID, message.Uid);
             RateByLearning(message, fields, bayesKnobs);
-
-            int total = message.BayesianValue;
-            total += message.FriendMatch != null ? FriendsListWeight : 0;
-            total += message.BlacklistMatch != null ? BlacklistWeight : 0;
-            total += message.RBLHit != null ? RBLWeight : 0;
-            total += message.FirstAlertHit ? FirstAlertWeight : 0;
-            message.TotalValue = Math.Max(-999, Math.Min(999, total));
-            message.SpamFlag = total >= GoodThreshold ? "Good" : total <= SpamThreshold ? "Spam" : "Undetermined";
-            message.Status = message.SpamFlag == "Undetermined" ? null : message.SpamFlag;
         }
 
         private static string NullIfEmpty(string text)

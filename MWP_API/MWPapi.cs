@@ -39,30 +39,17 @@ namespace MWP_API
 
         /// <summary>
         /// userDataDirectory is the program's user data folder; the database and the engine's
-        /// settings go in its "cache" subfolder. Without one, the roaming application data folder
-        /// is used.
+        /// settings go in its "cache" subfolder.
         /// </summary>
-        public MWPapi(MWPevents events, string userDataDirectory = null)
+        public MWPapi(MWPevents events, string userDataDirectory)
         {
-            this.events = events ?? new MWPevents();
-            this.userDataDirectory = string.IsNullOrEmpty(userDataDirectory)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MailWasherPro")
-                : userDataDirectory;
-        }
-
-        public string UserDataDirectory
-        {
-            get { return userDataDirectory; }
+            this.events = events;
+            this.userDataDirectory = userDataDirectory;
         }
 
         internal string CacheDirectory
         {
             get { return Path.Combine(userDataDirectory, "cache"); }
-        }
-
-        internal MWPevents Events
-        {
-            get { return events; }
         }
 
         /// <summary>

@@ -206,7 +206,7 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.True(seen.IsRead);
             Assert.StartsWith("INBOX:", seen.Uid);
             Assert.Contains("From: ann@example.org", seen.Headers);
-            Assert.Equal("List&AOk-", events.Fetched.Single(m => m.Subject == "In lists").Folder);
+            Assert.StartsWith("List&AOk-:", events.Fetched.Single(m => m.Subject == "In lists").Uid);
         }
 
         [Fact]
@@ -236,7 +236,7 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.Equal(new[] { "Spam 2", "Spam 3" }, servers.Subjects("wash", "Junk"));
             Assert.Equal(2, events.WashDone.WashedCount);
             Assert.False(events.Washed.Single(w => w.Uid == "INBOX:999").Success);
-            Assert.All(events.Washed.Where(w => w.Uid != "INBOX:999"), w => Assert.True(w.Success && w.Folder == "Junk"));
+            Assert.All(events.Washed.Where(w => w.Uid != "INBOX:999"), w => Assert.True(w.Success));
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace MailWasherPro.Tests.MWP_API
         public int NotifyThread;
 
         public override void OnRegExEmail(object sender, RegExEventArgs e) { lock (Hits) Hits.Add("filter " + e.FilterName); }
-        public override void OnRBL_Email(object sender, RBL_EventArgs e) { lock (Hits) Hits.Add("rbl " + e.IP + " " + e.Server + " " + e.FromCache); }
+        public override void OnRBL_Email(object sender, RBL_EventArgs e) { lock (Hits) Hits.Add("rbl " + e.IP + " " + e.Server); }
         public override void OnFirstAlertEmail(object sender, FirstAlertEventArgs e) { lock (Hits) Hits.Add("fa " + e.Rule); }
 
         public override void OnNotify(object sender, MWPnotifyEventArgs e)
@@ -188,7 +188,6 @@ namespace MailWasherPro.Tests.MWP_API
 
             FetchMailEventArgs spam = Rate("Subject: offer", "claim your prize pills now", "new1");
             Assert.True(spam.BayesianValue < 0);
-            Assert.Equal("Spam", spam.SpamFlag);
             Assert.Contains("<WORD", spam.BayesianDebug);
             Assert.True(Rate("Subject: note", "project meeting on tuesday", "new2").BayesianValue > 0);
             Assert.Equal(-999, Rate("Subject: offer", bad[0], "b0").BayesianValue);
@@ -216,7 +215,7 @@ namespace MailWasherPro.Tests.MWP_API
                 Assert.Equal(new[] { "7.113.0.203.rbl.test", "9.100.51.198.rbl.test" }, dns.Queries.OrderBy(q => q));
                 Assert.Equal("203.0.113.7;rbl.test;1", Rate().RBLHit);
                 Assert.Equal(2, dns.Queries.Count);
-                Assert.Equal(new[] { "rbl 203.0.113.7 rbl.test False", "rbl 203.0.113.7 rbl.test True" }, events.Hits.Where(h => h.StartsWith("rbl")));
+                Assert.Equal(new[] { "rbl 203.0.113.7 rbl.test", "rbl 203.0.113.7 rbl.test" }, events.Hits.Where(h => h.StartsWith("rbl")));
                 Assert.Null(Rate(Headers.Replace("203.0.113.7", "203.0.113.8")).RBLHit);
             }
         }
