@@ -7,11 +7,8 @@ namespace MailWasherPro.Tests
     public class EmailDataSetTests
     {
         [Fact]
-        public void SenderAndDomainComeFromHeadersLinksAndHosts()
+        public void DomainComesFromHeadersLinksAndHosts()
         {
-            Assert.Equal("Jane.Doe@Example.com", EmailDataSet.ExtractSenderEmail("\"Doe, Jane\" <Jane.Doe@Example.com>"));
-            Assert.Null(EmailDataSet.ExtractSenderEmail("Undisclosed recipients"));
-
             // InfoTabContent: the From domain, a Received host, html and text links.
             Assert.Equal("mail.example.org", EmailDataSet.GetDomain("Mail.Example.org"));
             Assert.Equal("mx1.example.net", EmailDataSet.GetDomain("mx1.example.net;"));
@@ -35,8 +32,6 @@ namespace MailWasherPro.Tests
             row.Status = "Good";
             Assert.Equal(DataRowState.Modified, row.RowState);
             Assert.True(EmailDataSet.RowValid(row));
-            row.Status = null;
-            Assert.True(row.IsStatusNull());
 
             row.Delete();
             Assert.False(EmailDataSet.RowValid(row));

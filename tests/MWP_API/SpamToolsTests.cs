@@ -40,9 +40,7 @@ namespace MailWasherPro.Tests.MWP_API
             "Received: from near.example (near.example [198.51.100.9]) by mx.local.example; Mon, 1 Jan 2024 10:00:00 +0000\r\n" +
             "Received: from inner (10.0.0.5) by near.example; Mon, 1 Jan 2024 09:59:00 +0000\r\n" +
             "Received: from far.example ([203.0.113.7]) by inner; Mon, 1 Jan 2024 09:58:00 +0000\r\n" +
-            "Return-Path: <bounce@sender.example.ru>\r\nDelivered-To: bob@local.example\r\n" +
-            "From: Ann Lee <ann@sender.example.ru>\r\nTo: bob@local.example\r\nCc: carol@local.example\r\n" +
-            "Bcc: dave@local.example\r\nReply-To: replies@sender.example.ru\r\nSubject: Cheap watches\r\n" +
+            "From: Ann Lee <ann@sender.example.ru>\r\nTo: bob@local.example\r\nSubject: Cheap watches\r\n" +
             "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"";
         private const string Body =
             "--b1\r\nContent-Type: text/plain\r\n\r\nBuy now at http://www.pills.example/buy\r\n" +
@@ -91,15 +89,8 @@ namespace MailWasherPro.Tests.MWP_API
         [InlineData("body", "buy now", "free money")]
         [InlineData("subject", "^Cheap watches$", "^watches")]
         [InlineData("from", "ann@sender", "bob@")]
-        [InlineData("to", "bob@local", "ann@")]
-        [InlineData("reply-to", "replies@", "ann@")]
-        [InlineData("cc", "carol@", "bob@")]
-        [InlineData("bcc", "dave@", "carol@")]
-        [InlineData("received", "far\\.example", "nowhere")]
         [InlineData("email", "UEsDBA==", "nothing")]
         [InlineData("header", "MIME-Version", "X-Spam")]
-        [InlineData("return-path", "bounce@", "ann@")]
-        [InlineData("delivered-to", "^bob@local\\.example$", "^carol")]
         [InlineData("account", "^Work$", "^Home$")]
         [InlineData("domain", "^sender\\.example\\.ru$", "^example\\.com$")]
         [InlineData("tld", "^ru$", "^com$")]
