@@ -23,7 +23,6 @@ namespace MWP_API
         public string Headers { get; set; }
         /// <summary>The first lines of the body that were fetched.</summary>
         public string Body { get; set; }
-        public bool Bounce { get; set; }
         public string FriendMatch { get; set; }
         public string BlacklistMatch { get; set; }
         public string FilterMatch { get; set; }

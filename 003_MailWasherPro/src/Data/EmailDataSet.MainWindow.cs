@@ -32,7 +32,6 @@ namespace MailWasherPro.Data
             row["Size"] = e.Size;
             row["Attachment"] = e.Attachment;
             row.IsRead = e.IsRead;
-            row.Bounce = e.Bounce;
             string sender = ExtractSenderEmail(e.From);
             row["Sender"] = (object)sender ?? DBNull.Value;
             row["Domain"] = (object)GetDomain(sender) ?? DBNull.Value;
