@@ -116,7 +116,8 @@ namespace MWP_API
         /// <summary>
         /// Washes the messages uids of one account on an engine thread: deletes them, or on IMAP
         /// moves them to moveToFolder when one is given. Once the server has taken the change it
-        /// raises OnDeleteEmail (gone from the box) and OnWashedEmail for each uid, unsuccessful for those no longer there, then OnDeleteDone and OnWashDone.
+        /// raises OnDeleteEmail (gone from the box) and OnWashedEmail for each uid, unsuccessful
+        /// for those no longer there, then OnDeleteDone and OnWashDone.
         /// </summary>
         public void WashMail(string accountName, string accountId, string host, int port, string user, string passwordOrToken,
             eLoginType loginType, eSSLmode sslMode, bool useOAuth, bool imap, string[] uids, string moveToFolder)
