@@ -16,7 +16,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Xceed.Wpf.DataGrid.Views;
-using ViewBase = Xceed.Wpf.DataGrid.Views.ViewBase;
 
 namespace Xceed.Wpf.DataGrid
 {
@@ -48,7 +47,7 @@ namespace Xceed.Wpf.DataGrid
             DependencyProperty.Register("DefaultGroupConfiguration", typeof(GroupConfiguration), typeof(DataGridControl), new PropertyMetadata(null));
 
         public static readonly DependencyProperty ViewProperty =
-            DependencyProperty.Register("View", typeof(ViewBase), typeof(DataGridControl), new PropertyMetadata(null, OnViewChanged));
+            DependencyProperty.Register("View", typeof(TableflowView), typeof(DataGridControl), new PropertyMetadata(null, OnViewChanged));
 
         public static readonly DependencyProperty AllowSearchProperty =
             DependencyProperty.Register("AllowSearch", typeof(bool), typeof(DataGridControl), new PropertyMetadata(true));
@@ -166,9 +165,9 @@ namespace Xceed.Wpf.DataGrid
             set { SetValue(DefaultGroupConfigurationProperty, value); }
         }
 
-        public ViewBase View
+        public TableflowView View
         {
-            get { return (ViewBase)GetValue(ViewProperty); }
+            get { return (TableflowView)GetValue(ViewProperty); }
             set { SetValue(ViewProperty, value); }
         }
 
@@ -387,8 +386,8 @@ namespace Xceed.Wpf.DataGrid
         private static void OnViewChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             DataGridControl grid = (DataGridControl)d;
-            ViewBase oldView = (ViewBase)e.OldValue;
-            ViewBase newView = (ViewBase)e.NewValue;
+            TableflowView oldView = (TableflowView)e.OldValue;
+            TableflowView newView = (TableflowView)e.NewValue;
             if (oldView != null)
             {
                 oldView.Changed -= grid.OnViewPropertyChanged;
@@ -424,7 +423,7 @@ namespace Xceed.Wpf.DataGrid
                 return;
             }
             fixedHeadersHost.Children.Clear();
-            ViewBase view = View;
+            TableflowView view = View;
             if (view == null || view.FixedHeaders.Count == 0)
             {
                 fixedHeadersHost.Children.Add(new ColumnManagerRow());

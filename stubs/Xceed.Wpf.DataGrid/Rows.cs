@@ -41,7 +41,6 @@ namespace Xceed.Wpf.DataGrid
                 return;
             }
             cellsHost.Children.Clear();
-            TableView view = grid.View as TableView;
             foreach (ColumnBase column in grid.VisibleColumns)
             {
                 Cell cell = CreateCell(column);
@@ -49,12 +48,12 @@ namespace Xceed.Wpf.DataGrid
                 cell.SetBinding(WidthProperty, new Binding("ActualWidth") { Source = column });
                 cellsHost.Children.Add(cell);
             }
-            ApplyView(grid, view);
+            ApplyView(grid, grid.View);
         }
 
         internal abstract Cell CreateCell(ColumnBase column);
 
-        internal virtual void ApplyView(DataGridControl grid, TableView view)
+        internal virtual void ApplyView(DataGridControl grid, TableflowView view)
         {
         }
     }
@@ -89,7 +88,7 @@ namespace Xceed.Wpf.DataGrid
             return new DataCell(column);
         }
 
-        internal override void ApplyView(DataGridControl grid, TableView view)
+        internal override void ApplyView(DataGridControl grid, TableflowView view)
         {
             double rowLine = view != null ? view.HorizontalGridLineThickness : 0;
             double columnLine = view != null ? view.VerticalGridLineThickness : 0;
@@ -149,7 +148,7 @@ namespace Xceed.Wpf.DataGrid
             return new ColumnManagerCell(column);
         }
 
-        internal override void ApplyView(DataGridControl grid, TableView view)
+        internal override void ApplyView(DataGridControl grid, TableflowView view)
         {
             SetHorizontalOffset(grid.HorizontalOffset);
         }

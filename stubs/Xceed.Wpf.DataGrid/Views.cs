@@ -11,14 +11,25 @@ namespace Xceed.Wpf.DataGrid.Views
     /// <summary>
     /// How the grid lays out. FixedHeaders holds the templates of the rows above the data rows
     /// (group-by panel, column headers); while it is empty the grid shows a column header row.
+    /// The grid lines between rows and between columns are this many pixels wide, and the data
+    /// rows ContainerHeight pixels high (NaN: as high as their content).
     /// </summary>
-    public abstract class ViewBase : Freezable
+    public class TableflowView : Freezable
     {
         public static readonly DependencyProperty ThemeProperty =
-            DependencyProperty.Register("Theme", typeof(Theme), typeof(ViewBase), new PropertyMetadata(null));
+            DependencyProperty.Register("Theme", typeof(Theme), typeof(TableflowView), new PropertyMetadata(null));
 
         public static readonly DependencyProperty ShowCurrentItemModeProperty =
-            DependencyProperty.Register("ShowCurrentItemMode", typeof(ShowCurrentItemMode), typeof(ViewBase), new PropertyMetadata(ShowCurrentItemMode.None));
+            DependencyProperty.Register("ShowCurrentItemMode", typeof(ShowCurrentItemMode), typeof(TableflowView), new PropertyMetadata(ShowCurrentItemMode.None));
+
+        public static readonly DependencyProperty HorizontalGridLineThicknessProperty =
+            DependencyProperty.Register("HorizontalGridLineThickness", typeof(double), typeof(TableflowView), new PropertyMetadata(1.0));
+
+        public static readonly DependencyProperty VerticalGridLineThicknessProperty =
+            DependencyProperty.Register("VerticalGridLineThickness", typeof(double), typeof(TableflowView), new PropertyMetadata(1.0));
+
+        public static readonly DependencyProperty ContainerHeightProperty =
+            DependencyProperty.Register("ContainerHeight", typeof(double), typeof(TableflowView), new PropertyMetadata(double.NaN));
 
         public Theme Theme
         {
@@ -33,18 +44,6 @@ namespace Xceed.Wpf.DataGrid.Views
             get { return (ShowCurrentItemMode)GetValue(ShowCurrentItemModeProperty); }
             set { SetValue(ShowCurrentItemModeProperty, value); }
         }
-    }
-
-    /// <summary>
-    /// A table: the grid lines between rows and between columns are this many pixels wide.
-    /// </summary>
-    public class TableView : ViewBase
-    {
-        public static readonly DependencyProperty HorizontalGridLineThicknessProperty =
-            DependencyProperty.Register("HorizontalGridLineThickness", typeof(double), typeof(TableView), new PropertyMetadata(1.0));
-
-        public static readonly DependencyProperty VerticalGridLineThicknessProperty =
-            DependencyProperty.Register("VerticalGridLineThickness", typeof(double), typeof(TableView), new PropertyMetadata(1.0));
 
         public double HorizontalGridLineThickness
         {
@@ -57,20 +56,6 @@ namespace Xceed.Wpf.DataGrid.Views
             get { return (double)GetValue(VerticalGridLineThicknessProperty); }
             set { SetValue(VerticalGridLineThicknessProperty, value); }
         }
-
-        protected override Freezable CreateInstanceCore()
-        {
-            return new TableView();
-        }
-    }
-
-    /// <summary>
-    /// A table whose data rows are ContainerHeight pixels high (NaN: as high as their content).
-    /// </summary>
-    public class TableflowView : TableView
-    {
-        public static readonly DependencyProperty ContainerHeightProperty =
-            DependencyProperty.Register("ContainerHeight", typeof(double), typeof(TableflowView), new PropertyMetadata(double.NaN));
 
         public double ContainerHeight
         {
