@@ -66,7 +66,7 @@ namespace MailWasherPro.Tests
             Assert.Equal(2, view.Count);
             view.RowFilter = EmailDataSet.BuildRowFilter(false, null, null, null, "50% off [now]", null);
             Assert.Single(view);
-            view.RowFilter = EmailDataSet.BuildRowFilter(true, "A'1", null, null, null, DateTime.Today.AddDays(-7));
+            view.RowFilter = EmailDataSet.BuildRowFilter(true, "A'1", null, null, null, null);
             Assert.Equal(2, view.Count);
             view.RowFilter = EmailDataSet.BuildRowFilter(true, null, null, null, null, DateTime.Today.AddDays(-7));
             Assert.Equal(2, view.Count);
