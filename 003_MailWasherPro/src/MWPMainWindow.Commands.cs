@@ -924,7 +924,7 @@ namespace MailWasherPro
         /// </summary>
         private bool TrialEnded()
         {
-            if (App.IsFreeVersion || App.Registered || App.ExpirationDate == null || App.ExpirationDate.Value >= DateTime.Today)
+            if (App.Registered || App.ExpirationDate == null || App.ExpirationDate.Value >= DateTime.Today)
             {
                 return false;
             }
