@@ -148,6 +148,8 @@ namespace MailWasherPro
 			this.columnSortIcons = new Dictionary<string, Rectangle>();
 			this.readTimer = new System.Threading.Timer(new TimerCallback(this.ReadTimerHandler));
 			this.dataGrid.SelectionException += new MWPEventDelegates.NoArgEventDelegate(dataGrid_SelectionException);
+			this.dataGrid.GroupCollapsed += (sender, e) => HandleGroupCollapsed(e);
+			this.dataGrid.GroupExpanded += (sender, e) => HandleGroupExpanded(e);
 			this.MWPMailPreview.NextEmailRequest += new MWPEventDelegates.NoArgEventDelegate(MWPMailPreview_NextEmailRequest);
 			this.MWPMailPreview.PreviousEmailRequest += new MWPEventDelegates.NoArgEventDelegate(MWPMailPreview_PreviousEmailRequest);
 			// The header with the action buttons sits inside the preview.
