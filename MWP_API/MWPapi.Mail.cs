@@ -117,7 +117,8 @@ namespace MWP_API
         /// Washes the messages uids of one account on an engine thread: deletes them, or on IMAP
         /// moves them to moveToFolder when one is given. Once the server has taken the change it
         /// raises OnDeleteEmail (gone from the box) and OnWashedEmail for each uid, unsuccessful
-        /// for those no longer there, then OnDeleteDone and OnWashDone.
+        /// for those no longer there, then OnDeleteDone and OnWashDone. After a failure only the
+        /// uids it washed are reported: the others may still be on the server.
         /// </summary>
         public void WashMail(string accountName, string accountId, string host, int port, string user, string passwordOrToken,
             eLoginType loginType, eSSLmode sslMode, bool useOAuth, bool imap, string[] uids, string moveToFolder)
@@ -186,10 +187,10 @@ namespace MWP_API
                     error = ex.Message;
                     events.OnException(this, new MWPexceptionEventArgs(ex) { AccountID = accountId });
                 }
-                foreach (string uid in uids)
+                foreach (string uid in uids.Where(uid => error == null || washed.Contains(uid)))
                 {
                     bool done = washed.Contains(uid);
-                    string uidError = done ? null : (error ?? "The message is no longer on the server.");
+                    string uidError = done ? null : "The message is no longer on the server.";
                     events.OnDeleteEmail(this, new DeleteMailEventArgs { AccountID = accountId, Uid = uid, Success = done, Error = uidError });
                     events.OnWashedEmail(this, new WashedMailEventArgs { AccountID = accountId, Uid = uid, Success = done });
                 }

@@ -253,6 +253,18 @@ namespace MailWasherPro.Tests.MWP_API
         }
 
         [Fact]
+        public void FailedWashReportsNoMessageAsGone()
+        {
+            api.WashMail("Acct bad", "Acct-bad", "127.0.0.1", servers.Pop3Port, "bad", "wrong",
+                eLoginType.eLogin, eSSLmode.eNoSSL, false, false, new[] { "1" }, "");
+            events.Wait();
+
+            // The main window takes a row out of the inbox for an unsuccessful OnWashedEmail.
+            Assert.False(events.WashDone.Success);
+            Assert.Empty(events.Washed);
+        }
+
+        [Fact]
         public void GetIMAPfoldersListsTheFoldersAsRawListLines()
         {
             servers.Fill("folders", "Junk");
