@@ -344,7 +344,9 @@ namespace MailWasherPro
             MWP_API.FetchMailEventArgs rated = App.MailAPI.ReEvaluateEmail(row.AccountID, row["Account"] as string, row.Uid);
             if (rated != null)
             {
-                RateRow(row, rated);
+                // The user's mark, as the grid's single-row tick sets it, so a later check keeps it.
+                row.UserActioned = true;
+                RateRow(row, rated, add ? (friends ? "Good" : "Spam") : "");
                 grid.UpdateRowClassification(row);
             }
             UpdateDeleteCount();

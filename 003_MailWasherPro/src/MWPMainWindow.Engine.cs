@@ -158,10 +158,10 @@ namespace MailWasherPro
         /// Rates a row with the engine's findings and the matched filter's rating, applies what
         /// the spam tools do with it, and names the friends list category of its sender.
         /// </summary>
-        private void RateRow(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings)
+        private void RateRow(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings, string listMark = null)
         {
             ratingRow = true;
-            EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch));
+            EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch), listMark);
             ratingRow = false;
             ApplySpamToolActions(row);
             string category = row.IsFriendMatchNull() ? null : FriendCategory(row.FriendMatch);

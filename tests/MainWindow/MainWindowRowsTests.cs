@@ -54,6 +54,29 @@ namespace MailWasherPro.Tests
         }
 
         [Fact]
+        public void ListTickRatesTheRowWhateverItsMark()
+        {
+            EmailDataSet.EmailTableDataTable table = new EmailDataSet.EmailTableDataTable();
+            // -100 (learning) - 50 (RBL) - 150 (First Alert) = -300; a friend's +200 leaves it spam.
+            FetchMailEventArgs e = new FetchMailEventArgs
+            {
+                AccountID = "A", Uid = "1", From = "ann@example.org", Received = DateTime.Now, RBLHit = "192.0.2.1;zen", FirstAlertHit = true, BayesianValue = -100
+            };
+            EmailDataSet.EmailTableRow row = Fetched(table, e, 0);
+
+            // The grid's tick sets UserActioned before the main window rates the row (ChangeListEntry).
+            row.UserActioned = true;
+            e.FriendMatch = "ann@example.org";
+            EmailDataSet.RateRow(row, e, 0, "Good");
+            Assert.Equal("Good", row.SpamFlag);
+            Assert.False(row.DeleteFlag);
+            e.FriendMatch = null;
+            EmailDataSet.RateRow(row, e, 0, "");
+            Assert.Equal("Spam", row.SpamFlag);
+            Assert.True(row.DeleteFlag);
+        }
+
+        [Fact]
         public void RowFilterNarrowsToAccountSearchAndVisibleRows()
         {
             EmailDataSet.EmailTableDataTable table = new EmailDataSet.EmailTableDataTable();

@@ -42,8 +42,10 @@ namespace MailWasherPro.Data
         /// page's points (FilterWeights) and the matched filter's own rating, which the engine
         /// leaves to the program. A row the user has marked keeps its classification, and one the
         /// user set or cleared for deletion keeps that; otherwise spam is marked for deletion.
+        /// The user's own friends list or blacklist change (listMark) outranks a mark: a sender
+        /// added as a friend is Good, one blacklisted Spam, and one taken off ("") is rated again.
         /// </summary>
-        public static void RateRow(EmailTableRow row, FetchMailEventArgs e, int filterRating)
+        public static void RateRow(EmailTableRow row, FetchMailEventArgs e, int filterRating, string listMark = null)
         {
             row.FriendMatch = e.FriendMatch;
             row.BlacklistMatch = e.BlacklistMatch;
@@ -60,9 +62,10 @@ namespace MailWasherPro.Data
             total += e.FirstAlertHit ? FilterWeights.FirstAlertWeight : 0;
             row.TotalValue = Math.Max(-999, Math.Min(999, total));
 
-            if (!row.UserActioned)
+            if (!row.UserActioned || listMark != null)
             {
-                string flag = total >= FilterWeights.GoodThreshold ? "Good" : total <= FilterWeights.SpamThreshold ? "Spam" : "Undetermined";
+                string flag = !string.IsNullOrEmpty(listMark) ? listMark
+                    : total >= FilterWeights.GoodThreshold ? "Good" : total <= FilterWeights.SpamThreshold ? "Spam" : "Undetermined";
                 row.SpamFlag = flag;
                 row.Status = flag == "Undetermined" ? null : flag;
                 if (!row.UserDelete && !row.IMAPDeleted)
