@@ -289,8 +289,8 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// The sender of the selected message goes on or comes off the friends list, and the
-        /// message is rated again.
+        /// The senders of the selected messages go on or come off the friends list, and the
+        /// messages are rated again.
         /// </summary>
         private void Grid_AddRemoveFriend(object sender, bool add)
         {
@@ -311,9 +311,21 @@ namespace MailWasherPro
             return sender as MailGridAndPreview ?? (TabItmRecycleBin.IsSelected ? RecycleBinGridAndPreview : InboxGridAndPreview);
         }
 
+        /// <summary>
+        /// The change goes to every selected row, through the friends and blacklist page, which
+        /// then shows the entries and can edit or delete them.
+        /// </summary>
         private void ChangeListEntry(MailGridAndPreview grid, bool friends, bool add)
         {
-            EmailDataSet.EmailTableRow row = grid.GetSelectedRow();
+            foreach (DataRowView rowView in new System.Collections.ArrayList(grid.dataGrid.SelectedItems))
+            {
+                ChangeListEntry(grid, rowView.Row as EmailDataSet.EmailTableRow, friends, add);
+            }
+            UpdateDeleteCount();
+        }
+
+        private void ChangeListEntry(MailGridAndPreview grid, EmailDataSet.EmailTableRow row, bool friends, bool add)
+        {
             if (row == null || App.MailAPI == null || row.IsNull("Sender"))
             {
                 return;
@@ -323,22 +335,22 @@ namespace MailWasherPro
             {
                 if (add)
                 {
-                    App.MailAPI.FriendsListAdd(sender);
+                    SpamTools.FriendsListSettings.AddEmail(sender);
                 }
                 else
                 {
-                    App.MailAPI.FriendsListDelete(row.IsFriendMatchNull() ? sender : row.FriendMatch);
+                    SpamTools.FriendsListSettings.RemoveEmail(row.IsFriendMatchNull() ? sender : row.FriendMatch);
                 }
             }
             else
             {
                 if (add)
                 {
-                    App.MailAPI.BlacklistAdd(sender);
+                    SpamTools.BlacklistSettings.AddEmail(sender);
                 }
                 else
                 {
-                    App.MailAPI.BlacklistDelete(row.IsBlacklistMatchNull() ? sender : row.BlacklistMatch);
+                    SpamTools.BlacklistSettings.RemoveEmail(row.IsBlacklistMatchNull() ? sender : row.BlacklistMatch);
                 }
             }
             MWP_API.FetchMailEventArgs rated = App.MailAPI.ReEvaluateEmail(row.AccountID, row["Account"] as string, row.Uid);
@@ -349,7 +361,6 @@ namespace MailWasherPro
                 RateRow(row, rated, add ? (friends ? "Good" : "Spam") : "");
                 grid.UpdateRowClassification(row);
             }
-            UpdateDeleteCount();
         }
 
         private void Grid_SidebarLeftSizeChanged(object sender)
