@@ -8,7 +8,7 @@ using System.Xml;
 namespace MWP_API
 {
     /// <summary>
-    /// The engine database cache/MWP.db3: its schema, the SQL helpers the other parts use, the
+    /// The engine database cache/MWP.db3: its schema and version, the SQL helpers the other parts use, the
     /// row counts and the upgrade that rebuilds it keeping the chosen tables.
     /// </summary>
     public partial class MWPapi
@@ -17,6 +17,8 @@ namespace MWP_API
         internal const string BlacklistTable = "blacklist";
         internal const string CorpusTable = "corpus";
         internal const string CacheTable = "cache";
+        /// <summary>The version a new database is stamped with; one of an older version asks for the upgrade at start.</summary>
+        internal const int DatabaseVersion = 1;
 
         /// <summary>Category 1 is "None", the category every friend gets unless given another.</summary>
         private static readonly string[] Schema =
@@ -35,7 +37,8 @@ namespace MWP_API
                 "lastmatch TEXT);",
             "CREATE TABLE IF NOT EXISTS rblcache (ip TEXT NOT NULL, zone TEXT NOT NULL COLLATE NOCASE, listed INTEGER NOT NULL, added TEXT, " +
                 "PRIMARY KEY (ip, zone));",
-            "CREATE TABLE IF NOT EXISTS facache (item TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, rule TEXT, added TEXT);"
+            "CREATE TABLE IF NOT EXISTS facache (item TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, rule TEXT, added TEXT);",
+            "CREATE TABLE IF NOT EXISTS dbversion (version INTEGER NOT NULL);"
         };
 
         private readonly object upgradeLock = new object();
@@ -45,17 +48,35 @@ namespace MWP_API
             get { return Path.Combine(CacheDirectory, "MWP.db3"); }
         }
 
-        /// <summary>Opens the database, creating the file and any missing table first.</summary>
+        /// <summary>
+        /// Opens the database, creating the file and any missing table first. A new file gets the current
+        /// version; one written before the version was kept has none, so it counts as older.
+        /// </summary>
         internal SQLiteConnection OpenDatabase()
         {
             Directory.CreateDirectory(CacheDirectory);
+            bool created = !File.Exists(DatabaseFile);
             SQLiteConnection connection = new SQLiteConnection("Data Source=" + DatabaseFile + ";Version=3;Pooling=False;Default Timeout=30;");
             connection.Open();
             foreach (string sql in Schema)
             {
                 Execute(connection, sql);
             }
+            if (created)
+            {
+                Execute(connection, "INSERT INTO dbversion (version) VALUES (@p0);", DatabaseVersion);
+            }
             return connection;
+        }
+
+        /// <summary>Raises UPGRADE_START when the database is of an older version, else UPGRADE_NOT_REQUIRED.</summary>
+        private void CheckDatabaseVersion()
+        {
+            using (SQLiteConnection connection = OpenDatabase())
+            {
+                bool older = Convert.ToInt32(Scalar(connection, "SELECT IFNULL(MAX(version), 0) FROM dbversion;")) < DatabaseVersion;
+                RaiseUpgrade(older ? "UPGRADE_START" : "UPGRADE_NOT_REQUIRED", "");
+            }
         }
 
         /// <summary>Runs SQL whose values are given as @p0, @p1 … in the order of args.</summary>
@@ -106,7 +127,7 @@ namespace MWP_API
         }
 
         /// <summary>
-        /// Rebuilds the database on an engine thread. Each argument is 0 to keep that table's rows
+        /// Rebuilds the database on an engine thread, in the current version. Each argument is 0 to keep that table's rows
         /// or -1 to let them go; the friends' categories and the filter statistics are always kept. Progress is reported
         /// through OnDatabaseUpgradeEvent, the message naming the table.
         /// </summary>
@@ -131,7 +152,6 @@ namespace MWP_API
 
         private void UpgradeDatabase(List<string> keep)
         {
-            RaiseUpgrade("UPGRADE_START", "");
             Dictionary<string, List<object[]>> rows = new Dictionary<string, List<object[]>>();
             Dictionary<string, string[]> columns = new Dictionary<string, string[]>();
 

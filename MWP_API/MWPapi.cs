@@ -53,7 +53,8 @@ namespace MWP_API
         }
 
         /// <summary>
-        /// Opens the database (creating it when missing), drops cached messages older than
+        /// Opens the database (creating it when missing) and tells whether it needs the upgrade,
+        /// drops cached messages older than
         /// MaxCacheDays, starts the watchdog and raises OnServerReady with the time it took, all on
         /// an engine thread.
         /// </summary>
@@ -62,7 +63,7 @@ namespace MWP_API
             Stopwatch watch = Stopwatch.StartNew();
             RunOnEngineThread("MWP engine start", () =>
             {
-                using (OpenDatabase()) { }
+                CheckDatabaseVersion();
                 PurgeCache(GetMaxCacheDays());
                 watchDog = new Timer(WatchDogTick, null, 1000, 1000);
                 events.OnServerReady(this, watch.Elapsed);

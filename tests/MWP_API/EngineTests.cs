@@ -13,7 +13,13 @@ namespace MailWasherPro.Tests.MWP_API
     {
         public readonly List<string> Actions = new List<string>();
         public readonly ManualResetEvent UpgradeDone = new ManualResetEvent(false);
+        public readonly ManualResetEvent Ready = new ManualResetEvent(false);
         public int UpgradeThread;
+
+        public override void OnServerReady(object sender, TimeSpan readyTimeSpan)
+        {
+            Ready.Set();
+        }
 
         public override void OnDatabaseUpgradeEvent(object sender, XmlDocument doc, string actionID, string message)
         {
@@ -121,6 +127,30 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.Equal("0", restarted.GetRBLknobsXml().SelectSingleNode("RBLknobs/RBLenable").InnerText);
         }
 
+        /// <summary>Makes the database one written before the engine kept its version.</summary>
+        private void MakeDatabaseOlder()
+        {
+            using (System.Data.SQLite.SQLiteConnection connection = api.OpenDatabase())
+            {
+                MWPapi.Execute(connection, "DROP TABLE dbversion;");
+            }
+        }
+
+        [Fact]
+        public void StartAsksForTheUpgradeOfAnOlderDatabaseOnly()
+        {
+            api.Start();
+            Assert.True(events.Ready.WaitOne(10000));
+            Assert.Equal(new[] { "UPGRADE_NOT_REQUIRED " }, events.Actions);
+
+            MakeDatabaseOlder();
+            RecordingEvents restarted = new RecordingEvents();
+            new MWPapi(restarted, dataDir).Start();
+
+            Assert.True(restarted.Ready.WaitOne(10000));
+            Assert.Equal(new[] { "UPGRADE_START " }, restarted.Actions);
+        }
+
         [Fact]
         public void DatabaseUpgradeRaisesEventsInOrderAndKeepsChosenRows()
         {
@@ -130,6 +160,7 @@ namespace MailWasherPro.Tests.MWP_API
             }
             api.BlacklistAdd(@"spam@x\.com");
             api.CacheEmail("Acct1", "uid1", "source");
+            MakeDatabaseOlder();
 
             api.DatabaseUpgrade(-1, -1, 0, -1);
 
@@ -137,7 +168,7 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, events.UpgradeThread);
             Assert.Equal(new[]
             {
-                "UPGRADE_START ", "EXPORT_START ", "EXPORT_TABLE_START friendslist", "EXPORT_TABLE_DONE friendslist",
+                "EXPORT_START ", "EXPORT_TABLE_START friendslist", "EXPORT_TABLE_DONE friendslist",
                 "EXPORT_TABLE_START friendscategories", "EXPORT_TABLE_DONE friendscategories",
                 "EXPORT_TABLE_START filterstats", "EXPORT_TABLE_DONE filterstats", "EXPORT_DONE ",
                 "MAKE_DB_START ", "MAKE_DB_DONE ", "IMPORT_START ", "IMPORT_TABLE_START friendslist",
@@ -150,6 +181,10 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.Equal(0, metrics.BlackCount);
             Assert.Equal(0, metrics.CacheCount);
             Assert.Equal(@"friend3@x\.com", api.FriendsListFind("friend3@x.com"));
+            using (System.Data.SQLite.SQLiteConnection connection = api.OpenDatabase())
+            {
+                Assert.Equal((long)MWPapi.DatabaseVersion, MWPapi.Scalar(connection, "SELECT version FROM dbversion;"));
+            }
         }
     }
 }
