@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Xml;
 using MailWasherPro.Data;
+using MailWasherPro.SettingsControls.Accounts.OAuth;
 using MWP_API;
 
 namespace MailWasherPro
@@ -111,10 +112,62 @@ namespace MailWasherPro
             checkingAccounts[account.UID] = new HashSet<string>();
             SetMailWorkState();
             SetStatus(App.FindLanguageString(LanguageXMLSection, "Status", "Checking").Replace("[$Account]", account.AccountName));
-            App.MailAPI.CheckMail(account.AccountName, account.UID, account.IncomingAddress, account.IncomingPort, account.Username,
-                account.UseOAUTH ? account.AccessToken : account.Password, eLoginType.eLogin,
+            WithLogin(account, password => App.MailAPI.CheckMail(account.AccountName, account.UID, account.IncomingAddress, account.IncomingPort, account.Username,
+                password, eLoginType.eLogin,
                 account.IncomingSSL ? eSSLmode.eImplicitSSL : eSSLmode.eNoSSL, account.UseOAUTH, IsImap(account),
-                CheckingMail.FetchLines, account.IMAPFolders != null ? account.IMAPFolders.OuterXml : "");
+                CheckingMail.FetchLines, account.IMAPFolders != null ? account.IMAPFolders.OuterXml : ""));
+        }
+
+        /// <summary>
+        /// Runs the engine call with the account's password, or for an OAuth account with its
+        /// cached token, which is read on a pool thread since renewing it blocks.
+        /// </summary>
+        private static void WithLogin(EmailAccount account, Action<string> call)
+        {
+            if (!account.UseOAUTH)
+            {
+                call(account.Password);
+                return;
+            }
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                LoadCachedToken(account);
+                call(account.AccessToken);
+            });
+        }
+
+        /// <summary>
+        /// Reads the token cached for an OAuth account (renewed when about to expire) as its
+        /// incoming settings page does: Microsoft by the default address, Yahoo and Google by the
+        /// incoming server. The account keeps it in Base64, the form the engine takes as the
+        /// password; with no token cached the account keeps the one it has.
+        /// </summary>
+        private static void LoadCachedToken(EmailAccount account)
+        {
+            string address = account.GetDefaultEmailAddress();
+            string token = null;
+            if (App.IsMicrosoftDomain(address) || App.IsMicrosoftDomainForOrg(address))
+            {
+                OAuth_OutlookOrganizations outlook = new OAuth_OutlookOrganizations { Email = address };
+                outlook.LoadToken();
+                token = outlook.AccessToken;
+            }
+            else if (App.IsYahooDomain(account.IncomingAddress) || App.IsYahooDomainForOrg(account.IncomingAddress))
+            {
+                OAuth_Yahoo yahoo = new OAuth_Yahoo { Email = address };
+                yahoo.LoadToken();
+                token = yahoo.AccessToken;
+            }
+            else if (App.GmailOAuthEnabled && (App.IsGoogleDomain(account.IncomingAddress) || App.IsGoogleDomainForOrg(account.IncomingAddress)))
+            {
+                OAuth_Google google = new OAuth_Google { Email = address };
+                google.LoadToken();
+                token = google.AccessToken;
+            }
+            if (!string.IsNullOrEmpty(token))
+            {
+                account.AccessToken = App.Base64Encode(token);
+            }
         }
 
         private void MailAPIEvents_APIFetch(object sender, FetchMailEventArgs e)
@@ -266,6 +319,7 @@ namespace MailWasherPro
                 }
                 if (e.Success)
                 {
+                    RecordLoginSuccess(e.AccountID);
                     AddEventLogEntry(EventClassification.Information, EventPriority.Low,
                         App.FindLanguageString(LanguageXMLSection, "Events", "Checked").Replace("[$Count]", e.MessageCount.ToString()), e.AccountID, null);
                 }
@@ -276,6 +330,20 @@ namespace MailWasherPro
                 }
                 MailWorkFinished();
             });
+        }
+
+        /// <summary>
+        /// A successful check records the account's login; Accounts.xml keeps the account's
+        /// IMAP folders only with it, so it is saved when the login is new or changed.
+        /// </summary>
+        private void RecordLoginSuccess(string accountId)
+        {
+            EmailAccount account = FindAccountByUID(accountId);
+            if (account != null && (account.LastSuccessfulLogin == null || account.CompareLastSuccessfulLogin().Count > 0))
+            {
+                account.UpdateLoginSuccess();
+                EmailAccountSettingsTabLayout.SaveAccountsToXML(accounts, false, null);
+            }
         }
 
         #endregion
@@ -317,10 +385,10 @@ namespace MailWasherPro
             washingAccounts.Add(account.UID);
             SetMailWorkState();
             SetStatus(App.FindLanguageString(LanguageXMLSection, "Status", "Washing").Replace("[$Account]", account.AccountName));
-            App.MailAPI.WashMail(account.AccountName, account.UID, account.IncomingAddress, account.IncomingPort, account.Username,
-                account.UseOAUTH ? account.AccessToken : account.Password, eLoginType.eLogin,
+            WithLogin(account, password => App.MailAPI.WashMail(account.AccountName, account.UID, account.IncomingAddress, account.IncomingPort, account.Username,
+                password, eLoginType.eLogin,
                 account.IncomingSSL ? eSSLmode.eImplicitSSL : eSSLmode.eNoSSL, account.UseOAUTH, IsImap(account),
-                uids, account.RemoveToFolder ? account.FolderToRemove : "");
+                uids, account.RemoveToFolder ? account.FolderToRemove : ""));
         }
 
         /// <summary>
@@ -388,8 +456,8 @@ namespace MailWasherPro
         #region Sending
 
         /// <summary>
-        /// Sends the tell-a-friend message of an account that signs in with OAuth; the send list
-        /// holds it already (TellAFriend).
+        /// Sends the tell-a-friend message of an account that signs in with OAuth, with its cached
+        /// token; the send list holds it already (TellAFriend). Runs on a pool thread.
         /// </summary>
         public void SendTellAFriendEmailThread(object uid)
         {
@@ -398,6 +466,7 @@ namespace MailWasherPro
             {
                 return;
             }
+            LoadCachedToken(account);
             App.MailAPI.SendMailList("TellAFriend", "TellAFriend", account.OutgoingAddress, account.OutgoingPort, account.Username,
                 account.AccessToken, eLoginType.eLogin,
                 account.OutgoingSecurity == EmailAccount.SecurityType.SSL ? eSSLmode.eImplicitSSL : eSSLmode.eNoSSL, true, 100);
