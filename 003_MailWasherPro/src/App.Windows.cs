@@ -18,10 +18,19 @@ namespace MailWasherPro
         public static SettingsNavigation MWPSettings = null;
 
         /// <summary>
-        /// The pages read their files; the spam tools send theirs on to the engine.
+        /// The pages read their files; the spam tools send theirs on to the engine. The update
+        /// page's updater.ini goes on the first start from beside the program to the common data
+        /// folder, where an installer puts it, and from there to the user data folder, where the
+        /// page reads and rewrites it.
         /// </summary>
         partial void LoadSettingsPages()
         {
+            string commonUpdaterFile = MWPCommonAppDataDirectory + Path.DirectorySeparatorChar + "updater.ini";
+            string updaterFile = MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "updater.ini";
+            if (!File.Exists(commonUpdaterFile))
+                File.Copy(AppDomain.CurrentDomain.BaseDirectory + "updater.ini", commonUpdaterFile);
+            if (!File.Exists(updaterFile))
+                File.Copy(commonUpdaterFile, updaterFile);
             MWPSettings = new SettingsNavigation();
             MWPSettings.BindToLanguageFile();
             MWPSettings.MWPGeneralSettings.LoadSettings();

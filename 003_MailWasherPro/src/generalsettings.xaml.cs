@@ -192,7 +192,7 @@ namespace MailWasherPro
 
         #region Methods
         /// <summary>
-        /// Update is loaded with false here, while DiscardAllChanges passes true.
+        /// Update is loaded with its updater.ini too, so that saving the page keeps its keys.
         /// </summary>
         public void LoadSettings()
         {
@@ -203,7 +203,7 @@ namespace MailWasherPro
             MWPWashMailSettings.LoadSettings();
             MWPPerformaceSettings.LoadSettings();
             MWPNotificationSettings.LoadSettings();
-            MWPUpdate.LoadSettings(false);
+            MWPUpdate.LoadSettings(true);
         }
         private void InitListIcons()
         {
