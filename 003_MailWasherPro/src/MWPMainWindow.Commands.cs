@@ -40,6 +40,7 @@ namespace MailWasherPro
                 grid.PreviewClosed += Grid_PreviewClosed;
                 grid.SpecialColumnSorted += Grid_SpecialColumnSorted;
                 grid.IncompleteSettings += Grid_IncompleteSettings;
+                grid.DisplaySpamToolEvent += Grid_DisplaySpamTool;
                 grid.AddRemoveFriend += Grid_AddRemoveFriend;
                 grid.AddRemoveBlacklist += Grid_AddRemoveBlacklist;
                 grid.SidebarLeftSizeChanged += Grid_SidebarLeftSizeChanged;
@@ -285,6 +286,19 @@ namespace MailWasherPro
             if (App.MWPSettings != null)
             {
                 App.MWPSettings.SwitchToAccountSettings(account, EmailAccountSettingsTabLayout.SubSetting.Outgoing);
+            }
+        }
+
+        /// <summary>
+        /// The "edit settings" links of the spam tools sidebar and its classification info open
+        /// that spam tool's settings page.
+        /// </summary>
+        private void Grid_DisplaySpamTool(object sender, SpamToolSideBar.DisplaySpamToolEventArgs args)
+        {
+            ShowSettings(-1, -1);
+            if (App.MWPSettings != null)
+            {
+                App.MWPSettings.SwitchToSpamToolSettings(args.Sub);
             }
         }
 

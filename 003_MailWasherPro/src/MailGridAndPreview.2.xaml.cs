@@ -458,6 +458,7 @@ namespace MailWasherPro
         public void UpdateRowClassification(EmailDataSet.EmailTableRow row) {
             if ((row != null) && (row.RowState != DataRowState.Detached)) {
                 MWPMailPreview.RefreshEvaluation();
+                MWPSpamToolSidebar.LoadEmailDataRow(row);
             }
         }
 
