@@ -38,6 +38,7 @@ namespace MailWasherPro
             TxtBlkQuickDisplay.Text = App.FindLanguageString("Language", "QuickDisplay", "@Text");
             // The same tooltip is shared by the caption text and its icon.
             TxtBlkQuickDisplay.ToolTip = RectQuickDisplayIcon.ToolTip = App.FindLanguageString("Language", "QuickDisplay", "ToolTip");
+            TxtBlkTellAFriend.Text = App.FindLanguageString("Language", "TellAFriend", "@Header");
         }
 
         public event MWPEventDelegates.BooleanEventDelegate SearchCheckChanged;
