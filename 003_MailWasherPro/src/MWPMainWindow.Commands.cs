@@ -199,6 +199,7 @@ namespace MailWasherPro
         {
             AboutWindow about = new AboutWindow();
             about.Owner = this;
+            about.BindToLanguageFile();
             about.ShowDialog();
         }
 
