@@ -23,9 +23,11 @@ namespace MailWasherPro
         private readonly DispatcherTimer tabSwitchTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         private readonly DispatcherTimer updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
         private readonly DispatcherTimer newMailTimer = new DispatcherTimer();
+        private readonly DispatcherTimer trayAnimationTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Notifications.AnimationInterval) };
         private System.Windows.Forms.NotifyIcon trayIcon;
         private System.Drawing.Icon trayIconMain;
-        private System.Drawing.Icon trayIconNewMail;
+        private System.Drawing.Icon[] trayIconNewMail;
+        private int trayIconNewMailFrame;
         private bool exitRequested;
         private bool offerClosed;
         private IntPtr windowHandle;
@@ -85,6 +87,7 @@ namespace MailWasherPro
             tabSwitchTimer.Tick += TabSwitchTimer_Tick;
             updateTimer.Tick += UpdateTimer_Tick;
             newMailTimer.Tick += NewMailNotification_CloseRequest;
+            trayAnimationTimer.Tick += delegate { trayIcon.Icon = trayIconNewMail[trayIconNewMailFrame = (trayIconNewMailFrame + 1) % trayIconNewMail.Length]; };
         }
 
 
@@ -587,24 +590,38 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// The icon the tray shows while there is new mail: 0 none, 1 the light set, 2 the dark
-        /// set.
+        /// The icons of the Notifications page's new mail choices, in its order: none, small,
+        /// large, animate (the three frames the page cycles), bubbles, icon, animated icon (eight
+        /// frames); {0} is the frame number. The page shows no icon of its own for small, large,
+        /// bubbles and icon: theirs are blank placeholders.
+        /// </summary>
+        private static readonly string[] newMailIcons = { null, "NewMailSmall.ico", "NewMailLarge.ico", "NewMailAnimation1/dark/frame{0}.ico",
+            "NewMailBubbles.ico", "NewMailIcon.ico", "NewMailAnimation/frame{0}.ico" };
+        private static readonly int[] newMailIconFrames = { 0, 1, 1, 3, 1, 1, 8 };
+
+        /// <summary>
+        /// The icon the tray shows while there is new mail, as the Notifications page's choice
+        /// (0 none); an animated one cycles its frames.
         /// </summary>
         public void InitTrayNewMailIcon(int iconNum)
         {
+            trayAnimationTimer.Stop();
             trayIconNewMail = null;
-            string uri = iconNum == 1 ? "pack://application:,,,/MWPResources/Images/NewMailAnimation/frame1.ico"
-                : iconNum == 2 ? "pack://application:,,,/MWPResources/Images/NewMailAnimation1/dark/frame1.ico" : null;
-            if (uri == null)
+            if (iconNum <= 0 || iconNum >= newMailIcons.Length)
             {
                 return;
             }
             try
             {
-                using (System.IO.Stream stream = Application.GetResourceStream(new Uri(uri)).Stream)
+                System.Drawing.Icon[] frames = new System.Drawing.Icon[newMailIconFrames[iconNum]];
+                for (int i = 0; i < frames.Length; i++)
                 {
-                    trayIconNewMail = new System.Drawing.Icon(stream);
+                    using (System.IO.Stream stream = Application.GetResourceStream(new Uri("pack://application:,,,/MWPResources/Images/" + string.Format(newMailIcons[iconNum], i + 1))).Stream)
+                    {
+                        frames[i] = new System.Drawing.Icon(stream);
+                    }
                 }
+                trayIconNewMail = frames;
             }
             catch (Exception ex)
             {
@@ -614,6 +631,7 @@ namespace MailWasherPro
 
         private void DisposeTrayIcon()
         {
+            trayAnimationTimer.Stop();
             if (trayIcon != null)
             {
                 trayIcon.Visible = false;
@@ -641,7 +659,8 @@ namespace MailWasherPro
             }
             if (trayIcon != null && trayIconNewMail != null && !IsActive)
             {
-                trayIcon.Icon = trayIconNewMail;
+                trayIcon.Icon = trayIconNewMail[trayIconNewMailFrame = 0];
+                trayAnimationTimer.IsEnabled = trayIconNewMail.Length > 1;
             }
             if (!Notifications.NewMailPopup)
             {
@@ -697,6 +716,7 @@ namespace MailWasherPro
         protected override void OnActivated(EventArgs e)
         {
             base.OnActivated(e);
+            trayAnimationTimer.Stop();
             if (trayIcon != null && trayIconMain != null)
             {
                 trayIcon.Icon = trayIconMain;

@@ -89,7 +89,7 @@ namespace MailWasherPro
         /// At 200 ms per frame, the three-frame set repeats every 0.6 s and the eight-frame set
         /// every 1.6 s.
         /// </summary>
-        private const int AnimationInterval = 200; // milliseconds per frame
+        public const int AnimationInterval = 200; // milliseconds per frame
 
         #endregion
 
