@@ -260,6 +260,8 @@ namespace MailWasherPro
             LoadMainWindowSettings();
             BindToLanguageFile();
             FillSettingsLists();
+            showEmptyInboxAccounts = showEmptyFilters = !InboxDisplaySettings.HideEmptyAccounts;
+            showEmptyRecycleBinAccounts = !RecycleBinDisplaySettings.HideEmptyAccounts;
             UpdateLeftPanelAccounts();
             UpdateLeftPanelFilters();
             UpdateShortcutsList();
