@@ -1,3 +1,5 @@
+using System;
+using System.ComponentModel;
 using System.Windows.Media;
 
 namespace MailWasherPro
@@ -46,6 +48,12 @@ namespace MailWasherPro
         /// </summary>
         private static double currentOpacity = 1.0;
         private static bool undeterminedWhite = false;
+
+        /// <summary>
+        /// Raised by the Set methods for every property, so the grid's bindings to the brushes read
+        /// the new instances.
+        /// </summary>
+        public static event EventHandler<PropertyChangedEventArgs> StaticPropertyChanged;
 
         /// <summary>
         /// Changes opacity in place on the existing instances. Null brushes are skipped; they pick
@@ -107,6 +115,7 @@ namespace MailWasherPro
                     selectedGoodBrush = new SolidColorBrush(App.rowStatusColourGoodSelected3.Color) { Opacity = currentOpacity };
                     break;
             }
+            StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(null));
         }
         /// <summary>
         /// Same as SetGoodColour, but the index comes from App.RowStatusSpamColourSet.
@@ -133,6 +142,7 @@ namespace MailWasherPro
                     selectedSpamBrush = new SolidColorBrush(App.rowStatusColourSpamSelected3.Color) { Opacity = currentOpacity };
                     break;
             }
+            StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(null));
         }
         /// <summary>
         /// The undetermined colour set is chosen by the good colour set index,
@@ -184,6 +194,7 @@ namespace MailWasherPro
             }
             // Recorded for callers through UndeterminedWhite.
             undeterminedWhite = useWhite;
+            StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(null));
         }
 
         public static SolidColorBrush SpamBrush
