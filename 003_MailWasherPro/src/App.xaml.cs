@@ -414,8 +414,8 @@ namespace MailWasherPro
         #region Startup settings
 
         /// <summary>
-        /// Switches in Startup.xml (StartupSettings/GmailOAuth, DisablePasswordView, FALogin), read
-        /// at start.
+        /// Switches in Startup.xml (StartupSettings/GmailOAuth, DisablePasswordView, FALogin, FAURL),
+        /// read at start.
         /// </summary>
         public static bool GmailOAuthEnabled = true;
         public static bool DisablePasswordView = false;
@@ -423,6 +423,10 @@ namespace MailWasherPro
         /// "user;password" for the FirstAlert service, or null for the default login.
         /// </summary>
         public static string FALogin = null;
+        /// <summary>
+        /// The address of the First Alert service, or null for the default one.
+        /// </summary>
+        public static string FAURL = null;
 
         private static string ReadStartupSettings()
         {
@@ -438,6 +442,9 @@ namespace MailWasherPro
             node = startupDoc.SelectSingleNode("StartupSettings/FALogin");
             if (node != null && node.InnerText.Length > 0)
                 FALogin = node.InnerText;
+            node = startupDoc.SelectSingleNode("StartupSettings/FAURL");
+            if (node != null && node.InnerText.Length > 0)
+                FAURL = node.InnerText;
             node = startupDoc.SelectSingleNode("StartupSettings/Language");
             return node != null && node.InnerText.Length > 0 ? node.InnerText : DefaultLanguage;
         }

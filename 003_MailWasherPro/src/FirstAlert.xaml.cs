@@ -211,7 +211,7 @@ namespace MailWasherPro
                         bool.TryParse(attributeNode.Value, out bool value);
                         ChkUseFirstAlert.IsChecked = value;
 
-                        faEnabled = false;
+                        faEnabled = value;
                     }
 
                     // get cache setting attribute value
@@ -402,7 +402,7 @@ namespace MailWasherPro
                         faNode = serviceNode.SelectSingleNode("FA_URL");
                         if (faNode != null)
                         {
-                            faNode.InnerText = "rules.service.example";
+                            faNode.InnerText = App.FAURL ?? "rules.service.example";
                         }
                         // FALogin is expected as "user;password"; the split takes the part before
                         // the first ';' as the user and the part after it as the password. For
