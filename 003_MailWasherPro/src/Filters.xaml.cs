@@ -839,7 +839,6 @@ namespace MailWasherPro
                     apiFilter = null;
                     string ruleOperator = (rule.RuleOperator == FilterRule.RuleOperators.NotContain) ? "NOT" : "OR";
                     string ruleField = null;
-                    // Size has no case here, so size rules produce no entry on this path.
                     switch (rule.RuleField)
                     {
                         case FilterRule.RuleFields.Body:
@@ -901,12 +900,27 @@ namespace MailWasherPro
                         case FilterRule.RuleFields.TLD:
                             ruleField = "tld";
                             break;
+                        case FilterRule.RuleFields.Size:
+                            ruleField = "size";
+                            // Size entries always use AND, whatever operator the rule has.
+                            ruleOperator = "AND";
+                            break;
                     }
+                    // A file-type rule is the engine's filetype entry, whatever its field.
+                    if (rule.RuleType == FilterRule.RuleTypes.FileType)
+                        ruleField = "filetype";
                     if (ruleField != null)
                     {
                         string expression = rule.Expression;
                         switch (rule.RuleType)
                         {
+                            case FilterRule.RuleTypes.Kilobytes:
+                            case FilterRule.RuleTypes.Megabytes:
+                                // Size rules carry their unit and direction in the expression:
+                                // "100" Over in kilobytes is sent as "100_OVER_KB".
+                                expression += (rule.RuleOperator == FilterRule.RuleOperators.Over ? "_OVER_" : "_UNDER_")
+                                    + (rule.RuleType == FilterRule.RuleTypes.Megabytes ? "MB" : "KB");
+                                break;
                             case FilterRule.RuleTypes.PlainText:
                                 expression = Regex.Escape(expression);
                                 if (rule.RuleOperator == FilterRule.RuleOperators.Is)

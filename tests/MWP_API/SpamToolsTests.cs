@@ -70,9 +70,9 @@ namespace MailWasherPro.Tests.MWP_API
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(name));
         }
 
-        private FetchMailEventArgs Rate(string headers = Headers, string body = Body, string uid = "m1")
+        private FetchMailEventArgs Rate(string headers = Headers, string body = Body, string uid = "m1", int size = 900)
         {
-            FetchMailEventArgs message = new FetchMailEventArgs { AccountID = "A1", AccountName = "Work", Uid = uid, Headers = headers, Body = body, Size = 900 };
+            FetchMailEventArgs message = new FetchMailEventArgs { AccountID = "A1", AccountName = "Work", Uid = uid, Headers = headers, Body = body, Size = size };
             api.Rate(message, true);
             return message;
         }
@@ -134,6 +134,25 @@ namespace MailWasherPro.Tests.MWP_API
             filters.Groups.Add(spam + "|0|0|And|0|And\n" + spam + "|0|0|And|1|None\n");
             filters.SyncAllFilters();
             Assert.Equal(0, FilterTest()[spam + "_final"]);
+        }
+
+        [Fact]
+        public void SizeAndFileTypeRulesRateByTheServersSizeAndTheAttachmentsNames()
+        {
+            // "over 100 KB" or "has an .exe attachment", with its group, as the filters page sends it
+            string big = B64("Big");
+            filters.AllFilters.AddRange(new[]
+            {
+                new RegExFilter(big + "_1", "AND", "size", "100_OVER_KB", true),
+                new RegExFilter(big + "_2", "OR", "filetype", "EXE", true),
+                new RegExFilter(big + "_final", "OR", big + "_1," + big + "_2", "", true)
+            });
+            filters.Groups.Add(big + "|0|0|Or|0|Or\n" + big + "|0|0|Or|1|Or\n");
+            filters.SyncAllFilters();
+
+            Assert.Equal("Big", Rate(size: 300 * 1024).FilterMatch);
+            Assert.Equal("Big", Rate(body: Body.Replace("invoice.zip", "invoice.exe")).FilterMatch);
+            Assert.Null(Rate().FilterMatch);
         }
 
         [Fact]
