@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Xml;
@@ -160,6 +161,7 @@ namespace MailWasherPro
         /// </summary>
         private void RateRow(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings)
         {
+            MatchLanguageFilter(findings);
             ratingRow = true;
             EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch));
             ratingRow = false;
@@ -186,6 +188,30 @@ namespace MailWasherPro
                 App.LogExceptionError(ex);
             }
             return null;
+        }
+
+        private static readonly Regex charsetRegex = new Regex(@"charset\s*=\s*""?([\w.:-]+)|=\?([^?*]+)", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The engine leaves the language filters to the program: the first one matching the
+        /// character sets of the message's headers and fetched lines ("windows-1251" is matched as
+        /// WINDOWS_1251) becomes the matched filter when it comes before the engine's match in the
+        /// filter list.
+        /// </summary>
+        private static void MatchLanguageFilter(FetchMailEventArgs findings)
+        {
+            string charsets = string.Join(",", charsetRegex.Matches(findings.Headers + "\n" + findings.Body).Cast<Match>()
+                .Select(m => (m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant().Replace('-', '_')));
+            List<int> matching = Filters.GetAllMatchingLanguageFilterIndices(charsets);
+            int index;
+            if (string.IsNullOrEmpty(findings.FilterMatch) || Filters.GetFilter(findings.FilterMatch, out index) == null)
+            {
+                index = Filters.FilterList.Count;
+            }
+            if (matching.Count > 0 && matching[0] < index)
+            {
+                findings.FilterMatch = Filters.GetFilter(matching[0]).Name;
+            }
         }
 
         /// <summary>The spam rating of the filter that matched, 0 when none did.</summary>
