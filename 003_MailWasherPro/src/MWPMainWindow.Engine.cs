@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Xml;
 using MailWasherPro.Data;
+using MailWasherPro.SettingsControls.SpamTools;
+using MailWasherPro.Utils;
 using MWP_API;
 
 namespace MailWasherPro
@@ -165,6 +168,12 @@ namespace MailWasherPro
             ratingRow = true;
             EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch));
             ratingRow = false;
+            // The profanity filter's mark in the status column; totals redone without the
+            // message's text keep it.
+            if (findings.Body != null)
+            {
+                row["Profanity"] = ProfanityFilter.EnablePF && ProfanityFilter.StatusColumn && ProfanityFilter.FindProfanity(MessageText(row, findings)).Count > 0;
+            }
             ApplySpamToolActions(row);
             string category = row.IsFriendMatchNull() ? null : FriendCategory(row.FriendMatch);
             row["CategoryName"] = (object)category ?? DBNull.Value;
@@ -188,6 +197,26 @@ namespace MailWasherPro
                 App.LogExceptionError(ex);
             }
             return null;
+        }
+
+        /// <summary>
+        /// The subject and the decoded text of the fetched lines (of the HTML body when there is
+        /// no plain one), as the profanity filter reads a message.
+        /// </summary>
+        private static string MessageText(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings)
+        {
+            string text = findings.Body;
+            try
+            {
+                EAGetMail.Mail mail = new EAGetMail.Mail(App.EAGetMailKey);
+                mail.Load(Encoding.Default.GetBytes((findings.Headers ?? "").TrimEnd() + "\r\n\r\n" + findings.Body));
+                text = mail.TextBody ?? HTMLToText.ConvertHtml(mail.HtmlBody);
+            }
+            catch (FormatException)
+            {
+                // Headers that cannot be read leave the fetched lines as they are.
+            }
+            return (row.IsSubjectNull() ? "" : row.Subject) + "\n" + text;
         }
 
         private static readonly Regex charsetRegex = new Regex(@"charset\s*=\s*""?([\w.:-]+)|=\?([^?*]+)", RegexOptions.IgnoreCase);

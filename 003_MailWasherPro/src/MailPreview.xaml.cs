@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -11,7 +12,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using MailWasherPro.Data;
+using MailWasherPro.SettingsControls.SpamTools;
 using MailWasherPro.Utils;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -101,6 +104,8 @@ namespace MailWasherPro
         private bool showEvaluationPreview = true;
         private int loadVersion;
         private string source, htmlBody, textBody;
+        /// <summary>The listed words the profanity filter found to blur, null for none.</summary>
+        private List<string> profaneWords;
         private string filterColour;
 
         public MailPreview()
@@ -365,6 +370,8 @@ namespace MailWasherPro
                     source = rawSource ?? "";
                     htmlBody = html;
                     textBody = text ?? "";
+                    profaneWords = FindProfaneWords(textBody);
+                    TxtBxPlainText.Effect = RchTxtBxSource.Effect = profaneWords != null && ProfanityFilter.RadEmail ? new BlurEffect() : null;
                     TxtBxPlainText.Text = textBody;
                     TxtBxPlainText.ScrollToVerticalOffset(plainOffset);
                     FillSource();
@@ -480,6 +487,14 @@ namespace MailWasherPro
             {
                 html = "<pre style=\"white-space:pre-wrap;font-family:inherit\">" + WebUtility.HtmlEncode(textBody ?? "") + "</pre>";
             }
+            if (profaneWords != null)
+            {
+                // The whole message, or each found word outside the tags, is blurred.
+                html = ProfanityFilter.RadEmail ? "<style>body{filter:blur(6px)}</style>" + html
+                    : profaneWords.Count == 0 ? html
+                    : Regex.Replace(html, @"\b(" + string.Join("|", profaneWords.Select(Regex.Escape)) + @")\b(?![^<]*>)",
+                        "<span style=\"display:inline-block;filter:blur(4px)\">$1</span>", RegexOptions.IgnoreCase);
+            }
             string policy = withImages
                 ? "default-src 'none'; img-src * data: cid:; style-src * 'unsafe-inline'; font-src * data:"
                 : "default-src 'none'; img-src data: cid:; style-src 'unsafe-inline'; font-src data:";
@@ -493,6 +508,22 @@ namespace MailWasherPro
             {
                 App.LogExceptionError(ex);
             }
+        }
+
+        /// <summary>
+        /// With the profanity filter on and its blur option set, the listed words found in the
+        /// text (a wildcard entry locates none, so the list may be empty); null when none is found.
+        /// </summary>
+        private static List<string> FindProfaneWords(string text)
+        {
+            List<int> found = ProfanityFilter.EnablePF && ProfanityFilter.BlurProfanity ? ProfanityFilter.FindProfanity(text) : new List<int>();
+            if (found.Count == 0)
+            {
+                return null;
+            }
+            // The positions count in " " + the lower-cased text + " ".
+            string padded = " " + text.ToLower() + " ";
+            return found.Select(index => Regex.Match(padded.Substring(index), @"^\w+").Value).Where(word => word.Length > 0).Distinct().ToList();
         }
 
         private Task EnsureWebView(WebView2 view)

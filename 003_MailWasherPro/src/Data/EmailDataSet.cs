@@ -87,7 +87,7 @@ namespace MailWasherPro.Data
                     "Sender", "Account", "Domain", "CategoryName");
                 AddColumns(typeof(DateTime), null, "Sent", "SentDate", "Received", "ReceivedDate", "DeleteDate");
                 AddColumns(typeof(bool), false, "DeleteFlag", "UserDelete", "UserActioned", "IMAPDeleted", "Bounce",
-                    "Hide", "IsRead", "MarkAsRead", "FirstAlertHit", "Attachment", "Restored");
+                    "Hide", "IsRead", "MarkAsRead", "FirstAlertHit", "Attachment", "Restored", "Profanity");
                 AddColumns(typeof(int), 0, "BayesianValue", "TotalValue", "Size");
 
                 // The grid sorts the status-like columns through these copies (see
