@@ -2,11 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Xml;
 using MailWasherPro.Data;
 using MailWasherPro.SettingsControls.Accounts.OAuth;
+using MailWasherPro.SettingsControls.SpamTools;
+using MailWasherPro.Utils;
 using MWP_API;
 
 namespace MailWasherPro
@@ -213,9 +217,16 @@ namespace MailWasherPro
         /// </summary>
         private void RateRow(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings, string listMark = null)
         {
+            MatchLanguageFilter(findings);
             ratingRow = true;
             EmailDataSet.RateRow(row, findings, FilterRating(findings.FilterMatch), listMark);
             ratingRow = false;
+            // The profanity filter's mark in the status column; totals redone without the
+            // message's text keep it.
+            if (findings.Body != null)
+            {
+                row["Profanity"] = ProfanityFilter.EnablePF && ProfanityFilter.StatusColumn && ProfanityFilter.FindProfanity(MessageText(row, findings)).Count > 0;
+            }
             ApplySpamToolActions(row);
             string category = row.IsFriendMatchNull() ? null : FriendCategory(row.FriendMatch);
             row["CategoryName"] = (object)category ?? DBNull.Value;
@@ -239,6 +250,50 @@ namespace MailWasherPro
                 App.LogExceptionError(ex);
             }
             return null;
+        }
+
+        /// <summary>
+        /// The subject and the decoded text of the fetched lines (of the HTML body when there is
+        /// no plain one), as the profanity filter reads a message.
+        /// </summary>
+        private static string MessageText(EmailDataSet.EmailTableRow row, FetchMailEventArgs findings)
+        {
+            string text = findings.Body;
+            try
+            {
+                EAGetMail.Mail mail = new EAGetMail.Mail(App.EAGetMailKey);
+                mail.Load(Encoding.Default.GetBytes((findings.Headers ?? "").TrimEnd() + "\r\n\r\n" + findings.Body));
+                text = mail.TextBody ?? HTMLToText.ConvertHtml(mail.HtmlBody);
+            }
+            catch (FormatException)
+            {
+                // Headers that cannot be read leave the fetched lines as they are.
+            }
+            return (row.IsSubjectNull() ? "" : row.Subject) + "\n" + text;
+        }
+
+        private static readonly Regex charsetRegex = new Regex(@"charset\s*=\s*""?([\w.:-]+)|=\?([^?*]+)", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The engine leaves the language filters to the program: the first one matching the
+        /// character sets of the message's headers and fetched lines ("windows-1251" is matched as
+        /// WINDOWS_1251) becomes the matched filter when it comes before the engine's match in the
+        /// filter list.
+        /// </summary>
+        private static void MatchLanguageFilter(FetchMailEventArgs findings)
+        {
+            string charsets = string.Join(",", charsetRegex.Matches(findings.Headers + "\n" + findings.Body).Cast<Match>()
+                .Select(m => (m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant().Replace('-', '_')));
+            List<int> matching = Filters.GetAllMatchingLanguageFilterIndices(charsets);
+            int index;
+            if (string.IsNullOrEmpty(findings.FilterMatch) || Filters.GetFilter(findings.FilterMatch, out index) == null)
+            {
+                index = Filters.FilterList.Count;
+            }
+            if (matching.Count > 0 && matching[0] < index)
+            {
+                findings.FilterMatch = Filters.GetFilter(matching[0]).Name;
+            }
         }
 
         /// <summary>The spam rating of the filter that matched, 0 when none did.</summary>
