@@ -14,15 +14,15 @@ namespace MWP_API
         private readonly object xtraLock = new object();
         private List<string[]> xtraItems = new List<string[]>();
 
-        /// <summary>Keeps the source of a checked message; its extra XML stays as it was.</summary>
-        internal void CacheEmail(string accountId, string uid, string source)
+        /// <summary>Keeps the source of a checked message and the size the server gave; its extra XML stays as it was.</summary>
+        internal void CacheEmail(string accountId, string uid, string source, int size = 0)
         {
             using (SQLiteConnection connection = OpenDatabase())
             {
-                if (Execute(connection, "UPDATE cache SET source = @p0 WHERE accountid = @p1 AND uid = @p2;", source, accountId, uid) == 0)
+                if (Execute(connection, "UPDATE cache SET source = @p0, size = @p3 WHERE accountid = @p1 AND uid = @p2;", source, accountId, uid, size) == 0)
                 {
-                    Execute(connection, "INSERT INTO cache (accountid, uid, source, added) VALUES (@p0, @p1, @p2, @p3);",
-                        accountId, uid, source, DbDate(DateTime.Now));
+                    Execute(connection, "INSERT INTO cache (accountid, uid, source, added, size) VALUES (@p0, @p1, @p2, @p3, @p4);",
+                        accountId, uid, source, DbDate(DateTime.Now), size);
                 }
             }
         }

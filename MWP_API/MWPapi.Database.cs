@@ -17,8 +17,11 @@ namespace MWP_API
         internal const string BlacklistTable = "blacklist";
         internal const string CorpusTable = "corpus";
         internal const string CacheTable = "cache";
-        /// <summary>The version a new database is stamped with; one of an older version asks for the upgrade at start.</summary>
-        internal const int DatabaseVersion = 1;
+        /// <summary>
+        /// The version a new database is stamped with; one of an older version asks for the upgrade at start.
+        /// Version 2 keeps the size the server gave with each cached message.
+        /// </summary>
+        internal const int DatabaseVersion = 2;
 
         /// <summary>Category 1 is "None", the category every friend gets unless given another.</summary>
         private static readonly string[] Schema =
@@ -31,7 +34,7 @@ namespace MWP_API
                 "name TEXT, category INTEGER NOT NULL DEFAULT 1, added TEXT, lastseen TEXT);",
             "CREATE TABLE IF NOT EXISTS corpus (idx INTEGER PRIMARY KEY AUTOINCREMENT, spam INTEGER NOT NULL, accountid TEXT, uid TEXT, " +
                 "source TEXT, added TEXT);",
-            "CREATE TABLE IF NOT EXISTS cache (accountid TEXT NOT NULL, uid TEXT NOT NULL, source TEXT, xtra TEXT, added TEXT, " +
+            "CREATE TABLE IF NOT EXISTS cache (accountid TEXT NOT NULL, uid TEXT NOT NULL, source TEXT, xtra TEXT, added TEXT, size INTEGER, " +
                 "PRIMARY KEY (accountid, uid));",
             "CREATE TABLE IF NOT EXISTS filterstats (name TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, matched INTEGER NOT NULL DEFAULT 0, " +
                 "lastmatch TEXT);",

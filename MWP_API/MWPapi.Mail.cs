@@ -381,7 +381,7 @@ namespace MWP_API
             }
             string headers = Encoding.UTF8.GetString(raw, 0, headerLength);
             string body = Encoding.UTF8.GetString(raw, headerLength, length - headerLength);
-            CacheEmail(accountId, uid, headers + body);
+            CacheEmail(accountId, uid, headers + body, size);
 
             MimeMessage message = MimeMessage.Load(new MemoryStream(raw, 0, length));
             FetchMailEventArgs e = new FetchMailEventArgs

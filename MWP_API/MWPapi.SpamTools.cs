@@ -35,9 +35,9 @@ namespace MWP_API
         }
 
         /// <summary>
-        /// Rates a cached message again (after the filters, lists or learning changed) and
-        /// returns it with its ratings, raising the hit events as a check does; null when the
-        /// message is not cached. Filter statistics are not counted again.
+        /// Rates a cached message again (after the filters, lists or learning changed), by the size
+        /// the server gave at the check, and returns it with its ratings, raising the hit events as
+        /// a check does; null when the message is not cached. Filter statistics are not counted again.
         /// </summary>
         public FetchMailEventArgs ReEvaluateEmail(string accountId, string accountName, string uid)
         {
@@ -46,7 +46,12 @@ namespace MWP_API
             {
                 return null;
             }
-            MessageFields fields = new MessageFields(source, 0, accountName);
+            int size;
+            using (SQLiteConnection connection = OpenDatabase())
+            {
+                size = Convert.ToInt32(Scalar(connection, "SELECT IFNULL(size, 0) FROM cache WHERE accountid = @p0 AND uid = @p1;", accountId, uid));
+            }
+            MessageFields fields = new MessageFields(source, size, accountName);
             FetchMailEventArgs message = new FetchMailEventArgs
             {
                 AccountID = accountId,

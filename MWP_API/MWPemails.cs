@@ -51,7 +51,10 @@ namespace MWP_API
             {
                 message.Cc.AddRange(InternetAddressList.Parse(cc));
             }
-            message.To.AddRange(InternetAddressList.Parse(to));
+            if (!string.IsNullOrEmpty(to))
+            {
+                message.To.AddRange(InternetAddressList.Parse(to));
+            }
             message.Subject = subject;
             message.Body = new TextPart("html") { Text = body.Replace(LineBreakMarker.ToString(), "\r\n") };
             message.Prepare(EncodingConstraint.SevenBit);

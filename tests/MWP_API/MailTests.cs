@@ -30,7 +30,7 @@ namespace MailWasherPro.Tests.MWP_API
         {
             Directory.CreateDirectory(Path.Combine(Dir, "home"));
             Run("chmod", "777 " + Path.Combine(Dir, "home"));
-            File.WriteAllLines(Path.Combine(Dir, "passwd"), new[] { "pop", "imap", "wash", "folders", "bad" }.Select(u => u + ":{PLAIN}" + Password));
+            File.WriteAllLines(Path.Combine(Dir, "passwd"), new[] { "pop", "imap", "wash", "folders", "bad", "big" }.Select(u => u + ":{PLAIN}" + Password));
             File.WriteAllText(Path.Combine(Dir, "dovecot.conf"), string.Join("\n",
                 "base_dir = " + Dir + "/run", "state_dir = " + Dir + "/state", "log_path = " + Dir + "/dovecot.log",
                 "protocols = imap pop3", "first_valid_uid = 1", "auth_failure_delay = 0", "listen = 127.0.0.1", "ssl = no", "disable_plaintext_auth = no",
@@ -304,6 +304,36 @@ namespace MailWasherPro.Tests.MWP_API
             Assert.Contains("To: bob@example.org, cy@example.org", received);
             Assert.Contains("<DIV>Hello</DIV>", received);
             Assert.Contains("<DIV>Bye</DIV>", received);
+        }
+
+        [Fact]
+        public void EmptyToGivesAFailedSendInsteadOfAThrow()
+        {
+            api.AddMessageToSendMailList("TellAFriend", "TellAFriend",
+                new MWPemails().BuildMessageForSendMailList("ann@example.org", "ann@example.org", "Try this", "", "", "Hello"));
+            api.SendMailList("TellAFriend", "TellAFriend", "127.0.0.1", servers.SmtpPort, "", "", eLoginType.cncSmtpOnly, eSSLmode.eNoSSL, false, 100);
+            events.Wait();
+
+            Assert.False(events.SendDone.Success);
+            Assert.Equal(0, events.SendDone.SentCount);
+        }
+
+        [Fact]
+        public void ReRatingUsesTheSizeTheServerGaveAtTheCheck()
+        {
+            // "over 100 KB" (the name Big in Base64), with its group, as the filters page sends it
+            RegExFilters filters = new RegExFilters(api);
+            filters.AllFilters.Add(new RegExFilter("Qmln_1", "AND", "size", "100_OVER_KB", true));
+            filters.AllFilters.Add(new RegExFilter("Qmln_final", "OR", "Qmln_1", "", true));
+            filters.Groups.Add("Qmln|0|0|Or|0|Or\n");
+            filters.SyncAllFilters();
+            servers.Fill("big", "INBOX", MailServers.Message("Large", string.Join("\n", Enumerable.Repeat("a line of the attached report", 8000))));
+
+            Check("big", false, 2);
+
+            FetchMailEventArgs large = events.Fetched.Single();
+            Assert.Equal("Big", large.FilterMatch);
+            Assert.Equal("Big", api.ReEvaluateEmail("Acct-big", "Acct big", large.Uid).FilterMatch);
         }
     }
 }
