@@ -21,7 +21,9 @@ namespace MailWasherPro
         /// The pages read their files; the spam tools send theirs on to the engine. The update
         /// page's updater.ini goes on the first start from beside the program to the common data
         /// folder, where an installer puts it, and from there to the user data folder, where the
-        /// page reads and rewrites it.
+        /// page reads and rewrites it. The profanity filter's word list, badwords.txt, goes from
+        /// beside the program to the user data folder, where the filter reads it and its page
+        /// writes the edits.
         /// </summary>
         partial void LoadSettingsPages()
         {
@@ -31,6 +33,9 @@ namespace MailWasherPro
                 File.Copy(AppDomain.CurrentDomain.BaseDirectory + "updater.ini", commonUpdaterFile);
             if (!File.Exists(updaterFile))
                 File.Copy(commonUpdaterFile, updaterFile);
+            string badWordsFile = MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "badwords.txt";
+            if (!File.Exists(badWordsFile))
+                File.Copy(AppDomain.CurrentDomain.BaseDirectory + "badwords.txt", badWordsFile);
             MWPSettings = new SettingsNavigation();
             MWPSettings.BindToLanguageFile();
             MWPSettings.MWPGeneralSettings.LoadSettings();
