@@ -743,6 +743,7 @@ namespace MailWasherPro
 					}
 
 					SelectedRowForegroundConverter.SelectedSpamBrush = Brushes.White;
+					App.RowStatusSpamColourSet = this.StkPnlSpamColours.Children.IndexOf(radio);
 					if (SpamColourChanged != null) { SpamColourChanged(this, (rect.Fill as SolidColorBrush).Color); }
 				}
 			}
@@ -766,6 +767,7 @@ namespace MailWasherPro
 					}
 
 					SelectedRowForegroundConverter.SelectedGoodBrush = Brushes.White;
+					App.RowStatusGoodColourSet = this.StkPnlGoodColours.Children.IndexOf(radio);
 					if (GoodColourChanged != null) { GoodColourChanged(this, (rect.Fill as SolidColorBrush).Color); }
 				}
 			}
