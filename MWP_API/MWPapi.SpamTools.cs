@@ -144,7 +144,12 @@ namespace MWP_API
             string source = GetCachedEmail(msgId, accountId);
             if (source.Length > 0 && !source.StartsWith("<EXCEPTION>"))
             {
-                MessageFields fields = new MessageFields(source, 0, accountName);
+                int size;
+                using (SQLiteConnection connection = OpenDatabase())
+                {
+                    size = Convert.ToInt32(Scalar(connection, "SELECT IFNULL(size, 0) FROM cache WHERE accountid = @p0 AND uid = @p1;", accountId, msgId));
+                }
+                MessageFields fields = new MessageFields(source, size, accountName);
                 FilterSet[] sets;
                 lock (filterLock)
                 {

@@ -334,6 +334,9 @@ namespace MailWasherPro.Tests.MWP_API
             FetchMailEventArgs large = events.Fetched.Single();
             Assert.Equal("Big", large.FilterMatch);
             Assert.Equal("Big", api.ReEvaluateEmail("Acct-big", "Acct big", large.Uid).FilterMatch);
+            XmlDocument test = new XmlDocument();
+            test.LoadXml(api.FilterTest("Acct-big", "Acct big", large.Uid, eFilterTest.RegEx));
+            Assert.NotEqual("0", test.SelectSingleNode("//FILTER[NAME='Qmln_1']/OUTPUT_SIZE").InnerText);
         }
     }
 }
