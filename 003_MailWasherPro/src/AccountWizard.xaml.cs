@@ -363,6 +363,24 @@ namespace MailWasherPro
 					if (!newAccounts.Contains(tempAccount))
 						newAccounts.Add(new EmailAccount(tempAccount));
 
+					// Shows the mail client options that apply to the manually entered account.
+					if (tempAccount.IncomingType == EmailAccount.ServerType.POP3 ||
+						tempAccount.IncomingType == EmailAccount.ServerType.POP3_SSL)
+					{
+						wizardWashingMail.ChkBxAutoCheckOption.Visibility =
+						wizardWashingMail.ChkBxLeaveMailOption.Visibility =
+						wizardWashingMail.TxtBlkAutoCheckOption.Visibility =
+						wizardWashingMail.TxtBlkLeaveMailOption.Visibility = Visibility.Visible;
+					}
+
+					if (tempAccount.IncomingType == EmailAccount.ServerType.IMAP ||
+						tempAccount.IncomingType == EmailAccount.ServerType.IMAP_SSL)
+					{
+						wizardWashingMail.ChkBxJunkOption.Visibility =
+						wizardWashingMail.TxtBlkJunkOption.Visibility =
+						wizardWashingMail.txtblkJunkOPtionHint.Visibility = Visibility.Visible;
+					}
+
 					CreateCurrentPage();
 				}
 			}
