@@ -54,6 +54,7 @@ namespace MailWasherPro
         private int totalFrames;
         System.Threading.Timer timer;
         private bool _bIsAnimating;
+        private volatile int _animationGeneration;
 
         public bool IsAnimating
         {
@@ -77,6 +78,7 @@ namespace MailWasherPro
         {
             // Replaces any previous sequence. The list keeps references to the caller's bitmaps,
             // which the producer thread later reads.
+            StopAnimate();
             loadedBitmaps.Clear();
             Delays.Clear();
 
@@ -111,6 +113,7 @@ namespace MailWasherPro
         {
             try
             {
+                int generation = (int)o;
                 foreach (System.Drawing.Bitmap bitmap in loadedBitmaps)
                 {
                     int framesCount = GetFramesCount(bitmap);
@@ -141,6 +144,10 @@ namespace MailWasherPro
 
                         lock (bufferLock)
                         {
+                            if (generation != _animationGeneration)
+                            {
+                                break;
+                            }
                             buffer.Enqueue(ret);
                         }
 
@@ -152,7 +159,7 @@ namespace MailWasherPro
                         }
                     }
 
-                    if (!_bIsAnimating)
+                    if (!_bIsAnimating || generation != _animationGeneration)
                     {
                         break;
                     }
@@ -202,19 +209,25 @@ namespace MailWasherPro
             // This must be placed on the UI thread
             MWPXThreadUtils.XThreadOneArgInvoke(SetSource, bmp);
 
-            if (_bIsAnimating)
+            try
             {
-                // The one-shot timer is re-armed per frame. The delay is multiplied by 10 to get
-                // milliseconds, so a delay of 10 waits 100 ms.
-                timer.Change(Delays[_nCurrentFrame] * 10, 0);
-
-                _nCurrentFrame++;
-
-                // The sequence plays once; after its last frame the timer is stopped.
-                if (_nCurrentFrame == totalFrames)
+                if (_bIsAnimating)
                 {
-                    StopAnimate();
+                    // The one-shot timer is re-armed per frame. The delay is multiplied by 10 to get
+                    // milliseconds, so a delay of 10 waits 100 ms.
+                    timer.Change(Delays[_nCurrentFrame] * 10, 0);
+
+                    _nCurrentFrame++;
+
+                    // The sequence plays once; after its last frame the timer is stopped.
+                    if (_nCurrentFrame == totalFrames)
+                    {
+                        StopAnimate();
+                    }
                 }
+            }
+            catch
+            {
             }
         }
 
@@ -386,6 +399,13 @@ namespace MailWasherPro
                 // With the queue empty, the item event is reset and a pool thread waits for the
                 // producer's next frame instead of this tick.
                 bufferHasItemEvent.Reset();
+                lock (bufferLock)
+                {
+                    if (buffer.Count > 0)
+                    {
+                        bufferHasItemEvent.Set();
+                    }
+                }
                 ThreadPool.QueueUserWorkItem(ConsumeBufferThread);
             }
         }
@@ -410,6 +430,7 @@ namespace MailWasherPro
                     lock (bufferLock)
                     {
                         buffer.Clear();
+                        _animationGeneration++;
                     }
 
                     // Both events are set so a producer waiting for space, or a consumer waiting
@@ -441,7 +462,7 @@ namespace MailWasherPro
                     _bIsAnimating = true;
                     initialLoad = true;
 
-                    ThreadPool.QueueUserWorkItem(FillBufferThread);
+                    ThreadPool.QueueUserWorkItem(FillBufferThread, _animationGeneration);
                 }
             }
             catch
@@ -453,6 +474,8 @@ namespace MailWasherPro
         {
             try
             {
+                StopAnimate();
+
                 timer.Change(-1, -1);
 
                 // After disposal, StartAnimate has no effect until LoadAnimationSequence creates a
