@@ -742,7 +742,7 @@ namespace MailWasherPro
                     App.LogExceptionError(ex);
                 }
             }
-            else if (!flag & linkExists)
+            else if (!flag)
             {
                 RemoveRegistryStartupValue();
             }
@@ -985,10 +985,10 @@ namespace MailWasherPro
 
                         foreach (var val in vals)
                         {
-                            // Free has a value that is unique
+                            // Free may still have its older value as well as the current one
                             if (App.IsFreeVersion)
                             {
-                                if (!val.Equals("MailWasher"))
+                                if (!val.Equals("MailWasher") && !val.Equals("MailWasherPro"))
                                     continue;
 
                                 value = true;
