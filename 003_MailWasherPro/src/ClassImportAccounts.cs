@@ -52,7 +52,10 @@ namespace MailWasherPro
 
             // The database is read from a copy so the live files are not opened while the other
             // client may hold them.
-            string tempDirectory = GetTemporaryDirectory();
+            string tempDirectory = "";
+            try
+            {
+            tempDirectory = GetTemporaryDirectory();
             System.IO.File.Copy(accountsFilename, tempDirectory + @"accounts.dat");
             // The -wal and -shm side files are copied with the database because committed changes
             // can still sit in the write-ahead log; copying only accounts.dat could miss recent
@@ -64,6 +67,12 @@ namespace MailWasherPro
             if (System.IO.File.Exists(accountsFilename + "-shm"))
             {
                 System.IO.File.Copy(accountsFilename + "-shm", tempDirectory + @"accounts.dat-shm");
+            }
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return;
             }
 
             if (System.IO.File.Exists(tempDirectory + @"accounts.dat") == false)
