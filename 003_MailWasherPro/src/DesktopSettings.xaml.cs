@@ -381,6 +381,12 @@ namespace MailWasherPro
                         ChkBxRbl.IsChecked = syncRbl;
                     }
 
+                    node = root.SelectSingleNode("General");
+                    if (node != null)
+                    {
+                        ChkBxGeneral.IsChecked = App.StringToBool(node.InnerText);
+                    }
+
                    
                 }
             }
@@ -447,6 +453,10 @@ namespace MailWasherPro
 
             child = doc.CreateElement("Rbl");
             child.InnerText = ChkBxRbl.IsChecked.Value.ToString();
+            desk.AppendChild(child);
+
+            child = doc.CreateElement("General");
+            child.InnerText = ChkBxGeneral.IsChecked.Value.ToString();
             desk.AppendChild(child);
 
             return desk;
