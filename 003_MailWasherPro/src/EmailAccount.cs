@@ -241,6 +241,17 @@ namespace MailWasherPro
                 bool inc;
                 bool.TryParse(attribs["SSL"].Value, out inc);
                 incomingServer.security = inc ? SecurityType.SSL : SecurityType.None;
+
+                // An incoming server saved as plain IMAP or POP3 with SSL="True" is promoted back
+                // to its _SSL type, undoing the type downgrade made when saving.
+                if (inc && incomingServer.serverType == ServerType.IMAP)
+                {
+                    incomingServer.serverType = ServerType.IMAP_SSL;
+                }
+                if (inc && incomingServer.serverType == ServerType.POP3)
+                {
+                    incomingServer.serverType = ServerType.POP3_SSL;
+                }
             }
             // Pipelining defaults to true when the attribute is absent. A value that fails to
             // parse gives false.
