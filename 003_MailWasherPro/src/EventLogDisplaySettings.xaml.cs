@@ -193,6 +193,8 @@ namespace MailWasherPro
             {
                 AlwaysShowEventLogChanged(this, ChkBxAlwaysShow.IsChecked.Value);
             }
+            if (mainWindow == null)
+                return;
             mainWindow.MnuItmEventLog.IsChecked = System.Convert.ToBoolean(ChkBxAlwaysShow.IsChecked);
             bool showEventLog = System.Convert.ToBoolean(ChkBxAlwaysShow.IsChecked);
             mainWindow.SetAlwaysShowEventLog(showEventLog);
