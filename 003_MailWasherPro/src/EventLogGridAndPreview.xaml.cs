@@ -648,7 +648,7 @@ namespace MailWasherPro
 
                     // Recommended actions are shown only for Classification values 0 and 2. Any
                     // other value clears the pane, even when the row carries recommended actions.
-                    if (selectedRow.Classification == 0 || selectedRow.Classification == 2)
+                    if (!selectedRow.IsClassificationNull() && (selectedRow.Classification == 0 || selectedRow.Classification == 2))
                     {
                         if (!selectedRow.IsRecommendedActionsNull())
                         {
