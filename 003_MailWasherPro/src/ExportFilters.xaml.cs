@@ -306,8 +306,15 @@ namespace MailWasherPro
             if (!String.IsNullOrEmpty(TxtBxClipboard.Text))
             {
                 // Writes the XML to the path as typed and overwrites any existing file. An invalid
-                // path throws from this handler.
-                System.IO.File.WriteAllText(TxtBxFilterPath.Text, TxtBxClipboard.Text);
+                // path leaves the panel open so the path can be changed.
+                try
+                {
+                    System.IO.File.WriteAllText(TxtBxFilterPath.Text, TxtBxClipboard.Text);
+                }
+                catch
+                {
+                    return;
+                }
             }
             if (App.MWPMainWindow != null)
             {
