@@ -117,7 +117,7 @@ namespace MailWasherPro
       if (item != null)
       {
         int index = this.ruleItems.IndexOf(item);
-        if (index < (ruleItems.Count - 1))
+        if (index >= 0 && index < (ruleItems.Count - 1))
         {
           ListBoxItem item2 = ruleItems[index + 1] as ListBoxItem;
 
@@ -215,7 +215,7 @@ namespace MailWasherPro
         blue += (float)14;
       }
 
-      return Color.FromArgb(color.A, (byte)red, (byte)green, (byte)blue);
+      return Color.FromArgb(color.A, (byte)Math.Min(red, 255f), (byte)Math.Min(green, 255f), (byte)Math.Min(blue, 255f));
     }
 
 
