@@ -837,6 +837,7 @@ namespace MailWasherPro
                     case FilterRule.RuleFields.EntireMessage: imapField = "email"; break;
                     case FilterRule.RuleFields.Header: imapField = "header"; break;
                     case FilterRule.RuleFields.ReturnPath: imapField = "return-path"; break;
+                    case FilterRule.RuleFields.Size: imapField = "size"; ruleOperator = "AND"; break;
                     case FilterRule.RuleFields.FriendsList: imapField = "friendslist"; break;
                     case FilterRule.RuleFields.NotFriend: imapField = "friendslist"; ruleOperator = "NOT"; break;
                     case FilterRule.RuleFields.Blacklist: imapField = "blacklist"; break;
@@ -882,6 +883,11 @@ namespace MailWasherPro
                             break;
                     }
                     
+
+                    // The size unit and direction travel as a suffix on the value, as in the
+                    // optimised builder.
+                    if (imapField == "size")
+                        expression += (item.RuleOperator == FilterRule.RuleOperators.Over ? "_OVER" : "_UNDER") + (item.RuleType == FilterRule.RuleTypes.Megabytes ? "_MB" : "_KB");
 
                     apiFilter = new RegExFilter(newFilterName, ruleOperator, imapField, expression, useAnd);
                 }
@@ -1043,7 +1049,7 @@ namespace MailWasherPro
                     foreach (FilterGroupRuleItem rule in group.Rules)
                     {
                         // create a rule for all
-                        rulestring = filter.Base64Name + "|" + topLevelCounter + "|" + subLevel + "|" + group.Operator + "|" + rule.Index + "|" + rule.Operator + "\n";
+                        rulestring = filter.Base64Name + "|" + topLevelCounter + "|" + 0 + "|" + group.Operator + "|" + rule.Index + "|" + rule.Operator + "\n";
                         rulesString += rulestring;
                     }
                 }
