@@ -440,7 +440,9 @@ namespace MailWasherPro
 			public bool Evaluate()
 			{
 				// Evaluate the rules within the root group
-				bool rootGroupResult = Rules.Count == 0 || Rules.Any(r => r.IsMatched == true);
+				bool rootGroupResult = Rules.Count == 0 || (Operator == LogicalOperator.AND ? Rules.All(r => r.IsMatched == true)
+					: Operator == LogicalOperator.NOT ? !Rules.Any(r => r.IsMatched == true)
+					: Rules.Any(r => r.IsMatched == true));
 
 				// If no sub-groups exist, the root group result is determined by the rules
 				if (SubGroups.Count == 0) return rootGroupResult;
@@ -461,7 +463,7 @@ namespace MailWasherPro
 					// A root-rule match short-circuits, so no sub-group is evaluated.
 					case LogicalOperator.OR:
 						// AT LEAST ONE rule OR sub-group in root group must match
-						if (rootGroupResult)
+						if (Rules.Count > 0 && rootGroupResult)
 							return true;
 
 						foreach (var group in SubGroups)
@@ -470,8 +472,8 @@ namespace MailWasherPro
 
 						return false;
 
-					// Any matching sub-group makes the root false. Otherwise the root-rule result
-					// passes through unchanged, so NOT applies to the sub-groups only.
+					// Any matching sub-group makes the root false. Otherwise the root-rule result,
+					// which is already negated, decides.
 					case LogicalOperator.NOT:
 						// The result of the root group is the logical NOT of its combined rules and sub-groups
 						// (ie. The lack of a match (for any of the rules / subgroups) here is a positive for the top level
