@@ -117,6 +117,18 @@ namespace MailWasherPro
 										FilterGroupRuleItem filterGroupRuleItem = new FilterGroupRuleItem();
 										filterGroupRuleItem.Index = num;
 										filterGroupRuleItem.Operator = FilterGroupOperator.And;
+										switch (fileTypeRuleItem.GroupOperator)
+										{
+										case "None":
+											filterGroupRuleItem.Operator = FilterGroupOperator.None;
+											break;
+										case "Or":
+											filterGroupRuleItem.Operator = FilterGroupOperator.Or;
+											break;
+										case "Not":
+											filterGroupRuleItem.Operator = FilterGroupOperator.Not;
+											break;
+										}
 										filterGroupItem.Rules.Add(filterGroupRuleItem);
 										num++;
 									}
@@ -853,8 +865,8 @@ namespace MailWasherPro
 					if (withSigns)
 					{
 						// With signs, the end index is moved past the closer. For "a(b)c" with "("
-						// and ")", this gives (1, 4). The loop's own increment then also skips the
-						// character right after the closer.
+						// and ")", this gives (1, 4). The loop then resumes at the character right
+						// after the closer.
 						i += toThis.Length;
 					}
 					flag = false;
@@ -862,6 +874,10 @@ namespace MailWasherPro
 					{
 						int index = stack.Pop();
 						list.Add(new Point((double)index, (double)i));
+					}
+					if (withSigns && toThis.Length > 0)
+					{
+						i--;
 					}
 				}
 			}
