@@ -531,15 +531,16 @@ namespace MailWasherPro
 
         #region Helper Functions
         /// <summary>
-        /// Note that SelectedIndex comes from LstBxRules, whose ItemsSource is groupItems, while
-        /// Count comes from ruleItems.
+        /// Note that the selected item of LstBxRules is looked up in ruleItems, and Count also
+        /// comes from ruleItems.
         /// </summary>
         private int GetInsertIndex()
         {
             int insertIndex = ruleItems.Count;
-            if (LstBxRules.SelectedIndex >= 0)
+            int selectedIndex = ruleItems.IndexOf(LstBxRules.SelectedItem as ListBoxItem);
+            if (selectedIndex >= 0)
             {
-                insertIndex = LstBxRules.SelectedIndex + 1;
+                insertIndex = selectedIndex + 1;
             }
             return insertIndex;
         }
@@ -832,6 +833,18 @@ namespace MailWasherPro
                         {
                             grp.Rules.Remove(ruleItem);
                             grp.UpdateBorders();
+                        }
+                    }
+                }
+                int removedIndex = ruleItems.IndexOf(item);
+                if (removedIndex >= 0)
+                {
+                    ruleItems.RemoveAt(removedIndex);
+                    for (int i = removedIndex; i < ruleItems.Count; ++i)
+                    {
+                        if (ruleItems[i] is IRuleItem)
+                        {
+                            ((IRuleItem)ruleItems[i]).RulePosition = i + 1;
                         }
                     }
                 }
