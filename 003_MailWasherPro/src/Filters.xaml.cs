@@ -958,6 +958,10 @@ namespace MailWasherPro
                 }
             }
 
+            // No "_final" entry is added when a filter produced no entries.
+            if (ruleNames.Count == 0)
+                return;
+
             // Joins the rule entry names into one comma list for the "_final" entry. With a base
             // name X and three usable rules this gives "X_1,X_2,X_3".
             string category = ruleNames[0];
