@@ -155,10 +155,12 @@ namespace MailWasherPro
                             
                             await Task.Run(() =>
                             {
-                                modifyDelegate(escapedOldEmail, escapedNewEmail);
+                                // The row is keyed by the entry Modify stored; when Modify changed nothing the old
+                                // entry is still the key.
+                                string storedEmail = modifyDelegate(escapedOldEmail, escapedNewEmail);
                                 UpdateFriendNameCategory(
                                     EscapeEmailChars(updatedFriendName),
-                                    EscapeEmailChars(updatedEmail),
+                                    string.IsNullOrEmpty(storedEmail) ? escapedOldEmail : storedEmail,
                                     categoryId);
                             });
 
