@@ -248,16 +248,25 @@ namespace MailWasherPro
             {
                 string email = newAddress;
 
-                // Check for duplicate in FriendList using LINQ Any
-                if (emailAddressListLV.Any(x => string.Equals(x.Email, email, StringComparison.OrdinalIgnoreCase)))
+                bool added = Application.Current.Dispatcher.Invoke(() =>
                 {
-                    return; // Duplicate found, do not add
+                    // Check for duplicate in FriendList using LINQ Any
+                    if (emailAddressListLV.Any(x => string.Equals(x.Email, email, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        return false; // Duplicate found, do not add
+                    }
+
+                    // Add to the emailAddressListLV
+                    emailAddressListLV.Add(newItem);
+
+                    ApplyCurrentSort();
+                    return true;
+                });
+
+                if (!added)
+                {
+                    return;
                 }
-
-                // Add to the emailAddressListLV
-                emailAddressListLV.Add(newItem);
-
-                ApplyCurrentSort();
 
                 // The result is set before storage, so the item is returned even if the delegate
                 // below throws and only a log entry is written.
@@ -270,16 +279,19 @@ namespace MailWasherPro
                     // same way, so stored keys stay consistent.
                     addDelegate?.Invoke(EscapeRegexCharacters(email));
 
-                    // Raise the FBLChanged event
-                    if (FBLChanged != null)
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
-                        // The inbox refresh happens only when an FBLChanged handler is attached.
-                        FBLChanged.Invoke(new FBLEventArgs(type, FBLEventArgs.ModifyType.ADDED, email));
-                        if (App.MWPMainWindow?.SettingsWnd != null && App.MWPMainWindow.SettingsWnd.Visibility == Visibility.Visible)
+                        // Raise the FBLChanged event
+                        if (FBLChanged != null)
                         {
-                            App.MWPMainWindow.TabItmInbox_Selected(null, null);
+                            // The inbox refresh happens only when an FBLChanged handler is attached.
+                            FBLChanged.Invoke(new FBLEventArgs(type, FBLEventArgs.ModifyType.ADDED, email));
+                            if (App.MWPMainWindow?.SettingsWnd != null && App.MWPMainWindow.SettingsWnd.Visibility == Visibility.Visible)
+                            {
+                                App.MWPMainWindow.TabItmInbox_Selected(null, null);
+                            }
                         }
-                    }
+                    });
                 }
                 catch (Exception ex)
                 {
@@ -319,7 +331,7 @@ namespace MailWasherPro
                 }
 
                 //Ensure that the new email doesn't already exist
-                if (emailAddressListLV.Contains(new FBLModelLV { Text = newAddress }))
+                if (emailAddressListLV.Any(x => !ReferenceEquals(x, oldItem) && string.Equals(x.Text, newAddress, StringComparison.OrdinalIgnoreCase)))
                 {
                     MessageBox.Show(App.translationData["errmsgDuplicateEmailAddress"],
                                     App.translationData["boxTitleError"],
@@ -357,8 +369,8 @@ namespace MailWasherPro
 
                         // Rebinding with null and then the list makes the control show the
                         // re-sorted items.
-                        LstBxEmailList.ItemsSource = null;
-                        LstBxEmailList.ItemsSource = emailAddressListLV;
+                        lstvwEmailList.ItemsSource = null;
+                        lstvwEmailList.ItemsSource = emailAddressListLV;
 
                         //if the main window isn't closed, reload blacklist and whitelist
                         if (App.MWPMainWindow?.SettingsWnd != null && App.MWPMainWindow.SettingsWnd.Visibility == Visibility.Visible)
