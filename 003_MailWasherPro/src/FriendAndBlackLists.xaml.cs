@@ -760,11 +760,10 @@ namespace MailWasherPro
                     if (correctedEmail.IndexOf("|") != -1)
                     {
                         int index = correctedEmail.IndexOf("|");
-                        // For "ab|Name", index is 2 and the email taken is Substring(0, 1), which
-                        // is "a"; the character just before the bar is not included in the email
-                        // part.
-                        credentailEmail = correctedEmail.Substring(0, index - 1);
-                        credentailName = correctedEmail.Substring(index + 1, correctedEmail.Length - (index + 1));
+                        // For "Name|ab", the part before the bar is the name and the part after
+                        // it is the email.
+                        credentailName = correctedEmail.Substring(0, index);
+                        credentailEmail = correctedEmail.Substring(index + 1, correctedEmail.Length - (index + 1));
                     }
                     else
                     {
