@@ -1071,7 +1071,7 @@ namespace MailWasherPro
 
             if (App.MWPMainWindow != null)
             {
-                ChkBxFontSmoothing.IsChecked = true;
+                ChkBxFontSmoothing.IsChecked = TextOptions.GetTextRenderingMode(App.MWPMainWindow) != TextRenderingMode.Aliased;
             }
 
             // Runs after the good and spam radio buttons are checked so the grid preview paths
@@ -1307,11 +1307,11 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// Always records true, whatever state the check box is in.
+        /// Records the check box's current state.
         /// </summary>
         void ChkBxEmailHeader_Click(object sender, RoutedEventArgs e)
         {
-            showEmailHeader = true;
+            showEmailHeader = ((CheckBox)sender).IsChecked == true;
             SettingsModified(sender, e);
         }
 
@@ -1322,11 +1322,11 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// Always records true, whatever state the check box is in.
+        /// Records the check box's current state.
         /// </summary>
         void ChkBxSyncPreviewPopup_Click(object sender, RoutedEventArgs e)
         {
-            syncPreviewPopup = true;
+            syncPreviewPopup = ((CheckBox)sender).IsChecked == true;
             SettingsModified(sender, e);
         }
 
