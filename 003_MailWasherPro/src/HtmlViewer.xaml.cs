@@ -49,6 +49,10 @@ public partial class HtmlViewer : Window
 
     private string RemoveScript(string html)
     {
+        html = System.Text.RegularExpressions.Regex.Replace(html, @"(?<=<[^>]*[\s/""'])on(?=\w+\s*=)", "data-blocked-on",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
+        html = System.Text.RegularExpressions.Regex.Replace(html, @"\b(?:java|vb)script\s*:", "blocked:",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
         var matches = System.Text.RegularExpressions.Regex.Matches(html, @"<script[^>]*>",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
         var sb = new System.Text.StringBuilder();
@@ -58,6 +62,7 @@ public partial class HtmlViewer : Window
             int cut = -1;
             foreach (System.Text.RegularExpressions.Match match in matches)
             {
+                if (match.Index < pos) continue;
                 cut = -1;
                 sb.Append(html.Substring(pos, match.Index - pos));
                 // Self closing script tag
@@ -80,7 +85,7 @@ public partial class HtmlViewer : Window
                 }
                 else
                 {
-                    pos += match.Length;
+                    pos = match.Index + match.Length;
                 }
             }
 
@@ -244,7 +249,7 @@ public partial class HtmlViewer : Window
                 //If DwmDefWindowProc did not return a value, continue processing
                 if (callDef)
                 {
-                    returnval = new IntPtr(this.PerformNCAHitTest(hwnd, lParam.ToInt32()));
+                    returnval = new IntPtr(this.PerformNCAHitTest(hwnd, unchecked((int)lParam.ToInt64())));
                     handled = true;
                 }
 
