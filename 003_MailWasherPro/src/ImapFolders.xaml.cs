@@ -337,6 +337,8 @@ namespace MailWasherPro
 					}
 				}
 			}
+			// In modified UTF-7, "&-" stands for a literal '&'.
+			outputStr = outputStr.Replace("&-", "&");
 			if ( !utfString.Equals(outputStr))
 			{
 				return outputStr;
@@ -496,10 +498,6 @@ namespace MailWasherPro
 				App.LogInfo("Found folder: " + folder);
 				if (!string.IsNullOrEmpty(folder)) 
 				{
-					// In modified UTF-7, "&-" stands for a literal '&'.
-					if(folder.IndexOf("&-") > -1){
-						folder = folder.Replace("&-","&");
-					}
 					int length = folder.Length;
 					// The delimiter is taken from the first line that yields one, and that value
 					// is then used to split every folder.
@@ -563,17 +561,19 @@ namespace MailWasherPro
 					foreach (string currentFolderPath in pathEntries)
 					{
 						string currentDecodedFolderPath = decodeString(currentFolderPath);
+						// The coded (saved) name keeps a plain '&', as the rules list and the engine read it.
+						string currentCodedFolderPath = currentFolderPath.Replace("&-", "&");
 						currentPath = string.IsNullOrEmpty(currentPath) ? currentDecodedFolderPath : currentPath + delimiter + currentDecodedFolderPath;
 						// Parent folders are found or created segment by segment. A server listing
 						// "A/B" without "A" still gets an "A" node.
-						FolderTreeViewItem codedItem = FindFolder(currentCodedFolderSet, currentFolderPath);
+						FolderTreeViewItem codedItem = FindFolder(currentCodedFolderSet, currentCodedFolderPath);
 						FolderTreeViewItem decodedItem = FindFolder(currentDecodedFolderSet, currentDecodedFolderPath);
 						// A new node is added to both trees at the same position, which keeps them
 						// aligned. An existing node is reused from both trees.
 						if (codedItem == null)
 						{
 							//This is a new folder node that is not in the TV list.
-							codedItem = CreateFolderItem(currentFolderPath);
+							codedItem = CreateFolderItem(currentCodedFolderPath);
 							currentCodedFolderSet.Add(codedItem);
 							decodedItem = CreateFolderItem(currentDecodedFolderPath);
 							// The checked state is restored only for nodes created here. If a path
@@ -591,8 +591,8 @@ namespace MailWasherPro
 						currentDecodedFolderSet = decodedItem.Items;
 					}
 				}
-				TVFoldersList.Items.Refresh();
 			}
+			TVFoldersList.Items.Refresh();
 			EnableChangeEvents = true;
 		}
 
