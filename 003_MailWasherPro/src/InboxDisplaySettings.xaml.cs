@@ -300,6 +300,7 @@ namespace MailWasherPro
                     {
                         // Enum.Parse throws if the stored text is not a name in StatusColumnInfo.
                         InboxDisplaySettings.StatusColumnInfo newIndex = (InboxDisplaySettings.StatusColumnInfo)Enum.Parse(typeof(InboxDisplaySettings.StatusColumnInfo), childNode.InnerText);
+                        InboxDisplaySettings.statusInfo = newIndex;
                     }
 
                     childNode = settingsNode.SelectSingleNode("HideEmptyAccounts");
@@ -430,6 +431,11 @@ namespace MailWasherPro
             InboxDisplaySettings.useTrashCanIcon = this.CmbBxDeleteIcon.SelectedItem == this.CmbBxItmTrashCan;
             newChildNode = doc.CreateElement("UseTrashCanIcon");
             newChildNode.InnerText = InboxDisplaySettings.useTrashCanIcon.ToString();
+            inboxDisplayNode.AppendChild(newChildNode);
+
+            // Status column option
+            newChildNode = doc.CreateElement("StatusOption");
+            newChildNode.InnerText = InboxDisplaySettings.statusInfo.ToString();
             inboxDisplayNode.AppendChild(newChildNode);
 
             // Hide empty account in filter and friends/blacklist
