@@ -1826,7 +1826,7 @@ namespace MailWasherPro
 						System.Text.Encoding srcEnc = System.Text.Encoding.UTF7;
 						System.Text.Encoding dstEnc = System.Text.Encoding.UTF8;
 
-						byte[] stringAsUTF7 = srcEnc.GetBytes(szTerm);
+						byte[] stringAsUTF7 = System.Text.Encoding.ASCII.GetBytes(szTerm);
 						// Encoding.Convert re-encodes the UTF-7 reading of the token as UTF-8
 						// bytes, which GetString turns back into text.
 						byte[] convertedBytes
