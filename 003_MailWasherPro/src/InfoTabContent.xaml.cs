@@ -298,6 +298,10 @@ namespace MailWasherPro
 				// blocks the dispatcher.
 				this.Dispatcher.Invoke(() => 
 				{
+					if (loadedRow != tmpRow)
+					{
+						return;
+					}
 					{
 						TxtBxSenderValue.Text = tmpRow.From;
 						if (TxtBxSenderValue.Visibility == Visibility.Collapsed)
@@ -404,11 +408,14 @@ namespace MailWasherPro
 			}
 			finally
 			{
-				// Always restores the cursor, including after an early return or an exception,
-				// because the setter sets it to Wait before queuing this work.
+				// Restores the cursor, including after an early return or an exception, unless a
+				// newer row has been queued since, because the setter sets it to Wait before queuing this work.
 				this.Dispatcher.Invoke(() =>
 				{
-					this.Cursor = null;
+					if (loadedRow == null || (object)loadedRow == state)
+					{
+						this.Cursor = null;
+					}
 				});
 			}
 		}
