@@ -25,6 +25,7 @@ namespace MailWasherPro
 
         private bool enableChangedEvents;
         private bool isUnsaved;
+        private bool bayesianSaveFailed;
         
         private ManualResetEvent resetLearningEvent = new ManualResetEvent(false);
 
@@ -185,7 +186,7 @@ namespace MailWasherPro
             if (tempNode != null)
             {
                 // The stored weight is reformatted to two decimals, so 2 is shown as "2.00".
-                TxtBxGoodTokenWeight.Text = App.StringToDouble(tempNode.InnerText).ToString("F2");
+                TxtBxGoodTokenWeight.Text = App.StringToDouble(tempNode.InnerText).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             }
 
             tempNode = rootNode.SelectSingleNode("MinCountForInclusion");
@@ -249,6 +250,7 @@ namespace MailWasherPro
         private void UpdateBayesianSettings()
         {
             XmlDocument bayesianXML = null;
+            bayesianSaveFailed = false;
             try
             {
                 App.LogInfo("Retriving Bayesian XML from app");
@@ -407,6 +409,7 @@ namespace MailWasherPro
             }
             catch (Exception ex)
             {
+                bayesianSaveFailed = true;
                 App.LogInfo("Error occurred while customising Bayesian settings");
                 // The document is logged only if it was retrieved. It may already contain the
                 // changes made before the failure.
@@ -575,6 +578,10 @@ namespace MailWasherPro
         {
             // save the spam tools settings
             UpdateBayesianSettings();
+            if (bayesianSaveFailed)
+            {
+                return;
+            }
             
             this.BtnSave.IsEnabled = false;
             this.TxtBlkFeedback.Text = App.FindLanguageString("Language/SettingsTab", "Feedback", "ChangeSaved");
