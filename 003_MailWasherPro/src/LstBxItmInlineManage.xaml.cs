@@ -23,7 +23,7 @@ namespace MailWasherPro
             var c = (LstBxItmInlineManage)d;
             // The textbox holds the shown text; the label follows through
             // TxtBxContent_TextChanged.
-            c.TextControl.Text = e.NewValue.ToString();
+            c.TextControl.Text = e.NewValue?.ToString() ?? string.Empty;
         }
 
         //Item selected flag.
