@@ -145,6 +145,8 @@ namespace MailWasherPro
                                     }
                                 }
                             }
+                        } else {
+                            sortDescription.Add(new SortDescription(newProperty, ListSortDirection.Descending));
                         }
                     } else {
                         sortDescription.Add(new SortDescription(newProperty, ListSortDirection.Ascending));
@@ -395,6 +397,7 @@ namespace MailWasherPro
                         mwpNode = xtraXml.CreateElement("EXTRA_XML");
                         xtraXml.AppendChild(mwpNode);
                     }
+                    readNode = mwpNode.SelectSingleNode("Read");
                 }
                 else {
                     xtraXml = new XmlDocument();
