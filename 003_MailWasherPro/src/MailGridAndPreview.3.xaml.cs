@@ -840,7 +840,7 @@ namespace MailWasherPro
                             }
                         }
 
-                        if (IsGroupedByField("SentDate"))
+                        if (IsGroupedByField("SentDate") && dataViewSortString != null)
                         {
                             int rdIndex = dataViewSortString.IndexOf("SentDate");
                             // Without the space, this search would also hit "SentDate".
