@@ -255,6 +255,8 @@ namespace MailWasherPro
                         // StatusPopupInterval.
                         await Task.Run(() => allowMultiSelectEvent.WaitOne(StatusPopupInterval));
 
+                        stopMultiSelect = false;
+
                         MultiSelectStateInfo multiSelectStateInfo = new MultiSelectStateInfo(selectedItemsCopy, newState);
                         AddRemoveBlacklist?.Invoke(this, newState);
                     }
