@@ -125,7 +125,7 @@ namespace MailWasherPro
         /// <summary>
         /// The list is rebuilt only when the account count differs from the current rows, so
         /// reloading with the same number of accounts keeps the existing rows and their ticks. A
-        /// rebuild starts every row unticked.
+        /// rebuild keeps the ticks of accounts that were already listed.
         /// </summary>
         private void LoadAccounts()
         {
@@ -137,12 +137,14 @@ namespace MailWasherPro
                 // cleared and reassigned afterwards; this makes the ListBox pick up the new rows.
                 LstBxAccounts.ItemsSource = null;
 
+                HashSet<string> tickedAccounts = new HashSet<string>(accountsList.Where(a => a.Enabled).Select(a => a.Account.UID));
                 accountsList.Clear();
                 AccountSync accountSync;
                 foreach (EmailAccount account in accounts)
                 {
                     accountSync = new AccountSync();
                     accountSync.Account = account;
+                    accountSync.Enabled = tickedAccounts.Contains(account.UID);
                     accountsList.Add(accountSync);
                 }
 
