@@ -141,9 +141,9 @@ namespace MailWasherPro.Models
 
 			// Add symbol text value
 			emailAddressElement = doc.CreateElement( "SymbolText" );
-			// symbolText is not null-checked here, unlike emailContent, so it must be set before
-			// saving.
-			emailAddressElement.InnerText = symbolText.ToString();
+			// A null symbolText writes an empty SymbolText element, unlike emailContent which is
+			// omitted.
+			emailAddressElement.InnerText = symbolText;
 			accountElement.AppendChild( emailAddressElement );
 
 			// Add content value
