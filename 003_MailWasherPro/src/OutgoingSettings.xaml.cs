@@ -429,13 +429,19 @@ namespace MailWasherPro
                     }
                 };
 
-                // The request is sent to EmailSettingsUri exactly as it stands; the email domain
-                // is not appended to the query.
-                Task<System.Net.Http.HttpResponseMessage> response = client.GetAsync(new Uri(EmailSettingsUri));
+                // The email domain is appended to the query of EmailSettingsUri.
+                Task<System.Net.Http.HttpResponseMessage> response = client.GetAsync(new Uri(EmailSettingsUri + Uri.EscapeDataString(emailDomain)));
                 // Wait and Result block the calling thread, which here is the UI thread, until the
-                // request completes. A network failure surfaces as an AggregateException thrown to
-                // the caller.
-                response.Wait();
+                // request completes. A network failure leaves no response, so the local server
+                // list is used instead.
+                try
+                {
+                    response.Wait();
+                }
+                catch (AggregateException)
+                {
+                    response = null;
+                }
 
                 if (response != null)
                 {
@@ -996,9 +1002,9 @@ namespace MailWasherPro
 
             string username = this.TxtBxUsername.Text.Trim();
 
-            // Validation reruns only while the warning icon is shown, so an icon hidden for the
-            // incoming-credentials mode is not brought back while typing.
-            if (this.VldtUsername.Visibility == Visibility.Visible)
+            // Validation reruns only while custom credentials are selected, so an icon hidden for
+            // the incoming-credentials mode is not brought back while typing.
+            if (this.RdoBtnUseCustomAuth.IsChecked == true)
             {
                 if (this.ChkBxAuthentication.IsChecked.Value)
                 {
