@@ -278,7 +278,7 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// categoryId is not stored on the item, so rows added here report -1 from GetFiltersList.
+        /// categoryId is stored on the item, so GetFiltersList reports it for rows added here.
         /// </summary>
         public void AddFilter(int categoryId, string subject, string senderField, bool subjectEnabled, bool senderEnabled)
         {
@@ -289,6 +289,7 @@ namespace MailWasherPro
             QFLI.SubjectFilterEnabled = subjectEnabled;
             QFLI.SenderFilterEnabled = senderEnabled;
             item.Load(QFLI);
+            item.CategoryId = categoryId;
             
             // Wires the row's own code-built button, because the XAML item template is not applied
             // to items that are already containers.
