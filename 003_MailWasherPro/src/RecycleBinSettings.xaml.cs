@@ -397,7 +397,17 @@ namespace MailWasherPro
             if (LstBxItmRestoring.IsUnsaved)
             {
                 // Reloading from disk drops in-memory edits before the panel is refilled.
-                recycleBinDocument.Load(RecycleBinSettingsFile);
+                try
+                {
+                    recycleBinDocument.Load(RecycleBinSettingsFile);
+                }
+                catch (Exception e)
+                {
+                    App.LogInfo("No valid recycle bin settings found");
+                    App.LogExceptionError(e);
+                    recycleBinDocument = new XmlDocument();
+                    CreateNewRecycleBinDocument();
+                }
                 // The handler is detached while refilling, so the programmatic update of the
                 // controls doesn't mark the pane unsaved again.
                 SMTPRestoreSettings.SettingsChanged -= SMTPRestoreSettings_SettingsChanged;
