@@ -167,7 +167,7 @@ namespace MailWasherPro
                     return adornerLayer;
 
                 adornerLayer = AdornerLayer.GetAdornerLayer(this);
-                return AdornerLayer;
+                return adornerLayer;
             }
         }
 
@@ -355,7 +355,7 @@ namespace MailWasherPro
                     var listboxItem = SelectedItem as ListBoxItem;
                     if (listboxItem != null && listboxItem.IsMouseOver)
                     {
-                        Point position = e.GetPosition(null);
+                        Point position = e.GetPosition(this);
                         if (Math.Abs(position.X - dragStartPoint.X) > SystemParameters.MinimumHorizontalDragDistance ||
                             Math.Abs(position.Y - dragStartPoint.Y) > SystemParameters.MinimumVerticalDragDistance)
                         {
