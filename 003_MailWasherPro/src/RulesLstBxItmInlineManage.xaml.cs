@@ -336,6 +336,7 @@ namespace MailWasherPro
                 CmbBxTLD.Visibility = Visibility.Hidden;
                 CmbBxAccount.Visibility = Visibility.Visible;
                 emailAccounts.Clear();
+                accountItems.Clear();
                 LoadAccountsForFilter();
             }
             else if ((CmbBxField.SelectedItem as ComboBoxItem).Name.Equals("CmbBxItmFieldTLD"))
@@ -433,7 +434,7 @@ namespace MailWasherPro
         {
             var savedTLDs = new List<string>();
             if (Expression != null)
-                if (Expression.Length > 3)
+                if (Expression.Length > 0)
                 {
                     var tldString = Expression;
                     if (tldString.IndexOf(",") != -1)
@@ -540,8 +541,11 @@ namespace MailWasherPro
         public async void LoadAccountsForFilter()
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            // Nothing is added to this set here, so every item starts unticked.
+            // Paths already saved in the expression start ticked.
             var checkedPaths = new HashSet<string>();
+            if (RuleField == FilterRule.RuleFields.Account && !string.IsNullOrEmpty(TxtBxExpression.Text))
+                foreach (var savedPath in TxtBxExpression.Text.Split(new[] {";;;;"}, StringSplitOptions.RemoveEmptyEntries))
+                    checkedPaths.Add(savedPath);
 
             // Placeholder item shown as the collapsed selection
             var fillerItem = new ComboBoxItem
