@@ -86,7 +86,7 @@ namespace MailWasherPro
             if (string.IsNullOrEmpty(this.CmbBxFallbackRestore.Text) && this.CmbBxFallbackRestore.Items.Count > 0)
             {
                 this.VldtFallbackRestore.SetValidState(ValidateIcon.IconState.Invalid, App.FindLanguageString(LanguageXMLSection, "Feedback", "Errors/FallbackAccountEmpty"));
-                return null;
+                return App.FindLanguageString(LanguageXMLSection, "Feedback", "Errors/FallbackAccountEmpty");
             }
 
             this.VldtFallbackRestore.SetValidState(ValidateIcon.IconState.Hidden, null);
