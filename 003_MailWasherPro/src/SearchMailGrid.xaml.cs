@@ -209,7 +209,7 @@ namespace MailWasherPro
             }
             else
             {
-                CmbBxPeriod.SelectedItem = CmbBxItmToday;
+                CmbBxPeriodAlt.SelectedItem = CmbBxItmTodayAlt;
             }
             allowSearch = true;
         }
@@ -594,11 +594,10 @@ namespace MailWasherPro
             {
                 // Re-raises the current period so the recycle bin's today view can refresh;
                 // failures are logged so a refresh error does not escape to the caller.
-                if ((CmbBxPeriod.SelectedItem != null) && (domain == SearchDomain.RecycleBin))
+                if ((CmbBxPeriodAlt.SelectedItem != null) && (domain == SearchDomain.RecycleBin))
                 {
-                    // This reads CmbBxPeriod, the inbox list, even though the domain here is the
-                    // recycle bin.
-                    PeriodChanged?.Invoke(this, TimePeriod);
+                    // This reads CmbBxPeriodAlt, the recycle bin list, matching the domain here.
+                    PeriodChanged?.Invoke(this, TimePeriodAlt);
                 }
             }
             catch (Exception ex)
