@@ -359,6 +359,9 @@ namespace MailWasherPro.SettingsControls.Accounts.OAuth
 		{
 			[Newtonsoft.Json.JsonProperty("connections")]
 			public List<GmailContactValue> Connections { get; set; }
+
+			[Newtonsoft.Json.JsonProperty("nextPageToken")]
+			public string NextPageToken { get; set; }
 		}
 
 		public class GmailContactValue
@@ -446,7 +449,10 @@ namespace MailWasherPro.SettingsControls.Accounts.OAuth
 
     			Uri baseAddress = new Uri("https://people.googleapis.com");
 
-                Uri contactUri = new Uri(baseAddress, "v1/people/me/connections?personFields=names,emailAddresses");
+				string pageToken = null;
+				do {
+                Uri contactUri = new Uri(baseAddress, "v1/people/me/connections?personFields=names,emailAddresses" + (string.IsNullOrEmpty(pageToken) ? "" : "&pageToken=" + Uri.EscapeDataString(pageToken)));
+				pageToken = null;
 				
 
 				HttpResponseMessage response = await this.client.GetAsync(contactUri);
@@ -457,6 +463,7 @@ namespace MailWasherPro.SettingsControls.Accounts.OAuth
 					
                     GmailContactList obj = null;
 					obj = Newtonsoft.Json.JsonConvert.DeserializeObject<GmailContactList>(sResponse);
+					pageToken = obj?.NextPageToken;
 
 					if (obj != null) {
                         string contactItem = "";
@@ -507,6 +514,7 @@ namespace MailWasherPro.SettingsControls.Accounts.OAuth
                         }
 					}
                 }
+				} while (!string.IsNullOrEmpty(pageToken));
 
 			} catch (Exception ex) {
 				App.LogOAuthInfo(ex.Message);
