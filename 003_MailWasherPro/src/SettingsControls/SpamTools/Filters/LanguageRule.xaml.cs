@@ -122,7 +122,7 @@ namespace MailWasherPro.SettingsControls.SpamTools.Filters
 
                         // The match is a case-insensitive substring test against each tag. Boxes
                         // are only ever checked here and never cleared, so earlier picks remain.
-                        if (value.IndexOf((string)chkBx.Tag, StringComparison.OrdinalIgnoreCase) > -1)
+                        if (value != null && value.IndexOf((string)chkBx.Tag, StringComparison.OrdinalIgnoreCase) > -1)
                             chkBx.IsChecked = true;
                     }
                 }
