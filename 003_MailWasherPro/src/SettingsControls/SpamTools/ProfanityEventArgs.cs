@@ -18,9 +18,11 @@ namespace MailWasherPro.SettingsControls.SpamTools
 
         private string listItem;
         private string oldListItem;
+        private ModifyType modType;
 
         public ProfanityEventArgs(ModifyType modType, string listItem)
         {
+            this.modType = modType;
             this.listItem = listItem;
         }
 
@@ -37,6 +39,11 @@ namespace MailWasherPro.SettingsControls.SpamTools
         public string OldListItem
         {
             get { return oldListItem; }
+        }
+
+        public ModifyType ModType
+        {
+            get { return modType; }
         }
     }
 }
