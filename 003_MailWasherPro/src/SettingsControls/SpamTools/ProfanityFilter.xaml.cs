@@ -556,8 +556,9 @@ namespace MailWasherPro.SettingsControls.SpamTools
                         }
                         else
                         {
-                            // Convert the wildcard pattern into a regular expression
-                            string pattern = "^" + baddy.Replace("*", ".*").Replace("?", ".") + "$";
+                            // Convert the wildcard pattern into a regular expression. A wildcard
+                            // stays inside one word: "f*ck" matches "fuck" but not "if you pick".
+                            string pattern = @"(?<!\w)" + Regex.Escape(baddy).Replace("\\*", @"\w*").Replace("\\?", ".") + @"(?!\w)";
                             // Matching gives up after 500 ms with RegexMatchTimeoutException,
                             // which this method does not catch.
                             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
@@ -637,11 +638,12 @@ namespace MailWasherPro.SettingsControls.SpamTools
                     PFModel profanityObj = new PFModel();
                     profanityObj.Text = profanityObj.OldText = badWords[i];
                     profanityObj.Visible = true;
-                    // BinarySearch only gives a correct duplicate check if the file lines are
-                    // already in sorted order. Lines are appended in file order without a Sort.
-                    if (profanityList.BinarySearch(profanityObj) < 0)
+                    // Each line is inserted at its sorted position, so BinarySearch gives a
+                    // correct duplicate check.
+                    int pos = profanityList.BinarySearch(profanityObj);
+                    if (pos < 0)
                     {
-                        profanityList.Add(profanityObj);
+                        profanityList.Insert(~pos, profanityObj);
                     }
                 }
             }
@@ -670,9 +672,10 @@ namespace MailWasherPro.SettingsControls.SpamTools
                     PFModel profanityObj = new PFModel();
                     profanityObj.Text = profanityObj.OldText = badWords[i];
                     profanityObj.Visible = true;
-                    if (profanityList.BinarySearch(profanityObj) < 0)
+                    int pos = profanityList.BinarySearch(profanityObj);
+                    if (pos < 0)
                     {
-                        profanityList.Add(profanityObj);
+                        profanityList.Insert(~pos, profanityObj);
                     }
                 }
             }
@@ -724,9 +727,9 @@ namespace MailWasherPro.SettingsControls.SpamTools
         private void UserControl_KeyDown(object sender, KeyEventArgs e)
         {
             Key key = e.Key;
-            // Delete acts on the selected list entry even when focus is in a text box of this
+            // Delete acts on the selected list entry unless focus is in a text box of this
             // control.
-            if (key == Key.Delete)
+            if (key == Key.Delete && !(e.OriginalSource is TextBox))
             {
                 DeleteSelected();
             }
