@@ -16,6 +16,7 @@ namespace MailWasherPro
         public SimpleFilterEditWindow()
 		{
 			this.InitializeComponent();
+			this.BindToLanguageFile();
         }
 
         #endregion
