@@ -32,6 +32,10 @@ namespace MailWasherPro
             set
             {
                 filtersList = value;
+                if (lstvwFilterList != null)
+                {
+                    lstvwFilterList.ItemsSource = filtersList;
+                }
                 // The label may not exist yet if this setter runs before the XAML is loaded.
                 if (txtblkWordsCount != null)
                 {
