@@ -518,6 +518,7 @@ namespace MailWasherPro
                             null, null, MessagePrompt.MessagePromptIcon.Warning);
 
                     invalidServiceEmailPrompt.ShowDialog();
+                    return;
                 }
                 else if (SpamReporting.CheckSpamCopEmail(serviceDetails.EmailTo))
                 {
@@ -533,6 +534,7 @@ namespace MailWasherPro
                                 null, null, MessagePrompt.MessagePromptIcon.Warning);
 
                         invalidServiceEmailPrompt.ShowDialog();
+                        return;
                     }
                     else
                     {
@@ -585,8 +587,13 @@ namespace MailWasherPro
                         }
                     }
                 }
-                // Hides the reporting panel after the save branches above finish. The duplicate
-                // branches return first, which keeps the panel open for correction.
+                else
+                {
+                    // CheckSpamCopEmail has already shown its warning.
+                    return;
+                }
+                // Hides the reporting panel after the save branches above finish. The warning and
+                // duplicate branches return first, which keeps the panel open for correction.
                 App.MWPSettings.MWPSpamTools.SpamReportingVisible = false;
                 App.MWPSettings.MWPSpamTools.ShowExtraGrid(false);
             }
