@@ -130,7 +130,7 @@ namespace MailWasherPro
         {
             if (value == 0 && hideEvalOnZero)
             {
-                this.LblValue.Visibility = System.Windows.Visibility.Visible;
+                this.LblValue.Visibility = System.Windows.Visibility.Hidden;
             }
             else if (Math.Abs(value) == 999)
             {
