@@ -365,8 +365,8 @@ namespace MailWasherPro
 
         private void ChkBxSidebarToggle_Click(object sender, RoutedEventArgs e)
         {
-            // The toggle's three states come from the CheckBox style. Null and true both open the
-            // expanded view, and only false hides the sidebar.
+            // The toggle's three states come from the CheckBox style. Null opens the expanded
+            // view, true shows the compact button column, and only false hides the sidebar.
             bool? relock = (sender as CheckBox).IsChecked; 
             if (relock == null)
             {
@@ -375,7 +375,7 @@ namespace MailWasherPro
             }
             else if (relock.Value)
             {
-                this.ClassificationInfoState = InfoState.Expanded;
+                this.ClassificationInfoState = InfoState.Sidebar;
                 this.LayoutRoot.Margin = new Thickness(0.0, 0, 0, 0);
             }
             else
