@@ -235,7 +235,10 @@ namespace MailWasherPro
                 {
                     config["CheckFrequency"] = TxtBxFrequencyValue.Text;
                 }
-                SaveConfigINI(config);
+                if (config.Count > 0)
+                {
+                    SaveConfigINI(config);
+                }
                 automaticUpdateEnabled = ChkBxAutoCheck.IsChecked.Value;
                 if (automaticUpdateEnabled)
                 {
@@ -425,6 +428,7 @@ namespace MailWasherPro
             TxtBlkFeedback.Text = null;
             isUnsaved = false;
             enableChangedEvents = true;
+            hasLoaded = true;
         }
 
         /// <summary>
@@ -464,6 +468,20 @@ namespace MailWasherPro
                         file.Close();
                         File.Delete(updatesConfigFile);
                         File.Copy(App.MWPCommonAppDataDirectory + System.IO.Path.DirectorySeparatorChar + "updater.ini", updatesConfigFile);
+                        using (StreamReader restored = new StreamReader(updatesConfigFile))
+                        {
+                            if (String.Equals(restored.ReadLine(), "[General]"))
+                            {
+                                for (line = restored.ReadLine(); line != null && line.Length > 0; line = restored.ReadLine())
+                                {
+                                    int index = line.IndexOf('=');
+                                    if (index > -1)
+                                    {
+                                        storeConfig.Add(line.Substring(0, index), line.Substring(index + 1));
+                                    }
+                                }
+                            }
+                        }
                     }
                     catch (Exception e)
                     {
@@ -595,7 +613,9 @@ namespace MailWasherPro
             }
 
             // Add last section
-            if (capture && sectionCount < count && sb.Length > 0)
+            if (capture && sectionCount < count && sb.Length > 0
+                && !String.IsNullOrEmpty(remoteVer) && !String.IsNullOrEmpty(localVer)
+                && new Version(remoteVer) > new Version(localVer))
             {
                 sectionList.Add(sb.ToString());
             }
