@@ -228,8 +228,8 @@ namespace MailWasherPro
                         {
                             matches++;
                             // With matchAll every language rule must match; ruleCount counts the
-                            // matched rules, and the first miss stops the loop so matches and
-                            // ruleCount still agree up to that point.
+                            // rules reached, and the first miss is counted before it stops the
+                            // loop.
                             if (this.matchAll)
                             {
                                 ruleCount++;
@@ -242,6 +242,7 @@ namespace MailWasherPro
                         {
                             // Example: rules A and B, A misses; the loop stops with matches 0, so
                             // the result is false.
+                            ruleCount++;
                             break;
                         }
                         else
@@ -257,10 +258,10 @@ namespace MailWasherPro
                 {
                     if (this.matchAll)
                     {
-                        // Since ruleCount rises with each match and the loop stops on the first
-                        // miss, this equals true only when every language rule was reached and
-                        // matched before a miss; a later miss after earlier matches still leaves
-                        // matches equal to ruleCount.
+                        // Since ruleCount rises with each rule reached and the loop stops on the
+                        // first miss, this equals true only when every language rule was reached
+                        // and matched; a later miss after earlier matches leaves ruleCount one
+                        // above matches.
                         return (matches == ruleCount);
                     }
                     else
