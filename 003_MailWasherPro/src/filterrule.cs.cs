@@ -106,7 +106,7 @@ namespace MailWasherPro
             { "Japanese", "SHIFT_JIS,ISO_2022_JP,ISO_2022_JP_2004,UTF_EDBCDIC,EUC_JP" },
             { "Korean", "EUC_KR,ISO_2022_KR,KS_C_5601_1987,X_JOHAB,X_WINDOWS_949" },
             { "Tamil", "TSCII" },
-            { "Thai", "WINDOWS_875,TIS_620,ISO_8859_11" },
+            { "Thai", "WINDOWS_874,TIS_620,ISO_8859_11" },
             { "Turkish", "WINDOWS_1254,ISO_8859_9,IBM857" },
             { "Vietnamese", "VISCII" }
         };
