@@ -199,6 +199,8 @@ namespace MailWasherPro
 				HttpClient tHttpClient = new HttpClient() { MaxResponseContentBufferSize = 256000 };
 				tHttpClient.DefaultRequestHeaders.Add("user-agent", "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.2; WOW64; Trident/6.0)");
 				tHttpClient.DefaultRequestHeaders.Add("Token", "YOUR_EMAIL_SETTINGS_TOKEN");
+				try
+				{
 				Task<HttpResponseMessage> t = tHttpClient.GetAsync(content);
 				// Blocks until the response arrives, so the settings are complete before they are
 				// applied below.
@@ -405,6 +407,11 @@ namespace MailWasherPro
 							}
 						}
 					}
+				}
+				}
+				catch (Exception)
+				{
+					tMailServerSettings.Domain = null;
 				}
 			}
 
