@@ -1869,9 +1869,9 @@ namespace MailWasherPro {
         {
           Window_Deactivated();
         }
-        // Marking the message handled stops WPF's own processing of WM_ACTIVATE for this window.
-        // The focus styling is then driven only by these two calls.
-        handled = true;
+        // The message is left unhandled so WPF's own processing of WM_ACTIVATE still runs.
+        // The focus styling is driven by these two calls.
+        handled = false;
       }
       return handle;
     }
