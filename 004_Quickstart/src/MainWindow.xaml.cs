@@ -64,7 +64,7 @@ namespace Quickstart
         {
             // Period -1 is Timeout.Infinite, so the callback fires once, one second after load.
             // The field keeps the timer referenced so it is not collected first.
-            timer = new System.Threading.Timer(CloseTimerCallback, null, 1000, 1000 * (-1));
+            timer = new System.Threading.Timer(CloseTimerCallback, null, 1000, Timeout.Infinite);
         }
     }
 }
