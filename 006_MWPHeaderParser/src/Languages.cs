@@ -182,7 +182,7 @@ namespace MWPHeaderParser
                     XmlDocument doc = GetDocumentFromFile(accountXMLFilePath);
                     if (doc != null)
                     {
-                        XmlNode rootNode = doc.FirstChild;
+                        XmlNode rootNode = doc.DocumentElement;
                         if (rootNode != null)
                         {
                             XmlNodeList accountNodes = rootNode.ChildNodes;
