@@ -21,16 +21,16 @@ namespace MWPHeaderParser
         {
             string ret = "";
             MWPWebContactsChoise o = new MWPWebContactsChoise();
-            string cap1 = "";
-            string cap2 = "";
-            string cap3 = "";
-            string cap4 = "";
-            string cap5 = "";
-            string cap6 = "";
-            string cap7 = "";
-            string cap8 = "";
-            string cap9 = "";
-            string cap10 = "";
+            string cap1 = null;
+            string cap2 = null;
+            string cap3 = null;
+            string cap4 = null;
+            string cap5 = null;
+            string cap6 = null;
+            string cap7 = null;
+            string cap8 = null;
+            string cap9 = null;
+            string cap10 = null;
             // Each caption is applied only when the lookup returns non-null; otherwise the form
             // keeps its designer text.
             if (Languages.loadLanguage())
@@ -152,15 +152,15 @@ namespace MWPHeaderParser
 
                 MWPWebContactsAuth f2 = new MWPWebContactsAuth();
                 MWPWebContactsYAuth f2y = new MWPWebContactsYAuth();
-                string wc1 = "";
-                string wc2 = "";
-                string wc3 = "";
-                string wc4 = "";
-                string wc5 = "";
-                string wc6 = "";
-                string wc7 = "";
-                string wcy1 = "";
-                string wcy2 = "";
+                string wc1 = null;
+                string wc2 = null;
+                string wc3 = null;
+                string wc4 = null;
+                string wc5 = null;
+                string wc6 = null;
+                string wc7 = null;
+                string wcy1 = null;
+                string wcy2 = null;
                 if (Languages.loadLanguage())
                 {
                     wc1 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Caption/@Text");
