@@ -340,11 +340,11 @@ namespace MWPHeaderParser
                     signatureDecoded = base64decode.decode(signature);
 
                     string result = "";
-                    if (profile.Contains("_"))
+                    if (profile.Contains("_") || profile.Contains("-"))
                     {
                         profileDecoded = ""; //erase the decodedprofile.
 
-                        string[] itemsProfile = items[1].Split('_');
+                        string[] itemsProfile = { profile.Replace('-', '+').Replace('_', '/') };
                         if (itemsProfile.Length > 0)
                         {
                             foreach (string itemProfile in itemsProfile)

@@ -53,6 +53,17 @@ namespace MailWasherPro.Tests.MWPHeaderParser
             }
         }
 
+        // The id token's payload is base64url: '-' and '_' stand for '+' and '/' of base64.
+        [Fact]
+        public void Yahoo_id_token_payload_is_read_as_base64url()
+        {
+            Func<string, string> base64Url = text => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            string idToken = base64Url("{\"alg\":\"RS256\"}") + "." + base64Url("{\"email\":\"jane@yahoo.com\",\"name\":\"J???>>\"}") + ".sig";
+            System.Reflection.MethodInfo isTokenValid = typeof(HeaderParser).Assembly.GetType("MWPHeaderParser.yahoooauth2").GetMethod("IsTokenValid");
+
+            Assert.Equal(true, isTokenValid.Invoke(null, new object[] { idToken, "tok", "jane@yahoo.com" }));
+        }
+
         // The calls first ping yahoo.com: the example runs in a mount namespace of its own, where a
         // copy of /etc/hosts sends that name to this machine, with its user data folder under home.
         private static string RunExample(string home, params string[] args)
