@@ -1642,11 +1642,6 @@ namespace MailWasherPro
 							folderName = xn.InnerText;
 							if (!string.IsNullOrEmpty(folderName))
 							{
-								// In IMAP's modified UTF-7, "&-" stands for a literal "&".
-								if (folderName.IndexOf("&-") > -1)
-								{
-									folderName = folderName.Replace("&-", "&");
-								}
 								//Format is messy because Inbox is sometimes given as "\\HasNoChildren \"Inbox\"
 								int len = folderName.Length;
 								if (folderName[len - 1] == '"')
@@ -1680,10 +1675,12 @@ namespace MailWasherPro
 										lockComBoxFoldering = true;
 										ComBoxFoldering.IsEnabled = true;
 										ComboBoxItem folderBoxItem = new ComboBoxItem();
-										folderBoxItem.Content = decodeString(folderName);
+										// In IMAP's modified UTF-7, "&-" stands for a literal "&"; it is unescaped
+										// after decoding.
+										folderBoxItem.Content = decodeString(folderName).Replace("&-", "&");
 										// Content shows the decoded name, while Tag keeps the raw
-										// server name for storing.
-										folderBoxItem.Tag = folderName;
+										// server name (with a plain "&") for storing.
+										folderBoxItem.Tag = folderName.Replace("&-", "&");
 										if ((string)folderBoxItem.Content == account.FolderToRemove)
 										{
 											folderBoxItem.IsSelected = true;
