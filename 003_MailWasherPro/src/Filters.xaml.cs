@@ -995,9 +995,9 @@ namespace MailWasherPro
                         {
                             // Each line has the form name|group index|subgroup index|group
                             // operator|rule index|rule operator, and ends with a newline.
-                            // Top-level rules carry the current subgroup counter, and subgroup
-                            // rules are numbered from 1.
-                            tmpRuleGroup = filter.Base64Name + "|" + ruleCount.ToString() + "|" + ruleSubGroupCount.ToString() + "|" + groupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
+                            // Top-level rules carry subgroup index 0, and subgroup rules are
+                            // numbered from 1.
+                            tmpRuleGroup = filter.Base64Name + "|" + ruleCount.ToString() + "|0|" + groupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
                             ret += tmpRuleGroup;
                         }
                     }
