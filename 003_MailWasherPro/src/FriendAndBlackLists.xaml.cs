@@ -734,7 +734,9 @@ namespace MailWasherPro
                 {
                     foreach (string line in importList)
                     {
-                        file.WriteLine(EscapeRegexCharacters(line));
+                        // A "name|email" entry is written in the import's "entry|name" order.
+                        int bar = line.IndexOf("|");
+                        file.WriteLine(bar != -1 ? EscapeRegexCharacters(line.Substring(bar + 1)) + "|" + line.Substring(0, bar) : EscapeRegexCharacters(line));
                     }
                 }
 
