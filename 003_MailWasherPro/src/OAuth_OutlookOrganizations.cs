@@ -508,7 +508,10 @@ namespace MailWasherPro
                 Uri baseUrl = new Uri("https://graph.microsoft.com");
                 Uri requestUrl = new Uri(baseUrl, (string)"v1.0/me/contacts");
 
+                // Graph returns the contacts a page at a time; @odata.nextLink names the next page.
+                do {
                 var response = await client.GetAsync(requestUrl);
+                requestUrl = null;
                 var responseString = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -517,6 +520,10 @@ namespace MailWasherPro
                     tokens = Newtonsoft.Json.JsonConvert.DeserializeObject<OutlookContactList>(responseString);
                     if (tokens != null)
                     {
+                        if (!String.IsNullOrEmpty(tokens.OdataNextLink))
+                        {
+                            requestUrl = new Uri(tokens.OdataNextLink);
+                        }
                         string email = "";
                         bool exists = false;
 
@@ -575,6 +582,7 @@ namespace MailWasherPro
                         }
                     }
                 }
+                } while (requestUrl != null);
             }
             catch (Exception ex)
             {
@@ -589,6 +597,8 @@ namespace MailWasherPro
         {
             [JsonProperty("@odata.context")]
             public string OdataContext { get; set; }
+            [JsonProperty("@odata.nextLink")]
+            public string OdataNextLink { get; set; }
             public List<OutlookContactValue> value { get; set; }
         }
 
