@@ -91,7 +91,7 @@ namespace MailWasherPro
 						// Substring match on the whole value: any tag appearing anywhere is
 						// checked. Checkboxes already ticked stay ticked, since nothing is cleared
 						// first.
-						if(value.IndexOf((string)chkBxLan.Tag, StringComparison.OrdinalIgnoreCase) > -1)
+						if(value != null && value.IndexOf((string)chkBxLan.Tag, StringComparison.OrdinalIgnoreCase) > -1)
 						{
 							chkBxLan.IsChecked = true;
 						}
