@@ -98,19 +98,19 @@ namespace MailWasherPro
         {
             try
             {
-                // 1. Early return if nothing selected
+                // Early return if nothing selected
                 if (lstvwEmailList.SelectedItem == null)
                     return;
 
-                // 2. Get the selected item
+                // Get the selected item
                 var friendToEdit = lstvwEmailList.SelectedItem as FBLModelLV;
                 if (friendToEdit == null)
                     return;
 
-                // 3. Load dialog language
+                // Load dialog language
                 string dialogLangSection = "Language/AddEditFriendWindow";
 
-                // 4. Prepare dialog
+                // Prepare dialog
                 EditFriendWindow edWindow = new EditFriendWindow();
                 edWindow.CategoryList = categoryList;
                 edWindow.Category = friendToEdit.Category;
@@ -118,12 +118,12 @@ namespace MailWasherPro
                 edWindow.Email = friendToEdit.Email;
                 edWindow.LblHeader.Content = App.FindLanguageStringUppercase(dialogLangSection, "EditFriendTitle", "@Text");
 
-                // 5. Show dialog
+                // Show dialog
                 edWindow.ShowDialog();
 
                 if (edWindow.DialogResult == true)
                 {
-                    // 6. Only process if something actually changed AND all fields are filled
+                    // Only process if something actually changed AND all fields are filled
                     if ((edWindow.FriendName != UnescapeRegexCharacters(friendToEdit.Name) ||
                          edWindow.Email != friendToEdit.Email ||
                          edWindow.Category != friendToEdit.Category) &&
@@ -134,7 +134,7 @@ namespace MailWasherPro
                         this.Cursor = Cursors.Wait;
                         try
                         {
-                            // 7. Find category ID
+                            // Find category ID
                             int categoryId = 0;
                             if (categoryList != null && categoryList.Count > 0)
                             {
@@ -145,7 +145,7 @@ namespace MailWasherPro
                                 }
                             }
 
-                            // 8. Update DB async
+                            // Update DB async
                             // Capture edit values for use in Task.Run
                             string updatedFriendName = edWindow.FriendName;
                             string updatedEmail = edWindow.Email;
@@ -164,7 +164,7 @@ namespace MailWasherPro
                                     categoryId);
                             });
 
-                            // 9. UI updates after database completes
+                            // UI updates after database completes
                             System.Windows.Application.Current.Dispatcher.Invoke(() =>
                             {
                                 // The sorted list of entries follows the changed address.
