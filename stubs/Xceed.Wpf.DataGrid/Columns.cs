@@ -85,15 +85,6 @@ namespace Xceed.Wpf.DataGrid
             set { SetValue(VisiblePositionProperty, value); }
         }
 
-        /// <summary>
-        /// The name the XAML gives VisiblePosition.
-        /// </summary>
-        public int VisibleIndex
-        {
-            get { return VisiblePosition; }
-            set { VisiblePosition = value; }
-        }
-
         public ColumnWidth Width
         {
             get { return (ColumnWidth)GetValue(WidthProperty); }
