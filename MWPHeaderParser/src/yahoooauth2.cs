@@ -443,7 +443,7 @@ namespace MWPHeaderParser
         public static string updateToken(string refreshToken)
         {
 
-            string sRefresh = "";
+            string sToken = "";
             string resp = "";
             try
             {
@@ -492,7 +492,7 @@ namespace MWPHeaderParser
                             iStop = resp.IndexOf("\"", iStart);
                             if (iStop != -1 && iStop > iStart)
                             {
-                                sRefresh = resp.Substring(iStart, iStop - iStart);
+                                sToken = resp.Substring(iStart, iStop - iStart);
                             }
                         }
                     }
@@ -504,10 +504,10 @@ namespace MWPHeaderParser
             }
             catch (Exception)
             {
-                sRefresh = "";
+                sToken = "";
             }
 
-            return sRefresh;
+            return sToken;
 
         }
 
