@@ -25,10 +25,10 @@ namespace MWPHeaderParser
         {
             var userbytes = Encoding.UTF8.GetBytes("user=" + login);
             var authbytes = Encoding.UTF8.GetBytes("auth=Bearer ");
-            var hostbytes = string.IsNullOrWhiteSpace(vendor) ? null : Encoding.UTF8.GetBytes("vendor=" + vendor + "\n");
+            var vendorbytes = string.IsNullOrWhiteSpace(vendor) ? null : Encoding.UTF8.GetBytes("vendor=" + vendor + "\n");
             // The newline goes on the token only when there is no vendor field; with a vendor, the
             // newline ends the vendor field instead.
-            var tokenbytes = Encoding.UTF8.GetBytes(token + (hostbytes == null ? "\n" : ""));
+            var tokenbytes = Encoding.UTF8.GetBytes(token + (vendorbytes == null ? "\n" : ""));
 
             using (var cred_stream = new MemoryStream())
             {
@@ -37,7 +37,7 @@ namespace MWPHeaderParser
                 cred_stream.Write(authbytes, 0, authbytes.Length);
                 cred_stream.Write(tokenbytes, 0, tokenbytes.Length);
                 cred_stream.WriteByte(1);
-                if (hostbytes != null) { cred_stream.Write(hostbytes, 0, hostbytes.Length); cred_stream.WriteByte(1); }
+                if (vendorbytes != null) { cred_stream.Write(vendorbytes, 0, vendorbytes.Length); cred_stream.WriteByte(1); }
                 // The final 0x01 closes the whole message, so there are two 0x01 bytes after the
                 // last field.
                 cred_stream.WriteByte(1);
