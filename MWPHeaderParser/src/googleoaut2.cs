@@ -208,14 +208,14 @@ namespace MWPHeaderParser
         {
             bool ret = false;
             string url = @"https://www.googleapis.com/oauth2/v1/tokeninfo?access_token=" + token;
-            var handler = new HttpClient();
+            var client = new HttpClient();
 
             // A reply larger than 256000 bytes makes the read fail instead of returning a partial
             // body.
-            handler.MaxResponseContentBufferSize = 256000;
-            handler.DefaultRequestHeaders.Add("User-Agent", @"Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.2; WOW64; Trident/6.0)");
+            client.MaxResponseContentBufferSize = 256000;
+            client.DefaultRequestHeaders.Add("User-Agent", @"Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.2; WOW64; Trident/6.0)");
 
-            Task<HttpResponseMessage> httpRequest = handler.GetAsync(url);
+            Task<HttpResponseMessage> httpRequest = client.GetAsync(url);
             // The call blocks the calling thread until the HTTP request finishes.
             httpRequest.Wait();
 
