@@ -27,7 +27,7 @@ namespace MWPHeaderParser
             if (File.Exists(Languages.customUserDirectoryFile))
             {
                 string customUserDirectory = null;
-                string currrentUserDirectory = null;
+                string currentUserDirectory = null;
                 using (StreamReader sr = new StreamReader(Languages.customUserDirectoryFile))
                 {
                     customUserDirectory = sr.ReadLine() + Path.DirectorySeparatorChar;
@@ -37,20 +37,20 @@ namespace MWPHeaderParser
                 {
                     using (StreamReader sr = new StreamReader(Languages.currentUserDirectoryFile))
                     {
-                        currrentUserDirectory =  sr.ReadLine();
+                        currentUserDirectory =  sr.ReadLine();
                     }
-                    if (!string.IsNullOrEmpty(currrentUserDirectory))
+                    if (!string.IsNullOrEmpty(currentUserDirectory))
                     {
-                        int index = currrentUserDirectory.LastIndexOf('\\');
+                        int index = currentUserDirectory.LastIndexOf('\\');
                         if (index > -1)
                         {
-                            currrentUserDirectory = currrentUserDirectory.Substring(index + 1);
+                            currentUserDirectory = currentUserDirectory.Substring(index + 1);
                             using (StreamWriter sw = new StreamWriter(Languages.currentUserDirectoryFile))
                             {
-                                sw.WriteLine(currrentUserDirectory);
+                                sw.WriteLine(currentUserDirectory);
                             }
                         }
-                        customUserDirectory += currrentUserDirectory;
+                        customUserDirectory += currentUserDirectory;
                         cacheDirectory = customUserDirectory;
                     }
                     
