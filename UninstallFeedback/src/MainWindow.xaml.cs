@@ -154,10 +154,10 @@ namespace UninstallFeedback
 						// it. "C:\Data\Profile1" becomes "Profile1", and the folder becomes the
 						// custom root plus "Profile1". A value with no backslash is used as-is and
 						// the file is left untouched.
-						int len = currentUserDir.LastIndexOf('\\');
-						if (len > -1)
+						int lastBackslash = currentUserDir.LastIndexOf('\\');
+						if (lastBackslash > -1)
 						{
-							currentUserDir = currentUserDir.Substring(len + 1);
+							currentUserDir = currentUserDir.Substring(lastBackslash + 1);
 							using (StreamWriter currentUserFileWriter = new StreamWriter(MainWindow.currentUserDirectoryFile))
 							{
 								currentUserFileWriter.WriteLine(currentUserDir);
