@@ -147,7 +147,7 @@ namespace MWPHeaderParser
 
         public static string FindLanguageString(string path)
         {
-            String lang = null;
+            String text = null;
             try
             {
                 if (LanguageDocument != null)
@@ -155,7 +155,7 @@ namespace MWPHeaderParser
                     XmlNode node = LanguageDocument.SelectSingleNode(path);
                     if (node != null)
                     {
-                        lang = node.InnerText.Trim();
+                        text = node.InnerText.Trim();
                     }
 
                 }
@@ -164,7 +164,7 @@ namespace MWPHeaderParser
             {
 
             }
-            return lang;
+            return text;
         }
 
         public static String NormalizeAccountName(String accountName)
