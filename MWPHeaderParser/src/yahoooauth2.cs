@@ -633,7 +633,7 @@ namespace MWPHeaderParser
             {
                 Ping ping = new Ping();
                 PingReply reply = ping.Send("yahoo.com");
-                if (reply.Status.ToString() != "Success")
+                if (reply.Status != IPStatus.Success)
                 {
                     return "OAUTH2 Problem: connenction failed";
                 }
@@ -730,7 +730,7 @@ namespace MWPHeaderParser
             {
                 Ping ping = new Ping();
                 PingReply reply = ping.Send("yahoo.com");
-                if (reply.Status.ToString() != "Success")
+                if (reply.Status != IPStatus.Success)
                 {
                     return "OAUTH2 Problem: connenction failed";
                 }
