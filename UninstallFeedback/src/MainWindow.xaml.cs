@@ -394,7 +394,7 @@ namespace UninstallFeedback
 			// 61440 is SC_SIZE. Adding a ResizeDirection value picks the edge to drag, so Left (1)
 			// sends 61441 and BottomRight (8) sends 61448. This starts the same resize loop the
 			// system frame uses.
-			MainWindow.SendMessage(new WindowInteropHelper(this).Handle, 274U, (IntPtr)(61440 + (int)direction), IntPtr.Zero);
+			MainWindow.SendMessage(new WindowInteropHelper(this).Handle, WM_SYSCOMMAND, (IntPtr)(61440 + (int)direction), IntPtr.Zero);
 		}
 
 		private void ThumbResizeW_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
