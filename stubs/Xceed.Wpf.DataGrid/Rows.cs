@@ -97,10 +97,9 @@ namespace Xceed.Wpf.DataGrid
             {
                 ((Cell)cell).BorderThickness = new Thickness(0, 0, columnLine, 0);
             }
-            TableflowView flowView = view as TableflowView;
-            if (flowView != null && !double.IsNaN(flowView.ContainerHeight))
+            if (view != null && !double.IsNaN(view.ContainerHeight))
             {
-                Height = flowView.ContainerHeight;
+                Height = view.ContainerHeight;
             }
             else
             {
