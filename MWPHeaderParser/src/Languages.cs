@@ -14,7 +14,7 @@ namespace MWPHeaderParser
         public static readonly string MWPCommonAppDataDirectory = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Path.DirectorySeparatorChar + "Fenrorex" + Path.DirectorySeparatorChar + "MailWasher";
         static string LanguageDirectory = MWPCommonAppDataDirectory + Path.DirectorySeparatorChar + "Languages";
 
-        public static readonly string customUserDirectoryFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Path.DirectorySeparatorChar + "Fenrorex" + Path.DirectorySeparatorChar + "MailWasher" + Path.DirectorySeparatorChar + "CustomDateFilesPath.dat";
+        public static readonly string customUserDirectoryFile = MWPCommonAppDataDirectory + Path.DirectorySeparatorChar + "CustomDateFilesPath.dat";
         public static readonly string currentUserDirectoryFile = MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "redirect.dat";
         private static Dictionary<string, string> languageAliases = null;
 	
