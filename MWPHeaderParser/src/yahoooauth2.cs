@@ -274,7 +274,7 @@ namespace MWPHeaderParser
         }
         private static string DecodeIdToken(string id_token)
         {
-            string decoded4 = "";
+            string payload = "";
 
             string header = "";
             string profile = "";
@@ -372,7 +372,7 @@ namespace MWPHeaderParser
 
                     if ((!string.IsNullOrEmpty(headerDecoded)) && (!string.IsNullOrEmpty(profileDecoded)) && (!string.IsNullOrEmpty(signatureDecoded)))
                     {
-                        decoded4 += profileDecoded;
+                        payload += profileDecoded;
                     }
                 }
             }
@@ -380,7 +380,7 @@ namespace MWPHeaderParser
             {
                 ;
             }
-            return decoded4;
+            return payload;
         }
         public static bool IsTokenValid(string id_token, string token, string email)
         {
@@ -401,16 +401,16 @@ namespace MWPHeaderParser
             }
             string resp_name = "";
 
-            string decoded4 = DecodeIdToken(id_token);
-            decodedtoken = decoded4;
+            string payload = DecodeIdToken(id_token);
+            decodedtoken = payload;
 
             double current_timestamp = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
 
             try
             {
-                if (!string.IsNullOrEmpty(decoded4))
+                if (!string.IsNullOrEmpty(payload))
                 {
-                    JObject jResponse = JObject.Parse(decoded4);
+                    JObject jResponse = JObject.Parse(payload);
 
                     if (jResponse.HasValues)
                     {
