@@ -399,7 +399,7 @@ namespace MWPHeaderParser
             {
                 return false;
             }
-            string resp_name = "";
+            string resp_email = "";
 
             string payload = DecodeIdToken(id_token);
             decodedtoken = payload;
@@ -416,19 +416,19 @@ namespace MWPHeaderParser
                     {
                         try
                         {
-                            JValue jreply_name = jResponse.GetValue("email") as JValue;
-                            if (jreply_name.Value!=null && jreply_name.Type == JTokenType.String)
+                            JValue jreply_email = jResponse.GetValue("email") as JValue;
+                            if (jreply_email.Value!=null && jreply_email.Type == JTokenType.String)
                             {
-                                resp_name = jreply_name.Value.ToString().Trim();
+                                resp_email = jreply_email.Value.ToString().Trim();
                             }
                         }
                         catch (Exception)
                         {
-                            resp_name = "";
+                            resp_email = "";
                         }
                     }
                 }
-                if ((!string.IsNullOrEmpty(resp_name)) && (resp_name.ToLower().Equals(email, StringComparison.OrdinalIgnoreCase)))
+                if ((!string.IsNullOrEmpty(resp_email)) && (resp_email.ToLower().Equals(email, StringComparison.OrdinalIgnoreCase)))
                 {
                     valid = true;
                 }
