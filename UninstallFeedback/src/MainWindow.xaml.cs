@@ -252,9 +252,9 @@ namespace UninstallFeedback
 				}
 				else if (File.Exists("MailWasher.exe"))
 				{
-					FileVersionInfo mailWasherProExe = FileVersionInfo.GetVersionInfo("MailWasher.exe");
-					currentVersion = mailWasherProExe.ProductVersion;
-					string productName = mailWasherProExe.ProductName + " " + currentVersion.Substring(currentVersion.IndexOf('.') + 1);
+					FileVersionInfo mailWasherExe = FileVersionInfo.GetVersionInfo("MailWasher.exe");
+					currentVersion = mailWasherExe.ProductVersion;
+					string productName = mailWasherExe.ProductName + " " + currentVersion.Substring(currentVersion.IndexOf('.') + 1);
 					postBody.Append(Uri.EscapeDataString(productName));
 				}
 				else
