@@ -332,7 +332,7 @@ namespace UninstallFeedback
 					// ASCII is enough because every value in the body has already passed through
 					// Uri.EscapeDataString, which only emits ASCII.
 					byte[] postBytes = Encoding.ASCII.GetBytes(content);
-					sendReportRequest.ContentLength = (long)postBytes.Length;
+					sendReportRequest.ContentLength = postBytes.Length;
 					Stream stream = sendReportRequest.GetRequestStream();
 					await stream.WriteAsync(postBytes, 0, postBytes.Length);
 					stream.Close();
