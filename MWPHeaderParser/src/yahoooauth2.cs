@@ -769,7 +769,7 @@ namespace MWPHeaderParser
             int iEpoch = 0;
             TimeSpan span = time - new DateTime(1970, 1, 1);
             int epoch = (int)span.TotalSeconds;
-            iEpoch = (int)epoch;
+            iEpoch = epoch;
             return iEpoch;
         }
 
