@@ -463,7 +463,7 @@ namespace MWPHeaderParser
                 postData += "redirect_uri=oob&";
                 postData += "refresh_token=" + refreshToken + "&";
                 postData += "grant_type=refresh_token";
-                byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData);
+                byte[] byteData = Encoding.UTF8.GetBytes(postData);
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.ContentLength = byteData.Length;
 
