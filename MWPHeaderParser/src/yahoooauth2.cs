@@ -776,8 +776,8 @@ namespace MWPHeaderParser
         private static string MakeOAuthCredentials(string login, string token, string vendor = null)
         {
             var user = Encoding.UTF8.GetBytes($"user={login}");
-            var a1 = Encoding.UTF8.GetBytes("auth=Bearer ");
-            var a2 = Encoding.UTF8.GetBytes(token);
+            var authbytes = Encoding.UTF8.GetBytes("auth=Bearer ");
+            var tokenbytes = Encoding.UTF8.GetBytes(token);
 
             using (var ms = new MemoryStream())
             {
@@ -787,8 +787,8 @@ namespace MWPHeaderParser
                 ms.Write(user, 0, user.Length);
                 ms.WriteByte(1);
 
-                ms.Write(a1, 0, a1.Length);
-                ms.Write(a2, 0, a2.Length);
+                ms.Write(authbytes, 0, authbytes.Length);
+                ms.Write(tokenbytes, 0, tokenbytes.Length);
 
                 ms.WriteByte(1);
                 ms.WriteByte(1);
