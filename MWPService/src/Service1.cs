@@ -268,12 +268,12 @@ namespace MWPService
             string ret = "NULL";
             try
             {
-                using (RegistryKey c = Registry.LocalMachine.OpenSubKey(string.Join("\\",
+                using (RegistryKey appPathKey = Registry.LocalMachine.OpenSubKey(string.Join("\\",
                     "SOFTWARE", "Microsoft", "Windows", "CurrentVersion", "App Paths", "OUTLOOK.EXE")))
                 {
-                    if (c != null)
+                    if (appPathKey != null)
                     {
-                        ret = c.GetValue("")?.ToString();
+                        ret = appPathKey.GetValue("")?.ToString();
                         return (!string.IsNullOrEmpty(ret) && File.Exists(ret)) ? ret : null;
                     }
                 }
@@ -298,12 +298,12 @@ namespace MWPService
         {
             try
             {
-                Process[] oa = Process.GetProcessesByName("OUTLOOK");
-                if (oa.Length == 0)
+                Process[] outlookProcesses = Process.GetProcessesByName("OUTLOOK");
+                if (outlookProcesses.Length == 0)
                 {
                     return true;
                 }
-                foreach (Process process in oa)
+                foreach (Process process in outlookProcesses)
                 {
                     process.Kill();
                     process.WaitForExit();
@@ -550,31 +550,31 @@ namespace MWPService
                     }
                     if (!flagIMAP)
                     {
-                        IFirewallRule value = FirewallManager.Instance.CreateApplicationRule(imapRuleName, outlookPath);
-                        value.Action = FirewallAction.Block;
-                        value.Direction = FirewallDirection.Outbound;
-                        value.IsEnable = false;
-                        value.Name = imapRuleName;
-                        value.ApplicationName = outlookPath;
-                        value.Protocol = FirewallProtocol.TCP;
+                        IFirewallRule rule = FirewallManager.Instance.CreateApplicationRule(imapRuleName, outlookPath);
+                        rule.Action = FirewallAction.Block;
+                        rule.Direction = FirewallDirection.Outbound;
+                        rule.IsEnable = false;
+                        rule.Name = imapRuleName;
+                        rule.ApplicationName = outlookPath;
+                        rule.Protocol = FirewallProtocol.TCP;
                         if (!string.IsNullOrEmpty(args))
                         {
                             try
                             {
-                                value.RemotePorts = args.Split(',').Select(s => ushort.Parse(s.Trim())).ToArray();
+                                rule.RemotePorts = args.Split(',').Select(s => ushort.Parse(s.Trim())).ToArray();
                             }
                             catch
                             {
-                                value.RemotePorts = new ushort[] { 143, 993 };
+                                rule.RemotePorts = new ushort[] { 143, 993 };
                             }
 
                         }
                         else
                         {
-                            value.RemotePorts = new ushort[] { 143, 993 };
+                            rule.RemotePorts = new ushort[] { 143, 993 };
                         }
 
-                        FirewallManager.Instance.Rules.Add(value);
+                        FirewallManager.Instance.Rules.Add(rule);
                         res = "ok";
                     }
                 }
