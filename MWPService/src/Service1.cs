@@ -95,7 +95,6 @@ namespace MWPService
         {
             try
             {
-                string now = DateTime.Now.ToString();
                 txtWriter.WriteLine("{0}: {1}", DateTime.Now.ToLongTimeString(), logMessage);
             }
             catch
@@ -325,10 +324,9 @@ namespace MWPService
                 if (File.Exists(outlookPath))
                 {
                     LogWrite("path: " + outlookPath);
-                    string p = GetFullSystemFilename("explorer.exe");
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = p,
+                        FileName = GetFullSystemFilename("explorer.exe"),
                         Arguments = outlookPath,
                         UseShellExecute = false
                     });
