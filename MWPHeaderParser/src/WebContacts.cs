@@ -21,41 +21,41 @@ namespace MWPHeaderParser
         {
             string ret = "";
             MWPWebContactsChoise o = new MWPWebContactsChoise();
-            string cap1 = null;
-            string cap2 = null;
-            string cap3 = null;
-            string cap4 = null;
-            string cap5 = null;
-            string cap6 = null;
-            string cap7 = null;
-            string cap8 = null;
-            string cap9 = null;
-            string cap10 = null;
+            string captionText = null;
+            string label1Text = null;
+            string button1Text = null;
+            string button2Text = null;
+            string googleText = null;
+            string yahooText = null;
+            string iCloudText = null;
+            string outlookText = null;
+            string myEmailProgramText = null;
+            string csvText = null;
             // Each caption is applied only when the lookup returns non-null; otherwise the form
             // keeps its designer text.
             if (Languages.loadLanguage())
             {
-                cap1 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Caption/@Text");
-                cap2 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Label1/@Text");
-                cap3 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Button1/@Text");
-                cap4 = Languages.FindLanguageString("Language/MWPWebContactsChoise/Button2/@Text");
-                cap5 = Languages.FindLanguageString("Language/MWPWebContactsChoise/GoogleCheckbox/@Text");
-                cap6 = Languages.FindLanguageString("Language/MWPWebContactsChoise/YahooCheckbox/@Text");
-                cap7 = Languages.FindLanguageString("Language/MWPWebContactsChoise/iCloudCheckbox/@Text");
-                cap8 = Languages.FindLanguageString("Language/MWPWebContactsChoise/OutlookCheckbox/@Text");
-                cap9 = Languages.FindLanguageString("Language/MWPWebContactsChoise/MyEmailProgramCheckBox/@Text");
-                cap10 = Languages.FindLanguageString("Language/MWPWebContactsChoise/TxtCsvCheckBox/@Text");
+                captionText = Languages.FindLanguageString("Language/MWPWebContactsChoise/Caption/@Text");
+                label1Text = Languages.FindLanguageString("Language/MWPWebContactsChoise/Label1/@Text");
+                button1Text = Languages.FindLanguageString("Language/MWPWebContactsChoise/Button1/@Text");
+                button2Text = Languages.FindLanguageString("Language/MWPWebContactsChoise/Button2/@Text");
+                googleText = Languages.FindLanguageString("Language/MWPWebContactsChoise/GoogleCheckbox/@Text");
+                yahooText = Languages.FindLanguageString("Language/MWPWebContactsChoise/YahooCheckbox/@Text");
+                iCloudText = Languages.FindLanguageString("Language/MWPWebContactsChoise/iCloudCheckbox/@Text");
+                outlookText = Languages.FindLanguageString("Language/MWPWebContactsChoise/OutlookCheckbox/@Text");
+                myEmailProgramText = Languages.FindLanguageString("Language/MWPWebContactsChoise/MyEmailProgramCheckBox/@Text");
+                csvText = Languages.FindLanguageString("Language/MWPWebContactsChoise/TxtCsvCheckBox/@Text");
             }
-            if (cap1 != null) o.Text = cap1;
-            if (cap2 != null) o.label1.Text = cap2;
-            if (cap3 != null) o.button1.Text = cap3;
-            if (cap4 != null) o.button2.Text = cap4;
-            if (cap5 != null) o.GoogleCheckbox.Text = cap5;
-            if (cap6 != null) o.YahooCheckbox.Text = cap6;
-            if (cap7 != null) o.iCloudCheckbox.Text = cap7;
-            if (cap8 != null) o.OutlookCheckbox.Text = cap8;
-            if (cap9 != null) o.MyEmailProgramCheckbox.Text = cap9;
-            if (cap10 != null) o.csvCheckBox.Text = cap10;
+            if (captionText != null) o.Text = captionText;
+            if (label1Text != null) o.label1.Text = label1Text;
+            if (button1Text != null) o.button1.Text = button1Text;
+            if (button2Text != null) o.button2.Text = button2Text;
+            if (googleText != null) o.GoogleCheckbox.Text = googleText;
+            if (yahooText != null) o.YahooCheckbox.Text = yahooText;
+            if (iCloudText != null) o.iCloudCheckbox.Text = iCloudText;
+            if (outlookText != null) o.OutlookCheckbox.Text = outlookText;
+            if (myEmailProgramText != null) o.MyEmailProgramCheckbox.Text = myEmailProgramText;
+            if (csvText != null) o.csvCheckBox.Text = csvText;
             o.TopMost = true;
             o.ShowIcon = false;
             o.ShowInTaskbar = false;
