@@ -127,7 +127,7 @@ namespace MWPHeaderParser
 
         /// <summary>
         /// Runs on an STA thread for the dialogs. The parameter is "url|type", split at the first
-        /// '|'. Types 0 to 3 pick the sign-in path; any other value leaves f2.ServiceType at
+        /// '|'. Types 0 to 3 pick the sign-in path; any other value leaves authForm.ServiceType at
         /// whatever the form sets by default.
         /// </summary>
         private static void WebServiceThreadProc(object param)
@@ -150,89 +150,89 @@ namespace MWPHeaderParser
                     return;
                 }
 
-                MWPWebContactsAuth f2 = new MWPWebContactsAuth();
-                MWPWebContactsYAuth f2y = new MWPWebContactsYAuth();
-                string wc1 = null;
-                string wc2 = null;
-                string wc3 = null;
-                string wc4 = null;
-                string wc5 = null;
-                string wc6 = null;
-                string wc7 = null;
-                string wcy1 = null;
-                string wcy2 = null;
+                MWPWebContactsAuth authForm = new MWPWebContactsAuth();
+                MWPWebContactsYAuth yahooAuthForm = new MWPWebContactsYAuth();
+                string captionText = null;
+                string label1Text = null;
+                string label2Text = null;
+                string label3Text = null;
+                string label4Text = null;
+                string button1Text = null;
+                string button2Text = null;
+                string yahooLabel1Text = null;
+                string yahooOkText = null;
                 if (Languages.loadLanguage())
                 {
-                    wc1 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Caption/@Text");
-                    wc2 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label1/@Text");
-                    wc3 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label2/@Text");
-                    wc4 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label3/@Text");
-                    wc5 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label4/@Text");
-                    wc6 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Button1/@Text");
-                    wc7 = Languages.FindLanguageString("Language/MWPWebContactsAuth/Button2/@Text");
-                    wcy1 = Languages.FindLanguageString("Language/MWPWebYOAUTH/Label1/@Text");
-                    wcy2 = Languages.FindLanguageString("Language/MWPWebYOAUTH/btnOK/@Text");
+                    captionText = Languages.FindLanguageString("Language/MWPWebContactsAuth/Caption/@Text");
+                    label1Text = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label1/@Text");
+                    label2Text = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label2/@Text");
+                    label3Text = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label3/@Text");
+                    label4Text = Languages.FindLanguageString("Language/MWPWebContactsAuth/Label4/@Text");
+                    button1Text = Languages.FindLanguageString("Language/MWPWebContactsAuth/Button1/@Text");
+                    button2Text = Languages.FindLanguageString("Language/MWPWebContactsAuth/Button2/@Text");
+                    yahooLabel1Text = Languages.FindLanguageString("Language/MWPWebYOAUTH/Label1/@Text");
+                    yahooOkText = Languages.FindLanguageString("Language/MWPWebYOAUTH/btnOK/@Text");
                 }
-                f2.TopMost = true;
-                f2.ShowIcon = false;
-                f2.ShowInTaskbar = false;
-                f2y.TopMost = true;
-                f2y.ShowIcon = false;
-                f2y.ShowInTaskbar = false;
-                // The Y dialog labels are applied only when the shared caption wc1 was found.
-                if (wc1 != null)
+                authForm.TopMost = true;
+                authForm.ShowIcon = false;
+                authForm.ShowInTaskbar = false;
+                yahooAuthForm.TopMost = true;
+                yahooAuthForm.ShowIcon = false;
+                yahooAuthForm.ShowInTaskbar = false;
+                // The Y dialog labels are applied only when the shared caption captionText was found.
+                if (captionText != null)
                 {
-                    f2.Text = wc1;
-                    f2y.Text = wc1;
-                    if (wcy1 != null) f2y.label1.Text = wcy1;
-                    if (wcy2 != null) f2y.BtnOK.Text = wcy2;
+                    authForm.Text = captionText;
+                    yahooAuthForm.Text = captionText;
+                    if (yahooLabel1Text != null) yahooAuthForm.label1.Text = yahooLabel1Text;
+                    if (yahooOkText != null) yahooAuthForm.BtnOK.Text = yahooOkText;
                 }
-                if (wc2 != null) f2.label1.Text = wc2;
-                if (wc3 != null) f2.label2.Text = wc3;
-                if (wc4 != null) f2.label3.Text = wc4;
-                if (wc5 != null) f2.label4.Text = wc5;
-                if (wc6 != null) f2.button1.Text = wc6;
-                if (wc7 != null) f2.button2.Text = wc7;
-                if (serviceType == "0") f2.ServiceType = 0;
-                if (serviceType == "1") f2.ServiceType = 1;
-                if (serviceType == "2") f2.ServiceType = 2;
-                if (serviceType == "3") f2.ServiceType = 3;
-                if (f2.ServiceType == 3)
+                if (label1Text != null) authForm.label1.Text = label1Text;
+                if (label2Text != null) authForm.label2.Text = label2Text;
+                if (label3Text != null) authForm.label3.Text = label3Text;
+                if (label4Text != null) authForm.label4.Text = label4Text;
+                if (button1Text != null) authForm.button1.Text = button1Text;
+                if (button2Text != null) authForm.button2.Text = button2Text;
+                if (serviceType == "0") authForm.ServiceType = 0;
+                if (serviceType == "1") authForm.ServiceType = 1;
+                if (serviceType == "2") authForm.ServiceType = 2;
+                if (serviceType == "3") authForm.ServiceType = 3;
+                if (authForm.ServiceType == 3)
                 {
                     // Type 3 uses no web page: the two text boxes are trimmed and joined with '|'
                     // to form the token.
-                    f2.SwitchToiCloudAuth();
-                    if (f2.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    authForm.SwitchToiCloudAuth();
+                    if (authForm.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
-                        token = f2.textBox1.Text.Trim() + "|" + f2.textBox2.Text.Trim();
+                        token = authForm.textBox1.Text.Trim() + "|" + authForm.textBox2.Text.Trim();
                     }
                 }
                 else
                 {
                     // Logging out first makes the web sign-in ask for fresh credentials.
-                    if (f2.ServiceType == 0) f2.doGLogout();
-                    if (f2.ServiceType == 1) f2.doOLogout();
+                    if (authForm.ServiceType == 0) authForm.doGLogout();
+                    if (authForm.ServiceType == 1) authForm.doOLogout();
                     // Type 2 uses the separate Y dialog and returns its code. All other web types
-                    // use f2 and its token.
-                    if (f2.ServiceType == 2)
+                    // use authForm and its token.
+                    if (authForm.ServiceType == 2)
                     {
-                        f2y.doYLogout();
-                        f2y.Url = url;
-                        f2y.ShowDialog();
-                        if (f2y.code != "")
+                        yahooAuthForm.doYLogout();
+                        yahooAuthForm.Url = url;
+                        yahooAuthForm.ShowDialog();
+                        if (yahooAuthForm.code != "")
                         {
-                            token = f2y.code;
+                            token = yahooAuthForm.code;
                         }
                     }
-                    if (f2.ServiceType != 2)
+                    if (authForm.ServiceType != 2)
                     {
-                        f2.Url = url;
-                        f2.ShowDialog();
+                        authForm.Url = url;
+                        authForm.ShowDialog();
                         // An empty result leaves token as "", which GetWebServiceToken reset
                         // before starting the thread.
-                        if (f2.token != "")
+                        if (authForm.token != "")
                         {
-                            token = f2.token;
+                            token = authForm.token;
                         }
                     }
                 }
