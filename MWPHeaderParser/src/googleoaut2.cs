@@ -391,40 +391,40 @@ namespace MWPHeaderParser
                     authLabel3 = Languages.FindLanguageString("Language/MWPWebOAUTH/Label3/@Text");
                     authLabel4 = Languages.FindLanguageString("Language/MWPWebOAUTH/Label4/@Text");
                 }
-                MWPWebOAUTH f2 = new MWPWebOAUTH();
-                if (f2 != null) f2.Text = email;
-                if (f2 != null) f2.email = email;
-                if (f2 != null) f2.label1.Text = "Gmail requires your authorization to add your email account \"" + name + "\" to MailWasher.";
+                MWPWebOAUTH signInForm = new MWPWebOAUTH();
+                if (signInForm != null) signInForm.Text = email;
+                if (signInForm != null) signInForm.email = email;
+                if (signInForm != null) signInForm.label1.Text = "Gmail requires your authorization to add your email account \"" + name + "\" to MailWasher.";
                 
                 // Logging out before loading the page makes the dialog ask for this account, not
                 // reuse an earlier session.
-                if (f2 != null) f2.doLogout();
-                if (f2 != null) f2.doGet(email);
+                if (signInForm != null) signInForm.doLogout();
+                if (signInForm != null) signInForm.doGet(email);
 
-                if (f2 != null)
+                if (signInForm != null)
                 {
                     // localize messages
-                    if (authLabel1 != null) f2.label1.Text = authLabel1;
-                    if (authLabel2 != null) f2.label2.Text = authLabel2;
-                    if (authLabel3 != null) f2.label3.Text = authLabel3;
-                    if (authLabel4 != null) f2.label4.Text = authLabel4;
+                    if (authLabel1 != null) signInForm.label1.Text = authLabel1;
+                    if (authLabel2 != null) signInForm.label2.Text = authLabel2;
+                    if (authLabel3 != null) signInForm.label3.Text = authLabel3;
+                    if (authLabel4 != null) signInForm.label4.Text = authLabel4;
                 }
                 // The dialog is modal, so ShowDialog blocks this thread until it closes.
-                if (f2 != null) f2.ShowDialog();
+                if (signInForm != null) signInForm.ShowDialog();
                 
-                if (f2 != null)
+                if (signInForm != null)
                 {
                     // A dialog closed by its timer, or one that returned no access token, is
                     // reported to the caller as a login timeout, and nothing is cached.
-                    if (f2.closedOnTimer || f2.AccessToken == "")
+                    if (signInForm.closedOnTimer || signInForm.AccessToken == "")
                     {
-                        f2.Dispose();
+                        signInForm.Dispose();
                         loginTimeout = true;
                         return;
                     }
                 }
                 // This writes the same layout that getLocalToken and getLocalRefreshToken parse.
-                if (f2 != null) setLocalToken(email, "access_token:" + f2.AccessToken + "\r\nrefresh_token:" + f2.RefreshToken);
+                if (signInForm != null) setLocalToken(email, "access_token:" + signInForm.AccessToken + "\r\nrefresh_token:" + signInForm.RefreshToken);
             }
             catch (Exception)
             {

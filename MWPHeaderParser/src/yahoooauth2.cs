@@ -558,45 +558,45 @@ namespace MWPHeaderParser
                     }
                     OKstring = Languages.FindLanguageString("Language/MWPWebYOAUTH/btnOK/@Text");
                 }
-                MWPWebYOAUTH form1 = new MWPWebYOAUTH();
+                MWPWebYOAUTH signInForm = new MWPWebYOAUTH();
 
-                if (form1 != null)
+                if (signInForm != null)
                 {
-                    form1.Text = userEmail;
+                    signInForm.Text = userEmail;
                 }
-                if (form1 != null)
+                if (signInForm != null)
                 {
-                    form1.email = userEmail;
+                    signInForm.email = userEmail;
                 }
-                if (form1 != null)
+                if (signInForm != null)
                 {
-                    form1.doLogout();
+                    signInForm.doLogout();
                 }
-                if (form1 != null)
+                if (signInForm != null)
                 {
                     if (title != null)
                     {
-                        form1.label1.Text = title;
+                        signInForm.label1.Text = title;
                     }
                     if (hint1 != null)
                     {
-                        form1.label2.Text = hint1;
+                        signInForm.label2.Text = hint1;
                     }
                     if (OKstring != null)
                     {
-                        form1.BtnOK.Text = OKstring;
+                        signInForm.BtnOK.Text = OKstring;
                     }
                 }
 
-                if (form1 != null)
+                if (signInForm != null)
                 {
-                    form1.ShowDialog();
+                    signInForm.ShowDialog();
                 }
-                if (form1 != null)
+                if (signInForm != null)
                 {
-                    if (form1.closedOnTimer || form1.AccessToken == "")
+                    if (signInForm.closedOnTimer || signInForm.AccessToken == "")
                     {
-                        form1.Dispose();
+                        signInForm.Dispose();
                         loginTimeout = true;
                         return;
                     }
@@ -604,9 +604,9 @@ namespace MWPHeaderParser
                     TimeSpan span = (DateTime.UtcNow.AddMinutes(30) - new DateTime(1970, 1, 1));
                     int epoch_count = (int)span.TotalSeconds;
 
-                    if (IsTokenValid(form1.ID_Token, form1.AccessToken, form1.email))
+                    if (IsTokenValid(signInForm.ID_Token, signInForm.AccessToken, signInForm.email))
                     {
-                        setLocalToken(userEmail, "access_token:" + form1.AccessToken + "\r\nrefresh_token:" + form1.RefreshToken + "\r\nid_token:" + form1.ID_Token + "\r\nexpires:" + epoch_count + "\r\n");
+                        setLocalToken(userEmail, "access_token:" + signInForm.AccessToken + "\r\nrefresh_token:" + signInForm.RefreshToken + "\r\nid_token:" + signInForm.ID_Token + "\r\nexpires:" + epoch_count + "\r\n");
                     }
                     else
                     {
