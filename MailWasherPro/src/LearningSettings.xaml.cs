@@ -495,20 +495,20 @@ namespace MailWasherPro
             {
                 // Both learned-data files are deleted only if they exist. A missing file is not an
                 // error.
-                string bayesianGoodFile = App.MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar + "crypto" + Path.DirectorySeparatorChar + "BW.0010";
-                string bayesianBadFile = App.MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar + "crypto" + Path.DirectorySeparatorChar + "GW.0011";
+                string bayesianBadFile = App.MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar + "crypto" + Path.DirectorySeparatorChar + "BW.0010";
+                string bayesianGoodFile = App.MWPUserAppDataDirectory + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar + "crypto" + Path.DirectorySeparatorChar + "GW.0011";
 
                 // The wait cursor stays until both purges and the compile have finished, because
                 // the waits block the UI thread.
                 Mouse.OverrideCursor = Cursors.Wait;
-                if (File.Exists(bayesianGoodFile))
-                {
-                    File.Delete(bayesianGoodFile);
-                }
-
                 if (File.Exists(bayesianBadFile))
                 {
                     File.Delete(bayesianBadFile);
+                }
+
+                if (File.Exists(bayesianGoodFile))
+                {
+                    File.Delete(bayesianGoodFile);
                 }
 
                 try
