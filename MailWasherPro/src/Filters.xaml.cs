@@ -1933,19 +1933,19 @@ namespace MailWasherPro
                                 }
                                 else
                                 {
-                                    bool needsAdding = false;
+                                    bool alreadyListed = false;
                                     foreach (Filter g in filters)
                                     {
-                                        // needsAdding is set when a filter with exactly the same
+                                        // alreadyListed is set when a filter with exactly the same
                                         // name, case counted, already exists, and the imported one
                                         // is then skipped.
                                         if (g.Name == f.Name)
                                         {
-                                            needsAdding = true;
+                                            alreadyListed = true;
                                             break;
                                         }
                                     }
-                                    if (!needsAdding)
+                                    if (!alreadyListed)
                                         filters.Add(f);
                                 }
                             }
