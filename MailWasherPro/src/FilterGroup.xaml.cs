@@ -475,33 +475,33 @@ namespace MailWasherPro
 			ItemCollection labelsItemCollection = lstbxConditions.Items;
 			labelsItemCollection.Clear();
 
-			ListBoxItem item_0 = new ListBoxItem();
-			item_0.Content = "Standard Rule";
-			item_0.Tag = "0";
-			item_0.Style = this.FindResource("AccountListBoxItemStyle") as Style;
-			item_0.Selected += new RoutedEventHandler(this.standardRule_Selected);
-			labelsItemCollection.Add(item_0);
+			ListBoxItem standardRuleItem = new ListBoxItem();
+			standardRuleItem.Content = "Standard Rule";
+			standardRuleItem.Tag = "0";
+			standardRuleItem.Style = this.FindResource("AccountListBoxItemStyle") as Style;
+			standardRuleItem.Selected += new RoutedEventHandler(this.standardRule_Selected);
+			labelsItemCollection.Add(standardRuleItem);
 
-			ListBoxItem item_3 = new ListBoxItem();
-			item_3.Content = "Character Set Rule";
-			item_3.Tag = "1";
-			item_3.Style = this.FindResource("AccountListBoxItemStyle") as Style;
-			item_3.Selected += new RoutedEventHandler(this.characterSetRule_Selected);
-			labelsItemCollection.Add(item_3);
+			ListBoxItem charSetRuleItem = new ListBoxItem();
+			charSetRuleItem.Content = "Character Set Rule";
+			charSetRuleItem.Tag = "1";
+			charSetRuleItem.Style = this.FindResource("AccountListBoxItemStyle") as Style;
+			charSetRuleItem.Selected += new RoutedEventHandler(this.characterSetRule_Selected);
+			labelsItemCollection.Add(charSetRuleItem);
 
-			ListBoxItem item_2 = new ListBoxItem();
-			item_2.Content = "Spam Tool Rule";
-			item_2.Tag = "2";
-			item_2.Style = this.FindResource("AccountListBoxItemStyle") as Style;
-			item_2.Selected += new RoutedEventHandler(this.spamToolRule_Selected);
-			labelsItemCollection.Add(item_2);
+			ListBoxItem spamToolRuleItem = new ListBoxItem();
+			spamToolRuleItem.Content = "Spam Tool Rule";
+			spamToolRuleItem.Tag = "2";
+			spamToolRuleItem.Style = this.FindResource("AccountListBoxItemStyle") as Style;
+			spamToolRuleItem.Selected += new RoutedEventHandler(this.spamToolRule_Selected);
+			labelsItemCollection.Add(spamToolRuleItem);
 
-			ListBoxItem item_1 = new ListBoxItem();
-			item_1.Content = "File(s) Type Rule";
-			item_1.Tag = "3";
-			item_1.Style = this.FindResource("AccountListBoxItemStyle") as Style;
-			item_1.Selected += new RoutedEventHandler(this.fileTypeRule_Selected);
-			labelsItemCollection.Add(item_1);
+			ListBoxItem fileTypeRuleItem = new ListBoxItem();
+			fileTypeRuleItem.Content = "File(s) Type Rule";
+			fileTypeRuleItem.Tag = "3";
+			fileTypeRuleItem.Style = this.FindResource("AccountListBoxItemStyle") as Style;
+			fileTypeRuleItem.Selected += new RoutedEventHandler(this.fileTypeRule_Selected);
+			labelsItemCollection.Add(fileTypeRuleItem);
 
 			// Set the selected index to none
 			lstbxConditions.SelectedIndex = -1;
