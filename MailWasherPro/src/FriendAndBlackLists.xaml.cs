@@ -756,41 +756,40 @@ namespace MailWasherPro
                     {
                         break;
                     }
-                    var correctedEmail = email;
-                    string credentailEmail = "";
-                    string credentailName = "";
-                    if (correctedEmail.IndexOf("|") != -1)
+                    string entryEmail = "";
+                    string entryName = "";
+                    if (email.IndexOf("|") != -1)
                     {
-                        int index = correctedEmail.IndexOf("|");
+                        int index = email.IndexOf("|");
                         // For "Name|ab", the part before the bar is the name and the part after
                         // it is the email.
-                        credentailName = correctedEmail.Substring(0, index);
-                        credentailEmail = correctedEmail.Substring(index + 1, correctedEmail.Length - (index + 1));
+                        entryName = email.Substring(0, index);
+                        entryEmail = email.Substring(index + 1, email.Length - (index + 1));
                     }
                     else
                     {
-                        credentailEmail = correctedEmail;
+                        entryEmail = email;
                     }
                     if (type == ListType.Blacklist)
                     {
-                        AddEmailListItem(credentailEmail, true);
+                        AddEmailListItem(entryEmail, true);
                     }
                     else
                     {
-                        AddEmailListItem(credentailEmail, true);
+                        AddEmailListItem(entryEmail, true);
                         App.MainDispatcher.Invoke(new Action(() =>
                         {
-                            if (string.IsNullOrEmpty(credentailName))
+                            if (string.IsNullOrEmpty(entryName))
                             {
                                 // When no name came with the entry, the address is used as the
                                 // display name.
-                                credentailName = credentailEmail;
+                                entryName = entryEmail;
                             }
-                            AddEmailListItemLV(credentailEmail, credentailName, "None", 1);
+                            AddEmailListItemLV(entryEmail, entryName, "None", 1);
                             lstvwEmailList.Items.Refresh();
                         }));
                     }
-                    App.LogContactsInfo("Email added: " + credentailEmail);
+                    App.LogContactsInfo("Email added: " + entryEmail);
                     // The count goes up only for entries that were processed, so a cancelled run
                     // ends the progress below its total.
                     XThreadSetImportProgressCount(++count);
