@@ -293,7 +293,7 @@ namespace MailWasherPro
                 AttachEmailDataSource(inboxTable);
             }
 
-            ruleItems1.Clear();
+            testRuleItems.Clear();
             richBoxTest.Document.Blocks.Clear();
 
             RdoTestExisting.IsChecked = true;
@@ -386,9 +386,9 @@ namespace MailWasherPro
             });
         }
         #endregion
-        private int GetInsertIndex1()
+        private int GetTestInsertIndex()
         {
-            return ruleItems1.Count;
+            return testRuleItems.Count;
         }
 
         /// <summary>
@@ -396,85 +396,85 @@ namespace MailWasherPro
         /// every later item is renumbered. RulePosition is 1-based, so the item at list index j
         /// gets position j + 1.
         /// </summary>
-        private void AddListItem1(ListBoxItem newItem, int index)
+        private void AddTestListItem(ListBoxItem newItem, int index)
         {
-            if (index < 0 || index == ruleItems1.Count)
+            if (index < 0 || index == testRuleItems.Count)
             {
-                ruleItems1.Add(newItem);
+                testRuleItems.Add(newItem);
             }
             else
             {
-                ruleItems1.Insert(index, newItem);
+                testRuleItems.Insert(index, newItem);
                 // Update ruleIndex for all the following items
-                for (int j = index + 1; j < ruleItems1.Count; j++)
+                for (int j = index + 1; j < testRuleItems.Count; j++)
                 {
-                    if (ruleItems1[j] is IRuleItem)
+                    if (testRuleItems[j] is IRuleItem)
                     {
-                        ((IRuleItem)ruleItems1[j]).RulePosition = j + 1;
+                        ((IRuleItem)testRuleItems[j]).RulePosition = j + 1;
                     }
                 }
             }
         }
 
         /// <summary>
-        /// The five CreateNew*1 factories only differ in the item type. Each sets a 1-based
+        /// The five CreateNewTest* factories only differ in the item type. Each sets a 1-based
         /// position and wires focus and delete to the test-tab handlers.
         /// </summary>
-        private RulesListItem CreateNewRule1(int pos)
+        private RulesListItem CreateNewTestRule(int pos)
         {
             RulesListItem newItem = new RulesListItem();
             newItem.RulePosition = pos;
-            newItem.GotFocus += new RoutedEventHandler(RuleItem_GotFocus1);
-            newItem.DeleteClicked += RuleItem_DeleteClicked1; ;
+            newItem.GotFocus += new RoutedEventHandler(TestRuleItem_GotFocus);
+            newItem.DeleteClicked += TestRuleItem_DeleteClicked; ;
             return newItem;
         }
 
-        private LanguageRuleItem CreateNewLanguageRule1(int pos)
+        private LanguageRuleItem CreateNewTestLanguageRule(int pos)
         {
             LanguageRuleItem newItem = new LanguageRuleItem();
             newItem.RulePosition = pos;
-            newItem.GotFocus += new RoutedEventHandler(RuleItem_GotFocus1);
-            newItem.DeleteClicked += RuleItem_DeleteClicked1; ;
+            newItem.GotFocus += new RoutedEventHandler(TestRuleItem_GotFocus);
+            newItem.DeleteClicked += TestRuleItem_DeleteClicked; ;
             return newItem;
         }
-        private CharSetRuleItem CreateNewCharSetRule1(int pos)
+        private CharSetRuleItem CreateNewTestCharSetRule(int pos)
         {
             CharSetRuleItem newItem = new CharSetRuleItem();
             newItem.RulePosition = pos;
-            newItem.GotFocus += new RoutedEventHandler(RuleItem_GotFocus1);
-            newItem.DeleteClicked += RuleItem_DeleteClicked1; ;
+            newItem.GotFocus += new RoutedEventHandler(TestRuleItem_GotFocus);
+            newItem.DeleteClicked += TestRuleItem_DeleteClicked; ;
             return newItem;
         }
-        private SpamToolRuleItem CreateNewSpamToolRule1(int pos)
+        private SpamToolRuleItem CreateNewTestSpamToolRule(int pos)
         {
             SpamToolRuleItem newItem = new SpamToolRuleItem();
             newItem.RulePosition = pos;
-            newItem.GotFocus += new RoutedEventHandler(RuleItem_GotFocus1);
-            newItem.DeleteClicked += RuleItem_DeleteClicked1; ;
+            newItem.GotFocus += new RoutedEventHandler(TestRuleItem_GotFocus);
+            newItem.DeleteClicked += TestRuleItem_DeleteClicked; ;
             return newItem;
         }
 
-        private FileTypeRuleItem CreateNewFileTypeRule1(int pos)
+        private FileTypeRuleItem CreateNewTestFileTypeRule(int pos)
         {
             FileTypeRuleItem newItem = new FileTypeRuleItem();
             newItem.RulePosition = pos;
-            newItem.GotFocus += new RoutedEventHandler(RuleItem_GotFocus1);
-            newItem.DeleteClicked += RuleItem_DeleteClicked1; ;
+            newItem.GotFocus += new RoutedEventHandler(TestRuleItem_GotFocus);
+            newItem.DeleteClicked += TestRuleItem_DeleteClicked; ;
             return newItem;
         }
 
-        private void RuleItem_GotFocus1(object sender, RoutedEventArgs e)
+        private void TestRuleItem_GotFocus(object sender, RoutedEventArgs e)
         {
         }
 
-        private void RuleItem_DeleteClicked1(object sender)
+        private void TestRuleItem_DeleteClicked(object sender)
         {
             ListBoxItem itemToBeDeleted = sender as ListBoxItem;
 
             if (itemToBeDeleted is not null)
             {
-                int index = ruleItems1.IndexOf(itemToBeDeleted);
-                ruleItems1.Remove(itemToBeDeleted);
+                int index = testRuleItems.IndexOf(itemToBeDeleted);
+                testRuleItems.Remove(itemToBeDeleted);
             }
         }
 
@@ -483,16 +483,16 @@ namespace MailWasherPro
         /// last rule when that rule is a standard rule, so adding several similar conditions needs
         /// less re-selection.
         /// </summary>
-        private void AddStandardRuleItem1()
+        private void AddStandardTestRuleItem()
         {
             // Add to the Rules List. A standard rule should always be added to the end of the list
-            int index = GetInsertIndex1();
+            int index = GetTestInsertIndex();
 
             // add this after that rule
 
-            RulesListItem newItem = CreateNewRule1(index + 1);
+            RulesListItem newItem = CreateNewTestRule(index + 1);
 
-            ListBoxItem lastRule = index > 0 ? ruleItems1[index - 1] : null;
+            ListBoxItem lastRule = index > 0 ? testRuleItems[index - 1] : null;
             if (lastRule is not null && lastRule is RulesListItem)
             {
                 RulesListItem castedRule = (RulesListItem)lastRule;
@@ -501,25 +501,25 @@ namespace MailWasherPro
                 newItem.RuleType = castedRule.RuleType;
 
             }
-            AddListItem1(newItem, index);
+            AddTestListItem(newItem, index);
         }
 
-        private void CmbBxItmRuleStandard_MouseLeftButtonDown1(object sender, MouseButtonEventArgs e)
+        private void CmbBxItmTestRuleStandard_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            AddStandardRuleItem1();
+            AddStandardTestRuleItem();
         }
         /// <summary>
         /// Only one charset rule is allowed in the list. A second click does nothing once one
         /// exists.
         /// </summary>
-        private void CmbBxItmRuleCharSet_MouseLeftButtonDown1(object sender, MouseButtonEventArgs e)
+        private void CmbBxItmTestRuleCharSet_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             ListBoxItem itemToBeAdded = null;
 
             // Check if the item is in the list already. We can only have one of this type
             // If it does not exist then add it to the end.
 
-            foreach (ListBoxItem item in ruleItems1)
+            foreach (ListBoxItem item in testRuleItems)
             {
                 if (item is CharSetRuleItem)
                 {
@@ -530,31 +530,31 @@ namespace MailWasherPro
             if (itemToBeAdded == null)
             {
                 // rule is not already in the list
-                int index = GetInsertIndex1();
+                int index = GetTestInsertIndex();
 
-                CharSetRuleItem newItem = CreateNewCharSetRule1(index + 1);
-                AddListItem1(newItem, index);
+                CharSetRuleItem newItem = CreateNewTestCharSetRule(index + 1);
+                AddTestListItem(newItem, index);
             }
         }
-        private void CmbBxItmRuleSpamTool_MouseLeftButtonDown1(object sender, MouseButtonEventArgs e)
+        private void CmbBxItmTestRuleSpamTool_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            int index = GetInsertIndex1();
+            int index = GetTestInsertIndex();
 
-            SpamToolRuleItem newItem = CreateNewSpamToolRule1(index + 1);
-            AddListItem1(newItem, index);
+            SpamToolRuleItem newItem = CreateNewTestSpamToolRule(index + 1);
+            AddTestListItem(newItem, index);
         }
         /// <summary>
         /// Only one file-type rule is allowed in the list. A second click does nothing once one
         /// exists.
         /// </summary>
-        private void CmbBxItmRuleFileType_MouseLeftButtonDown1(object sender, MouseButtonEventArgs e)
+        private void CmbBxItmTestRuleFileType_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             ListBoxItem itemToBeAdded = null;
 
             // Check if the item is in the list already. We can only have one of this type
             // If it does not exist then add it to the end.
 
-            foreach (ListBoxItem item in ruleItems1)
+            foreach (ListBoxItem item in testRuleItems)
             {
                 if (item is FileTypeRuleItem)
                 {
@@ -565,20 +565,20 @@ namespace MailWasherPro
             if (itemToBeAdded == null)
             {
                 // rule is not already in the list
-                int index = GetInsertIndex1();
+                int index = GetTestInsertIndex();
 
-                FileTypeRuleItem newItem = CreateNewFileTypeRule1(index + 1);
-                AddListItem1(newItem, index);
+                FileTypeRuleItem newItem = CreateNewTestFileTypeRule(index + 1);
+                AddTestListItem(newItem, index);
             }
         }
 
 
-        private void BtnAdd_Click1(object sender, RoutedEventArgs e)
+        private void BtnAddTest_Click(object sender, RoutedEventArgs e)
         {
-            AddStandardRuleItem1();
+            AddStandardTestRuleItem();
         }
 
-        private void CmbBxAddRule_SelectionChanged1(object sender, SelectionChangedEventArgs e)
+        private void CmbBxAddTestRule_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // stop event firing twice
             e.Handled = true;
@@ -953,7 +953,7 @@ namespace MailWasherPro
             }
 
             List<FilterRule> rules = tempFilter.Rules;
-            foreach (object listItem in ruleItems1)
+            foreach (object listItem in testRuleItems)
             {
                 if (listItem is IRuleItem ruleItem)
                 {
@@ -1138,12 +1138,12 @@ namespace MailWasherPro
                         {
                             PreviewPopup msgPreview = App.MWPMainWindow.GetPreviewPopup();
                             // create a new callback for this, and copy the filter rules
-                            if (ruleItems1.Count > 0)
+                            if (testRuleItems.Count > 0)
                             {
                                 msgPreview.MWPMailPreview.ruleItems.Clear();
-                                if (ruleItems1.Count > 0)
+                                if (testRuleItems.Count > 0)
                                 {
-                                    foreach (ListBoxItem item in ruleItems1)
+                                    foreach (ListBoxItem item in testRuleItems)
                                     {
                                         // We MUST use the standard rule list item.
                                         if (item is RulesListItem)

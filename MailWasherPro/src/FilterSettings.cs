@@ -619,12 +619,12 @@ namespace MailWasherPro
 							// Only RulesListItem entries are passed to the preview. When there are
 							// no test rules, the preview's rules and filter colour are left as
 							// they were.
-							if (ruleItems1.Count > 0)
+							if (testRuleItems.Count > 0)
 							{
 								previewPopup.MWPMailPreview.ruleItems.Clear();
-								if (ruleItems1.Count > 0)
+								if (testRuleItems.Count > 0)
 								{
-									foreach (ListBoxItem current in ruleItems1)
+									foreach (ListBoxItem current in testRuleItems)
 									{
 										if (current is RulesListItem)
 										{
@@ -670,64 +670,64 @@ namespace MailWasherPro
 
 		private void TabItmFilter_Selected(object sender, RoutedEventArgs e)
 		{
-			// Entering the edit tab rebuilds ruleItems from ruleItems1 as fresh items with their
+			// Entering the edit tab rebuilds ruleItems from testRuleItems as fresh items with their
 			// own GotFocus and DeleteClicked handlers. Each new item keeps its index i in
-			// ruleItems1 as both RulePosition and list slot.
-			if (ruleItems1 != null)
+			// testRuleItems as both RulePosition and list slot.
+			if (testRuleItems != null)
 			{
-				if (ruleItems1.Count > 0)
+				if (testRuleItems.Count > 0)
 				{
 					ruleItems.Clear();
-					for (int i = 0; i < ruleItems1.Count; i++)
+					for (int i = 0; i < testRuleItems.Count; i++)
 					{
 						// These checks are separate ifs, not else-ifs, so an item matching more
 						// than one type would be added once for each type it matches.
-						if (ruleItems1[i] is RulesListItem)
+						if (testRuleItems[i] is RulesListItem)
 						{
 							RulesListItem rulesListItem = new RulesListItem();
 							rulesListItem.RulePosition = i;
 							rulesListItem.GotFocus += RuleItem_GotFocus;
 							rulesListItem.DeleteClicked += RuleItem_DeleteClicked;
-							rulesListItem.RuleField = (ruleItems1[i] as RulesListItem).RuleField;
-							rulesListItem.RuleOperator = (ruleItems1[i] as RulesListItem).RuleOperator;
-							rulesListItem.RuleType = (ruleItems1[i] as RulesListItem).RuleType;
-							rulesListItem.Expression = (ruleItems1[i] as RulesListItem).Expression;
+							rulesListItem.RuleField = (testRuleItems[i] as RulesListItem).RuleField;
+							rulesListItem.RuleOperator = (testRuleItems[i] as RulesListItem).RuleOperator;
+							rulesListItem.RuleType = (testRuleItems[i] as RulesListItem).RuleType;
+							rulesListItem.Expression = (testRuleItems[i] as RulesListItem).Expression;
 							AddListItem(rulesListItem, i);
 						}
-						if (ruleItems1[i] is LanguageRuleItem)
+						if (testRuleItems[i] is LanguageRuleItem)
 						{
 							LanguageRuleItem languageRuleItem = new LanguageRuleItem();
 							languageRuleItem.RulePosition = i;
 							languageRuleItem.GotFocus += RuleItem_GotFocus;
 							languageRuleItem.DeleteClicked += RuleItem_DeleteClicked;
-							languageRuleItem.LanguageExpression = (ruleItems1[i] as LanguageRuleItem).LanguageExpression;
+							languageRuleItem.LanguageExpression = (testRuleItems[i] as LanguageRuleItem).LanguageExpression;
 							AddListItem(languageRuleItem, i);
 						}
-						if (ruleItems1[i] is CharSetRuleItem)
+						if (testRuleItems[i] is CharSetRuleItem)
 						{
 							CharSetRuleItem charSetRuleItem = new CharSetRuleItem();
 							charSetRuleItem.RulePosition = i;
 							charSetRuleItem.GotFocus += RuleItem_GotFocus;
 							charSetRuleItem.DeleteClicked += RuleItem_DeleteClicked;
-							charSetRuleItem.LanguageExpression = (ruleItems1[i] as CharSetRuleItem).LanguageExpression;
+							charSetRuleItem.LanguageExpression = (testRuleItems[i] as CharSetRuleItem).LanguageExpression;
 							AddListItem(charSetRuleItem, i);
 						}
-						if (ruleItems1[i] is SpamToolRuleItem)
+						if (testRuleItems[i] is SpamToolRuleItem)
 						{
 							SpamToolRuleItem spamToolRuleItem = new SpamToolRuleItem();
 							spamToolRuleItem.RulePosition = i;
 							spamToolRuleItem.GotFocus += RuleItem_GotFocus;
 							spamToolRuleItem.DeleteClicked += RuleItem_DeleteClicked;
-							spamToolRuleItem.SpamTool = (ruleItems1[i] as SpamToolRuleItem).SpamTool;
+							spamToolRuleItem.SpamTool = (testRuleItems[i] as SpamToolRuleItem).SpamTool;
 							AddListItem(spamToolRuleItem, i);
 						}
-						if (ruleItems1[i] is FileTypeRuleItem)
+						if (testRuleItems[i] is FileTypeRuleItem)
 						{
 							FileTypeRuleItem fileTypeRuleItem = new FileTypeRuleItem();
 							fileTypeRuleItem.RulePosition = i;
 							fileTypeRuleItem.GotFocus += RuleItem_GotFocus;
 							fileTypeRuleItem.DeleteClicked += RuleItem_DeleteClicked;
-							fileTypeRuleItem.ExtentionExpression = (ruleItems1[i] as FileTypeRuleItem).ExtentionExpression;
+							fileTypeRuleItem.ExtentionExpression = (testRuleItems[i] as FileTypeRuleItem).ExtentionExpression;
 							AddListItem(fileTypeRuleItem, i);
 						}
 					}

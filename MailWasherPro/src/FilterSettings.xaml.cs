@@ -19,7 +19,7 @@ namespace MailWasherPro
     {
 
 
-        private ObservableCollection<ListBoxItem> ruleItems1;
+        private ObservableCollection<ListBoxItem> testRuleItems;
 
 
         private ObservableCollection<ComboBoxItem> accountItems;
@@ -77,7 +77,7 @@ namespace MailWasherPro
             LstBxRules.ItemsSource = groupItems;
 
             // We need a dummy list box as there's a bug with a live shaping datagrid with a live shaping list box! 
-            ruleItems1 = new ObservableCollection<ListBoxItem>();
+            testRuleItems = new ObservableCollection<ListBoxItem>();
 
             TxtBlcProgress.Text = "";
 
