@@ -1036,7 +1036,6 @@ namespace MailWasherPro
         private string CreateFilterGroupRulesFromFilter(Filter filter)
         {
             string rulesString = "";
-            string rulestring = "";
             int topLevelCounter = 0;
             int subLevel = 0;
             //top level groups
@@ -1049,8 +1048,7 @@ namespace MailWasherPro
                     foreach (FilterGroupRuleItem rule in group.Rules)
                     {
                         // create a rule for all
-                        rulestring = filter.Base64Name + "|" + topLevelCounter + "|" + 0 + "|" + group.Operator + "|" + rule.Index + "|" + rule.Operator + "\n";
-                        rulesString += rulestring;
+                        rulesString += filter.Base64Name + "|" + topLevelCounter + "|" + 0 + "|" + group.Operator + "|" + rule.Index + "|" + rule.Operator + "\n";
                     }
                 }
 
@@ -1065,8 +1063,7 @@ namespace MailWasherPro
                             foreach (FilterGroupRuleItem rule in subGroup.Rules)
                             {
                                 // create a rule for all
-                                rulestring = filter.Base64Name + "|" + topLevelCounter + "|" + subLevel + "|" + subGroup.Operator + "|" + rule.Index + "|" + rule.Operator + "\n";
-                                rulesString += rulestring;
+                                rulesString += filter.Base64Name + "|" + topLevelCounter + "|" + subLevel + "|" + subGroup.Operator + "|" + rule.Index + "|" + rule.Operator + "\n";
                             }
                         }
 

@@ -981,7 +981,6 @@ namespace MailWasherPro
         private string CreateFilterGroupRulesFromFilter(Filter filter)
         {
             string ret = "";
-            string tmpRuleGroup = "";
             int ruleCount = 0;
             int ruleSubGroupCount = 0;
 
@@ -997,8 +996,7 @@ namespace MailWasherPro
                             // operator|rule index|rule operator, and ends with a newline.
                             // Top-level rules carry subgroup index 0, and subgroup rules are
                             // numbered from 1.
-                            tmpRuleGroup = filter.Base64Name + "|" + ruleCount.ToString() + "|0|" + groupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
-                            ret += tmpRuleGroup;
+                            ret += filter.Base64Name + "|" + ruleCount.ToString() + "|0|" + groupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
                         }
                     }
                     if (groupItem.Groups.Count > 0)
@@ -1012,8 +1010,7 @@ namespace MailWasherPro
                             {
                                 foreach (FilterGroupRuleItem ruleItem in subGroupItem.Rules)
                                 {
-                                    tmpRuleGroup = filter.Base64Name + "|" + ruleCount.ToString() + "|" + ruleSubGroupCount.ToString() + "|" + subGroupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
-                                    ret += tmpRuleGroup;
+                                    ret += filter.Base64Name + "|" + ruleCount.ToString() + "|" + ruleSubGroupCount.ToString() + "|" + subGroupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
                                 }
                             }
                         }
