@@ -964,24 +964,24 @@ namespace MailWasherPro
 
             // Joins the rule entry names into one comma list for the "_final" entry. With a base
             // name X and three usable rules this gives "X_1,X_2,X_3".
-            string category = ruleNames[0];
+            string childNames = ruleNames[0];
             StringBuilder buf = new StringBuilder();
             for (int i = 1; i < ruleNames.Count; i++)
             {
                 buf.Append("," + ruleNames[i]);
             }
-            category += buf.ToString();
+            childNames += buf.ToString();
 
             // The final entry combines the rule entries with AND when MatchAll is set and OR
             // otherwise. It is always enabled, even when the rule entries are not.
-            apiFilter = new MWP_API.RegExFilter(filterName + "_final", ((filter.MatchAll) ? "AND" : "OR"), category, "", true);
+            apiFilter = new MWP_API.RegExFilter(filterName + "_final", ((filter.MatchAll) ? "AND" : "OR"), childNames, "", true);
             apiFilters.Add(apiFilter);
         }
 
         private string CreateFilterGroupRulesFromFilter(Filter filter)
         {
             string ret = "";
-            int ruleCount = 0;
+            int topLevelCounter = 0;
             int ruleSubGroupCount = 0;
 
             try
@@ -996,7 +996,7 @@ namespace MailWasherPro
                             // operator|rule index|rule operator, and ends with a newline.
                             // Top-level rules carry subgroup index 0, and subgroup rules are
                             // numbered from 1.
-                            ret += filter.Base64Name + "|" + ruleCount.ToString() + "|0|" + groupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
+                            ret += filter.Base64Name + "|" + topLevelCounter.ToString() + "|0|" + groupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
                         }
                     }
                     if (groupItem.Groups.Count > 0)
@@ -1010,14 +1010,14 @@ namespace MailWasherPro
                             {
                                 foreach (FilterGroupRuleItem ruleItem in subGroupItem.Rules)
                                 {
-                                    ret += filter.Base64Name + "|" + ruleCount.ToString() + "|" + ruleSubGroupCount.ToString() + "|" + subGroupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
+                                    ret += filter.Base64Name + "|" + topLevelCounter.ToString() + "|" + ruleSubGroupCount.ToString() + "|" + subGroupItem.Operator + "|" + ruleItem.Index.ToString() + "|" + ruleItem.Operator.ToString() + "\n";
                                 }
                             }
                         }
                     }
                     // The group index moves on once per top-level group, even for a group that
                     // wrote no lines.
-                    ruleCount++;
+                    topLevelCounter++;
                 }
             }catch (Exception ex)
             {
