@@ -176,11 +176,11 @@ namespace MailWasherPro
                             // nothing is added, but the borders are still refreshed.
                             if (rulesItem is RulesListItem)
                             {
-                                RulesListItem newItem = rulesItem as RulesListItem;
+                                RulesListItem lastRule = rulesItem as RulesListItem;
                                 RulesListItem item = CreateNewRule();
-                                item.RuleField = newItem.RuleField;
-                                item.RuleOperator = newItem.RuleOperator;
-                                item.RuleType = newItem.RuleType;
+                                item.RuleField = lastRule.RuleField;
+                                item.RuleOperator = lastRule.RuleOperator;
+                                item.RuleType = lastRule.RuleType;
                                 item.Expression = "";
 
                                 item.Group = itemGroup;

@@ -148,12 +148,12 @@ namespace MailWasherPro
                     try
                     {
                         // merge exe imported contacts with importList
-                        Dictionary<string, string> exeImportGMailList = new Dictionary<string, string>();
+                        Dictionary<string, string> exeContacts = new Dictionary<string, string>();
                         // The importer fills the dictionary with addresses as its keys. Only the
                         // keys are used, as both email and name.
-                        MailWasherPro.Utils.ContactImporter.ImportContactsFromEXE(exeImportGMailList);
+                        MailWasherPro.Utils.ContactImporter.ImportContactsFromEXE(exeContacts);
 
-                        foreach (string key in exeImportGMailList.Keys)
+                        foreach (string key in exeContacts.Keys)
                         {
                             FBLModelLV item = new FBLModelLV();
                             item.Email = key;
