@@ -47,7 +47,7 @@ namespace MailWasherPro
         public List<String> SearchSuggestions = new List<string>();
         private List<Visual> visualList = new List<Visual>();
         private Timer searchDelayTimer;
-        private Filter filterpath = null;
+        private Filter filterToResave = null;
 
         private Settings settingsWnd;
 
@@ -1168,7 +1168,7 @@ namespace MailWasherPro
                             // text is rewritten. It is remembered here and passed to UpdateFilter
                             // once loading ends, so the change gets saved and sent.
                             if (filter.Rules.Count > 0
-                                && filterpath == null && filter.Enabled == true)
+                                && filterToResave == null && filter.Enabled == true)
                             {
                                 for (int i = 0; i < filter.Rules.Count; i++)
                                 {
@@ -1176,7 +1176,7 @@ namespace MailWasherPro
                                     {
                                         filter.Rules[i].Expression = filter.Rules[i].Expression.Replace("Resent-From: MailWasher? Pro recycle bin <>", "Resent-From: \"MailWasher? Pro recycle bin\" <");
                                         filter.Rules[i].DefaultTLDs = defaultTLDs;
-                                        filterpath = filter;
+                                        filterToResave = filter;
                                     }
                                 }
                             }
@@ -1331,10 +1331,10 @@ namespace MailWasherPro
             }
             // Passing the same object as old and new finds it in the list, then saves it, resends
             // and updates the left panel.
-            if(filterpath != null)
+            if(filterToResave != null)
             {
-                UpdateFilter(filterpath, filterpath);
-                filterpath = null;
+                UpdateFilter(filterToResave, filterToResave);
+                filterToResave = null;
             }
 
         }
