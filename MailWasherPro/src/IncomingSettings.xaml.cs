@@ -1022,7 +1022,7 @@ namespace MailWasherPro
 				LoadAccount(account);
 			else
 			{
-				account.IncomingPort = (account.IncomingSSL == true) ? 995 : 110;
+				account.IncomingPort = (account.IncomingSSL == true) ? (int)EmailAccount.ServerType.POP3_SSL : (int)EmailAccount.ServerType.POP3;
 				TxtBxPortNumber.Text = account.IncomingPort.ToString();
 			}
 			if ((CmbBxItmIMAP.IsSelected == true)
@@ -1054,7 +1054,7 @@ namespace MailWasherPro
 			else
 			{
 				// The IMAP fallback port is 993 with SSL and 143 without.
-				account.IncomingPort = (account.IncomingSSL == true) ? 993 : 143;
+				account.IncomingPort = (account.IncomingSSL == true) ? (int)EmailAccount.ServerType.IMAP_SSL : (int)EmailAccount.ServerType.IMAP;
 				TxtBxPortNumber.Text = account.IncomingPort.ToString();
 			}
 			if ((CmbBxItmIMAP.IsSelected == true)
