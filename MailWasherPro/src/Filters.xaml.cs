@@ -203,7 +203,7 @@ namespace MailWasherPro
             XmlDocument testXMLDoc = new XmlDocument();
             // The test result is XML, and only its FILTERTEST/REGEX/FILTERS/FILTER nodes are read
             // below.
-            testXMLDoc.LoadXml(App.MailAPI.FilterTest(account, EmailDataSet.GetAccountName(account), msgID, (MWP_API.eFilterTest)32));
+            testXMLDoc.LoadXml(App.MailAPI.FilterTest(account, EmailDataSet.GetAccountName(account), msgID, MWP_API.eFilterTest.RegEx));
             XmlNode sizeNode;
             string name;
 
