@@ -667,7 +667,7 @@ namespace MailWasherPro
                     TxtBlcRecognized.FontFamily = interSemibold;
                 }
 
-                App.MWPMainWindow.CheckSettingSelection(2, 4);
+                App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, 4);
             }
         }
 

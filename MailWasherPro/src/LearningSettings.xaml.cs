@@ -909,7 +909,7 @@ namespace MailWasherPro
         {
             if (App.MWPMainWindow != null)
             {
-                App.MWPMainWindow.CheckSettingSelection(2, 5);
+                App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, 5);
                 App.MWPSettings.MWPSpamTools.UpdateShortcutsButtonState();
             }
         }
