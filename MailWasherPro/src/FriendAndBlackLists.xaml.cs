@@ -979,7 +979,7 @@ namespace MailWasherPro
         {
             // Each keystroke restarts the one-shot timer (period -1), so the search runs only
             // after typing has paused for searchDelay.
-            searchDelayTimer.Change(searchDelay, -1);
+            searchDelayTimer.Change(searchDelay, System.Threading.Timeout.Infinite);
         }
         
         private void BtnClearSearch_Click(object sender, RoutedEventArgs e)
