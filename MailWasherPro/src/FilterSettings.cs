@@ -75,17 +75,17 @@ namespace MailWasherPro
 			{
 				filter.Enabled = loadedFilter.Enabled;
 			}
-			// num counts rules across all groups in visit order. Each FilterGroupRuleItem.Index
+			// ruleIndex counts rules across all groups in visit order. Each FilterGroupRuleItem.Index
 			// holds the position of its copied rule in ruleItems.
-			int num = 0;
+			int ruleIndex = 0;
 			if (groupItems.Count > 0)
 			{
 				// ruleItems is rebuilt from the groups, so rules are taken from the groups and not
 				// from the previous list contents. When there are no groups, the existing
 				// ruleItems are used as they stand.
 				ruleItems.Clear();
-				// num2 numbers the newly created rule items from 1, while num indexes from 0.
-				int num2 = 1;
+				// rulePosition numbers the newly created rule items from 1, while ruleIndex indexes from 0.
+				int rulePosition = 1;
 				foreach (ListBoxItem current in groupItems)
 				{
 					FilterGroup filterGroup = current.Content as FilterGroup;
@@ -104,7 +104,7 @@ namespace MailWasherPro
 									FileTypeRuleItem fileTypeRuleItem = current2 as FileTypeRuleItem;
 									if (fileTypeRuleItem != null)
 									{
-										FileTypeRuleItem fileTypeRuleItem2 = CreateNewFileTypeRule(num2++);
+										FileTypeRuleItem fileTypeRuleItem2 = CreateNewFileTypeRule(rulePosition++);
 										if (string.IsNullOrEmpty(fileTypeRuleItem.ExtentionExpression))
 										{
 											fileTypeRuleItem2.ExtentionExpression = "";
@@ -115,7 +115,7 @@ namespace MailWasherPro
 										}
 										ruleItems.Add(fileTypeRuleItem2);
 										FilterGroupRuleItem filterGroupRuleItem = new FilterGroupRuleItem();
-										filterGroupRuleItem.Index = num;
+										filterGroupRuleItem.Index = ruleIndex;
 										filterGroupRuleItem.Operator = FilterGroupOperator.And;
 										switch (fileTypeRuleItem.GroupOperator)
 										{
@@ -130,7 +130,7 @@ namespace MailWasherPro
 											break;
 										}
 										filterGroupItem.Rules.Add(filterGroupRuleItem);
-										num++;
+										ruleIndex++;
 									}
 								}
 								if (current2 is CharSetRuleItem)
@@ -138,7 +138,7 @@ namespace MailWasherPro
 									CharSetRuleItem charSetRuleItem = current2 as CharSetRuleItem;
 									if (charSetRuleItem != null)
 									{
-										CharSetRuleItem charSetRuleItem2 = CreateNewCharSetRule(num2++);
+										CharSetRuleItem charSetRuleItem2 = CreateNewCharSetRule(rulePosition++);
 										if (string.IsNullOrEmpty(charSetRuleItem.LanguageExpression))
 										{
 											charSetRuleItem2.LanguageExpression = "";
@@ -149,7 +149,7 @@ namespace MailWasherPro
 										}
 										ruleItems.Add(charSetRuleItem2);
 										FilterGroupRuleItem filterGroupRuleItem2 = new FilterGroupRuleItem();
-										filterGroupRuleItem2.Index = num;
+										filterGroupRuleItem2.Index = ruleIndex;
 										filterGroupRuleItem2.Operator = FilterGroupOperator.And;
 										// Operator strings other than None, And, Or and Not leave
 										// the operator as And.
@@ -170,7 +170,7 @@ namespace MailWasherPro
 											break;
 										}
 										filterGroupItem.Rules.Add(filterGroupRuleItem2);
-										num++;
+										ruleIndex++;
 									}
 								}
 								if (current2 is SpamToolRuleItem)
@@ -178,11 +178,11 @@ namespace MailWasherPro
 									SpamToolRuleItem spamToolRuleItem = current2 as SpamToolRuleItem;
 									if (spamToolRuleItem != null)
 									{
-										SpamToolRuleItem spamToolRuleItem2 = CreateNewSpamToolRule(num2++);
+										SpamToolRuleItem spamToolRuleItem2 = CreateNewSpamToolRule(rulePosition++);
 										spamToolRuleItem2.SpamTool = spamToolRuleItem.SpamTool;
 										ruleItems.Add(spamToolRuleItem2);
 										FilterGroupRuleItem filterGroupRuleItem3 = new FilterGroupRuleItem();
-										filterGroupRuleItem3.Index = num;
+										filterGroupRuleItem3.Index = ruleIndex;
 										filterGroupRuleItem3.Operator = FilterGroupOperator.And;
 										string groupOperator = spamToolRuleItem.GroupOperator;
 										switch (groupOperator)
@@ -201,7 +201,7 @@ namespace MailWasherPro
 											break;
 										}
 										filterGroupItem.Rules.Add(filterGroupRuleItem3);
-										num++;
+										ruleIndex++;
 									}
 								}
 								if (current2 is RulesListItem)
@@ -209,14 +209,14 @@ namespace MailWasherPro
 									RulesListItem rulesListItem = current2 as RulesListItem;
 									if (rulesListItem != null)
 									{
-										RulesListItem rulesListItem2 = CreateNewRule(num2++);
+										RulesListItem rulesListItem2 = CreateNewRule(rulePosition++);
 										rulesListItem2.RuleField = rulesListItem.RuleField;
 										rulesListItem2.RuleOperator = rulesListItem.RuleOperator;
 										rulesListItem2.RuleType = rulesListItem.RuleType;
 										rulesListItem2.Expression = rulesListItem.Expression;
 										ruleItems.Add(rulesListItem2);
 										FilterGroupRuleItem filterGroupRuleItem4 = new FilterGroupRuleItem();
-										filterGroupRuleItem4.Index = num;
+										filterGroupRuleItem4.Index = ruleIndex;
 										string groupOperator = rulesListItem.GroupOperator;
 										switch (groupOperator)
 										{
@@ -234,7 +234,7 @@ namespace MailWasherPro
 											break;
 										}
 										filterGroupItem.Rules.Add(filterGroupRuleItem4);
-										num++;
+										ruleIndex++;
 									}
 								}
 							}
@@ -275,7 +275,7 @@ namespace MailWasherPro
 												FileTypeRuleItem fileTypeRuleItem3 = current4 as FileTypeRuleItem;
 												if (fileTypeRuleItem3 != null)
 												{
-													FileTypeRuleItem fileTypeRuleItem4 = CreateNewFileTypeRule(num2++);
+													FileTypeRuleItem fileTypeRuleItem4 = CreateNewFileTypeRule(rulePosition++);
 													if (string.IsNullOrEmpty(fileTypeRuleItem3.ExtentionExpression))
 													{
 														fileTypeRuleItem4.ExtentionExpression = "";
@@ -286,7 +286,7 @@ namespace MailWasherPro
 													}
 													ruleItems.Add(fileTypeRuleItem4);
 													FilterGroupRuleItem filterGroupRuleItem5 = new FilterGroupRuleItem();
-													filterGroupRuleItem5.Index = num;
+													filterGroupRuleItem5.Index = ruleIndex;
 													string groupOperator = fileTypeRuleItem3.GroupOperator;
 													switch (groupOperator)
 													{
@@ -304,7 +304,7 @@ namespace MailWasherPro
 														break;
 													}
 													filterGroupItem2.Rules.Add(filterGroupRuleItem5);
-													num++;
+													ruleIndex++;
 												}
 											}
 											if (current4 is CharSetRuleItem)
@@ -312,7 +312,7 @@ namespace MailWasherPro
 												CharSetRuleItem charSetRuleItem3 = current4 as CharSetRuleItem;
 												if (charSetRuleItem3 != null)
 												{
-													CharSetRuleItem charSetRuleItem4 = CreateNewCharSetRule(num2++);
+													CharSetRuleItem charSetRuleItem4 = CreateNewCharSetRule(rulePosition++);
 													if (string.IsNullOrEmpty(charSetRuleItem3.LanguageExpression))
 													{
 														charSetRuleItem4.LanguageExpression = "";
@@ -323,7 +323,7 @@ namespace MailWasherPro
 													}
 													ruleItems.Add(charSetRuleItem4);
 													FilterGroupRuleItem filterGroupRuleItem6 = new FilterGroupRuleItem();
-													filterGroupRuleItem6.Index = num;
+													filterGroupRuleItem6.Index = ruleIndex;
 													string groupOperator = charSetRuleItem3.GroupOperator;
 													switch (groupOperator)
 													{
@@ -341,7 +341,7 @@ namespace MailWasherPro
 														break;
 													}
 													filterGroupItem2.Rules.Add(filterGroupRuleItem6);
-													num++;
+													ruleIndex++;
 												}
 											}
 											if (current4 is SpamToolRuleItem)
@@ -349,11 +349,11 @@ namespace MailWasherPro
 												SpamToolRuleItem spamToolRuleItem3 = current4 as SpamToolRuleItem;
 												if (spamToolRuleItem3 != null)
 												{
-													SpamToolRuleItem spamToolRuleItem4 = CreateNewSpamToolRule(num2++);
+													SpamToolRuleItem spamToolRuleItem4 = CreateNewSpamToolRule(rulePosition++);
 													spamToolRuleItem4.SpamTool = spamToolRuleItem3.SpamTool;
 													ruleItems.Add(spamToolRuleItem4);
 													FilterGroupRuleItem filterGroupRuleItem7 = new FilterGroupRuleItem();
-													filterGroupRuleItem7.Index = num;
+													filterGroupRuleItem7.Index = ruleIndex;
 													string groupOperator = spamToolRuleItem3.GroupOperator;
 													switch (groupOperator)
 													{
@@ -371,7 +371,7 @@ namespace MailWasherPro
 														break;
 													}
 													filterGroupItem2.Rules.Add(filterGroupRuleItem7);
-													num++;
+													ruleIndex++;
 												}
 											}
 											if (current4 is RulesListItem)
@@ -379,14 +379,14 @@ namespace MailWasherPro
 												RulesListItem rulesListItem3 = current4 as RulesListItem;
 												if (rulesListItem3 != null)
 												{
-													RulesListItem rulesListItem4 = CreateNewRule(num2++);
+													RulesListItem rulesListItem4 = CreateNewRule(rulePosition++);
 													rulesListItem4.RuleField = rulesListItem3.RuleField;
 													rulesListItem4.RuleOperator = rulesListItem3.RuleOperator;
 													rulesListItem4.RuleType = rulesListItem3.RuleType;
 													rulesListItem4.Expression = rulesListItem3.Expression;
 													ruleItems.Add(rulesListItem4);
 													FilterGroupRuleItem filterGroupRuleItem8 = new FilterGroupRuleItem();
-													filterGroupRuleItem8.Index = num;
+													filterGroupRuleItem8.Index = ruleIndex;
 													string groupOperator = rulesListItem3.GroupOperator;
 													switch (groupOperator)
 													{
@@ -404,7 +404,7 @@ namespace MailWasherPro
 														break;
 													}
 													filterGroupItem2.Rules.Add(filterGroupRuleItem8);
-													num++;
+													ruleIndex++;
 												}
 											}
 										}
@@ -555,23 +555,23 @@ namespace MailWasherPro
 			// The width to reach past the swatch's left edge is the swatch width minus the toggle
 			// width plus a 12 pixel gap. For example, a 40 wide swatch and a 20 wide toggle give
 			// 32 before the filter type parts are added.
-			double num = RectFilterColourSelected.ActualWidth - TglBtnFilterColourPicker.ActualWidth + 12.0;
+			double offset = RectFilterColourSelected.ActualWidth - TglBtnFilterColourPicker.ActualWidth + 12.0;
 			// ActualWidth stays 0 while the filter type combo box or its label is collapsed or not
 			// yet laid out, so only visible parts widen the offset.
 			if (CmbBxFilterType.ActualWidth > 0.0)
 			{
-				num += CmbBxFilterType.ActualWidth;
+				offset += CmbBxFilterType.ActualWidth;
 			}
 			if (TxtBlkFilterTypeLabel.ActualWidth > 0.0)
 			{
-				num += TxtBlkFilterTypeLabel.ActualWidth;
+				offset += TxtBlkFilterTypeLabel.ActualWidth;
 			}
 			// The right margin pins the picker's right edge, so it opens leftwards from the
 			// swatch. With a 600 wide grid, the swatch at X 300 and an offset of 132, the right
 			// margin is 168.
-			double num2 = GrdFilterSettings.ActualWidth - (point.X + num);
+			double rightMargin = GrdFilterSettings.ActualWidth - (point.X + offset);
 			// The picker opens 5 pixels below the swatch's bottom edge.
-			Thickness thickness = new Thickness(0.0, point.Y + RectFilterColourSelected.ActualHeight + 5.0, num2, 0.0);
+			Thickness thickness = new Thickness(0.0, point.Y + RectFilterColourSelected.ActualHeight + 5.0, rightMargin, 0.0);
 			GrdFilterColourPicker.Margin = thickness;
 		}
 
