@@ -28,7 +28,6 @@ namespace MailWasherPro
 			// no choice means match any.
 			filter.MatchAll = CmbBxMatchLogic.SelectedItem == CmbBxItmMatchAll;
 			ComboBoxItem selectedItem = CmbBxDeleteAction.SelectedItem as ComboBoxItem;
-			bool? OverrideDelete;
 			// AutoDelete and OverrideDelete are alternatives. Auto delete leaves OverrideDelete
 			// untouched, always and never set it to true or false, and any other choice clears it
 			// to null.
@@ -38,18 +37,15 @@ namespace MailWasherPro
 			}
 			else if (selectedItem == CmbBxItmAlwaysDelete)
 			{
-				OverrideDelete = true;
-				filter.OverrideDelete = OverrideDelete;
+				filter.OverrideDelete = true;
 			}
 			else if (selectedItem == CmbBxItmNeverDelete)
 			{
-				OverrideDelete = false;
-				filter.OverrideDelete = OverrideDelete;
+				filter.OverrideDelete = false;
 			}
 			else
 			{
-				OverrideDelete = null;
-				filter.OverrideDelete = OverrideDelete;
+				filter.OverrideDelete = null;
 			}
 			Brush fill = RectFilterColourSelected.Fill;
 			// The colour is stored as the brush's string form, such as "#FF112233" for a solid
@@ -571,8 +567,7 @@ namespace MailWasherPro
 			// margin is 168.
 			double rightMargin = GrdFilterSettings.ActualWidth - (point.X + offset);
 			// The picker opens 5 pixels below the swatch's bottom edge.
-			Thickness thickness = new Thickness(0.0, point.Y + RectFilterColourSelected.ActualHeight + 5.0, rightMargin, 0.0);
-			GrdFilterColourPicker.Margin = thickness;
+			GrdFilterColourPicker.Margin = new Thickness(0.0, point.Y + RectFilterColourSelected.ActualHeight + 5.0, rightMargin, 0.0);
 		}
 
 		private void TglBtnTxtColourPicker_Checked(object sender, RoutedEventArgs e)
@@ -580,8 +575,7 @@ namespace MailWasherPro
 			Point point = RectTxtColourSelected.TranslatePoint(default(Point), GrdFilterSettings);
 			// The text colour picker is anchored by its left edge instead, 7 pixels left of the
 			// swatch and 5 pixels below it.
-			Thickness thickness = new Thickness(point.X - 7.0, point.Y + RectTxtColourSelected.ActualHeight + 5.0, 0.0, 0.0);
-			GrdTxtColourPicker.Margin = thickness;
+			GrdTxtColourPicker.Margin = new Thickness(point.X - 7.0, point.Y + RectTxtColourSelected.ActualHeight + 5.0, 0.0, 0.0);
 		}
 
 		private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
