@@ -38,7 +38,7 @@ namespace MailWasherPro
         /// </summary>
         private readonly List<FBLModel> emailAddressList = new List<FBLModel>();
         private readonly List<FBLModelLV> emailAddressListLV = new List<FBLModelLV>();
-        private readonly object _emailListLock1 = new object();
+        private readonly object _emailListLVLock = new object();
         private ICollectionView _emailListView;
         private readonly List<FriendsListItem> flItems = new List<FriendsListItem>();
         private bool allowImporting = true;
@@ -130,7 +130,7 @@ namespace MailWasherPro
         public void LoadSettings()
         {
             emailAddressList.Clear();
-            lock (_emailListLock1)
+            lock (_emailListLVLock)
             {
                 emailAddressListLV.Clear();
             }
@@ -236,7 +236,7 @@ namespace MailWasherPro
             AddEmail(email);
 
             FBLModelLV item;
-            lock (_emailListLock1)
+            lock (_emailListLVLock)
             {
                 item = emailAddressListLV.Find(x => string.Equals(x.Email, email, StringComparison.OrdinalIgnoreCase));
             }
@@ -288,7 +288,7 @@ namespace MailWasherPro
             }
             else
             {
-                lock (_emailListLock1)
+                lock (_emailListLVLock)
                 {
                     emailAddressListLV.RemoveAll(x => string.Equals(x.Email, text, StringComparison.OrdinalIgnoreCase));
                 }
@@ -497,7 +497,7 @@ namespace MailWasherPro
             {
                 item.Visible = item.Text.IndexOf(search, StringComparison.OrdinalIgnoreCase) > -1;
             }
-            lock (_emailListLock1)
+            lock (_emailListLVLock)
             {
                 foreach (FBLModelLV item in emailAddressListLV)
                 {
@@ -516,7 +516,7 @@ namespace MailWasherPro
 
         private void ApplyCurrentSort()
         {
-            lock (_emailListLock1)
+            lock (_emailListLVLock)
             {
                 emailAddressListLV.Sort();
             }
@@ -714,7 +714,7 @@ namespace MailWasherPro
                 if (type == ListType.FriendsList)
                 {
                     List<FBLModelLV> snapshot;
-                    lock (_emailListLock1)
+                    lock (_emailListLVLock)
                     {
                         snapshot = emailAddressListLV.ToList();
                     }

@@ -943,7 +943,7 @@ namespace MailWasherPro
 
         /// <summary>
         /// The list-view entry for friends. A duplicate is skipped according to the Equals of
-        /// FBLModelLV, and the check and add share _emailListLock1 so that threads cannot insert
+        /// FBLModelLV, and the check and add share _emailListLVLock so that threads cannot insert
         /// the same item twice.
         /// </summary>
         public void AddEmailListItemLV(string email, string Name,string categoryName="None", int categoryId = 1)
@@ -966,7 +966,7 @@ namespace MailWasherPro
 
             item.Text = email;
 
-            lock (_emailListLock1)
+            lock (_emailListLVLock)
             {
                 if (!emailAddressListLV.Contains(item))
                 {
