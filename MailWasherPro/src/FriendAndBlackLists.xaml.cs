@@ -946,19 +946,19 @@ namespace MailWasherPro
         /// FBLModelLV, and the check and add share _emailListLVLock so that threads cannot insert
         /// the same item twice.
         /// </summary>
-        public void AddEmailListItemLV(string email, string Name,string categoryName="None", int categoryId = 1)
+        public void AddEmailListItemLV(string email, string name,string categoryName="None", int categoryId = 1)
         {
             if (string.IsNullOrEmpty(email))
             {
                 return;
             }
 
-            var colorList = System.Windows.Media.ColorConverter.ConvertFromString("#FF76798B");
-            SolidColorBrush brushlight = new SolidColorBrush((System.Windows.Media.Color)colorList);
+            var colour = System.Windows.Media.ColorConverter.ConvertFromString("#FF76798B");
+            SolidColorBrush brushlight = new SolidColorBrush((System.Windows.Media.Color)colour);
 
             email = email.ToLower();
             FBLModelLV item = new FBLModelLV();
-            item.Name = Name;
+            item.Name = name;
             item.Email = email;
             item.Category = categoryName;
             item.CategoryID = categoryId;
