@@ -323,14 +323,14 @@ namespace MailWasherPro
 
             if (usingYoutube)
             {
-                vf = "<!DOCTYPE html><html><head><meta charset='utf-8'><meta http-equiv='X-UA-Compatible' content='IE=edge'></head><body style='margin:0;padding:0;overflow:hidden'><iframe src='https://www.youtube.com/embed/Kege3VzlG80?autoplay=1' style='position:fixed;top:0;left:0;width:100%;height:100%;border:none' frameborder='0' allowfullscreen allow='autoplay;fullscreen'></iframe></body></html>";
+                videoHtml = "<!DOCTYPE html><html><head><meta charset='utf-8'><meta http-equiv='X-UA-Compatible' content='IE=edge'></head><body style='margin:0;padding:0;overflow:hidden'><iframe src='https://www.youtube.com/embed/Kege3VzlG80?autoplay=1' style='position:fixed;top:0;left:0;width:100%;height:100%;border:none' frameborder='0' allowfullscreen allow='autoplay;fullscreen'></iframe></body></html>";
             }
             else
             {
                 string vid = GetVideoIframe(finalUrl);
                 vid = UpdateVideoIFrame(vid);
 
-                vf = vid;
+                videoHtml = vid;
             }
 
             // Apply custom window background
@@ -485,7 +485,7 @@ namespace MailWasherPro
             }
         }
 
-        private string vf = "";
+        private string videoHtml = "";
 
         private void webviewTimerCallback(object state)
         {
@@ -495,7 +495,7 @@ namespace MailWasherPro
                 {
                     try
                     {
-                        if (!string.IsNullOrEmpty(vf))
+                        if (!string.IsNullOrEmpty(videoHtml))
                         {
                             if (!YoutubeUsed)
                             {
@@ -503,7 +503,7 @@ namespace MailWasherPro
                                 {
                                     // strip off iframe from non-YouTube vid
                                     HtmlDocument htmlDoc = new HtmlDocument();
-                                    htmlDoc.LoadHtml(vf);
+                                    htmlDoc.LoadHtml(videoHtml);
 
                                     var node = htmlDoc.DocumentNode.Descendants("iframe").FirstOrDefault();
 
@@ -520,17 +520,17 @@ namespace MailWasherPro
                                     }
 
                                     if (!string.IsNullOrEmpty(firstIframeSource)) {
-                                        vf = @"<!doctype html><html><head><style>html, body {margin: 0;padding: 0;width: 640px;height: 538px;overflow: hidden;background-color: black;display: flex;justify-content: center;align-items: center;}iframe {width: 640px;height: 538px;border: none;}</style></head><body>    <iframe       src=""$videolink$""allowfullscreen    ></iframe></body></html>";
-                                        vf = vf.Replace("640px;", webView.ActualWidth.ToString()+ "px; ");
-                                        vf = vf.Replace("538px;", webView.ActualHeight.ToString() + "px; ");
-                                        vf = vf.Replace("$videolink$", WebUtility.HtmlEncode(WebUtility.HtmlDecode(firstIframeSource)));
+                                        videoHtml = @"<!doctype html><html><head><style>html, body {margin: 0;padding: 0;width: 640px;height: 538px;overflow: hidden;background-color: black;display: flex;justify-content: center;align-items: center;}iframe {width: 640px;height: 538px;border: none;}</style></head><body>    <iframe       src=""$videolink$""allowfullscreen    ></iframe></body></html>";
+                                        videoHtml = videoHtml.Replace("640px;", webView.ActualWidth.ToString()+ "px; ");
+                                        videoHtml = videoHtml.Replace("538px;", webView.ActualHeight.ToString() + "px; ");
+                                        videoHtml = videoHtml.Replace("$videolink$", WebUtility.HtmlEncode(WebUtility.HtmlDecode(firstIframeSource)));
                                     }
                                 }
                                 catch 
                                 {
                                 }
                             }
-                            webView.NavigateToString(vf);
+                            webView.NavigateToString(videoHtml);
                         }
                     }
                     catch
