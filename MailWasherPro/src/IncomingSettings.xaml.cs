@@ -1410,7 +1410,7 @@ namespace MailWasherPro
 			lockComBoxFoldering = false;
 		}
 
-		#region Message Foldering - GetIMAPFolders thread 1
+		#region Message Foldering - GetIMAPFolders thread
 
 		/// <summary>
 		/// This runs on a thread-pool thread with the account captured when it was queued, so a
@@ -1418,7 +1418,7 @@ namespace MailWasherPro
 		/// through App.MainDispatcher.Invoke, and those steps are skipped when the dispatcher is
 		/// missing or shutting down.
 		/// </summary>
-		private void GetIMAPFoldersThread1(Object o)
+		private void GetIMAPFoldersThread(Object o)
 		{
 			EmailAccount account = o as EmailAccount;
 
@@ -1863,7 +1863,7 @@ namespace MailWasherPro
 			if (ComBoxFoldering.Items.Count < 2)
 			{
 				ComBoxFoldering.Items.Clear();
-				ThreadPool.QueueUserWorkItem(new WaitCallback(GetIMAPFoldersThread1), account);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(GetIMAPFoldersThread), account);
 			}
 
 			lockComBoxFoldering = false;
@@ -2241,7 +2241,7 @@ namespace MailWasherPro
             String domain = "";
             bool isProtonMail = false;
 
-            int p1 = -1;
+            int bridgeImapPort = -1;
             int idx = emailAddr.IndexOf("@");
             // At least two characters must follow '@'. For example, "a@bc" gives the domain "bc",
             // while "a@b" gives no domain.
@@ -2265,7 +2265,7 @@ namespace MailWasherPro
             if (App.MWPMainWindow != null)
             {
                 // The port comes from the first IMAP entry in the bridge settings. When there is
-                // no such entry, p1 stays -1 and 1143 is used below.
+                // no such entry, bridgeImapPort stays -1 and 1143 is used below.
                 EmailAccountSettingsTabLayout.EmailSettings protonMailBridge = App.MWPMainWindow.MWPSettingsNav.MWPEmailAccountSettings.GetProtonMailBridgeSettings(emailAddr);
                 if (protonMailBridge.Loaded && protonMailBridge.settings.Count > 0)
                 {
@@ -2273,7 +2273,7 @@ namespace MailWasherPro
                     {
                         if (protocol.protocol == "IMAP")
                         {
-                            p1 = protocol.port;
+                            bridgeImapPort = protocol.port;
                             break;
                         }
                     }
@@ -2299,9 +2299,9 @@ namespace MailWasherPro
                 {
                     // Proton Mail Bridge defaults to port 1143
                     account.IncomingSSL = true;
-                    if (p1 == -1)
-                        p1 = 1143;
-                    TxtBxPortNumber.Text = p1.ToString("D");
+                    if (bridgeImapPort == -1)
+                        bridgeImapPort = 1143;
+                    TxtBxPortNumber.Text = bridgeImapPort.ToString("D");
                 }
             }
             if (cmbbxitmSSL.IsSelected)
@@ -2324,9 +2324,9 @@ namespace MailWasherPro
                 {
                     // Proton Mail Bridge defaults to port 1143
                     account.IncomingSSL = true;
-                    if (p1 == -1)
-                        p1 = 1143;
-                    TxtBxPortNumber.Text = p1.ToString("D"); 
+                    if (bridgeImapPort == -1)
+                        bridgeImapPort = 1143;
+                    TxtBxPortNumber.Text = bridgeImapPort.ToString("D"); 
                }
             }
             // OAuth forces SSL on but does not change the port.
