@@ -26,13 +26,13 @@ namespace MailWasherPro
                 object o = App.ParseEnum(typeof(RuleFields), temp.InnerText);
                 // An unknown field name falls back to EntireMessage; when the element is missing
                 // the field keeps its default, which is also EntireMessage.
-                this.RuleField = (RuleFields)(o != null ? (RuleFields)o : RuleFields.EntireMessage);
+                this.RuleField = o != null ? (RuleFields)o : RuleFields.EntireMessage;
             }
             temp = ruleNode.SelectSingleNode("Operator");
             if (temp != null)
             {
                 object o = App.ParseEnum(typeof(RuleOperators), temp.InnerText);
-                this.RuleOperator = (RuleOperators)(o != null ? (RuleOperators)o : RuleOperators.Contains);
+                this.RuleOperator = o != null ? (RuleOperators)o : RuleOperators.Contains;
             }
             temp = ruleNode.SelectSingleNode("Type");
             if (temp != null)
@@ -40,7 +40,7 @@ namespace MailWasherPro
                 object o = App.ParseEnum(typeof(RuleTypes), temp.InnerText);
                 // Type must be read before Expression, since the trimming below depends on it; an
                 // unknown type falls back to RegEx.
-                this.RuleType = (RuleTypes)(o != null ? (RuleTypes)o : RuleTypes.RegEx);
+                this.RuleType = o != null ? (RuleTypes)o : RuleTypes.RegEx;
             }
             temp = ruleNode.SelectSingleNode("Expression");
             if (temp != null)

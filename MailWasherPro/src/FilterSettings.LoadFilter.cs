@@ -195,9 +195,9 @@ namespace MailWasherPro
    /// </summary>
    public Color ChangeLPContentBrightness(Color color, float correctionFactor)
     {
-      float red = (float)color.R;
-      float green = (float)color.G;
-      float blue = (float)color.B;
+      float red = color.R;
+      float green = color.G;
+      float blue = color.B;
 
       if (correctionFactor < 0)
       {
@@ -210,9 +210,9 @@ namespace MailWasherPro
       {
         red = (255 - red) * correctionFactor + red;
         green = (255 - green) * correctionFactor + green;
-        green += (float)2;
+        green += 2;
         blue = (255 - blue) * correctionFactor + blue;
-        blue += (float)14;
+        blue += 14;
       }
 
       return Color.FromArgb(color.A, (byte)Math.Min(red, 255f), (byte)Math.Min(green, 255f), (byte)Math.Min(blue, 255f));

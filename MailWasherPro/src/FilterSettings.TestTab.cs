@@ -938,7 +938,7 @@ namespace MailWasherPro
             tempFilter.MatchAll = CmbBxMatchLogic.SelectedItem == CmbBxItmMatchAll;
             tempFilter.Colour = RectFilterColourSelected.Fill.ToString();
             tempFilter.TextColour = RdoBtnTxtColourBlack.IsChecked == true ? Filter.FilterTextColour.Black : Filter.FilterTextColour.White;
-            tempFilter.HideEmail = ChkBxHideEmails.IsChecked == true ? true : false;
+            tempFilter.HideEmail = ChkBxHideEmails.IsChecked == true;
             if (CmbBxHideEmailsOption.SelectedItem == CmbBxItmHideDeleted)
             {
                 tempFilter.HideEmailOption = MailGridAndPreview.HideEmailOptions.MarkedForDelete;
@@ -1145,8 +1145,7 @@ namespace MailWasherPro
                                         // We MUST use the standard rule list item.
                                         if (item is RulesListItem)
                                         {
-                                            RulesListItem ruleItem = (RulesListItem)item;
-                                            msgPreview.MWPMailPreview.ruleItems.Add((ListBoxItem)ruleItem);
+                                            msgPreview.MWPMailPreview.ruleItems.Add(item);
                                         }
 
                                     }

@@ -584,8 +584,8 @@ namespace MailWasherPro
 			// shown again.
 			if (e.NewValue.Equals(false))
 			{
-				TglBtnFilterColourPicker.IsChecked = new bool?(false);
-				TglBtnTxtColourPicker.IsChecked = new bool?(false);
+				TglBtnFilterColourPicker.IsChecked = false;
+				TglBtnTxtColourPicker.IsChecked = false;
 			}
 		}
 
@@ -622,8 +622,7 @@ namespace MailWasherPro
 									{
 										if (current is RulesListItem)
 										{
-											RulesListItem item = (RulesListItem)current;
-											previewPopup.MWPMailPreview.ruleItems.Add(item);
+											previewPopup.MWPMailPreview.ruleItems.Add(current);
 										}
 									}
 								}
@@ -650,7 +649,7 @@ namespace MailWasherPro
 			// before the toggle unchecks.
 			if (!GrdTxtColourPicker.IsMouseOver)
 			{
-				TglBtnTxtColourPicker.IsChecked = new bool?(false);
+				TglBtnTxtColourPicker.IsChecked = false;
 			}
 		}
 
@@ -658,7 +657,7 @@ namespace MailWasherPro
 		{
 			if (!GrdFilterColourPicker.IsMouseOver)
 			{
-				TglBtnFilterColourPicker.IsChecked = new bool?(false);
+				TglBtnFilterColourPicker.IsChecked = false;
 			}
 		}
 
@@ -867,7 +866,7 @@ namespace MailWasherPro
 					if (stack.Count > 0)
 					{
 						int index = stack.Pop();
-						list.Add(new Point((double)index, (double)i));
+						list.Add(new Point(index, i));
 					}
 					if (withSigns && toThis.Length > 0)
 					{
