@@ -945,7 +945,7 @@ namespace MailWasherPro
                             {
                                 if (attrib.Name == "Text")
                                 {
-                                    string tempString = attrib.Value.ToString();
+                                    string tempString = attrib.Value;
 
                                     // An empty Text stops the loop and leaves the list empty after
                                     // the clear above.

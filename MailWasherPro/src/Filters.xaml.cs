@@ -1094,7 +1094,7 @@ namespace MailWasherPro
                             foreach (XmlAttribute attr in attrs)
                                 if (attr.Name == "Text")
                                 {
-                                    String tldsDef = attr.Value.ToString();
+                                    String tldsDef = attr.Value;
                                     if (String.IsNullOrEmpty(tldsDef))
                                         break;
                                     defaultTLDs = tldsDef.Trim();

@@ -101,7 +101,7 @@ namespace MailWasherPro
                                     // A failed category lookup or colour conversion is logged and
                                     // the row is still imported. It then gets the "None" category
                                     // below.
-                                    App.LogInfo("Import CSV error: " + String.Format("{0}", ex.Message));
+                                    App.LogInfo("Import CSV error: " + ex.Message);
                                 }
 
                                 // make sure the category is set to none if not found
@@ -834,7 +834,7 @@ namespace MailWasherPro
                 {
                     if (!string.IsNullOrEmpty(item.Text))
                     {
-                        sb.AppendLine(string.Format("{0}", item.Text));
+                        sb.AppendLine(item.Text);
                     }
                 }
                 // Written in one call so that a failure while building the text leaves any

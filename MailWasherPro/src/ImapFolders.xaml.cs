@@ -458,7 +458,7 @@ namespace MailWasherPro
 				// The stored value is "True" or "False", which bool.TryParse reads back when the
 				// folders load.
 				folderElem.SetAttribute("Checked", folder.IsChecked.ToString());
-				folderElem.SetAttribute("Name", folder.HeaderText.ToString());
+				folderElem.SetAttribute("Name", folder.HeaderText);
 				XmlElement childElem = null;
 				foreach (FolderTreeViewItem childFolder in folder.Items)
 				{
