@@ -473,7 +473,6 @@ namespace MailWasherPro
 
             if (itemToBeDeleted is not null)
             {
-                int index = testRuleItems.IndexOf(itemToBeDeleted);
                 testRuleItems.Remove(itemToBeDeleted);
             }
         }

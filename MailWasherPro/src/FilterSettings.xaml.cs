@@ -661,7 +661,6 @@ namespace MailWasherPro
         /// </summary>
         private FilterGroup GetFilterGroupByRule(ListBoxItem item, out int groupIndex)
         {
-            FilterGroup result = null;
             int ruleIndex = -1;
             int i = -1;
             foreach (ListBoxItem grp in groupItems)
@@ -696,7 +695,7 @@ namespace MailWasherPro
             }
 
             groupIndex = -1;
-            return result;
+            return null;
         }
 
         /// <summary>

@@ -279,8 +279,6 @@ namespace MailWasherPro
         public void Save()
         {
 
-            var mailAPI = App.MailAPI;
-
             // Load the current FA settings
             XmlDocument xmlDocument = App.GetDocumentFromFile(SpamTools.SpamToolSettingsFile);
 

@@ -816,9 +816,6 @@ namespace MailWasherPro
         {
             if (string.Equals(actionID, "IMPORT_TABLE_DONE", StringComparison.OrdinalIgnoreCase))
             {
-                string saveFilename = App.MWPUserAppDataDirectory + Path.DirectorySeparatorChar.ToString() + ImportListFilename;
-                // saveFilename is only computed here and is not used before the handler
-                // unsubscribes.
                 App.MailAPIEvents.APIDatabaseUpgrade -= MailAPIEvents_APIDatabaseUpgrade;
             }
         }

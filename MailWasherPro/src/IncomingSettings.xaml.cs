@@ -424,9 +424,6 @@ namespace MailWasherPro
 			// change the combo.
 			if (account.LastSuccessfulLogin == null)
 			{
-				String serverAddr = account.IncomingAddress;
-				if (!String.IsNullOrEmpty(serverAddr))
-					serverAddr = serverAddr.ToLower().Trim();
 				if (account.UseOAUTH)
 				{
 					cmbbxitmOauth.IsSelected = true;

@@ -85,7 +85,6 @@ namespace MailWasherPro
             BtnResetLearning.Content = tempString;
 
             TxtBlkSensitivity.Text = App.FindLanguageString(LanguageXMLSection, "Sensitivity", "@Text");
-            BrushConverter BC = new BrushConverter();
             RdoBtnSensitivityHigh.Content = App.FindLanguageString(LanguageXMLSection, "Sensitivity/High", "@Text");
             RdoBtnSensitivityLow.Content = App.FindLanguageString(LanguageXMLSection, "Sensitivity/Low", "@Text");
 
