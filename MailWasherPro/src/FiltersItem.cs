@@ -23,12 +23,12 @@ namespace MailWasherPro
             chkBox.Style = FindResource("CheckBoxStyle") as Style;
             chkBox.Margin = new Thickness(0, 0, 0, 0);
             Grid grid = new Grid();
-            ColumnDefinition nameCol = new ColumnDefinition();
-            ColumnDefinition valueCol = new ColumnDefinition();
-            nameCol.Width = new GridLength(1, GridUnitType.Auto);
-            grid.ColumnDefinitions.Add(nameCol);
-            valueCol.Width = new GridLength(1, GridUnitType.Star);
-            grid.ColumnDefinitions.Add(valueCol);
+            ColumnDefinition checkBoxColumn = new ColumnDefinition();
+            ColumnDefinition textColumn = new ColumnDefinition();
+            checkBoxColumn.Width = new GridLength(1, GridUnitType.Auto);
+            grid.ColumnDefinitions.Add(checkBoxColumn);
+            textColumn.Width = new GridLength(1, GridUnitType.Star);
+            grid.ColumnDefinitions.Add(textColumn);
             grid.Children.Add(chkBox);
             grid.Children.Add(txtBlock);
             Grid.SetColumn(chkBox, 0);

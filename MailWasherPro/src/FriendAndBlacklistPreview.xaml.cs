@@ -81,9 +81,9 @@ namespace MailWasherPro {
             // selection unchanged.
             int index = list.BinarySearch(new FriendAndBlackLists.FBLModel(match));
             if (index > -1) {
-                FriendAndBlackLists.FBLModel filter = list[index];
-                LstBxItems.ScrollIntoView(filter);
-                LstBxItems.SelectedItem = filter;
+                FriendAndBlackLists.FBLModel entry = list[index];
+                LstBxItems.ScrollIntoView(entry);
+                LstBxItems.SelectedItem = entry;
             }
         }
 

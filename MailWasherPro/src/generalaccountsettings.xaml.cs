@@ -193,7 +193,7 @@ namespace MailWasherPro
 				// defaults.
 				App.MWPMainWindow.FillMailServerSettingsItem(tMailServerSettings);
 
-				string content = String.Concat(EmailSettingsUri, emailAddress);
+				string requestUrl = String.Concat(EmailSettingsUri, emailAddress);
 
 				// Responses larger than 256000 bytes make the request fail instead of being read.
 				HttpClient tHttpClient = new HttpClient() { MaxResponseContentBufferSize = 256000 };
@@ -201,7 +201,7 @@ namespace MailWasherPro
 				tHttpClient.DefaultRequestHeaders.Add("Token", "YOUR_EMAIL_SETTINGS_TOKEN");
 				try
 				{
-				Task<HttpResponseMessage> t = tHttpClient.GetAsync(content);
+				Task<HttpResponseMessage> t = tHttpClient.GetAsync(requestUrl);
 				// Blocks until the response arrives, so the settings are complete before they are
 				// applied below.
 				t.Wait();
