@@ -98,17 +98,17 @@ namespace MailWasherPro
             List<SMTPRoot> smtpServers = new List<SMTPRoot>();
             string name = "";
             string login = "";
-            string nickname = "";
+            string programname = "";
             string emailaddress = "";
             string incomingservertype = "";
             string incomingserver = "";
-            string incomingpassword = "";
+            string incomingusername = "";
             string incomingsmtpserver = "";
             string incomingssl = "";
             string incomingserverport = "";
             string incomingdeletewhenedaysoldsetting = "";
             string outgoingserver = "";
-            string outgoingsmtppop3interval = "";
+            string outgoingusername = "";
             string outgoingpassword = "";
             string outgoingserverport = "";
             string outgoingssl = "";
@@ -197,17 +197,17 @@ namespace MailWasherPro
                                 // account cannot leak into one that has no matching server.
                                 name = "";
                                 login = "";
-                                nickname = "";
+                                programname = "";
                                 emailaddress = "";
                                 incomingservertype = "";
                                 incomingserver = "";
-                                incomingpassword = "";
+                                incomingusername = "";
                                 incomingsmtpserver = "";
                                 incomingssl = "";
                                 incomingserverport = "";
                                 incomingdeletewhenedaysoldsetting = "";
                                 outgoingserver = "";
-                                outgoingsmtppop3interval = "";
+                                outgoingusername = "";
                                 outgoingpassword = "";
                                 outgoingserverport = "";
                                 outgoingssl = "";
@@ -217,7 +217,7 @@ namespace MailWasherPro
                                 // The account name fills both the name and login columns.
                                 name = eMailAccount.TypeValue.AccountName;
                                 login = eMailAccount.TypeValue.AccountName;
-                                nickname = "eM Client";
+                                programname = "eM Client";
                                 // The stored address may carry a display name; only the first
                                 // address-shaped substring is kept.
                                 emailaddress = ExtractEmail(eMailAccount.TypeValue.EmailAddress);
@@ -232,9 +232,7 @@ namespace MailWasherPro
                                         incomingserverport = imapserver.TypeValue.Port.ToString();
                                         incomingsmtpserver = "";
                                         incomingdeletewhenedaysoldsetting = "0";
-                                        // The incomingpassword column receives the user name, not
-                                        // a secret.
-                                        incomingpassword = imapserver.TypeValue.Credentials.Username;
+                                        incomingusername = imapserver.TypeValue.Credentials.Username;
                                         // Any SSL value other than exactly "NoTls" counts as
                                         // encrypted, so unknown modes become "1".
                                         if (imapserver.TypeValue.SSL == "NoTls")
@@ -259,7 +257,7 @@ namespace MailWasherPro
                                         incomingserverport = pop3server.TypeValue.Port.ToString();
                                         incomingsmtpserver = "";
                                         incomingdeletewhenedaysoldsetting = "0";
-                                        incomingpassword = pop3server.TypeValue.Credentials.Username;
+                                        incomingusername = pop3server.TypeValue.Credentials.Username;
                                         if (pop3server.TypeValue.SSL == "NoTls")
                                         {
                                             incomingssl = "0";
@@ -289,9 +287,7 @@ namespace MailWasherPro
                                             outgoingssl = "1";
                                         }
                                         outgoingusepop3beforesmtp = "0";
-                                        // The outgoingsmtppop3interval column receives the SMTP
-                                        // user name.
-                                        outgoingsmtppop3interval = smtpserver.TypeValue.Credentials.Username;
+                                        outgoingusername = smtpserver.TypeValue.Credentials.Username;
                                     }
                                 }
 
@@ -301,11 +297,11 @@ namespace MailWasherPro
                                 // empty and so are not checked.
                                 if (string.IsNullOrEmpty(name) == false &&
                                     string.IsNullOrEmpty(login) == false &&
-                                    string.IsNullOrEmpty(nickname) == false &&
+                                    string.IsNullOrEmpty(programname) == false &&
                                     string.IsNullOrEmpty(emailaddress) == false &&
                                     string.IsNullOrEmpty(incomingservertype) == false &&
                                     string.IsNullOrEmpty(incomingserver) == false &&
-                                    string.IsNullOrEmpty(incomingpassword) == false &&
+                                    string.IsNullOrEmpty(incomingusername) == false &&
                                     string.IsNullOrEmpty(incomingssl) == false &&
                                     string.IsNullOrEmpty(incomingserverport) == false &&
                                     string.IsNullOrEmpty(incomingdeletewhenedaysoldsetting) == false &&
@@ -313,7 +309,7 @@ namespace MailWasherPro
                                     string.IsNullOrEmpty(outgoingssl) == false &&
                                     string.IsNullOrEmpty(outgoingserverport) == false &&
                                     string.IsNullOrEmpty(outgoingusepop3beforesmtp) == false &&
-                                    string.IsNullOrEmpty(outgoingsmtppop3interval) == false &&
+                                    string.IsNullOrEmpty(outgoingusername) == false &&
                                     string.IsNullOrEmpty(outgoingsmtpserverauth) == false &&
                                     string.IsNullOrEmpty(outgoingserver) == false &&
                                     string.IsNullOrEmpty(outgoingssl) == false &&
@@ -324,7 +320,7 @@ namespace MailWasherPro
                                     // the incoming port and after the outgoing port. A comma
                                     // inside any value shifts every following column, as nothing
                                     // is quoted or escaped.
-                                    string importentry = name + "," + login + "," + nickname + "," + emailaddress + "," + incomingservertype + "," + incomingserver + "," + incomingpassword + "," + incomingsmtpserver + "," + incomingssl + "," + incomingserverport + ",No," + outgoingserver + "," + outgoingsmtppop3interval + "," + outgoingpassword + "," + outgoingssl + "," + outgoingserverport + ",No," + outgoingsmtpserverauth;
+                                    string importentry = name + "," + login + "," + programname + "," + emailaddress + "," + incomingservertype + "," + incomingserver + "," + incomingusername + "," + incomingsmtpserver + "," + incomingssl + "," + incomingserverport + ",No," + outgoingserver + "," + outgoingusername + "," + outgoingpassword + "," + outgoingssl + "," + outgoingserverport + ",No," + outgoingsmtpserverauth;
                                     Accounts.Add(importentry);
                                 }
                             }
