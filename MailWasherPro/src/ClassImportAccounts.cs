@@ -106,7 +106,7 @@ namespace MailWasherPro
             string incomingsmtpserver = "";
             string incomingssl = "";
             string incomingserverport = "";
-            string incomingdeletewhenedaysoldsetting = "";
+            string incomingdeletewhendaysoldsetting = "";
             string outgoingserver = "";
             string outgoingusername = "";
             string outgoingpassword = "";
@@ -122,52 +122,52 @@ namespace MailWasherPro
                 SQLiteConnection con = new SQLiteConnection(databaseSource);
                 con.Open();
 
-                SQLiteCommand cmd11 = con.CreateCommand();
-                cmd11.CommandText = "SELECT key, value FROM AccountsJson;";
-                SQLiteDataReader reader11 = cmd11.ExecuteReader();
-                string keyvalue11 = "";
-                string datavalue11 = "";
+                SQLiteCommand cmd = con.CreateCommand();
+                cmd.CommandText = "SELECT key, value FROM AccountsJson;";
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                string rowKey = "";
+                string rowJson = "";
 
-                while (reader11.Read())
+                while (reader.Read())
                 {
                     // A failure on one row (null column, bad JSON) is recorded and the loop moves
                     // on to the next row.
                     try
                     {
-                        keyvalue11 = reader11.GetString(0);
-                        datavalue11 = reader11.GetString(1);
-                        if (string.IsNullOrEmpty(keyvalue11) == false && string.IsNullOrEmpty(datavalue11) == false)
+                        rowKey = reader.GetString(0);
+                        rowJson = reader.GetString(1);
+                        if (string.IsNullOrEmpty(rowKey) == false && string.IsNullOrEmpty(rowJson) == false)
                         {
                             // The cheap Contains test avoids deserializing every row; the exact
                             // Type comparison after it rejects rows that only mention the type
                             // name somewhere inside nested data.
-                            if (datavalue11.Contains("MailClient.Accounts.Mail.MailAccountConfiguration, MailClient.Accounts"))
+                            if (rowJson.Contains("MailClient.Accounts.Mail.MailAccountConfiguration, MailClient.Accounts"))
                             {
-                                MailConfigurationRoot emailaccount = JsonConvert.DeserializeObject<MailConfigurationRoot>(datavalue11);
+                                MailConfigurationRoot emailaccount = JsonConvert.DeserializeObject<MailConfigurationRoot>(rowJson);
                                 if (emailaccount.Type == "MailClient.Accounts.Mail.MailAccountConfiguration, MailClient.Accounts")
                                 {
                                     eMailAccounts.Add(emailaccount);
                                 }
                             }
-                            if (datavalue11.Contains("MailClient.Protocols.Imap.ImapAccountConfiguration, MailClient.Protocols.Imap"))
+                            if (rowJson.Contains("MailClient.Protocols.Imap.ImapAccountConfiguration, MailClient.Protocols.Imap"))
                             {
-                                IMAPRoot imapserver = JsonConvert.DeserializeObject<IMAPRoot>(datavalue11);
+                                IMAPRoot imapserver = JsonConvert.DeserializeObject<IMAPRoot>(rowJson);
                                 if (imapserver.Type == "MailClient.Protocols.Imap.ImapAccountConfiguration, MailClient.Protocols.Imap")
                                 {
                                     imapServers.Add(imapserver);
                                 }
                             }
-                            if (datavalue11.Contains("MailClient.Protocols.Pop3.Pop3AccountConfiguration, MailClient.Protocols.Pop3"))
+                            if (rowJson.Contains("MailClient.Protocols.Pop3.Pop3AccountConfiguration, MailClient.Protocols.Pop3"))
                             {
-                                POP3Root pop3server = JsonConvert.DeserializeObject<POP3Root>(datavalue11);
+                                POP3Root pop3server = JsonConvert.DeserializeObject<POP3Root>(rowJson);
                                 if (pop3server.Type == "MailClient.Protocols.Pop3.Pop3AccountConfiguration, MailClient.Protocols.Pop3")
                                 {
                                     pop3Servers.Add(pop3server);
                                 }
                             }
-                            if (datavalue11.Contains("MailClient.Protocols.Smtp.SmtpAccountConfiguration, MailClient.Protocols.Smtp"))
+                            if (rowJson.Contains("MailClient.Protocols.Smtp.SmtpAccountConfiguration, MailClient.Protocols.Smtp"))
                             {
-                                SMTPRoot smtpserver = JsonConvert.DeserializeObject<SMTPRoot>(datavalue11);
+                                SMTPRoot smtpserver = JsonConvert.DeserializeObject<SMTPRoot>(rowJson);
                                 if (smtpserver.Type == "MailClient.Protocols.Smtp.SmtpAccountConfiguration, MailClient.Protocols.Smtp")
                                 {
                                     smtpServers.Add(smtpserver);
@@ -205,7 +205,7 @@ namespace MailWasherPro
                                 incomingsmtpserver = "";
                                 incomingssl = "";
                                 incomingserverport = "";
-                                incomingdeletewhenedaysoldsetting = "";
+                                incomingdeletewhendaysoldsetting = "";
                                 outgoingserver = "";
                                 outgoingusername = "";
                                 outgoingpassword = "";
@@ -231,7 +231,7 @@ namespace MailWasherPro
                                         incomingserver = imapserver.TypeValue.Host;
                                         incomingserverport = imapserver.TypeValue.Port.ToString();
                                         incomingsmtpserver = "";
-                                        incomingdeletewhenedaysoldsetting = "0";
+                                        incomingdeletewhendaysoldsetting = "0";
                                         incomingusername = imapserver.TypeValue.Credentials.Username;
                                         // Any SSL value other than exactly "NoTls" counts as
                                         // encrypted, so unknown modes become "1".
@@ -256,7 +256,7 @@ namespace MailWasherPro
                                         incomingserver = pop3server.TypeValue.Host;
                                         incomingserverport = pop3server.TypeValue.Port.ToString();
                                         incomingsmtpserver = "";
-                                        incomingdeletewhenedaysoldsetting = "0";
+                                        incomingdeletewhendaysoldsetting = "0";
                                         incomingusername = pop3server.TypeValue.Credentials.Username;
                                         if (pop3server.TypeValue.SSL == "NoTls")
                                         {
@@ -304,7 +304,7 @@ namespace MailWasherPro
                                     string.IsNullOrEmpty(incomingusername) == false &&
                                     string.IsNullOrEmpty(incomingssl) == false &&
                                     string.IsNullOrEmpty(incomingserverport) == false &&
-                                    string.IsNullOrEmpty(incomingdeletewhenedaysoldsetting) == false &&
+                                    string.IsNullOrEmpty(incomingdeletewhendaysoldsetting) == false &&
                                     string.IsNullOrEmpty(outgoingserver) == false &&
                                     string.IsNullOrEmpty(outgoingssl) == false &&
                                     string.IsNullOrEmpty(outgoingserverport) == false &&
@@ -328,13 +328,13 @@ namespace MailWasherPro
                     }
                 }
             }
-            catch (SQLiteException exs1)
+            catch (SQLiteException sqlEx)
             {
-                LastError = exs1.Message;
+                LastError = sqlEx.Message;
             }
-            catch (Exception exe1)
+            catch (Exception ex)
             {
-                LastError = exe1.Message;
+                LastError = ex.Message;
             }
         }
 

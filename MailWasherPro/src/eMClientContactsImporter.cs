@@ -72,17 +72,17 @@ namespace MailWasherPro
                 SQLiteConnection con = new SQLiteConnection(databaseSource);
                 con.Open();
 
-                SQLiteCommand cmd11 = con.CreateCommand();
-                cmd11.CommandText = "SELECT email FROM ContactEmails;";
-                SQLiteDataReader reader11 = cmd11.ExecuteReader();
+                SQLiteCommand cmd = con.CreateCommand();
+                cmd.CommandText = "SELECT email FROM ContactEmails;";
+                SQLiteDataReader reader = cmd.ExecuteReader();
                 // A null or unreadable email cell becomes empty and is skipped. Duplicates are
                 // kept, and a value with no address-shaped part is added as it stands.
-                while (reader11.Read())
+                while (reader.Read())
                 {
                     string importentry = "";
                     try
                     {
-                        importentry = reader11.GetString(0);
+                        importentry = reader.GetString(0);
                     }
                     catch (Exception)
                     {
@@ -95,16 +95,16 @@ namespace MailWasherPro
                         Emails.Add(importentry);
                     }
                 }
-                reader11.Close();
+                reader.Close();
                 con.Close();
             }
-            catch (SQLiteException exs1)
+            catch (SQLiteException sqlEx)
             {
-                LastError = exs1.Message;
+                LastError = sqlEx.Message;
             }
-            catch (Exception exe1)
+            catch (Exception ex)
             {
-                LastError = exe1.Message;
+                LastError = ex.Message;
             }
         }
 
