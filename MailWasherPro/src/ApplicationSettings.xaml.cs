@@ -1092,37 +1092,37 @@ namespace MailWasherPro
             if (selectedValue != null && App.MWPMainWindow != null)
             {
                 App.MWPMainWindow.Cursor = Cursors.Wait;
-                string newLanguageFileName = selectedValue.ToString();
+                string newLanguage = selectedValue.ToString();
                 // Picking the language that is already active does nothing apart from briefly
                 // showing the wait cursor.
-                if (!String.IsNullOrEmpty(newLanguageFileName) && !newLanguageFileName.Equals(App.CurrentLanguage))
+                if (!String.IsNullOrEmpty(newLanguage) && !newLanguage.Equals(App.CurrentLanguage))
                 {
                     //lets change the language!
-                    App.LoadLanguageDocument(newLanguageFileName, false);
+                    App.LoadLanguageDocument(newLanguage, false);
                     //rebuild the UI with the new language document
                     App.MWPMainWindow.BindToLanguageFile();
                     // Pirate mode is switched on or off by language name, ignoring case, after the
                     // main window has been rebound.
                     App.MWPMainWindow.SetPirateModeMini(string.Equals(App.CurrentLanguage, "Pirate", StringComparison.OrdinalIgnoreCase), false);
-                    string currentLanguage = App.GetCurrentLanguageFile();
-                    if (!String.IsNullOrEmpty(currentLanguage))
+                    string currentLanguageFile = App.GetCurrentLanguageFile();
+                    if (!String.IsNullOrEmpty(currentLanguageFile))
                     {
                         // File names are compared without regard to case. Only the FI, IT, CZ and
                         // PL language files have their own event definitions; every other language
                         // uses the default file.
-                        if (currentLanguage.ToLower().Equals("LanguageFI.xml".ToLower()))
+                        if (currentLanguageFile.ToLower().Equals("LanguageFI.xml".ToLower()))
                         {
                             MailWasherPro.Data.EventLogDataSet.LoadEventDefinitions(MailWasherPro.Data.EventLogDataSet.EventDefinitionsFile_fi);
                         }
-                        else if (currentLanguage.ToLower().Equals("LanguageIT.xml".ToLower()))
+                        else if (currentLanguageFile.ToLower().Equals("LanguageIT.xml".ToLower()))
                         {
                             MailWasherPro.Data.EventLogDataSet.LoadEventDefinitions(MailWasherPro.Data.EventLogDataSet.EventDefinitionsFile_it);
                         }
-                        else if (currentLanguage.ToLower().Equals("LanguageCZ.xml".ToLower()))
+                        else if (currentLanguageFile.ToLower().Equals("LanguageCZ.xml".ToLower()))
                         {
                             MailWasherPro.Data.EventLogDataSet.LoadEventDefinitions(MailWasherPro.Data.EventLogDataSet.EventDefinitionsFile_cz);
                         }
-                        else if (currentLanguage.ToLower().Equals("LanguagePL.xml".ToLower()))
+                        else if (currentLanguageFile.ToLower().Equals("LanguagePL.xml".ToLower()))
                         {
                             MailWasherPro.Data.EventLogDataSet.LoadEventDefinitions(MailWasherPro.Data.EventLogDataSet.EventDefinitionsFile_pl);
                         }
