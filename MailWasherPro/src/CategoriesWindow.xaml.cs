@@ -344,8 +344,8 @@ namespace MailWasherPro
 			// The prompt text holds a {CategoryName} placeholder, replaced with the chosen name
 			// before the dialog opens.
 			MessagePrompt mp = new MessagePrompt(this, this.deletePrompt.Replace("{CategoryName}", itm.Name), LblHeader.Content as string, App.FindLanguageStringUppercase(languageSection, "ButtonDelete", "@Text"), App.FindLanguageStringUppercase(languageSection, "ButtonCancel", "@Text"), null, MessagePrompt.MessagePromptIcon.Warning);
-            bool deleteIndex = mp.ShowDialog().Value;
-			if (deleteIndex)
+            bool deleteConfirmed = mp.ShowDialog().Value;
+			if (deleteConfirmed)
 			{
 				DeleteCategory(itm.id);
 				// The item is removed by id rather than by selected index, matching the row

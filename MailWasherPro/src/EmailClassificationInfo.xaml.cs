@@ -53,15 +53,15 @@ namespace MailWasherPro
 
         private void InitFirstAlertExpander()
         {
-            StackPanel LearningExpanderContent = new StackPanel();
-            LearningExpanderContent.Margin = new Thickness(0);
-            LearningExpanderContent.Orientation = Orientation.Horizontal;
+            StackPanel firstAlertExpanderContent = new StackPanel();
+            firstAlertExpanderContent.Margin = new Thickness(0);
+            firstAlertExpanderContent.Orientation = Orientation.Horizontal;
 
             LnkActEditFirstAlert = new LinkAction();
             LnkActEditFirstAlert.MouseLeftButtonDown += new MouseButtonEventHandler(EditFirstAlert_Click);
 
-            LearningExpanderContent.Children.Add(LnkActEditFirstAlert);
-            SpamToolInfoFirstAlert.SetExpanderContent(LearningExpanderContent);
+            firstAlertExpanderContent.Children.Add(LnkActEditFirstAlert);
+            SpamToolInfoFirstAlert.SetExpanderContent(firstAlertExpanderContent);
 
             if (App.MWPMainWindow != null)
             {
@@ -87,15 +87,15 @@ namespace MailWasherPro
 
         private void InitLearningExpander()
         {
-            StackPanel LearningExpanderContent = new StackPanel();
-            LearningExpanderContent.Margin = new Thickness(0);
-            LearningExpanderContent.Orientation = Orientation.Horizontal;
+            StackPanel learningExpanderContent = new StackPanel();
+            learningExpanderContent.Margin = new Thickness(0);
+            learningExpanderContent.Orientation = Orientation.Horizontal;
 
             LnkActEditLearning = new LinkAction();
             LnkActEditLearning.MouseLeftButtonDown += new MouseButtonEventHandler(EditLearning_Click);
 
-            LearningExpanderContent.Children.Add(LnkActEditLearning);
-            SpamToolInfoLearning.SetExpanderContent(LearningExpanderContent);
+            learningExpanderContent.Children.Add(LnkActEditLearning);
+            SpamToolInfoLearning.SetExpanderContent(learningExpanderContent);
 
             if (App.MWPMainWindow != null)
             {

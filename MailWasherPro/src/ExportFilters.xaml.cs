@@ -263,13 +263,13 @@ namespace MailWasherPro
             string path = "";
             try
             {
-                var saveFileDlg = new OpenFileDialog();
-                bool? result = saveFileDlg.ShowDialog();
+                var openFileDlg = new OpenFileDialog();
+                bool? result = openFileDlg.ShowDialog();
                 // Only a file that already exists replaces the path. A cancel, an error or a
                 // missing file keeps the previous path.
                 if (result.HasValue == true && result.Value == true)
                     {
-                    path = saveFileDlg.FileName;
+                    path = openFileDlg.FileName;
                     if (!File.Exists(path))
                     {
                         path = curPath;
