@@ -447,7 +447,7 @@ namespace MailWasherPro
         /// Apply sends the pending colour to the main window. It does nothing when the main window
         /// does not exist.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void BtnApply_Click(object sender, RoutedEventArgs e)
         {            
             if(App.MWPMainWindow != null) 
             {                
@@ -458,7 +458,7 @@ namespace MailWasherPro
         /// Cancel refreshes every control from the current brush, which drops the pending colour,
         /// and reapplies the current brush to the main window.
         /// </summary>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
             if (App.MWPMainWindow != null)
             {
@@ -630,7 +630,7 @@ namespace MailWasherPro
         /// defaults are the same values as the slot backgrounds in the XAML, in slot order. Slots
         /// that are not checked keep their edited colours.
         /// </summary>
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void BtnReset_Click(object sender, RoutedEventArgs e)
         {
             Color color1 = (Color)ColorConverter.ConvertFromString("#FF010F34");//blue
             Color color2 = (Color)ColorConverter.ConvertFromString("#FFDE4235");// red

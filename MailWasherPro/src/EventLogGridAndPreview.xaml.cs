@@ -835,7 +835,7 @@ namespace MailWasherPro
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void BtnCloseGroupBar_Click(object sender, RoutedEventArgs e)
         {
             groupBar.Visibility = Visibility.Collapsed;
             this.IsGroupBarVisible = false;
