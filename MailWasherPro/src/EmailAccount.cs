@@ -238,17 +238,17 @@ namespace MailWasherPro
 
             if (attribs["SSL"] != null)
             {
-                bool inc;
-                bool.TryParse(attribs["SSL"].Value, out inc);
-                incomingServer.security = inc ? SecurityType.SSL : SecurityType.None;
+                bool incomingSsl;
+                bool.TryParse(attribs["SSL"].Value, out incomingSsl);
+                incomingServer.security = incomingSsl ? SecurityType.SSL : SecurityType.None;
 
                 // An incoming server saved as plain IMAP or POP3 with SSL="True" is promoted back
                 // to its _SSL type, undoing the type downgrade made when saving.
-                if (inc && incomingServer.serverType == ServerType.IMAP)
+                if (incomingSsl && incomingServer.serverType == ServerType.IMAP)
                 {
                     incomingServer.serverType = ServerType.IMAP_SSL;
                 }
-                if (inc && incomingServer.serverType == ServerType.POP3)
+                if (incomingSsl && incomingServer.serverType == ServerType.POP3)
                 {
                     incomingServer.serverType = ServerType.POP3_SSL;
                 }
@@ -314,10 +314,10 @@ namespace MailWasherPro
 
             // Security is read after SSL, so when both are present the enum name in Security wins.
             // Enum.Parse throws on a name that is not a SecurityType member.
-            var portSecALtNode = attribs["Security"];
-            if (portSecALtNode != null)
+            var securityAttr = attribs["Security"];
+            if (securityAttr != null)
             {
-                outgoingServer.security = (SecurityType)Enum.Parse(typeof(SecurityType), portSecALtNode.Value);
+                outgoingServer.security = (SecurityType)Enum.Parse(typeof(SecurityType), securityAttr.Value);
             }
 
             if (attribs["AuthType"] != null)
@@ -367,18 +367,18 @@ namespace MailWasherPro
 
                 if (attribs["SSL"] != null)
                 {
-                    bool login;
-                    bool.TryParse(attribs["SSL"].Value, out login);
-                    lastLogin.security = login ? SecurityType.SSL : SecurityType.None;
+                    bool lastLoginSsl;
+                    bool.TryParse(attribs["SSL"].Value, out lastLoginSsl);
+                    lastLogin.security = lastLoginSsl ? SecurityType.SSL : SecurityType.None;
 
                     // A last login saved as plain IMAP or POP3 with SSL="True" is promoted back to
                     // its _SSL type. This undoes the type downgrade made when saving, so
                     // CompareLastSuccessfulLogin does not report a spurious Type change.
-                    if (login && lastLogin.serverType == ServerType.IMAP)
+                    if (lastLoginSsl && lastLogin.serverType == ServerType.IMAP)
                     {
                         lastLogin.serverType = ServerType.IMAP_SSL;
                     }
-                    if (login && lastLogin.serverType == ServerType.POP3)
+                    if (lastLoginSsl && lastLogin.serverType == ServerType.POP3)
                     {
                         lastLogin.serverType = ServerType.POP3_SSL;
                     }
