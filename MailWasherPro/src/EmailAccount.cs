@@ -73,12 +73,12 @@ namespace MailWasherPro
 
             incomingServer = new ServerDetail();
             incomingServer.serverType = ServerType.POP3_SSL;
-            incomingServer.port = 995;
+            incomingServer.port = (int)ServerType.POP3_SSL;
             incomingServer.security = SecurityType.SSL;
 
             outgoingServer = new ServerDetail();
             outgoingServer.serverType = ServerType.SMTP_SSL;
-            outgoingServer.port = 465;
+            outgoingServer.port = (int)ServerType.SMTP_SSL;
             outgoingServer.security = SecurityType.SSL;
 
             defaultCheck = true;
