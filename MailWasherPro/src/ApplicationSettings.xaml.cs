@@ -559,8 +559,8 @@ namespace MailWasherPro
                 {
                     // FIx for old "MailWasher" keys
                     var vals = key.GetValueNames();
-                    bool MailWasher = false;
-                    bool MailWasherPro = false;
+                    bool hasMailWasherValue = false;
+                    bool hasMailWasherProValue = false;
                     if (vals != null && vals.Length > 0)
                     {
                         foreach (var val in vals)
@@ -570,19 +570,19 @@ namespace MailWasherPro
                             // one "MailWasherPro" value remains.
                             if (!string.IsNullOrEmpty(val) && val.Equals("MailWasherPro"))
                             {
-                                MailWasherPro = true;
+                                hasMailWasherProValue = true;
                             }
                             if (!string.IsNullOrEmpty(val) && val.Equals("MailWasher"))
                             {
-                                MailWasher = true;
+                                hasMailWasherValue = true;
                             }
                         }
                         // Cleanup Old "MailWasher" keys
-                        if (MailWasherPro)
+                        if (hasMailWasherProValue)
                         {
                             key.DeleteValue("MailWasherPro");
                         }
-                        if (MailWasher)
+                        if (hasMailWasherValue)
                         {
                             key.DeleteValue("MailWasher");
                         }
@@ -658,27 +658,27 @@ namespace MailWasherPro
                 if (key != null)
                 {
                     var vals = key.GetValueNames();
-                    bool MailWasher = false;
-                    bool MailWasherPro = false;
+                    bool hasMailWasherValue = false;
+                    bool hasMailWasherProValue = false;
                     if (vals != null && vals.Length > 0)
                     {
                         foreach (var val in vals)
                         {
                             if (!string.IsNullOrEmpty(val) && val.Equals("MailWasherPro"))
                             {
-                                MailWasherPro = true;
+                                hasMailWasherProValue = true;
                             }
                             if (!string.IsNullOrEmpty(val) && val.Equals("MailWasher"))
                             {
-                                MailWasher = true;
+                                hasMailWasherValue = true;
                             }
                         }
                         // Cleanup Old "MailWasher" keys
-                        if (MailWasherPro)
+                        if (hasMailWasherProValue)
                         {
                             key.DeleteValue("MailWasherPro");
                         }
-                        if (MailWasher)
+                        if (hasMailWasherValue)
                         {
                             key.DeleteValue("MailWasher");
                         }
