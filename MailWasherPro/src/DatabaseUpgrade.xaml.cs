@@ -276,7 +276,7 @@ namespace MailWasherPro
                     case ActionID.UPGRADE_DONE:
                         // Setting DialogResult closes the modal dialog and returns true to whoever
                         // called ShowDialog.
-                        XThraedSetDialogResult(true);
+                        XThreadSetDialogResult(true);
                         break;
                     default:
                         break;
@@ -288,7 +288,7 @@ namespace MailWasherPro
         /// Each XThread helper marshals its call synchronously onto the dispatcher when it is
         /// called from a worker thread, and calls directly when already on the main thread.
         /// </summary>
-        private void XThraedSetDialogResult(bool result)
+        private void XThreadSetDialogResult(bool result)
         {
             if (!App.IsMainThread)
             {

@@ -226,11 +226,11 @@ namespace MailWasherPro
             // back to Undetermined.
             if(row != null)
             {
-                UpdateClassifcationText(row.TotalValue);
+                UpdateClassificationText(row.TotalValue);
             }
             else
             {
-                UpdateClassifcationText(null);
+                UpdateClassificationText(null);
             }
 
         }
@@ -291,9 +291,9 @@ namespace MailWasherPro
             SetAddRemoveBlackState(AddTag);
         }
 
-        private void ClearFiltersInfo(int? cleardContent)
+        private void ClearFiltersInfo(int? clearedContent)
         {
-            SpamToolInfoFilters.ClearRatingValue(cleardContent);
+            SpamToolInfoFilters.ClearRatingValue(clearedContent);
             SpamToolInfoFilters.ExpanderHeaderText = null;
         }
 
@@ -379,7 +379,7 @@ namespace MailWasherPro
         /// A score at or above the good threshold reads Good and one at or below the spam threshold
         /// reads Spam. Anything between them, or no score at all, reads Undetermined.
         /// </summary>
-        private void UpdateClassifcationText(int? totalValue)
+        private void UpdateClassificationText(int? totalValue)
         {
             if (totalValue != null)
             {
@@ -454,7 +454,7 @@ namespace MailWasherPro
                 TxtBlkClassificationTotalValue.Text = string.Format(" {0}{1}", classificationValue > 0 ? "+" : "", classificationValue);
             }
 
-            UpdateClassifcationText(classificationValue);
+            UpdateClassificationText(classificationValue);
 
             string contentType = EmailDataSet.GetRowStatus(row);
             // An empty status means neither list matched, and both list sections are cleared. Any

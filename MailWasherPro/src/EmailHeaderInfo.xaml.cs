@@ -26,7 +26,7 @@ namespace MailWasherPro
 		private bool showEmailHeader = true;
 		private string? markBounceString;
 		private string? unmarkBounceString;
-		private string? markBoundToolTip;
+		private string? markBounceToolTip;
 		private string? unmarkBounceToolTip;
 		private string? deleteString;
 		private string? deleteToolTip;
@@ -170,7 +170,7 @@ namespace MailWasherPro
 			// read text/tooltip strings
 			markBounceString = App.FindLanguageString(languageBase, "Bounce/Mark", "@Text");
 			unmarkBounceString = App.FindLanguageString(languageBase, "Bounce/Unmark", "@Text");
-			markBoundToolTip = App.FindLanguageString(languageBase, "Bounce/Mark", "@ToolTip");
+			markBounceToolTip = App.FindLanguageString(languageBase, "Bounce/Mark", "@ToolTip");
 			unmarkBounceToolTip = App.FindLanguageString(languageBase, "Bounce/Unmark", "@ToolTip");
 			deleteString = App.FindLanguageString(languageBase, "Delete/Mark", "@Text");
 			undeleteString = App.FindLanguageString(languageBase, "Delete/Unmark", "@Text");
@@ -484,7 +484,7 @@ namespace MailWasherPro
 			else
 			{
 				TxtBlkBounce.Text = this.markBounceString;
-				BtnBounce.ToolTip = this.markBoundToolTip;
+				BtnBounce.ToolTip = this.markBounceToolTip;
 			}
 		}
 
