@@ -49,8 +49,8 @@ namespace MailWasherPro
         public delegate void MWPRBLEventHandler(object sender, RBL_EventArgs e);
         public event MWPRBLEventHandler APIRBLCheck;
 
-        public delegate void MWPFirstAltertEventHandler(object sender, FirstAlertEventArgs e);
-        public event MWPFirstAltertEventHandler APIFirstAlertCheck;
+        public delegate void MWPFirstAlertEventHandler(object sender, FirstAlertEventArgs e);
+        public event MWPFirstAlertEventHandler APIFirstAlertCheck;
 
         /// <summary>
         /// Passes the TimeSpan straight to handlers, with no event-args object.

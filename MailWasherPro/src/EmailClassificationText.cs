@@ -7,7 +7,7 @@ namespace MailWasherPro
     public static class EmailClassificationText
     {
         public const string FriendTag = "Friend";
-        public const string BlackedTag = "Blacklisted";
+        public const string BlacklistedTag = "Blacklisted";
         /// <summary>
         /// A friends-list entry that need not be an email address.
         /// </summary>

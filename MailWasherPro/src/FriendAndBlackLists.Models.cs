@@ -24,7 +24,7 @@ namespace MailWasherPro
         /// Status values that an entry on the friends list may be changed to; it includes the
         /// blacklist tag but not the friend tag.
         /// </summary>
-        public static HashSet<string> FriendChangeStatusList = new HashSet<string> { "Good", "Spam", EmailClassificationText.BlackedTag };
+        public static HashSet<string> FriendChangeStatusList = new HashSet<string> { "Good", "Spam", EmailClassificationText.BlacklistedTag };
         /// <summary>
         /// Status values that a blacklist entry may be changed to; it includes the friend tag but
         /// not the blacklist tag.

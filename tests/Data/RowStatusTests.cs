@@ -14,7 +14,7 @@ namespace MailWasherPro.Tests
             Assert.Null(EmailDataSet.GetRowStatus(row));
 
             row.BlacklistMatch = "*@spam.example";
-            Assert.Equal(EmailClassificationText.BlackedTag, EmailDataSet.GetRowStatus(row));
+            Assert.Equal(EmailClassificationText.BlacklistedTag, EmailDataSet.GetRowStatus(row));
 
             // The callers take any status but the friend tag as blacklisted.
             row.FriendMatch = "jane@example.com";

@@ -14,7 +14,7 @@ namespace MailWasherPro.Data
             }
             if (!row.IsBlacklistMatchNull())
             {
-                return EmailClassificationText.BlackedTag;
+                return EmailClassificationText.BlacklistedTag;
             }
             return null;
         }
