@@ -319,7 +319,7 @@ namespace MailWasherPro
             SpamToolInfoLearning.ExpanderHeaderVisibility = Visibility.Hidden;
         }
 
-        public bool BaysianEnabled
+        public bool BayesianEnabled
         {
             set
             {
@@ -794,7 +794,7 @@ namespace MailWasherPro
             // The Enabled flags are applied on every Loaded event, so visibility follows the
             // current settings each time the control is shown. The friends list and filters
             // sections are not set here and stay visible by default.
-            BaysianEnabled = LearningSettings.LearningEnabled;
+            BayesianEnabled = LearningSettings.LearningEnabled;
             // The blacklist section is hidden while the blacklist is empty, even if blacklisting
             // is turned on.
             BlacklistEnabled = FriendAndBlackLists.BlacklistCount > 0;
