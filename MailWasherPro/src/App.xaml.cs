@@ -82,10 +82,10 @@ namespace MailWasherPro
                     }
                     if (!string.IsNullOrEmpty(currentUserDir))
                     {
-                        int len = currentUserDir.LastIndexOf('\\');
-                        if (len > -1)
+                        int lastBackslash = currentUserDir.LastIndexOf('\\');
+                        if (lastBackslash > -1)
                         {
-                            currentUserDir = currentUserDir.Substring(len + 1);
+                            currentUserDir = currentUserDir.Substring(lastBackslash + 1);
                             using (StreamWriter currentUserFileWriter = new StreamWriter(currentUserDirectoryFile))
                             {
                                 currentUserFileWriter.WriteLine(currentUserDir);
