@@ -456,12 +456,12 @@ namespace MailWasherPro
 
             UpdateClassificationText(classificationValue);
 
-            string contentType = EmailDataSet.GetRowStatus(row);
+            string listStatus = EmailDataSet.GetRowStatus(row);
             // An empty status means neither list matched, and both list sections are cleared. Any
             // status other than the friend tag is taken as a blacklist match.
-            if (!string.IsNullOrEmpty(contentType))
+            if (!string.IsNullOrEmpty(listStatus))
             {
-                if (contentType.Equals(EmailClassificationText.FriendTag))
+                if (listStatus.Equals(EmailClassificationText.FriendTag))
                 {
                     int num = FilterWeights.FriendsListWeight;
                     SpamToolInfoFriendsList.SetIntValue(num, false);
@@ -683,14 +683,14 @@ namespace MailWasherPro
             {
                 // Nothing happens when no message is loaded or no sender address can be extracted.
                 // The event is still marked handled so the click does not bubble to the parent.
-                string sender_ = EmailDataSet.ExtractSenderEmail(row.From);
-                if (sender_ != null)
+                string senderAddress = EmailDataSet.ExtractSenderEmail(row.From);
+                if (senderAddress != null)
                 {
                     // Adding uses the sender taken from From. Removing uses the stored FriendMatch
                     // entry, which may differ from the sender address, for example a domain entry.
                     if (LnkActAddRemoveFriend.Tag == AddTag)
                     {
-                        SpamTools.FriendsListSettings.AddEmail(sender_);
+                        SpamTools.FriendsListSettings.AddEmail(senderAddress);
                     }
                     else if (LnkActAddRemoveFriend.Tag == RemoveTag)
                     {
@@ -710,12 +710,12 @@ namespace MailWasherPro
             {
                 // Same rules as the friend link: adding uses the sender address and removing uses
                 // the stored BlacklistMatch entry.
-                string sender_ = EmailDataSet.ExtractSenderEmail(row.From);
-                if (sender_ != null)
+                string senderAddress = EmailDataSet.ExtractSenderEmail(row.From);
+                if (senderAddress != null)
                 {
                     if (LnkActAddRemoveBlack.Tag == AddTag)
                     {
-                        SpamTools.BlacklistSettings.AddEmail(sender_);
+                        SpamTools.BlacklistSettings.AddEmail(senderAddress);
                     }
                     else if (LnkActAddRemoveBlack.Tag == RemoveTag)
                     {

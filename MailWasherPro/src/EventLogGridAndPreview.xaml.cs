@@ -406,7 +406,7 @@ namespace MailWasherPro
             MenuItem mi = sender as MenuItem;
             if (mi != null)
             {
-                string collectionName = mi.Tag.ToString();
+                string fieldName = mi.Tag.ToString();
                 ObservableCollection<GroupDescription> col = dataGrid.Items.GroupDescriptions;
                 int indexTo = -1;
                 for(int i =0 ; i< col.Count; i ++)
@@ -414,7 +414,7 @@ namespace MailWasherPro
                     DataGridGroupDescription des = col[i] as DataGridGroupDescription;
                     // Removes only the first grouping whose PropertyName matches the field stored
                     // in the menu item's Tag.
-                    if(des != null && des.PropertyName.Equals(collectionName))
+                    if(des != null && des.PropertyName.Equals(fieldName))
                     {
                        indexTo = i;
                        break;
