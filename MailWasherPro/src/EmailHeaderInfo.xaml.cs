@@ -290,7 +290,7 @@ namespace MailWasherPro
 					RectFriendIcon.Fill = this.friendIcon;
 					RectBlacklistIcon.Fill = this.blacklistIcon;
 					// The add icons are 16 px. The remove icon is drawn at 12 px.
-					RectFriendIcon.Height = RectFriendIcon.Width = RectBlacklistIcon.Width = RectBlacklistIcon.Height = 16.0d;
+					RectFriendIcon.Height = RectFriendIcon.Width = RectBlacklistIcon.Width = RectBlacklistIcon.Height = fblIconSize;
 				}
 				else if (string.Equals(classification, EmailClassificationText.FriendTag, StringComparison.OrdinalIgnoreCase))
 				{
@@ -300,8 +300,8 @@ namespace MailWasherPro
 					RectBlacklistIcon.Fill = this.blacklistIcon;
 
 
-					RectFriendIcon.Width = RectFriendIcon.Height = 12.0d;
-					RectBlacklistIcon.Width = RectBlacklistIcon.Height = 16.0d;
+					RectFriendIcon.Width = RectFriendIcon.Height = removeIconSize;
+					RectBlacklistIcon.Width = RectBlacklistIcon.Height = fblIconSize;
 				}
 				else
 				{
@@ -309,8 +309,8 @@ namespace MailWasherPro
 					SetBlacklistText(true);
 					RectFriendIcon.Fill = this.friendIcon;
 					RectBlacklistIcon.Fill = this.removeIcon;
-					RectFriendIcon.Width = RectFriendIcon.Height = 16.0d;
-					RectBlacklistIcon.Width = RectBlacklistIcon.Height = 12.0d;
+					RectFriendIcon.Width = RectFriendIcon.Height = fblIconSize;
+					RectBlacklistIcon.Width = RectBlacklistIcon.Height = removeIconSize;
 				}
 
 				if (allowClassification)
