@@ -420,7 +420,7 @@ namespace MailWasherPro
                 if (_bIsAnimating)
                 {
                     // stop timer
-                    timer.Change(-1, -1);
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
 
                     // Clearing the flag makes the producer loop exit after its current frame.
                     _bIsAnimating = false;
@@ -476,7 +476,7 @@ namespace MailWasherPro
             {
                 StopAnimate();
 
-                timer.Change(-1, -1);
+                timer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 // After disposal, StartAnimate has no effect until LoadAnimationSequence creates a
                 // new timer.
