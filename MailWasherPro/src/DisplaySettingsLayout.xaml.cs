@@ -164,11 +164,10 @@ namespace MailWasherPro
         public void BindToLanguageFile()
         {
             string unsavedReminderTooltip = (string)MailWasherPro.App.FindLanguageString("Language/SettingsTab/Feedback", "Warnings", "UnsavedIconTooltip");
-            unsavedReminder = (string)MailWasherPro.App.FindLanguageString("Language/SettingsTab/Feedback", "Warnings", "UnsavedReminder");
+            unsavedReminder = MailWasherPro.App.FindLanguageString("Language/SettingsTab/Feedback", "Warnings", "UnsavedReminder");
 
-            // Language strings are cast straight from the lookup, so a missing caption entry makes
-            // ToUpper throw here.
-            TxtBlkCapHelpInfo.Text = ((string)MailWasherPro.App.FindLanguageString(LanguageXMLSection, "HelpInfoGroupBox", "@Text")).ToUpper();
+            // A missing caption entry makes ToUpper throw here.
+            TxtBlkCapHelpInfo.Text = MailWasherPro.App.FindLanguageString(LanguageXMLSection, "HelpInfoGroupBox", "@Text").ToUpper();
             ResetHelpInfoDefault(null, null);
 
             // Clearing and then restoring the selection raises the Selected handlers again, so the
@@ -177,11 +176,11 @@ namespace MailWasherPro
             LstBxSettings.SelectedItem = null;
             LstBxSettings.SelectedItem = selectedItem;
             
-            LstBxItmInbox.Content = (string)MailWasherPro.App.FindLanguageString(LanguageXMLSection, "InboxDisplay", "@ListText");
-            LstBxItmRecycleBin.Content = (string)MailWasherPro.App.FindLanguageString(LanguageXMLSection, "RecycleBinDisplay", "@ListText");
-            LstBxItmEventLog.Content = (string)MailWasherPro.App.FindLanguageString(LanguageXMLSection, "EventLogDisplay", "@ListText");
-            LstBxItmWarnings.Content = (string)MailWasherPro.App.FindLanguageString(LanguageXMLSection, "PopupDisplay", "@ListText");
-            LstBxItmGeneral.Content = (string)MailWasherPro.App.FindLanguageString(LanguageXMLSection, "GeneralDisplay", "@ListText");
+            LstBxItmInbox.Content = MailWasherPro.App.FindLanguageString(LanguageXMLSection, "InboxDisplay", "@ListText");
+            LstBxItmRecycleBin.Content = MailWasherPro.App.FindLanguageString(LanguageXMLSection, "RecycleBinDisplay", "@ListText");
+            LstBxItmEventLog.Content = MailWasherPro.App.FindLanguageString(LanguageXMLSection, "EventLogDisplay", "@ListText");
+            LstBxItmWarnings.Content = MailWasherPro.App.FindLanguageString(LanguageXMLSection, "PopupDisplay", "@ListText");
+            LstBxItmGeneral.Content = MailWasherPro.App.FindLanguageString(LanguageXMLSection, "GeneralDisplay", "@ListText");
 
             MWPInboxDisplaySettings.BindToLanguageFile();
             MWPRecycleBinDisplaySettings.BindToLanguageFile();
@@ -320,7 +319,7 @@ namespace MailWasherPro
 
         private void BtnSave_Click(object sender, RoutedEventArgs e)
         {
-            TxtBlkFeedback.Text = (string)MailWasherPro.App.FindLanguageString("Language/SettingsTab", "Feedback", "ChangeSaved");
+            TxtBlkFeedback.Text = MailWasherPro.App.FindLanguageString("Language/SettingsTab", "Feedback", "ChangeSaved");
             TxtBlkFeedback.Foreground = System.Windows.Media.Brushes.Green;
             // The feedback text is set before saving so the success message shows even when the
             // file write fails and is only logged.
@@ -506,12 +505,12 @@ namespace MailWasherPro
                 int sectionIntegerId = MailWasherPro.App.MWPSettings.GetSectionIndex(); // Master section id
                 int selectedItemIndex = GetSettingIndex(); // This item's index in the section
 
-                string addShortcutText = (string)MailWasherPro.App.FindLanguageString("Language/SettingsSep", "ShortcutsButtonAdd", "@Text");
+                string addShortcutText = MailWasherPro.App.FindLanguageString("Language/SettingsSep", "ShortcutsButtonAdd", "@Text");
                 // The button text is uppercased only when the language lookup returned text, so an
                 // empty or missing entry is left as is.
                 if (!string.IsNullOrEmpty(addShortcutText)) { addShortcutText = addShortcutText.ToUpper(); };
 
-                string removeShortcutText = (string)MailWasherPro.App.FindLanguageString("Language/SettingsSep", "ShortcutsButtonRemove", "@Text");
+                string removeShortcutText = MailWasherPro.App.FindLanguageString("Language/SettingsSep", "ShortcutsButtonRemove", "@Text");
                 if (!string.IsNullOrEmpty(removeShortcutText)) { removeShortcutText = removeShortcutText.ToUpper(); };
 
                 if (MailWasherPro.App.MWPMainWindow.ShortcutExists(sectionIntegerId, selectedItemIndex))
