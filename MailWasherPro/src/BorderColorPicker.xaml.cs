@@ -385,7 +385,7 @@ namespace MailWasherPro
                 CroppedBitmap cb = new CroppedBitmap(rtb, new Int32Rect((int)p.X, (int)p.Y, 1, 1));
                 byte[] rgb = new byte[4];
                 cb.CopyPixels(rgb, 4, 0);
-                color = Color.FromArgb((byte)255, rgb[2], rgb[1], rgb[0]);
+                color = Color.FromArgb(255, rgb[2], rgb[1], rgb[0]);
             }
             return color;
         }

@@ -39,12 +39,11 @@ namespace MailWasherPro
 			// the current selection unchanged.
 			set
 			{
-				string s = value as string;
 				for (int i = 0; i < cmbbxColour.Items.Count; i++)
 				{
 					ComboBoxItem cbi = cmbbxColour.Items[i] as ComboBoxItem;
 					string t = cbi.Tag as string;
-					if (!string.IsNullOrEmpty(t) && t.Equals(s))
+					if (!string.IsNullOrEmpty(t) && t.Equals(value))
 					{
 						cbi.IsSelected = true;
 						break;

@@ -556,14 +556,14 @@ namespace MailWasherPro
                 // inside ±100. Example: 150 gives 80 + 50/100*40 = 100 degrees; 200 gives 120, so
                 // the needle jumps from 120 to 130 just past 200.
                 double tmp = (double)(totalValue - 100) / 100D * 40;
-                angle = (double)(80 + tmp);
+                angle = 80 + tmp;
             }
             else if (totalValue < -100)
             {
                 // Mirror of the positive band: adding 100 gives a value between -100 and 0.
                 // Example: -150 gives -80 + (-50)/100*40 = -100 degrees.
                 double tmp = (double)(totalValue + 100) / 100D * 40;
-                angle = (double)(-80 + tmp);
+                angle = -80 + tmp;
             }
             else
             {
