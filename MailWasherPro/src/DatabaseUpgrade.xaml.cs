@@ -384,7 +384,6 @@ namespace MailWasherPro
                 TxtBlkLearning.Text = App.FindLanguageString(xp, "Learning", "@Text").Replace(wrappingStr, dbm.CorpusCount.ToString());
                 TxtBlkDeletedMail.Text = App.FindLanguageString(xp, "DeletedMail", "@Text").Replace(wrappingStr, dbm.CacheCount.ToString());
 
-                string cn = " (" + App.FindLanguageString(xp, "@CannotRetain") + ")";
 
                 // A count below one is treated as nothing to keep.
                 if (dbm.FriendsCount < 1)

@@ -163,7 +163,6 @@ namespace MailWasherPro
 
         public void BindToLanguageFile()
         {
-            string unsavedReminderTooltip = (string)MailWasherPro.App.FindLanguageString("Language/SettingsTab/Feedback", "Warnings", "UnsavedIconTooltip");
             unsavedReminder = MailWasherPro.App.FindLanguageString("Language/SettingsTab/Feedback", "Warnings", "UnsavedReminder");
 
             // A missing caption entry makes ToUpper throw here.

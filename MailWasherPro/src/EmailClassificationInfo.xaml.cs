@@ -463,8 +463,7 @@ namespace MailWasherPro
             {
                 if (listStatus.Equals(EmailClassificationText.FriendTag))
                 {
-                    int num = FilterWeights.FriendsListWeight;
-                    SpamToolInfoFriendsList.SetIntValue(num, false);
+                    SpamToolInfoFriendsList.SetIntValue(FilterWeights.FriendsListWeight, false);
                     SpamToolInfoFriendsList.ExpanderHeaderText = row.FriendMatch;
                     // Friend and blacklist results exclude each other: showing one clears the
                     // other and resets its link to "add".
@@ -473,8 +472,7 @@ namespace MailWasherPro
                 }
                 else
                 {
-                    int num = FilterWeights.BlacklistWeight;
-                    SpamToolInfoBlacklist.SetIntValue(num, false);
+                    SpamToolInfoBlacklist.SetIntValue(FilterWeights.BlacklistWeight, false);
                     SpamToolInfoBlacklist.ExpanderHeaderText = row.BlacklistMatch;
                     ClearFriendsListInfo(0);
                     SetAddRemoveBlackState(RemoveTag);
@@ -501,8 +499,7 @@ namespace MailWasherPro
 
             if (row.FirstAlertHit)
             {
-                int num = FilterWeights.FirstAlertWeight;
-                SpamToolInfoFirstAlert.SetIntValue(num, false);
+                SpamToolInfoFirstAlert.SetIntValue(FilterWeights.FirstAlertWeight, false);
                 SpamToolInfoFirstAlert.ExpanderHeaderVisibility = Visibility.Visible;
             }
             else
@@ -518,8 +515,7 @@ namespace MailWasherPro
                 Filter filter = Filters.GetFilter(row.FilterMatch, out tmp);
                 if (filter != null)
                 {
-                    int num = filter.Rating;
-                    SpamToolInfoFilters.SetIntValue(num, false);
+                    SpamToolInfoFilters.SetIntValue(filter.Rating, false);
                     SpamToolInfoFilters.ExpanderHeaderText = filter.Name;
                 }
                 else

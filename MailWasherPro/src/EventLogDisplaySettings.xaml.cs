@@ -343,7 +343,6 @@ namespace MailWasherPro
 
             if (App.MWPMainWindow != null)
             {
-                FontFamily fontFamily = new FontFamily(new Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
                 App.MWPSettings.MWPDisplaySettings.UpdateShortcutsButtonState();
             }
         }

@@ -175,8 +175,7 @@ namespace MailWasherPro
             bool? answer = fileDialog.ShowDialog();
             if ((answer.HasValue) && (answer.Value))
             {
-                string filename = fileDialog.FileName;
-                this.TxtBxPath.Text = filename;
+                this.TxtBxPath.Text = fileDialog.FileName;
             }
         }
 
