@@ -84,7 +84,7 @@ namespace MailWasherPro
             accountsFilename = tempDirectory + @"accounts.dat";
 
             string databaseSource = "Data Source=" + accountsFilename + ";Version=3;";
-            if (System.IO.File.Exists(@accountsFilename + "-wal"))
+            if (System.IO.File.Exists(accountsFilename + "-wal"))
             {
                 databaseSource = "Data Source=" + accountsFilename + ";Version=3;PRAGMA journal_mode=WAL;";
             }

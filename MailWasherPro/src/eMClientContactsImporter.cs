@@ -61,7 +61,7 @@ namespace MailWasherPro
 
             // Pooling is off so the connection does not stay pooled after Close.
             string databaseSource = "Data Source=" + contactsFilename + ";Version=3;Pooling=False;";
-            if (System.IO.File.Exists(@contactsFilename + "-wal"))
+            if (System.IO.File.Exists(contactsFilename + "-wal"))
             {
                 databaseSource = "Data Source=" + contactsFilename + ";Version=3;PRAGMA journal_mode=WAL;Pooling=False;";
             }
