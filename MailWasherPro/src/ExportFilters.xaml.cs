@@ -162,7 +162,7 @@ namespace MailWasherPro
                             filterName = xmlFilter.Attributes["Name"].Value;
                             filterName = XmlString(filterName, true);
                             enabled = xmlFilter.Attributes["Enabled"].Value;
-                            if (!String.IsNullOrEmpty("enabled"))
+                            if (!String.IsNullOrEmpty(enabled))
                             {
                                 enabled = enabled.ToLower();
                             }
@@ -188,7 +188,7 @@ namespace MailWasherPro
                                     // lowercased Enabled value. A filter with empty inner XML gets
                                     // an empty Filter, and it adds only a blank line to the
                                     // export.
-                                    filterNode = "<Filter Name=\"" + filterName + "\" Enabled=\"" + enabled.ToString() + "\">" + filterNode + "</Filter>";
+                                    filterNode = "<Filter Name=\"" + filterName + "\" Enabled=\"" + enabled + "\">" + filterNode + "</Filter>";
                                 }
                                 itm.Filter = filterNode;
                                 filtersList.Add(itm);
