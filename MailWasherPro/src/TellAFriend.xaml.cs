@@ -407,19 +407,18 @@ namespace MailWasherPro
                 switch (account.OutgoingAuthType)
                 {
                     case EmailAccount.ServerDetail.AuthType.Auth:
-                        // Types 5 and 10 are the login modes named in the trailing comments; the
-                        // security switch below can override them.
-                        ltType = (MWP_API.eLoginType)5;  //cncPop3Smtp
+                        // The security switch below can override these login types.
+                        ltType = MWP_API.eLoginType.cncPop3Smtp;
                         username = account.OutgoingUsername;
                         pwd1 = account.OutgoingPassword;
                         break;
                     case EmailAccount.ServerDetail.AuthType.UseIncoming:
-                        ltType = (MWP_API.eLoginType)5;  //cncPop3Smtp
+                        ltType = MWP_API.eLoginType.cncPop3Smtp;
                         username = account.Username;
                         pwd1 = account.Password;
                         break;
                     default:
-                        ltType = (MWP_API.eLoginType)10;  //cncSmtpOnly
+                        ltType = MWP_API.eLoginType.cncSmtpOnly;
                         break;
                 }
 
@@ -455,18 +454,18 @@ namespace MailWasherPro
                 switch (account.OutgoingSecurity)
                 {
                     case EmailAccount.SecurityType.CRAM5:
-                        ltType = (MWP_API.eLoginType)8;
+                        ltType = MWP_API.eLoginType.eCramMD5;
                         break;
                     case EmailAccount.SecurityType.NTLM:
-                        ltType = (MWP_API.eLoginType)7;
+                        ltType = MWP_API.eLoginType.eNTLM;
                         break;
                     case EmailAccount.SecurityType.TLS:
-                        ltType = (MWP_API.eLoginType)9;
+                        ltType = MWP_API.eLoginType.eTLS;
                         break;
                 }
 
                 bool isOauth = account.UseOAUTH;
-                MWP_API.eSSLmode sslmode = (account.OutgoingSecurity==EmailAccount.SecurityType.SSL)? (MWP_API.eSSLmode)1: (MWP_API.eSSLmode)0;
+                MWP_API.eSSLmode sslmode = (account.OutgoingSecurity==EmailAccount.SecurityType.SSL)? MWP_API.eSSLmode.eImplicitSSL: MWP_API.eSSLmode.eNoSSL;
 
                 // OAuth sending is handed to the main window by account UID on a pool thread;
                 // without a main window nothing is sent, yet the dialog still closes with true.
