@@ -383,9 +383,9 @@ namespace MailWasherPro.SettingsControls.SpamTools
 
         private void TxtBxSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Each keystroke restarts a 300 ms one-shot timer (a period of -1 means no repeat).
+            // Each keystroke restarts a 300 ms one-shot timer (no repeat).
             // Typing "abc" quickly therefore runs one search, 300 ms after the "c".
-            searchDelayTimer.Change(searchDelay, -1);
+            searchDelayTimer.Change(searchDelay, System.Threading.Timeout.Infinite);
         }
 
         public void BindToLanguageFile()
