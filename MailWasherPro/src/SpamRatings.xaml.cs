@@ -1000,7 +1000,7 @@ namespace MailWasherPro
             FontFamily fontFamily = new FontFamily(new Uri(@"pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"),
                                                    @"./#Inter Semi Bold");
 
-            App.MWPMainWindow.CheckSettingSelection(2, 6);
+            App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, (int)SpamTools.SubSetting.SpamRatings);
         }
 
         #endregion

@@ -969,7 +969,7 @@ namespace MailWasherPro
             if (App.MWPMainWindow != null && App.MWPSettings != null)
             {
                 App.MWPSettings.MWPGeneralSettings.UpdateShortcutsButtonState();
-                App.MWPMainWindow.CheckSettingSelection(0, 5);
+                App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.General, 5);
             }
         }
 

@@ -280,7 +280,7 @@ namespace MailWasherPro
             if (App.MWPMainWindow != null && App.MWPSettings != null && !wizardState)
             {
                 // Select settings list item to match this form
-                App.MWPMainWindow.CheckSettingSelection(0, 3);
+                App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.General, 3);
                 App.MWPSettings.MWPGeneralSettings.UpdateShortcutsButtonState();
             }
         }

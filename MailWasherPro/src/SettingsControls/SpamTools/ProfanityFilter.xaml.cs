@@ -686,7 +686,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
             if (App.MWPMainWindow != null && App.MWPSettings != null)
             {
                 App.MWPSettings.MWPSpamTools.UpdateShortcutsButtonState();
-                App.MWPMainWindow.CheckSettingSelection(2, 8);
+                App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, (int)MailWasherPro.SpamTools.SubSetting.Profanity);
             }
         }
 
