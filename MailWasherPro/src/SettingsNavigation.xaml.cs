@@ -189,7 +189,7 @@ namespace MailWasherPro
           {
             switch(Section)
             {
-              case 0: //General Settings
+              case (int)MWPMainWindow.ESection.General:
                    // General has six categories (0 to 5). Spam Tools allows 0 to 8, Display 0 to
                    // 4, and Restore Deleted and Sync allow 0 or 1 each. These bounds must change
                    // whenever the matching list boxes change.
@@ -201,10 +201,10 @@ namespace MailWasherPro
                    break;
               // The account tab has no sub-setting list, so any Setting other than -1 selects the
               // tab.
-              case 1: //Email Account Settings
+              case (int)MWPMainWindow.ESection.Accounts:
                   App.MWPMainWindow.MWPSettingsNav.TabCtrlNavigator.SelectedIndex = 1; 
                   break;
-              case 2: //Spam Tools
+              case (int)MWPMainWindow.ESection.SpamTools:
                   if (Setting >= 0 && Setting <= 8)
                   {
                     App.MWPMainWindow.MWPSettingsNav.TabCtrlNavigator.SelectedIndex = 2;
@@ -213,7 +213,7 @@ namespace MailWasherPro
                     App.MWPMainWindow.MWPSettingsNav.MWPSpamTools.LstBxTools.SelectedIndex = Setting;
                     switch (Setting)
                     {
-                      case 2: // Filtering
+                      case (int)SpamTools.SubSetting.Filters:
                       {
                           // These panels live on App.MWPSettings, not on the navigator reached
                           // above. At most one of the import, export and filter panels is shown,
@@ -238,7 +238,7 @@ namespace MailWasherPro
                       break;
                       // Spam Reporting shows only the report panel, and hides the three filter
                       // panels.
-                      case 7: // Spam Reporting
+                      case (int)SpamTools.SubSetting.SpamReporting:
                       {
                          if (App.MWPSettings.MWPSpamTools.SpamReportingVisible)
                          {
@@ -256,21 +256,21 @@ namespace MailWasherPro
                     }
                   }
                   break;
-              case 3: //Display
+              case (int)MWPMainWindow.ESection.Display:
                   if (Setting >= 0 && Setting <= 4)
                   {
                     App.MWPMainWindow.MWPSettingsNav.TabCtrlNavigator.SelectedIndex = 3;
                     App.MWPMainWindow.MWPSettingsNav.MWPDisplaySettings.LstBxSettings.SelectedIndex = Setting;
                   }
                   break;
-              case 4: // Restore Deleted
+              case (int)MWPMainWindow.ESection.RecycleBin: // Restore Deleted
                   if (Setting == 0 || Setting == 1)
                   {
                     App.MWPMainWindow.MWPSettingsNav.TabCtrlNavigator.SelectedIndex = 4;
                     App.MWPMainWindow.MWPSettingsNav.MWPRecycleBinSettings.LstBxSettings.SelectedIndex = Setting;
                   }
                   break;
-              case 5: //Sync and Backup Settings
+              case (int)MWPMainWindow.ESection.Sync: // Sync and Backup Settings
                   if (Setting == 0 || Setting == 1)
                   {
                     App.MWPMainWindow.MWPSettingsNav.TabCtrlNavigator.SelectedIndex = 5;
