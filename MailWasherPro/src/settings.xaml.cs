@@ -1570,16 +1570,16 @@ namespace MailWasherPro {
         // These are the preset colours of the ten slots. A slot's UserColour is only stored when
         // the chosen colour differs from its preset, so keeping a preset leaves the user value
         // untouched.
-        string lastBlueColor = "#FF010F34";
-        string lastRedColor = "#FFDE4235";
-        string lastOrangeColor = "#FFF08638";
-        string lastYellowColor = "#FFF0D03E";
-        string lastGreenColor = "#FF6EC16D";
-        string lastTealColor = "#FF1F9F80";
-        string lastBlue2Color = "#FF3CB2F4";
-        string lastBluepl2Color = "#FF5D72DE";
-        string darkPink = "#FF9F64B4";
-        string lightPink = "#FFDF71CE";
+        string charcoalPreset = "#FF010F34";
+        string rubyPreset = "#FFDE4235";
+        string amberglowPreset = "#FFF08638";
+        string canaryYellowPreset = "#FFF0D03E";
+        string leafGreenPreset = "#FF6EC16D";
+        string spanishViridianPreset = "#FF1F9F80";
+        string lightBluePreset = "#FF3CB2F4";
+        string cornflowerPreset = "#FF5D72DE";
+        string wisteriaPreset = "#FF9F64B4";
+        string flamingoPinkPreset = "#FFDF71CE";
 
         string colourValue = "";
 
@@ -1593,7 +1593,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour1.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastBlueColor)
+            if (colourValue != charcoalPreset)
             {
               GeneralDisplaySettings.UserColour1 = colourValue;
             }
@@ -1611,7 +1611,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour2.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastRedColor)
+            if (colourValue != rubyPreset)
             {
               GeneralDisplaySettings.UserColour2 = colourValue;
             }
@@ -1629,7 +1629,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour3.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastOrangeColor)
+            if (colourValue != amberglowPreset)
             {
               GeneralDisplaySettings.UserColour3 = colourValue;
             }
@@ -1647,7 +1647,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour4.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastYellowColor)
+            if (colourValue != canaryYellowPreset)
             {
               GeneralDisplaySettings.UserColour4 = colourValue;
             }
@@ -1665,7 +1665,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour5.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastGreenColor)
+            if (colourValue != leafGreenPreset)
             {
               GeneralDisplaySettings.UserColour5 = colourValue;
             }
@@ -1683,7 +1683,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour6.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastTealColor)
+            if (colourValue != spanishViridianPreset)
             {
               GeneralDisplaySettings.UserColour6 = colourValue;
             }
@@ -1701,7 +1701,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour7.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastBlue2Color)
+            if (colourValue != lightBluePreset)
             {
               GeneralDisplaySettings.UserColour7 = colourValue;
             }
@@ -1719,7 +1719,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour8.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lastBluepl2Color)
+            if (colourValue != cornflowerPreset)
             {
               GeneralDisplaySettings.UserColour8 = colourValue;
             }
@@ -1737,7 +1737,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour9.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != darkPink)
+            if (colourValue != wisteriaPreset)
             {
               GeneralDisplaySettings.UserColour9 = colourValue;
             }
@@ -1755,7 +1755,7 @@ namespace MailWasherPro {
           colourValue = ((SolidColorBrush)MWPBorderColorPicker.Settings.RdoBorderColour10.Background).Color.ToString();
           if (!string.IsNullOrEmpty(colourValue))
           {
-            if (colourValue != lightPink)
+            if (colourValue != flamingoPinkPreset)
             {
               GeneralDisplaySettings.UserColour10 = colourValue;
             }
