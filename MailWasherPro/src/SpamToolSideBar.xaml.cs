@@ -20,7 +20,7 @@ namespace MailWasherPro
         /// assigned to several elements. An X scale of -1 mirrors the tab and the button column
         /// horizontally when the sidebar docks on the left.
         /// </summary>
-        private static ScaleTransform sidebarTabFlipVert = new ScaleTransform(-1,1);
+        private static ScaleTransform sidebarTabFlipHorz = new ScaleTransform(-1,1);
         private bool firstLoad = true;
         /// <summary>
         /// Static, so setting AllowListRefresh on the class switches preview refreshes on or off
@@ -59,8 +59,8 @@ namespace MailWasherPro
         {
             this.InitializeComponent();
             InitSidebarIcons();
-            if (sidebarTabFlipVert.CanFreeze)
-                sidebarTabFlipVert.Freeze();
+            if (sidebarTabFlipHorz.CanFreeze)
+                sidebarTabFlipHorz.Freeze();
             
             FBLPreviewFriends.SetListType(FriendAndBlackLists.ListType.FriendsList);
             FBLPreviewBlacklist.SetListType(FriendAndBlackLists.ListType.Blacklist);
@@ -155,8 +155,8 @@ namespace MailWasherPro
                     {
                         case SidebarTabPosition.Left:
                             ChkBxSidebarToggle.HorizontalAlignment = HorizontalAlignment.Right;
-                            ChkBxSidebarToggle.RenderTransform = sidebarTabFlipVert;
-                            BdrOuterBorder.RenderTransform = sidebarTabFlipVert;
+                            ChkBxSidebarToggle.RenderTransform = sidebarTabFlipHorz;
+                            BdrOuterBorder.RenderTransform = sidebarTabFlipHorz;
                             break;
                         case SidebarTabPosition.Right:
                             ChkBxSidebarToggle.HorizontalAlignment = HorizontalAlignment.Left;
