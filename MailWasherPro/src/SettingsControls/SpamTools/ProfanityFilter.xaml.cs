@@ -465,31 +465,31 @@ namespace MailWasherPro.SettingsControls.SpamTools
             List<int> indexes = new List<int>();
             if (badWords != null)
             {
-                // track2 starts with a space and gets each separator from track that actually
+                // separatorsInText starts with a space and gets each separator that actually
                 // occurs in the text. A neighbour character can only pass the boundary test if it
-                // is in track2. For "hi,bad" track2 becomes " ,".
-                string track = "!@#$%^&*()_+|\\~.,/[]{}\n\r\t`'; ";
-                string track2 = " ";
-                for (int track1 = 0; track1 < track.Length; track1++)
+                // is in separatorsInText. For "hi,bad" separatorsInText becomes " ,".
+                string separators = "!@#$%^&*()_+|\\~.,/[]{}\n\r\t`'; ";
+                string separatorsInText = " ";
+                for (int i = 0; i < separators.Length; i++)
                 {
-                    if (text.IndexOf(track[track1]) != -1 && track2.IndexOf(track[track1]) == -1)
+                    if (text.IndexOf(separators[i]) != -1 && separatorsInText.IndexOf(separators[i]) == -1)
                     {
-                        track2 = track2 + track[track1];
+                        separatorsInText = separatorsInText + separators[i];
                     }
                 }
                 // Padding with spaces gives a word at either end of the input a space neighbour. "
                 // hi bad " finds "bad" at 4, between ' ' and ' ', so 4 is added.
                 text = " " + text.ToLower() + " ";
                 int foundIndex = -1;
-                foreach (string baddy in badWords)
+                foreach (string badWord in badWords)
                 {
-                    if (baddy.Length > 0)
+                    if (badWord.Length > 0)
                     {
-                        if (!baddy.Contains("*"))
+                        if (!badWord.Contains("*"))
                         {
                             // The search is case-sensitive. The text was lower-cased above, so
                             // only lower-case list entries can match here.
-                            foundIndex = text.IndexOf(baddy);
+                            foundIndex = text.IndexOf(badWord);
                             char spaceBefore = '\0';
                             char spaceAfter = '\0';
                             if (foundIndex != -1)
@@ -500,20 +500,20 @@ namespace MailWasherPro.SettingsControls.SpamTools
                                 if (foundIndex == 0)
                                 {
                                     spaceBefore = ' ';
-                                    if (foundIndex + baddy.Length < text.Length)
+                                    if (foundIndex + badWord.Length < text.Length)
                                     {
-                                        spaceAfter = text[foundIndex + baddy.Length];
-                                        if (spaceAfter != 0 && spaceBefore != 0 && track2.IndexOf(spaceBefore) != -1 && track2.IndexOf(spaceAfter) != -1)
+                                        spaceAfter = text[foundIndex + badWord.Length];
+                                        if (spaceAfter != 0 && spaceBefore != 0 && separatorsInText.IndexOf(spaceBefore) != -1 && separatorsInText.IndexOf(spaceAfter) != -1)
                                         {
                                             indexes.Add(foundIndex);
                                         }
                                     }
                                 }
-                                else if (foundIndex + baddy.Length < text.Length)
+                                else if (foundIndex + badWord.Length < text.Length)
                                 {
                                     spaceBefore = text[foundIndex - 1];
-                                    spaceAfter = text[foundIndex + baddy.Length];
-                                    if (spaceAfter != 0 && spaceBefore != 0 && track2.IndexOf(spaceBefore) != -1 && track2.IndexOf(spaceAfter) != -1)
+                                    spaceAfter = text[foundIndex + badWord.Length];
+                                    if (spaceAfter != 0 && spaceBefore != 0 && separatorsInText.IndexOf(spaceBefore) != -1 && separatorsInText.IndexOf(spaceAfter) != -1)
                                     {
                                         indexes.Add(foundIndex);
                                     }
@@ -522,7 +522,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
                                 // overlapping and repeated occurrences are each checked. "aa" in "
                                 // aaa " is found at 1 and 2.
                                 foundIndex = foundIndex + 1;
-                                foundIndex = text.IndexOf(baddy, foundIndex);
+                                foundIndex = text.IndexOf(badWord, foundIndex);
                                 if (foundIndex != -1)
                                 {
                                     do
@@ -530,26 +530,26 @@ namespace MailWasherPro.SettingsControls.SpamTools
                                         if (foundIndex == 0)
                                         {
                                             spaceBefore = ' ';
-                                            if (foundIndex + baddy.Length < text.Length)
+                                            if (foundIndex + badWord.Length < text.Length)
                                             {
-                                                spaceAfter = text[foundIndex + baddy.Length];
-                                                if (spaceAfter != 0 && spaceBefore != 0 && track2.IndexOf(spaceBefore) != -1 && track2.IndexOf(spaceAfter) != -1)
+                                                spaceAfter = text[foundIndex + badWord.Length];
+                                                if (spaceAfter != 0 && spaceBefore != 0 && separatorsInText.IndexOf(spaceBefore) != -1 && separatorsInText.IndexOf(spaceAfter) != -1)
                                                 {
                                                     indexes.Add(foundIndex);
                                                 }
                                             }
                                         }
-                                        else if (foundIndex + baddy.Length < text.Length)
+                                        else if (foundIndex + badWord.Length < text.Length)
                                         {
                                             spaceBefore = text[foundIndex - 1];
-                                            spaceAfter = text[foundIndex + baddy.Length];
-                                            if (spaceAfter != 0 && spaceBefore != 0 && track2.IndexOf(spaceBefore) != -1 && track2.IndexOf(spaceAfter) != -1)
+                                            spaceAfter = text[foundIndex + badWord.Length];
+                                            if (spaceAfter != 0 && spaceBefore != 0 && separatorsInText.IndexOf(spaceBefore) != -1 && separatorsInText.IndexOf(spaceAfter) != -1)
                                             {
                                                 indexes.Add(foundIndex);
                                             }
                                         }
                                         foundIndex = foundIndex + 1;
-                                        foundIndex = text.IndexOf(baddy, foundIndex);
+                                        foundIndex = text.IndexOf(badWord, foundIndex);
                                     } while (foundIndex != -1);
                                 }
                             }
@@ -558,7 +558,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
                         {
                             // Convert the wildcard pattern into a regular expression. A wildcard
                             // stays inside one word: "f*ck" matches "fuck" but not "if you pick".
-                            string pattern = @"(?<!\w)" + Regex.Escape(baddy).Replace("\\*", @"\w*").Replace("\\?", ".") + @"(?!\w)";
+                            string pattern = @"(?<!\w)" + Regex.Escape(badWord).Replace("\\*", @"\w*").Replace("\\?", ".") + @"(?!\w)";
                             // Matching gives up after 500 ms with RegexMatchTimeoutException,
                             // which this method does not catch.
                             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
@@ -589,9 +589,9 @@ namespace MailWasherPro.SettingsControls.SpamTools
             if (badWords != null)
             {
                 text = " " + text.ToLower() + " ";
-                foreach (string baddy in badWords)
+                foreach (string badWord in badWords)
                 {
-                    if (baddy.Length > 0 && text.Contains(" " + baddy + " "))
+                    if (badWord.Length > 0 && text.Contains(" " + badWord + " "))
                     {
                         return true;
                     }
