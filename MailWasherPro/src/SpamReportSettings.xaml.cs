@@ -489,14 +489,14 @@ namespace MailWasherPro
         private void DisplayDuplicateServiceEmailPrompt()
         {
             string xmllanguagepath = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/DuplicateEmail";
-            MessagePrompt duplicateServiceNamePrompt = new MessagePrompt(
+            MessagePrompt duplicateServiceEmailPrompt = new MessagePrompt(
                     App.MWPMainWindow,
                     App.FindLanguageString(xmllanguagepath, "Message"),
                     null,
                     App.FindLanguageString(xmllanguagepath, "@OKText"),
                     null, null, MessagePrompt.MessagePromptIcon.Warning);
 
-            duplicateServiceNamePrompt.ShowDialog();
+            duplicateServiceEmailPrompt.ShowDialog();
         }
 
         #region Button events
@@ -510,14 +510,14 @@ namespace MailWasherPro
                 if (String.IsNullOrEmpty(serviceDetails.Name))
                 {
                     string xmllanguagepath = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/EmptyName";
-                    MessagePrompt invalidServiceEmailPrompt = new MessagePrompt(
+                    MessagePrompt emptyServiceNamePrompt = new MessagePrompt(
                             App.MWPMainWindow,
                             App.FindLanguageString(xmllanguagepath, "Message"),
                             null,
                             App.FindLanguageString(xmllanguagepath, "@OKText"),
                             null, null, MessagePrompt.MessagePromptIcon.Warning);
 
-                    invalidServiceEmailPrompt.ShowDialog();
+                    emptyServiceNamePrompt.ShowDialog();
                     return;
                 }
                 else if (SpamReporting.CheckSpamCopEmail(serviceDetails.EmailTo))
