@@ -352,14 +352,14 @@ namespace MailWasherPro
             FilterWeights.BlacklistWeight = blacklistValue;
 
             // *** FIRST ALERT
-            XmlNode firstAlertBlacklist = spamRatingsNode.SelectSingleNode("FirstAlert");
+            XmlNode firstAlertNode = spamRatingsNode.SelectSingleNode("FirstAlert");
             int firstAlertValue = SpmRtngSldrFirstAlert.SliderValue;
-            if (firstAlertBlacklist == null) {
-                firstAlertBlacklist = spamToolsDocument.CreateElement("FirstAlert");
-                spamRatingsNode.AppendChild(firstAlertBlacklist);
+            if (firstAlertNode == null) {
+                firstAlertNode = spamToolsDocument.CreateElement("FirstAlert");
+                spamRatingsNode.AppendChild(firstAlertNode);
             }
 
-            firstAlertBlacklist.InnerText = firstAlertValue.ToString();
+            firstAlertNode.InnerText = firstAlertValue.ToString();
             FilterWeights.FirstAlertWeight = firstAlertValue;
 
             // *** RBL
