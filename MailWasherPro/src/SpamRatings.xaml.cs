@@ -130,7 +130,7 @@ namespace MailWasherPro
             SpmRtngSldrBlackList.BtnReset.MouseEnter += BtnResetBL_MouseEnter;
             SpmRtngSldrBlackList.BtnReset.MouseLeave += DefaultHelpInfo;
             SpmRtngSldrBlackList.BtnReset.GotFocus += BtnResetBL_GotFocus;
-            SpmRtngSldrBlackList.BtnReset.LostFocus += LostFocut_ResetHelpInfo;
+            SpmRtngSldrBlackList.BtnReset.LostFocus += LostFocus_ResetHelpInfo;
             SpmRtngSldrBlackList.SldrSpamTool.MouseEnter += SldrBlacklist_MouseEnter;
             SpmRtngSldrBlackList.SldrSpamTool.MouseLeave += DefaultHelpInfo;
 
@@ -138,7 +138,7 @@ namespace MailWasherPro
             SpmRtngSldrFirstAlert.BtnReset.MouseEnter += BtnResetFA_MouseEnter;
             SpmRtngSldrFirstAlert.BtnReset.MouseLeave += DefaultHelpInfo;
             SpmRtngSldrFirstAlert.BtnReset.GotFocus += BtnResetFA_GotFocus;
-            SpmRtngSldrFirstAlert.BtnReset.LostFocus += LostFocut_ResetHelpInfo;
+            SpmRtngSldrFirstAlert.BtnReset.LostFocus += LostFocus_ResetHelpInfo;
             SpmRtngSldrFirstAlert.SldrSpamTool.MouseEnter += SldrFirstAlert_MouseEnter;
             SpmRtngSldrFirstAlert.SldrSpamTool.MouseLeave += DefaultHelpInfo;
 
@@ -146,7 +146,7 @@ namespace MailWasherPro
             SpmRtngSldrOrigin.BtnReset.MouseEnter += BtnResetRBL_MouseEnter;
             SpmRtngSldrOrigin.BtnReset.MouseLeave += DefaultHelpInfo;
             SpmRtngSldrOrigin.BtnReset.GotFocus += BtnResetRBL_GotFocus;
-            SpmRtngSldrOrigin.BtnReset.LostFocus += LostFocut_ResetHelpInfo;
+            SpmRtngSldrOrigin.BtnReset.LostFocus += LostFocus_ResetHelpInfo;
             SpmRtngSldrOrigin.SldrSpamTool.MouseEnter += SldrRBL_MouseEnter;
             SpmRtngSldrOrigin.SldrSpamTool.MouseLeave += DefaultHelpInfo;
 
@@ -622,7 +622,7 @@ namespace MailWasherPro
         /// <param name="e">Event data for an input device event that occurs when the mouse pointer leaves the bounds of an element</param>
         private void DefaultHelpInfo(object sender, MouseEventArgs e)
         {
-            // Mouse leave sends Default, while focus loss in LostFocut_ResetHelpInfo sends Reset,
+            // Mouse leave sends Default, while focus loss in LostFocus_ResetHelpInfo sends Reset,
             // so the two go back to different help texts.
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Default, 
             null, false);
@@ -633,7 +633,7 @@ namespace MailWasherPro
         /// </summary>
         /// <param name="sender">Reference to the UI element the invokes the event</param>
         /// <param name="e">Event data for a routed event</param>
-        private void LostFocut_ResetHelpInfo(object sender, RoutedEventArgs e)
+        private void LostFocus_ResetHelpInfo(object sender, RoutedEventArgs e)
         {
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Reset,
             null, false);
