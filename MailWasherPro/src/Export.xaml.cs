@@ -53,7 +53,7 @@ namespace MailWasherPro
             this.BtnCancel.Content = App.FindLanguageStringUppercase(LanguageXMLSection, "Cancel/@Text");
         }
 
-        private void Exporter_ProgressUpdate(object sender, ExportHelper.ProgressUpdateAgs arg)
+        private void Exporter_ProgressUpdate(object sender, ExportHelper.ProgressUpdateArgs arg)
         {
             // Progress events may arrive off the UI thread, so control updates are marshalled
             // through the dispatcher. Invoke blocks the exporter until the update has been

@@ -13,11 +13,11 @@ namespace MailWasherPro.Utils
     /// </summary>
     public class ExportHelper
     {
-        public delegate void ProgressUpdateDelegate(object sender, ProgressUpdateAgs arg);
+        public delegate void ProgressUpdateDelegate(object sender, ProgressUpdateArgs arg);
 
-        public class ProgressUpdateAgs : EventArgs
+        public class ProgressUpdateArgs : EventArgs
         {
-            public ProgressUpdateAgs(double value, string text)
+            public ProgressUpdateArgs(double value, string text)
             {
                 Value = value;
                 Text = text;
@@ -109,7 +109,7 @@ namespace MailWasherPro.Utils
                     {
                         for (int i = 0; i < names.Count && !hasAborted; i++)
                         {
-                            ProgressUpdate?.Invoke(this, new ProgressUpdateAgs(100d * i / names.Count, names[i]));
+                            ProgressUpdate?.Invoke(this, new ProgressUpdateArgs(100d * i / names.Count, names[i]));
                             ZipArchiveEntry entry = archive.CreateEntry(names[i].Replace(Path.DirectorySeparatorChar, '/'));
                             // The engine may hold its database open.
                             using (FileStream source = new FileStream(root + names[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -122,7 +122,7 @@ namespace MailWasherPro.Utils
                 }
                 if (!hasAborted)
                 {
-                    ProgressUpdate?.Invoke(this, new ProgressUpdateAgs(100d, string.Empty));
+                    ProgressUpdate?.Invoke(this, new ProgressUpdateArgs(100d, string.Empty));
                 }
             }
             catch (Exception ex)
