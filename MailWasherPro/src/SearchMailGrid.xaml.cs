@@ -292,24 +292,24 @@ namespace MailWasherPro
 
         private void SearchDelayTimerCallback(object o)
         {
-            XThreadRaiseSearchRequstEvent();
+            XThreadRaiseSearchRequestEvent();
         }
 
-        private void XThreadRaiseSearchRequstEvent()
+        private void XThreadRaiseSearchRequestEvent()
         {
             if (!App.IsMainThread)
             {
                 // Invoke blocks the timer thread until the UI thread finishes, so the text box is
                 // read on the thread that owns it.
-                this.Dispatcher.Invoke(new MWPEventDelegates.XThreadNoArgsDelegate(RaiseSearchRequstEvent), null);
+                this.Dispatcher.Invoke(new MWPEventDelegates.XThreadNoArgsDelegate(RaiseSearchRequestEvent), null);
             }
             else
             {
-                RaiseSearchRequstEvent();
+                RaiseSearchRequestEvent();
             }
         }
 
-        private void RaiseSearchRequstEvent()
+        private void RaiseSearchRequestEvent()
         {
             // allowSearch stops a request during ResetPeriod and stops a handler that changes the
             // text from starting a nested search.

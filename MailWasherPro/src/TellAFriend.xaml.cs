@@ -355,12 +355,12 @@ namespace MailWasherPro
             if (!searchingInProgress)
             {
                 searchingInProgress = true;
-                this.XThreadRaiseSearchRequstEvent();
+                this.XThreadExecuteSearch();
                 searchingInProgress = false;
             }
         }
 
-        private void XThreadRaiseSearchRequstEvent()
+        private void XThreadExecuteSearch()
         {
             if (!App.IsMainThread)
             {

@@ -60,7 +60,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
 
         public event MWPEventDelegates.BooleanEventDelegate SaveStateChanged;
 
-        private void XThreadRaiseSearchRequstEvent()
+        private void XThreadExecuteSearch()
         {
             // The timer callback runs on a thread-pool thread. ExecuteSearch touches controls, so
             // from there it has to be marshalled through the Dispatcher. Invoke is synchronous, so
@@ -82,7 +82,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
             if (!searchInProgress)
             {
                 searchInProgress = true;
-                XThreadRaiseSearchRequstEvent();
+                XThreadExecuteSearch();
                 searchInProgress = false;
             }
         }
