@@ -926,7 +926,7 @@ namespace MailWasherPro
         /// occurs when a key is pressed or released.</param>
         private void TxtBxAutoDeleteValue_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return) {
+            if (e.Key == Key.Return) {
                 // Enter applies the typed value, and marking the key handled stops it from
                 // reaching other handlers.
                 SetAutoDeleteValue(TxtBxAutoDeleteValue.Text);
@@ -959,7 +959,7 @@ namespace MailWasherPro
         /// <param name="e">Contains state information and event data associated with a routed event.</param>
         private void BtnResetAutoDelete_Click(object sender, RoutedEventArgs e)
         {
-            App.LogInfo(String.Format("Reset auto delete value clicked"));
+            App.LogInfo("Reset auto delete value clicked");
             // Like BtnResetFL_Click, this marks the panel unsaved through ValueChanged unless the
             // value is already -200.
             SldrAutoDelete.Value = -200;
@@ -996,9 +996,6 @@ namespace MailWasherPro
             // The spam tools shortcut buttons are brought in line with this panel each time it is
             // loaded.
             App.MWPSettings.MWPSpamTools.UpdateShortcutsButtonState();
-
-            FontFamily fontFamily = new FontFamily(new Uri(@"pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"),
-                                                   @"./#Inter Semi Bold");
 
             App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, (int)SpamTools.SubSetting.SpamRatings);
         }
