@@ -80,7 +80,7 @@ namespace MailWasherPro
             TxtBlkAccountDomain.Text = App.FindLanguageString(sectionXml, "AccountDomain", "@Text");
 
             //Icon
-            sectionXml = "Language/SettingsTab/SpamTools/SpamReporting/ServiceSettings/Icon";
+            sectionXml = LanguageXMLSection + "/Icon";
             if (App.MWPMainWindow != null)
             {
                 TxtBlcIcon.Text = App.FindLanguageString(sectionXml, "@Text").ToUpper();

@@ -363,7 +363,7 @@ namespace MailWasherPro
             if (a != null)
             {
                 // Confirm with the user that they want to delete the service
-                string section = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/RemoveConfirmation";
+                string section = LanguageXMLSection + "/Feedback/MessagePrompts/RemoveConfirmation";
 
                 // Ask the user if they really want to delete the service
                 MessagePrompt script = new MessagePrompt(App.MWPMainWindow,
@@ -694,13 +694,13 @@ namespace MailWasherPro
                 // wrong.
                 if (email.Contains("[uid]"))
                 {
-                    section = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/InvalidSpamCopUID";
+                    section = LanguageXMLSection + "/Feedback/MessagePrompts/InvalidSpamCopUID";
                 }
                 else if (!((email.StartsWith("submit", StringComparison.OrdinalIgnoreCase) ||
                             email.StartsWith("quick")) &&
                             email.EndsWith("@spam.spamcop.net")))
                 {
-                    section = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/InvalidSpamCopEmail";
+                    section = LanguageXMLSection + "/Feedback/MessagePrompts/InvalidSpamCopEmail";
                 }
 
                 if(section != null)

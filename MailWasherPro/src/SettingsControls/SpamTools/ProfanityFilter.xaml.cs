@@ -424,7 +424,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
             CheckBoxEnableProfanFilter.Content = App.FindLanguageString(LanguageXMLSection, "CheckBoxEnableProfanFilter", "@Content");
             WildCardHintLabel.Content = App.FindLanguageString(LanguageXMLSection, "WildCardHintLabel", "@Content");
             // Options
-            string section = "Language/SettingsTab/SpamTools/Profanitylist/Options";
+            string section = LanguageXMLSection + "/Options";
             s = App.FindLanguageString(section, "@Text");
             if (!string.IsNullOrEmpty(s))
             {
@@ -443,7 +443,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
                 s = s.ToUpper();
             }
             MWPSaveSettingsPF.SaveButton.Content = s;
-            section = "Language/SettingsTab/SpamTools/Profanitylist";
+            section = LanguageXMLSection;
             // The reminder is cached here because DisplayUnsavedReminder may run many times per
             // edit.
             unsavedReminder = App.FindLanguageString(section, "Warnings", "UnsavedReminder");
