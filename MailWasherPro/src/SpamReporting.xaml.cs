@@ -162,7 +162,6 @@ namespace MailWasherPro
             // An event in SettingsSpamTools manages the XMLLanguageFile.LanguageChanged event
             
             // XML Elements
-            string i = LanguageXMLSection;
             string s = "";
 
             s = App.FindLanguageString(LanguageXMLSection, "@Text");
@@ -174,13 +173,13 @@ namespace MailWasherPro
             // Due to how GB renders the caption text, once a title case word has a line feed, no other character will
             // be title case capitalized. As such, ALL add items buttons have been upper cased.
 
-            BtnAddService.Content = App.FindLanguageStringUppercase(i, "AddServiceButton", "@Text");
+            BtnAddService.Content = App.FindLanguageStringUppercase(LanguageXMLSection, "AddServiceButton", "@Text");
 
-            TxtBlkServiceOrder.Text = App.FindLanguageString(i, "ServiceOrder", "@Text");
+            TxtBlkServiceOrder.Text = App.FindLanguageString(LanguageXMLSection, "ServiceOrder", "@Text");
 
             // The converter text is static, so it applies to every tooltip using
             // ReportingAgeToolTipConverter.
-            ReportingAgeToolTipConverter.TooOldString = App.FindLanguageString(i, "MaxAgeToolTip");
+            ReportingAgeToolTipConverter.TooOldString = App.FindLanguageString(LanguageXMLSection, "MaxAgeToolTip");
         }
 
         #endregion
@@ -268,17 +267,17 @@ namespace MailWasherPro
                     // Names are compared in lower case, so the first service wins and later
                     // duplicates are dropped. For example, "SpamCop" followed by "spamcop" loads
                     // only the first one.
-                    HashSet<string> servcesFound = new HashSet<string>();
+                    HashSet<string> servicesFound = new HashSet<string>();
 
                     foreach (System.Xml.XmlNode child in nl)
                     {
                         r = new ReportingService(child);
 
                         serviceString = r.Name.ToLower();
-                        if (!servcesFound.Contains(serviceString))
+                        if (!servicesFound.Contains(serviceString))
                         {
                             serviceList.Add(r);
-                            servcesFound.Add(serviceString);
+                            servicesFound.Add(serviceString);
                         }
                     }
                     
@@ -366,7 +365,7 @@ namespace MailWasherPro
                 string section = LanguageXMLSection + "/Feedback/MessagePrompts/RemoveConfirmation";
 
                 // Ask the user if they really want to delete the service
-                MessagePrompt script = new MessagePrompt(App.MWPMainWindow,
+                MessagePrompt prompt = new MessagePrompt(App.MWPMainWindow,
                                                          App.FindLanguageString(section, "Message"),
                                                          null,
                                                          App.FindLanguageString(section, "@OKText"),
@@ -374,7 +373,7 @@ namespace MailWasherPro
                                                          null,
                                                          MessagePrompt.MessagePromptIcon.Warning);
 
-                if ((bool)script.ShowDialog())
+                if ((bool)prompt.ShowDialog())
                 {
                     // Remove the rule from the list
                     int index = serviceList.IndexOf(a);
@@ -661,13 +660,13 @@ namespace MailWasherPro
                                     "   We remind people to be cautious about who they report spam to and takes no responsibility for any emails which are incorrectly reported.";
 
                 // Ask the user to agree to the warning
-                MessagePrompt script = new MessagePrompt(App.MWPMainWindow, message, 
+                MessagePrompt prompt = new MessagePrompt(App.MWPMainWindow, message, 
                                                             "Warning", "I _agree", 
                                                             "_Cancel", null, 
                                                             MessagePrompt.MessagePromptIcon.None)
                     { Height = 250 };
 
-                if (!(bool)script.ShowDialog())
+                if (!(bool)prompt.ShowDialog())
                 {
                     result = false;
                 }
@@ -707,14 +706,14 @@ namespace MailWasherPro
                 {
                     result = false;
 
-                    MessagePrompt script = new MessagePrompt(App.MWPMainWindow,
+                    MessagePrompt prompt = new MessagePrompt(App.MWPMainWindow,
                                                             App.FindLanguageString(section, "Message"),
                                                             null,
                                                             App.FindLanguageString(section, "@OKText"),
                                                             null,
                                                             null,
                                                             MessagePrompt.MessagePromptIcon.Warning);
-                    script.ShowDialog();
+                    prompt.ShowDialog();
                 }
             }
 
