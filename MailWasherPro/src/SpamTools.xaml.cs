@@ -466,8 +466,8 @@ namespace MailWasherPro
         {
             if (App.MWPMainWindow is not null)
             {
-                bool flagOn = LstBxTools.SelectedItem is null; // bugfix sometimes all items of list are unselected
-                if (flagOn) LstBxItmFriendsList.IsSelected = true;
+                // Sometimes every item of the list is unselected.
+                if (LstBxTools.SelectedItem is null) LstBxItmFriendsList.IsSelected = true;
             }
         }
 
