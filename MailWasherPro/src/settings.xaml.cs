@@ -243,7 +243,7 @@ namespace MailWasherPro {
     /// </summary>
     private void Window_Loaded(object sender, RoutedEventArgs e)
     {
-      if (App.MWPMainWindow != null && App.MWPMainWindow != null)
+      if (App.MWPMainWindow != null)
       {
         if(App.MWPMainWindow.FontFamily != null)
         {
@@ -251,9 +251,7 @@ namespace MailWasherPro {
         }
             
         GrdRoot.Background = this.FindResource("MainTabControlBackground") as Brush;
-        Brush bkgroundBrush = App.MWPMainWindow.Resources["MainWindowBackground"] as Brush;
-
-        brdCaption.Background = bkgroundBrush;
+        brdCaption.Background = App.MWPMainWindow.Resources["MainWindowBackground"] as Brush;
         SetWindowBorderColour();
 
         FillSettingsListbox();
@@ -363,12 +361,12 @@ namespace MailWasherPro {
     private void BtnSaveFilter_Click(object sender, RoutedEventArgs e)
     {
       Filter filter = this.MWPFilterSettings.GetUpdatedFilter();
-      bool hasEmptyLaungage = false;
+      bool hasEmptyLanguage = false;
       foreach (FilterRule rule in filter.Rules)
       {
         if (rule.RuleType == FilterRule.RuleTypes.Language && string.IsNullOrEmpty(rule.Expression))
         {
-          hasEmptyLaungage = true;
+          hasEmptyLanguage = true;
           break;
         }
       }
@@ -386,7 +384,7 @@ namespace MailWasherPro {
         MessagePrompt mp = new MessagePrompt(this, App.FindLanguageString(promptTextID, "Message"), null, App.FindLanguageString(promptTextID, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
         mp.ShowDialog();
       }
-      else if (hasEmptyLaungage) // there are empty Language rule -> cannot save this filter
+      else if (hasEmptyLanguage) // there are empty Language rule -> cannot save this filter
       {
         string promptTextID = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/EmptyLanguage";
         MessagePrompt mp = new MessagePrompt(this, App.FindLanguageString(promptTextID, "Message"), null, App.FindLanguageString(promptTextID, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
@@ -524,14 +522,14 @@ namespace MailWasherPro {
         Button btn = sender as Button;
         if (btn != null && btn.Tag != null)
         {
-          string newTarget = btn.Tag.ToString();
-          if (newTarget == "0")
+          string currentState = btn.Tag.ToString();
+          if (currentState == "0")
           {
             RectSettingsGeneralExpander.Fill = (Brush)FindResource("ListExpanderIconShow1");
             lstbxSettingsGeneral.Visibility = Visibility.Collapsed;
             btn.Tag = "1";
           }
-          else if (newTarget == "1")
+          else if (currentState == "1")
           {
             RectSettingsGeneralExpander.Fill = (Brush)FindResource("ListExpanderIconHide1");
             lstbxSettingsGeneral.Visibility = Visibility.Visible;
@@ -1038,14 +1036,14 @@ namespace MailWasherPro {
         Button btn = sender as Button;
         if (btn != null && btn.Tag != null)
         {
-          string newTarget = btn.Tag.ToString();
-          if (newTarget == "0")
+          string currentState = btn.Tag.ToString();
+          if (currentState == "0")
           {
             RectSettingsAccountsExpander.Fill = (Brush)FindResource("ListExpanderIconShow1");
             lstbxSettingsAccounts.Visibility = Visibility.Collapsed;
             btn.Tag = "1";
           }
-          else if (newTarget == "1")
+          else if (currentState == "1")
           {
             RectSettingsAccountsExpander.Fill = (Brush)FindResource("ListExpanderIconHide1");
             lstbxSettingsAccounts.Visibility = Visibility.Visible;
@@ -1081,14 +1079,14 @@ namespace MailWasherPro {
         Button btn = sender as Button;
         if (btn != null && btn.Tag != null)
         {
-          string newTarget = btn.Tag.ToString();
-          if (newTarget == "0")
+          string currentState = btn.Tag.ToString();
+          if (currentState == "0")
           {
             RectSettingsSpamToolsExpander.Fill = (Brush)FindResource("ListExpanderIconShow1");
             lstbxSettingsSpamTools.Visibility = Visibility.Collapsed;
             btn.Tag = "1";
           }
-          else if (newTarget == "1")
+          else if (currentState == "1")
           {
             RectSettingsSpamToolsExpander.Fill = (Brush)FindResource("ListExpanderIconHide1");
             lstbxSettingsSpamTools.Visibility = Visibility.Visible;
@@ -1114,15 +1112,15 @@ namespace MailWasherPro {
         Button btn = sender as Button;
         if (btn != null && btn.Tag != null)
         {
-          string newTarget = btn.Tag.ToString();
-          if (newTarget == "0")
+          string currentState = btn.Tag.ToString();
+          if (currentState == "0")
           {
             RectSettingsDisplayExpander.Fill = (Brush)FindResource("ListExpanderIconShow1");
 
             lstbxSettingsDisplay.Visibility = Visibility.Collapsed;
             btn.Tag = "1";
           }
-          else if (newTarget == "1")
+          else if (currentState == "1")
           {
             RectSettingsDisplayExpander.Fill = (Brush)FindResource("ListExpanderIconHide1");
 
@@ -1148,15 +1146,15 @@ namespace MailWasherPro {
         Button btn = sender as Button;
         if (btn != null && btn.Tag != null)
         {
-          string newTarget = btn.Tag.ToString();
-          if (newTarget == "0")
+          string currentState = btn.Tag.ToString();
+          if (currentState == "0")
           {
             RectSettingsRecycleBinExpander.Fill = (Brush)FindResource("ListExpanderIconShow1");
 
             lstbxSettingsRecycleBin.Visibility = Visibility.Collapsed;
             btn.Tag = "1";
           }
-          else if (newTarget == "1")
+          else if (currentState == "1")
           {
             RectSettingsRecycleBinExpander.Fill = (Brush)FindResource("ListExpanderIconHide1");
 
@@ -1182,15 +1180,15 @@ namespace MailWasherPro {
         Button btn = sender as Button;
         if (btn != null && btn.Tag != null)
         {
-          string newTarget = btn.Tag.ToString();
-          if (newTarget == "0")
+          string currentState = btn.Tag.ToString();
+          if (currentState == "0")
           {
             RectSettingsSyncExpander.Fill = (Brush)FindResource("ListExpanderIconShow1");
 
             lstbxSettingsSync.Visibility = Visibility.Collapsed;
             btn.Tag = "1";
           }
-          else if (newTarget == "1")
+          else if (currentState == "1")
           {
             RectSettingsSyncExpander.Fill = (Brush)FindResource("ListExpanderIconHide1");
 
@@ -1856,7 +1854,6 @@ namespace MailWasherPro {
     /// </summary>
     IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-      var handle = IntPtr.Zero;
       if (msg == 0x0006) // WM_ACTIVATE
       {
         // The low word of wParam is WA_INACTIVE (0) when the window loses activation. Any nonzero
@@ -1873,14 +1870,13 @@ namespace MailWasherPro {
         // The focus styling is driven by these two calls.
         handled = false;
       }
-      return handle;
+      return IntPtr.Zero;
     }
 
     private void Window_Activated()
     {
       SetWindowBorderColour();
-      double opacity = 1;
-      Btn_Close_Window.Opacity = opacity;
+      Btn_Close_Window.Opacity = 1;
     }
 
     /// <summary>
