@@ -374,21 +374,21 @@ namespace MailWasherPro {
       // check that values are some correct
       if (string.IsNullOrEmpty(filter.Name)) // the name is empty -> cannot save this filter
       {
-        string promptTextID1 = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/EmptyFilterName";
-        MessagePrompt mp1 = new MessagePrompt(this, App.FindLanguageString(promptTextID1, "Message"), null, App.FindLanguageString(promptTextID1, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-        mp1.ShowDialog();
+        string promptSection = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/EmptyFilterName";
+        MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+        prompt.ShowDialog();
       }
       else if (filter.Count < 1) // there are no rules -> cannot save this filter
       {
-        string promptTextID = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/NoRulesError";
-        MessagePrompt mp = new MessagePrompt(this, App.FindLanguageString(promptTextID, "Message"), null, App.FindLanguageString(promptTextID, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-        mp.ShowDialog();
+        string promptSection = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/NoRulesError";
+        MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+        prompt.ShowDialog();
       }
       else if (hasEmptyLanguage) // there are empty Language rule -> cannot save this filter
       {
-        string promptTextID = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/EmptyLanguage";
-        MessagePrompt mp = new MessagePrompt(this, App.FindLanguageString(promptTextID, "Message"), null, App.FindLanguageString(promptTextID, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-        mp.ShowDialog();
+        string promptSection = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/EmptyLanguage";
+        MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+        prompt.ShowDialog();
       }
       else
       {
@@ -435,17 +435,17 @@ namespace MailWasherPro {
       // check that values are some correct
       if (string.IsNullOrEmpty(updatedService.Name))  // the name is empty -> cannot save this service
       {
-        string promptTextID1 = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/EmptyName";
-        MessagePrompt mp1 = new MessagePrompt(this, App.FindLanguageString(promptTextID1, "Message"), null, App.FindLanguageString(promptTextID1, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-        mp1.ShowDialog();
+        string promptSection = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/EmptyName";
+        MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+        prompt.ShowDialog();
       }
       else if (SpamReporting.CheckSpamCopEmail(updatedService.EmailTo))
       {
         if (!EmailAccount.ValidateEmail(updatedService.EmailTo))
         {
-          string promptTextID4 = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/InvalidEmail";
-          MessagePrompt mp2 = new MessagePrompt(this, App.FindLanguageString(promptTextID4, "Message"), null, App.FindLanguageString(promptTextID4, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-          mp2.ShowDialog();
+          string promptSection = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/InvalidEmail";
+          MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+          prompt.ShowDialog();
           return;
         }
 
@@ -490,23 +490,23 @@ namespace MailWasherPro {
 
     private void DisplayDuplicateFilterPrompt()
     {
-      string promptTextID3 = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/DuplicateFilterName";
-      MessagePrompt mp3 = new MessagePrompt(this, App.FindLanguageString(promptTextID3, "Message"), null, App.FindLanguageString(promptTextID3, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-      mp3.ShowDialog();
+      string promptSection = "Language/SettingsTab/SpamTools/Filters/Feedback/MessagePrompts/DuplicateFilterName";
+      MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+      prompt.ShowDialog();
     }
 
     private void DisplayDuplicateServiceNamePrompt()
     {
-      string promptTextID3 = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/DuplicateName";
-      MessagePrompt mp3 = new MessagePrompt(this, App.FindLanguageString(promptTextID3, "Message"), null, App.FindLanguageString(promptTextID3, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-      mp3.ShowDialog();
+      string promptSection = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/DuplicateName";
+      MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+      prompt.ShowDialog();
     }
 
     private void DisplayDuplicateServiceEmailPrompt()
     {
-      string promptTextID3 = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/DuplicateEmail";
-      MessagePrompt mp3 = new MessagePrompt(this, App.FindLanguageString(promptTextID3, "Message"), null, App.FindLanguageString(promptTextID3, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
-      mp3.ShowDialog();
+      string promptSection = "Language/SettingsTab/SpamTools/SpamReporting/Feedback/MessagePrompts/DuplicateEmail";
+      MessagePrompt prompt = new MessagePrompt(this, App.FindLanguageString(promptSection, "Message"), null, App.FindLanguageString(promptSection, "@OKText"), null, null, MessagePrompt.MessagePromptIcon.Warning);
+      prompt.ShowDialog();
     }
 
     // Settings Sections /////////////////////////////////////////////////////
