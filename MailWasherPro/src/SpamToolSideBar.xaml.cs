@@ -367,13 +367,13 @@ namespace MailWasherPro
         {
             // The toggle's three states come from the CheckBox style. Null opens the expanded
             // view, true shows the compact button column, and only false hides the sidebar.
-            bool? relock = (sender as CheckBox).IsChecked; 
-            if (relock == null)
+            bool? toggleState = (sender as CheckBox).IsChecked; 
+            if (toggleState == null)
             {
                 this.ClassificationInfoState = InfoState.Expanded;
                 this.LayoutRoot.Margin = new Thickness(0.0, 0, 0, 0);
             }
-            else if (relock.Value)
+            else if (toggleState.Value)
             {
                 this.ClassificationInfoState = InfoState.Sidebar;
                 this.LayoutRoot.Margin = new Thickness(0.0, 0, 0, 0);
@@ -455,7 +455,7 @@ namespace MailWasherPro
             TabItmEvaluation.IsSelected = true;
         }
 
-        public bool BaysianEnabled
+        public bool BayesianEnabled
         {
             set
             {
@@ -509,7 +509,7 @@ namespace MailWasherPro
                 ClearInfo();
                 firstLoad = false;
             }
-            BaysianEnabled = LearningSettings.LearningEnabled;
+            BayesianEnabled = LearningSettings.LearningEnabled;
             // The blacklist button is shown only while the blacklist holds entries. DNS blocklist
             // scoring is shown only while at least one blocklist is checked.
             BlacklistEnabled = (FriendAndBlackLists.BlacklistCount > 0);
