@@ -567,32 +567,25 @@ namespace MailWasherPro
         }
         private void LoadListData(EmailDataSet.EmailTableRow row)
         {
-            string friendMatch;
-            string blackMatch;
-            string filterMatch;
-
             // Each preview is reset when its column is null, so entries from the previously loaded
             // row never remain on screen.
             if (!row.IsFriendMatchNull())
             {
-                friendMatch = row.FriendMatch;
-                FBLPreviewFriends.LoadList(friendMatch);
+                FBLPreviewFriends.LoadList(row.FriendMatch);
             }
             else
                 FBLPreviewFriends.ResetList();
    
             if (!row.IsBlacklistMatchNull())
             {
-                blackMatch = row.BlacklistMatch;
-                FBLPreviewBlacklist.LoadList(blackMatch);
+                FBLPreviewBlacklist.LoadList(row.BlacklistMatch);
             }
             else
                 FBLPreviewBlacklist.ResetList();
 
             if (!row.IsFilterMatchNull())
             {
-                filterMatch = row.FilterMatch;
-                MWPFiltersPreview.LoadList(filterMatch);
+                MWPFiltersPreview.LoadList(row.FilterMatch);
             }
             else
                 MWPFiltersPreview.ResetList();
@@ -660,16 +653,14 @@ namespace MailWasherPro
             // RBLHit may be non-null yet empty. An empty value is treated the same as no hit.
             if (!row.IsRBLHitNull() && !string.IsNullOrEmpty(row.RBLHit))
             {
-                int weight = FilterWeights.RBLWeight;
-                BtnContentDNSBL.SetIntValue(weight, false);
+                BtnContentDNSBL.SetIntValue(FilterWeights.RBLWeight, false);
             }
             else
                 BtnContentDNSBL.ClearRatingValue(0);
 
             if (row.FirstAlertHit)
             {
-                int weight = FilterWeights.FirstAlertWeight;
-                BtnContentFirstAlert.SetIntValue(weight, false);
+                BtnContentFirstAlert.SetIntValue(FilterWeights.FirstAlertWeight, false);
             }
             else
                 BtnContentFirstAlert.ClearRatingValue(0);
@@ -682,8 +673,7 @@ namespace MailWasherPro
                 Filter match = Filters.GetFilter(row.FilterMatch, out checkWeight);
                 if (match != null)
                 {
-                    int weight = match.Rating;
-                    BtnContentFilters.SetIntValue(weight, false);
+                    BtnContentFilters.SetIntValue(match.Rating, false);
                 }
                 else
                     BtnContentFilters.ClearRatingValue(0);
