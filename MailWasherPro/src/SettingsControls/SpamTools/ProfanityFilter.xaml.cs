@@ -896,21 +896,20 @@ namespace MailWasherPro.SettingsControls.SpamTools
                 // IsChecked.Value assumes a two-state checkbox; null would throw
                 // InvalidOperationException.
                 EnablePF = CheckBoxEnableProfanFilter.IsChecked.Value;
-                _ = EnablePF;
                 attrib.Value = EnablePF.ToString();
-                _ = node.Attributes.SetNamedItem(attrib);
+                node.Attributes.SetNamedItem(attrib);
                 System.Xml.XmlNode options = node.SelectSingleNode("Options");
                 System.Xml.XmlNode newOptions = CreatePFNode(doc);
 
                 if (options == null)
                 {
-                    _ = node.AppendChild(newOptions);
+                    node.AppendChild(newOptions);
                 }
                 else
                 {
                     // Replacing the Options node keeps a single Options element, rebuilt each time
                     // from the controls.
-                    _ = node.ReplaceChild(newOptions, options);
+                    node.ReplaceChild(newOptions, options);
                 }
             }
             else
@@ -920,10 +919,9 @@ namespace MailWasherPro.SettingsControls.SpamTools
                 doc = new System.Xml.XmlDocument();
                 System.Xml.XmlElement node = doc.CreateElement("ProfanityFilter");
                 EnablePF = CheckBoxEnableProfanFilter.IsChecked.Value;
-                bool enablePF = EnablePF;
-                node.SetAttribute("Enable", enablePF.ToString());
-                _ = doc.AppendChild(node);
-                _ = node.AppendChild(CreatePFNode(doc));
+                node.SetAttribute("Enable", EnablePF.ToString());
+                doc.AppendChild(node);
+                node.AppendChild(CreatePFNode(doc));
             }
             doc.Save(MailWasherPro.SpamTools.ProfanityFilterSettingsFile);
             MWPSaveSettingsPF.SaveEnabled = false;
@@ -944,24 +942,22 @@ namespace MailWasherPro.SettingsControls.SpamTools
         private System.Xml.XmlNode CreatePFNode(System.Xml.XmlDocument doc)
         {
             System.Xml.XmlElement options = doc.CreateElement("Options");
-            bool enabled = ChkBxStatusColumn.IsChecked.Value;
             System.Xml.XmlElement statusColumn = doc.CreateElement("StatusColumn");
             StatusColumn = ChkBxStatusColumn.IsChecked.Value;
             statusColumn.InnerText = StatusColumn.ToString();
-            _ = options.AppendChild(statusColumn);
+            options.AppendChild(statusColumn);
             BlurProfanity = ChkBxBlurProf.IsChecked.Value;
-            enabled = BlurProfanity;
             System.Xml.XmlElement blurProf = doc.CreateElement("BlurProf");
-            blurProf.SetAttribute("Enable", enabled.ToString());
+            blurProf.SetAttribute("Enable", BlurProfanity.ToString());
             System.Xml.XmlElement word = doc.CreateElement("Word");
             RadWord = RadioButtonWord.IsChecked.Value;
             word.InnerText = RadWord.ToString();
-            _ = blurProf.AppendChild(word);
+            blurProf.AppendChild(word);
             word = doc.CreateElement("Email");
             RadEmail = RadioButtonBEE.IsChecked.Value;
             word.InnerText = RadEmail.ToString();
-            _ = blurProf.AppendChild(word);
-            _ = options.AppendChild(blurProf);
+            blurProf.AppendChild(word);
+            options.AppendChild(blurProf);
             return options;
         }
 
