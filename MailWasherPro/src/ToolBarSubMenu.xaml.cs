@@ -51,12 +51,12 @@ namespace MailWasherPro
         /// Checked and Unchecked also fire when IsChecked is set from code, for example through
         /// IsSearchChecked, so the caption follows those changes too.
         /// </summary>
-        private void ChkBxSearchPin_Checked(object sender, RoutedEventArgs e)
+        private void TglBtnSearch_Checked(object sender, RoutedEventArgs e)
         {
             TxtBlkSearch.Text = App.FindLanguageString("Language/MailGrid/SearchToggle/@CloseText");
         }
 
-        private void ChkBxSearchPin_Unchecked(object sender, RoutedEventArgs e)
+        private void TglBtnSearch_Unchecked(object sender, RoutedEventArgs e)
         {
             TxtBlkSearch.Text = App.FindLanguageString("Language/MailGrid/SearchToggle/@SearchText");
         }
