@@ -919,12 +919,12 @@ namespace MailWasherPro
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Update, App.FindLanguageString(LanguageXMLSection, "CheckForUpdate", "Help"), false);
         }
 
-        private void TxtBlkFrequencyValue_MouseEnter(object sender, MouseEventArgs e)
+        private void TxtBxFrequencyValue_MouseEnter(object sender, MouseEventArgs e)
         {
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Update, App.FindLanguageString(LanguageXMLSection, "CheckFrequency", "Help"), false);
         }
 
-        private void TxtBlkFrequencyValue_GotFocus(object sender, RoutedEventArgs e)
+        private void TxtBxFrequencyValue_GotFocus(object sender, RoutedEventArgs e)
         {
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Update, App.FindLanguageString(LanguageXMLSection, "CheckFrequency", "Help"), true);
         }
