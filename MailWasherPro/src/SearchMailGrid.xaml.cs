@@ -353,7 +353,7 @@ namespace MailWasherPro
             BtnClearFrom.Visibility = Visibility.Hidden;
         }
 
-        private void TxtBxFrom_TextChanged(object sender, TextChangedEventArgs e)
+        private void TxtBxSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Records whether a text filter is active so SetResultMessage knows whether to
             // highlight the text box border.
@@ -468,7 +468,7 @@ namespace MailWasherPro
             }
         }
 
-        private void TxtBxFrom_GotFocus(object sender, RoutedEventArgs e)
+        private void TxtBxSearch_GotFocus(object sender, RoutedEventArgs e)
         {
             TxtBlkFromOverlay.Visibility = Visibility.Hidden;
             BtnClearFrom.Visibility = Visibility.Visible;
@@ -476,7 +476,7 @@ namespace MailWasherPro
 
         
 
-        private void TxtBxFrom_LostFocus(object sender, RoutedEventArgs e)
+        private void TxtBxSearch_LostFocus(object sender, RoutedEventArgs e)
         {
             // Clears any transform applied to the border while focused.
             BdrFrom.RenderTransform = null;
