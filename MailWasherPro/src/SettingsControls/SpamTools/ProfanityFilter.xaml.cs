@@ -961,7 +961,7 @@ namespace MailWasherPro.SettingsControls.SpamTools
             return options;
         }
 
-        private void CheckBoxEnableProfanFilter_Checked(object sender, RoutedEventArgs e)
+        private void CheckBoxEnableProfanFilter_Click(object sender, RoutedEventArgs e)
         {
             if (enableChangedEvents && MWPSaveSettingsPF != null)
             {
