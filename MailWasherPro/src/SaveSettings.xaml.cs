@@ -33,7 +33,7 @@ namespace MailWasherPro
 		{
             get
             {
-                return PrgBarTest;
+                return PrgBarSave;
             }
 		}
 
