@@ -316,13 +316,13 @@ namespace MailWasherPro
 					{
 						wizardWashingMail.ChkBxJunkOption.Visibility =
 						wizardWashingMail.TxtBlkJunkOption.Visibility = 
-						wizardWashingMail.txtblkJunkOPtionHint.Visibility = Visibility.Collapsed;
+						wizardWashingMail.txtblkJunkOptionHint.Visibility = Visibility.Collapsed;
 					}
 					else
 					{
 						wizardWashingMail.ChkBxJunkOption.Visibility =
 						wizardWashingMail.TxtBlkJunkOption.Visibility =
-						wizardWashingMail.txtblkJunkOPtionHint.Visibility = Visibility.Visible;
+						wizardWashingMail.txtblkJunkOptionHint.Visibility = Visibility.Visible;
 					}
 
 					for (int i = 0; i < newAccounts.Count; i++)
@@ -378,7 +378,7 @@ namespace MailWasherPro
 					{
 						wizardWashingMail.ChkBxJunkOption.Visibility =
 						wizardWashingMail.TxtBlkJunkOption.Visibility =
-						wizardWashingMail.txtblkJunkOPtionHint.Visibility = Visibility.Visible;
+						wizardWashingMail.txtblkJunkOptionHint.Visibility = Visibility.Visible;
 					}
 
 					CreateCurrentPage();

@@ -28,7 +28,7 @@ namespace MailWasherPro
         }
         public string ExpanderHeaderText
         {
-            set { TxtBlkExpanerText.Text = value; }
+            set { TxtBlkExpanderText.Text = value; }
         }
         public String BtnToolTip
         {
@@ -47,11 +47,11 @@ namespace MailWasherPro
         }
         public Visibility ExpanderHeaderVisibility
         {
-            set { TxtBlkExpanerText.Visibility = value; }
+            set { TxtBlkExpanderText.Visibility = value; }
         }
         public Brush ExpanderHeaderColour
         {
-            set { TxtBlkExpanerText.Foreground = value; }
+            set { TxtBlkExpanderText.Foreground = value; }
         }
 
         private void BtnTool_Click(object sender, RoutedEventArgs e)
@@ -83,11 +83,11 @@ namespace MailWasherPro
             BtnContent.SetIntValue(value, hideEvalOnZero);
             TxtBlkGroupHeader.FontWeight = System.Windows.FontWeights.SemiBold;
             if (value > 0)
-                TxtBlkExpanerText.Foreground = Brushes.Green;
+                TxtBlkExpanderText.Foreground = Brushes.Green;
             else if (value < 0)
-                TxtBlkExpanerText.Foreground = Brushes.Red;
+                TxtBlkExpanderText.Foreground = Brushes.Red;
             else
-                TxtBlkExpanerText.Foreground = Brushes.Black;
+                TxtBlkExpanderText.Foreground = Brushes.Black;
         }
 
         public void ClearRatingValue(int? clearedContent)

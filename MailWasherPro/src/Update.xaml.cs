@@ -125,7 +125,7 @@ namespace MailWasherPro
             TxtBlkAutoCheckLabel.Text = App.FindLanguageString(LanguageXMLSection, "CheckForUpdate", "@Text");
             TxtBlkFrequencyPrefix.Text = App.FindLanguageString(LanguageXMLSection, "CheckFrequency", "@Prefix");
             TxtBlkFrequencySuffix.Text = App.FindLanguageString(LanguageXMLSection, "CheckFrequency", "@Suffix");
-            TxtBlkDownadToLabel.Text = App.FindLanguageString(LanguageXMLSection, "DownloadTo", "@Text");
+            TxtBlkDownloadToLabel.Text = App.FindLanguageString(LanguageXMLSection, "DownloadTo", "@Text");
             BtnBrowse.Content = App.FindLanguageString(LanguageXMLSection, "DownloadTo/Browse", "@Text");
             TxtBlkGoToFolder.Text = App.FindLanguageString(LanguageXMLSection, "DownloadTo/GoToFolder", "@Text");
             unsavedReminder = App.FindLanguageString("Language/SettingsTab", "Feedback/Warnings", "UnsavedReminder");

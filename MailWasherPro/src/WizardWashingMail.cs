@@ -36,7 +36,7 @@ namespace MailWasherPro
                 App.FindLanguageString("Language/SettingsTab/GeneralSettings/WashMailSettings/AppSelection/Description");
             TxtBlkJunkOption.Text = App.FindLanguageString("Language/SettingsTab/GeneralSettings/CheckMailSettings",
                 "JunkOption", "@Text");
-            txtblkJunkOPtionHint.Text = App.FindLanguageString("Language/SettingsTab/GeneralSettings/CheckMailSettings",
+            txtblkJunkOptionHint.Text = App.FindLanguageString("Language/SettingsTab/GeneralSettings/CheckMailSettings",
                 "JunkOptionHint", "@Text");
         }
 
