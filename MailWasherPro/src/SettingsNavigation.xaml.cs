@@ -349,10 +349,10 @@ namespace MailWasherPro
           MWPSpamTools.progressBar.Maximum = 1;
           MWPSpamTools.progressBar.Value = 0;
           MWPSpamTools.progressBar.IsIndeterminate = false;
-          MWPSpamTools.progressBar1.Minimum = 0;
-          MWPSpamTools.progressBar1.Maximum = 1;
-          MWPSpamTools.progressBar1.Value = 0;
-          MWPSpamTools.progressBar1.IsIndeterminate = false;
+          MWPSpamTools.progressBarExtra.Minimum = 0;
+          MWPSpamTools.progressBarExtra.Maximum = 1;
+          MWPSpamTools.progressBarExtra.Value = 0;
+          MWPSpamTools.progressBarExtra.IsIndeterminate = false;
 
           MWPDisplaySettings.progressBar.Minimum = 0;
           MWPDisplaySettings.progressBar.Maximum = 1;
@@ -375,7 +375,7 @@ namespace MailWasherPro
           MWPGeneralSettings.progressBar.IsIndeterminate = true;
           MWPEmailAccountSettings.progressBar.IsIndeterminate = true;
           MWPSpamTools.progressBar.IsIndeterminate = true;
-          MWPSpamTools.progressBar1.IsIndeterminate = true;
+          MWPSpamTools.progressBarExtra.IsIndeterminate = true;
           MWPDisplaySettings.progressBar.IsIndeterminate = true;
           MWPRecycleBinSettings.progressBar.IsIndeterminate = true;
           MWPSyncSettings.progressBar.IsIndeterminate = true;
@@ -392,8 +392,8 @@ namespace MailWasherPro
           MWPEmailAccountSettings.progressBar.Value = value;
           MWPSpamTools.progressBar.Maximum = max;
           MWPSpamTools.progressBar.Value = value;
-          MWPSpamTools.progressBar1.Maximum = max;
-          MWPSpamTools.progressBar1.Value = value;
+          MWPSpamTools.progressBarExtra.Maximum = max;
+          MWPSpamTools.progressBarExtra.Value = value;
           MWPDisplaySettings.progressBar.Maximum = max;
           MWPDisplaySettings.progressBar.Value = value;
           MWPRecycleBinSettings.progressBar.Maximum = max;
@@ -406,7 +406,7 @@ namespace MailWasherPro
           MWPGeneralSettings.mailStatus.Text = text;
           MWPEmailAccountSettings.mailStatus.Text = text;
           MWPSpamTools.mailStatus.Text = text;
-          MWPSpamTools.mailStatus1.Text = text;
+          MWPSpamTools.mailStatusExtra.Text = text;
           MWPDisplaySettings.mailStatus.Text = text;
           MWPRecycleBinSettings.mailStatus.Text = text;
           MWPSyncSettings.mailStatus.Text = text;
@@ -423,7 +423,7 @@ namespace MailWasherPro
           MWPSpamTools.TxtBlkLastAutomaticCheck.Text = text;
           // The second copy on the spam tools tab gets the text, but
           // SetLastAutomaticCheckTextVisibility does not change its visibility.
-          MWPSpamTools.TxtBlkLastAutomaticCheck1.Text = text;
+          MWPSpamTools.TxtBlkLastAutomaticCheckExtra.Text = text;
           MWPDisplaySettings.TxtBlkLastAutomaticCheck.Text = text;
           MWPRecycleBinSettings.TxtBlkLastAutomaticCheck.Text = text;
           MWPSyncSettings.TxtBlkLastAutomaticCheck.Text = text;
