@@ -128,8 +128,8 @@ namespace MailWasherPro
 		{
 			if (App.MWPMainWindow is not null && App.MWPMainWindow.FontFamily.Source == "./MWPResources/Fonts/#Inter UI")
 			{
-				var mainWindowFont = new FontFamily(new System.Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
-				TxtBlkHeader.FontFamily = mainWindowFont;
+				var semiBoldFont = new FontFamily(new System.Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
+				TxtBlkHeader.FontFamily = semiBoldFont;
 			}
 		}
 	}
