@@ -151,8 +151,7 @@ namespace MailWasherPro
                 if (App.MWPMainWindow.FontFamily != null) FontFamily = App.MWPMainWindow.FontFamily;
 
                 // Get background colour depending on settings
-                var seaColour = App.MWPMainWindow.Resources["MainWindowBackground"] as Brush;
-                brdCaption.Background = seaColour;
+                brdCaption.Background = App.MWPMainWindow.Resources["MainWindowBackground"] as Brush;
 
                 borderContent.BorderBrush = App.MWPMainWindow.CustomBackground;
                 if (App.MWPMainWindow.FontFamily.Source == "./MWPResources/Fonts/#Inter UI")

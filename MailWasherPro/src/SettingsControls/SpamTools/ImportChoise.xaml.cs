@@ -224,11 +224,8 @@ namespace MailWasherPro.SettingsControls.SpamTools
 		/// </summary>
 		public void BindToLanguageFile()
 		{
-			string test = "";
-
 			//Get the title bar caption
-			test = App.FindLanguageString( LanguageXMLSection, "Caption", "@Text" );
-			this.Title = test;
+			this.Title = App.FindLanguageString( LanguageXMLSection, "Caption", "@Text" );
 
 			//Instruction label
 			txtblkTitle.Text = App.FindLanguageString( LanguageXMLSection, "Label1", "@Text" );
