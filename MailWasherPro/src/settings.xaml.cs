@@ -12,7 +12,6 @@ using System.Windows.Interop;
 
 
 using System.Windows.Threading;
-using htmlAgilityPack = global::HtmlAgilityPack;
 
 
 namespace MailWasherPro {
