@@ -114,7 +114,7 @@ namespace MailWasherPro
             // Values come back in numeric order, so the first ComboBoxItem gets Today, the second
             // Week, and so on. More ComboBoxItems than enum values would index past the array and
             // throw.
-            Period[] periodValues = Period.GetValues(typeof(Period)) as Period[];
+            Period[] periodValues = Enum.GetValues(typeof(Period)) as Period[];
             int itemTagsSet = 0;
             for (int i = 0; i < collection.Count; i++)
             {
