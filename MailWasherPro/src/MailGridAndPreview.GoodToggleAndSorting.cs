@@ -842,16 +842,16 @@ namespace MailWasherPro
 
                         if (IsGroupedByField("SentDate") && dataViewSortString != null)
                         {
-                            int rdIndex = dataViewSortString.IndexOf("SentDate");
+                            int sentDateIndex = dataViewSortString.IndexOf("SentDate");
                             // Without the space, this search would also hit "SentDate".
-                            int rIndex = dataViewSortString.IndexOf("Sent "); // (note space suffix)
+                            int sentIndex = dataViewSortString.IndexOf("Sent "); // (note space suffix)
 
                             RemoveFieldFromSortString(ref dataViewSortString, "SentDate");
                             RemoveFieldFromSortString(ref dataViewSortString, "Sent");
 
-                            if (viewString.Contains("SentDate DESC") && rdIndex != -1 && rIndex != -1)
+                            if (viewString.Contains("SentDate DESC") && sentDateIndex != -1 && sentIndex != -1)
                             {
-                                if (rdIndex > rIndex)
+                                if (sentDateIndex > sentIndex)
                                 {
                                     if (dataViewSortString == null)
                                         dataViewSortString = "SentDate DESC, Sent DESC";
@@ -866,9 +866,9 @@ namespace MailWasherPro
                                         dataViewSortString = dataViewSortString + ", Sent DESC, SentDate DESC";
                                 }
                             }
-                            if (viewString.Contains("SentDate ASC") && rdIndex != -1 && rIndex != -1)
+                            if (viewString.Contains("SentDate ASC") && sentDateIndex != -1 && sentIndex != -1)
                             {
-                                if (rdIndex > rIndex)
+                                if (sentDateIndex > sentIndex)
                                 {
                                     if (dataViewSortString == null)
                                         dataViewSortString = "SentDate ASC, Sent ASC";

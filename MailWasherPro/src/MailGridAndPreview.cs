@@ -183,7 +183,7 @@ namespace MailWasherPro
                 if (IsGroupedByField("SentDate") && fieldName.Equals("Sent"))
                 {
                     SortDescriptionCollection sortCollection = dataGrid.Items.SortDescriptions;
-                    int iReceivedDateIndex = -1;
+                    int iSentDateIndex = -1;
                     int iSentIndex = -1;
 
                     if (sortCollection.Count > 0)
@@ -195,7 +195,7 @@ namespace MailWasherPro
                             if (sort.PropertyName.Equals("SentDate"))
                             {
                                 ListSortDirection sortDirection = sort.Direction;
-                                iReceivedDateIndex = i;
+                                iSentDateIndex = i;
                             }
 
                             if (sort.PropertyName.Equals("Sent"))
@@ -205,15 +205,15 @@ namespace MailWasherPro
                         }
                     }
 
-                    if (iReceivedDateIndex != -1 || iSentIndex != -1)
+                    if (iSentDateIndex != -1 || iSentIndex != -1)
                     {
                         // The earlier entry is removed first. If Sent comes after it, Sent's index
                         // moves down by one; without this adjustment the wrong entry would be
                         // removed or the index would fall out of range.
-                        if (iReceivedDateIndex != -1)
+                        if (iSentDateIndex != -1)
                         {
-                            sortCollection.RemoveAt(iReceivedDateIndex);
-                            if (iSentIndex > iReceivedDateIndex)
+                            sortCollection.RemoveAt(iSentDateIndex);
+                            if (iSentIndex > iSentDateIndex)
                             {
                                 iSentIndex--;
                             }
