@@ -336,7 +336,7 @@ namespace MailWasherPro
         {
             // When hidden mail is shown, hidden rows are updated too. Otherwise only visible rows
             // (Hide false) are changed.
-            bool hideMails = App.MWPMainWindow.ShowHiddenEmails;
+            bool showHiddenEmails = App.MWPMainWindow.ShowHiddenEmails;
 
             if (table.Count > 0)
             {
@@ -352,7 +352,7 @@ namespace MailWasherPro
                         // canMarkRead is false, nothing is changed at all.
                         if ((canMarkRead == true) && (row != null) && (row.RowState != DataRowState.Deleted) && (row.RowState != DataRowState.Detached) && (RowValid(row) == true) && (row.IMAPDeleted == false))
                         {
-                            if ((hideMails == true) || ((hideMails == false) && (row.Hide == false)))
+                            if ((showHiddenEmails == true) || ((showHiddenEmails == false) && (row.Hide == false)))
                             {
                                 // Only rows whose state actually changes are written back, so
                                 // repeating the same action does no storage work.

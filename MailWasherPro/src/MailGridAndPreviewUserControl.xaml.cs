@@ -529,15 +529,15 @@ namespace MailWasherPro
                     // The result message shows the total number of rows, minus hidden ones unless
                     // hidden mail is being shown. For example, 120 rows with 15 hidden gives
                     // "105".
-                    int hiddenRows = table.Rows.Count;
+                    int shownRows = table.Rows.Count;
                     if (! App.MWPMainWindow.ShowHiddenEmails)
                     {
-                        hiddenRows -= GetHiddenRows();
+                        shownRows -= GetHiddenRows();
                     }
 
                     MWPSearchMailGrid.Visibility = Visibility.Visible;
                     MWPSearchMailGrid.ResetPeriod();
-                    MWPSearchMailGrid.SetResultMessage(hiddenRows.ToString(), null);
+                    MWPSearchMailGrid.SetResultMessage(shownRows.ToString(), null);
                 }
                 else
                 {
