@@ -224,7 +224,7 @@ namespace MailWasherPro
                 if (dragging)
                 {
                     var pt = e.GetPosition(item);
-                    double halfHeight = item.ActualHeight;
+                    double itemHeight = item.ActualHeight;
 
                     var list = ItemsSource as List<ListBoxItem>;
 
@@ -235,7 +235,7 @@ namespace MailWasherPro
                         {
                             // A pointer in the lower half of the hovered item puts the slot after
                             // that item, otherwise before it.
-                            int newIndex = (pt.Y > halfHeight / 2) ? index + 1 : index;
+                            int newIndex = (pt.Y > itemHeight / 2) ? index + 1 : index;
 
                             if (spacerIndex == -1)
                             {
