@@ -612,8 +612,8 @@ namespace MailWasherPro
 
         public void ShowEmailHeader(bool show)
         {
-            InboxGridAndPreview.ShowEvaluationHeader = show;
-            RecycleBinGridAndPreview.ShowEvaluationHeader = show;
+            InboxGridAndPreview.ShowEmailHeader = show;
+            RecycleBinGridAndPreview.ShowEmailHeader = show;
         }
 
         /// <summary>

@@ -279,7 +279,7 @@ namespace MailWasherPro
         }
 
         public bool IsBounceVisible { set { this.MWPMailPreview.IsBounceVisible = value; } }
-		public bool ShowEvaluationHeader { get { return MWPMailPreview.ShowEvaluationHeader; } set { this.MWPMailPreview.ShowEvaluationHeader = value; } }
+		public bool ShowEmailHeader { get { return MWPMailPreview.ShowEmailHeader; } set { this.MWPMailPreview.ShowEmailHeader = value; } }
 		public bool ShowActionButtons { get { return MWPMailPreview.ShowActionButtons; } set { this.MWPMailPreview.ShowActionButtons = value; } }
 		public bool IsEvaluationPreviewVisible { get { return MWPMailPreview.ShowEvaluationPreview; } set { this.MWPMailPreview.ShowEvaluationPreview = value; } }
 		#endregion

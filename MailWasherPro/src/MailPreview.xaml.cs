@@ -200,7 +200,7 @@ namespace MailWasherPro
         /// <summary>
         /// Whether the header fields (subject, from, to, date) are shown above the tabs.
         /// </summary>
-        public bool ShowEvaluationHeader
+        public bool ShowEmailHeader
         {
             get { return MWPEmailHeaderInfo.ShowEmailHeader; }
             set { MWPEmailHeaderInfo.ShowEmailHeader = value; }
