@@ -517,7 +517,7 @@ namespace MailWasherPro
                 PositionStatusPopup(BtnHiddenEmailStatus, 50);
                 MWPStatusPopup.Open(StatusPopup.Mode.HiddenEmails, count);
                 // Auto-closes after 5 seconds unless the mouse is over the popup.
-                StartStatusPopupTimer(5000);
+                StartStatusPopupTimer(StatusPopupInterval);
             }
         }
 
@@ -525,7 +525,7 @@ namespace MailWasherPro
         {
             PositionStatusPopup(BtnDeleteStatus, 50);
             MWPStatusPopup.Open(StatusPopup.Mode.Deleted, count);
-            StartStatusPopupTimer(5000);
+            StartStatusPopupTimer(StatusPopupInterval);
         }
 
         void StartStatusPopupTimer(double interval)
@@ -574,7 +574,7 @@ namespace MailWasherPro
         {
             // After hover the popup closes sooner, after 1 second instead of the 5 used on
             // opening.
-            StartStatusPopupTimer(1000);
+            StartStatusPopupTimer(StatusPopupMouseLeaveInterval);
         }
 
         void DataRow_MouseEnter(object sender, MouseEventArgs e)
