@@ -326,9 +326,9 @@ namespace MailWasherPro
                             if (InboxDisplaySettings.AutoMarkRead && !row.IsRead) {
                                 if (markasReadDelay > 0) {
                                     viewingRow = row;
-                                    // A period of -1 makes the timer fire once after the delay.
+                                    // A period of Timeout.Infinite makes the timer fire once after the delay.
                                     // viewingRow tells the callback which row to mark.
-                                    readTimer.Change(markasReadDelay, -1); // Disables automatically
+                                    readTimer.Change(markasReadDelay, System.Threading.Timeout.Infinite); // Disables automatically
                                 } else {
                                     row.IsRead = true;
                                     SaveReadStatus(row);
