@@ -291,7 +291,7 @@ namespace MailWasherPro
         /// <summary>
         /// Handles the PreviewMouseWheel event of the dataGrid control.
         /// This is because when a supressed window is open the scroll viewer 
-        /// doesn't change the scroll position. ...so this handles it (re MWP.100.19)
+        /// doesn't change the scroll position. ...so this handles it.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="System.Windows.Input.MouseWheelEventArgs"/> instance containing the event data.</param>

@@ -91,7 +91,6 @@ namespace MailWasherPro
                 // current value never touches the disk.
                 if (showMailPrefsWarning != value)
                 {
-                    // XMLDOCCHANGE
                     showMailPrefsWarning = value;
                     // If no settings document exists, only the static changes and nothing is
                     // saved. Otherwise the DisplaySettings/PopupDisplay/MailPrefsWarning path is
@@ -145,7 +144,6 @@ namespace MailWasherPro
                 // only when a settings document exists.
                 if (showHyperlinkWarning != value)
                 {
-                    // XMLDOCCHANGE
                     showHyperlinkWarning = value;
                     XmlDocument doc = DisplaySettingsLayout.DisplaySettingsXML;
                     if (doc != null)
@@ -194,7 +192,6 @@ namespace MailWasherPro
             {
                 if (showHiddenEmailPopup != value)
                 {
-                    // XMLDOCCHANGE
                     showHiddenEmailPopup = value;
                     // The static field is updated before the call, so the new value holds for the
                     // session even when no document exists and nothing is saved.
@@ -213,7 +210,6 @@ namespace MailWasherPro
             {
                 if (showDeletedEmailPopup != value)
                 {
-                    // XMLDOCCHANGE
                     showDeletedEmailPopup = value;
                     UpdateAndSaveFlag(DeletedEmailNode, value);
                 }
@@ -228,7 +224,6 @@ namespace MailWasherPro
         /// <param name="updatedFlag">Updated flag for the specific node</param>
         private static void UpdateAndSaveFlag(string nodeText, bool updatedFlag)
         {
-            // XMLDOCCHANGE
             XmlDocument doc = DisplaySettingsLayout.DisplaySettingsXML;
             if (doc != null)
             {
@@ -391,7 +386,6 @@ namespace MailWasherPro
 
                 root.AppendChild(CreatePopupDisplayNode(doc));
 
-                // XMLDOCCHANGE
                 DisplaySettingsLayout.DisplaySettingsXML = doc;
             }
 

@@ -117,7 +117,7 @@ namespace MailWasherPro
             LstBxItmGeneral.IsUnsaved = false;
             LstBxItmGeneral.Style = this.FindResource("ListBoxItemSettings1") as Style;
             // The General item is added to the list only when a main window exists. The Restoring
-            // item at line 175 is always added.
+            // item below is always added.
             if (App.MWPMainWindow != null)
             {
                 LstBxSettings.Items.Add(LstBxItmGeneral);
