@@ -249,7 +249,7 @@ namespace MailWasherPro
                 Uri baseUrl = new Uri("https://login.microsoftonline.com");
                 // Refresh goes through the "common" endpoint, while the code exchange uses the
                 // tenant in outlookTenantId.
-                Uri uri = new Uri(baseUrl, (string)"common/oauth2/v2.0/token");
+                Uri uri = new Uri(baseUrl, "common/oauth2/v2.0/token");
                 var response = await client.PostAsync(uri, content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 var statusCode = response.StatusCode;
@@ -506,7 +506,7 @@ namespace MailWasherPro
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccessToken);
 
                 Uri baseUrl = new Uri("https://graph.microsoft.com");
-                Uri requestUrl = new Uri(baseUrl, (string)"v1.0/me/contacts");
+                Uri requestUrl = new Uri(baseUrl, "v1.0/me/contacts");
 
                 // Graph returns the contacts a page at a time; @odata.nextLink names the next page.
                 do {
