@@ -273,11 +273,11 @@ namespace MailWasherPro
 
                     if (!String.IsNullOrEmpty(responseString))
                     {
-                        RefreshTokenError tokens = Newtonsoft.Json.JsonConvert.DeserializeObject<RefreshTokenError>(responseString);
-                        if (tokens != null)
+                        RefreshTokenError tokenError = Newtonsoft.Json.JsonConvert.DeserializeObject<RefreshTokenError>(responseString);
+                        if (tokenError != null)
                         {
-                            string error_description = tokens.error_description;
-                            string error = tokens.error;
+                            string error_description = tokenError.error_description;
+                            string error = tokenError.error;
                             if (!String.IsNullOrEmpty(error_description))
                             {
                                 App.LogOAuthInfo(logPrefix + "refresh token error: " + error + "=" + error_description);
@@ -380,10 +380,10 @@ namespace MailWasherPro
                         
                         if (!String.IsNullOrEmpty(responseString))
                         {
-                            RefreshTokenError tokens = Newtonsoft.Json.JsonConvert.DeserializeObject<RefreshTokenError>(responseString);
-                            if (tokens != null)
+                            RefreshTokenError tokenError = Newtonsoft.Json.JsonConvert.DeserializeObject<RefreshTokenError>(responseString);
+                            if (tokenError != null)
                             {
-                                App.LogOAuthInfo("Outlook request token error: " + tokens.error + " = " + tokens.error_description);
+                                App.LogOAuthInfo("Outlook request token error: " + tokenError.error + " = " + tokenError.error_description);
                             }
                         }                      
                     }
@@ -515,25 +515,25 @@ namespace MailWasherPro
                 var responseString = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    OutlookContactList tokens = null;
+                    OutlookContactList contactList = null;
 
-                    tokens = Newtonsoft.Json.JsonConvert.DeserializeObject<OutlookContactList>(responseString);
-                    if (tokens != null)
+                    contactList = Newtonsoft.Json.JsonConvert.DeserializeObject<OutlookContactList>(responseString);
+                    if (contactList != null)
                     {
-                        if (!String.IsNullOrEmpty(tokens.OdataNextLink))
+                        if (!String.IsNullOrEmpty(contactList.OdataNextLink))
                         {
-                            requestUrl = new Uri(tokens.OdataNextLink);
+                            requestUrl = new Uri(contactList.OdataNextLink);
                         }
                         string email = "";
                         bool exists = false;
 
-                        if (tokens.value.Count > 0)
+                        if (contactList.value.Count > 0)
                         {
-                            foreach (var t in tokens.value)
+                            foreach (var contact in contactList.value)
                             {
-                                if (t.emailAddresses.Count > 0)
+                                if (contact.emailAddresses.Count > 0)
                                 {
-                                    foreach (var a in t.emailAddresses)
+                                    foreach (var a in contact.emailAddresses)
                                     {
                                         email = a.address;                                        
                                         exists = false;
