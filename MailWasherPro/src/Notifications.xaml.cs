@@ -301,18 +301,18 @@ namespace MailWasherPro
                 XmlDocument doc = GeneralSettings.GeneralSettingsXML;
                 if (doc != null)
                 {
-                    XmlNode gndSettings = doc.SelectSingleNode("GeneralSettings");
+                    XmlNode generalSettingsNode = doc.SelectSingleNode("GeneralSettings");
                     // The whole Notifications element is rebuilt and swapped in, so child elements
                     // no longer written here are dropped.
-                    XmlNode dtBsSettings = gndSettings.SelectSingleNode("Notifications");
+                    XmlNode oldNotificationsNode = generalSettingsNode.SelectSingleNode("Notifications");
                     XmlNode node = CreateNotificationsNode(doc);
-                    if (dtBsSettings == null)
+                    if (oldNotificationsNode == null)
                     {
-                        gndSettings.AppendChild(node);
+                        generalSettingsNode.AppendChild(node);
                     }
                     else
                     {
-                        gndSettings.ReplaceChild(node, dtBsSettings);
+                        generalSettingsNode.ReplaceChild(node, oldNotificationsNode);
                     }
                 }
                 else
@@ -459,30 +459,30 @@ namespace MailWasherPro
                 if (node != null)
                 {
                     // New Mail Icon                    ---------------------------------
-                    XmlNode sbxnnode = node.SelectSingleNode("NewMailIcon");
-                    if (sbxnnode != null)
+                    XmlNode settingNode = node.SelectSingleNode("NewMailIcon");
+                    if (settingNode != null)
                     {
                         // Int32.Parse throws on a non-numeric value. Nothing here catches it, so
                         // the exception leaves LoadSettings with changed events still disabled.
-                        newMailIconNum = Int32.Parse(sbxnnode.InnerText);
+                        newMailIconNum = Int32.Parse(settingNode.InnerText);
                         CmbBxNewMailIcon.SelectedIndex = newMailIconNum;
                     }
 
                     // New Mail Popup                   ---------------------------------
-                    sbxnnode = node.SelectSingleNode("NewMailPopup");
-                    if (sbxnnode != null)
+                    settingNode = node.SelectSingleNode("NewMailPopup");
+                    if (settingNode != null)
                     {
-                        newMailPopup = App.StringToBool(sbxnnode.InnerText);
+                        newMailPopup = App.StringToBool(settingNode.InnerText);
                         ChkBxNewMailPopup.IsChecked = newMailPopup;
                     }
                     // New Mail Popup Duration          ---------------------------------
-                    sbxnnode = node.SelectSingleNode("PopupDuration");
-                    if (sbxnnode != null)
+                    settingNode = node.SelectSingleNode("PopupDuration");
+                    if (settingNode != null)
                     {
                         // A missing or zero duration falls back to DefaultPopupDuration (6). Any
                         // other value is kept as read and clamped only by the slider's 1 to 14
                         // range when it is assigned.
-                        popupDuration = App.StringToInt(sbxnnode.InnerText);
+                        popupDuration = App.StringToInt(settingNode.InnerText);
                         if (popupDuration == 0)
                         {
                             popupDuration = DefaultPopupDuration;
@@ -490,32 +490,32 @@ namespace MailWasherPro
                     }
 
                     // New Mail Sound                   ---------------------------------
-                    sbxnnode = node.SelectSingleNode("NewMailSound");
-                    if (sbxnnode != null)
+                    settingNode = node.SelectSingleNode("NewMailSound");
+                    if (settingNode != null)
                     {
-                        newMailSound = App.StringToBool(sbxnnode.InnerText);
+                        newMailSound = App.StringToBool(settingNode.InnerText);
                         ChkBxNewMailSound.IsChecked = newMailSound;
                     }
 
                     // Error Sound                      ---------------------------------
-                    sbxnnode = node.SelectSingleNode("ErrorSound");
-                    if (sbxnnode != null)
+                    settingNode = node.SelectSingleNode("ErrorSound");
+                    if (settingNode != null)
                     {
-                        errorSound = App.StringToBool(sbxnnode.InnerText);
+                        errorSound = App.StringToBool(settingNode.InnerText);
                         ChkBxErrorSound.IsChecked = errorSound;
                     }
                     // New Mail Sound Path              ---------------------------------
-                    sbxnnode = node.SelectSingleNode("NewMailSoundPath");
-                    if (sbxnnode != null)
+                    settingNode = node.SelectSingleNode("NewMailSoundPath");
+                    if (settingNode != null)
                     {
-                        SoundFile = sbxnnode.InnerText;
+                        SoundFile = settingNode.InnerText;
                     }
 
                     // New Mail Notify Option           ---------------------------------
-                    sbxnnode = node.SelectSingleNode("NewMailNotifyOption");
-                    if (sbxnnode != null)
+                    settingNode = node.SelectSingleNode("NewMailNotifyOption");
+                    if (settingNode != null)
                     {
-                        newMailNotifyOption = Int32.Parse(sbxnnode.InnerText);
+                        newMailNotifyOption = Int32.Parse(settingNode.InnerText);
                         ChkBxNotSpam.IsChecked = (newMailNotifyOption == 1);
                     }
                 }
@@ -815,33 +815,33 @@ namespace MailWasherPro
         /// </summary>
         private void ToggleAnimationIcon()
         {
-            int icnframecount = animatedNewMailIconFrames.Count;
-            if (ImgBrshNewMailAnimate != null && icnframecount > 0)
+            int frameCount = animatedNewMailIconFrames.Count;
+            if (ImgBrshNewMailAnimate != null && frameCount > 0)
             {
                 // SafeGuard !!
-                if (animationFrameIndex < 0 || animationFrameIndex >= icnframecount)
+                if (animationFrameIndex < 0 || animationFrameIndex >= frameCount)
                 {
                     this.animationFrameIndex = 0;
                 }
 
                 ImgBrshNewMailAnimate.ImageSource = animatedNewMailIconFrames[animationFrameIndex];
-                animationFrameIndex = (animationFrameIndex + 1) % icnframecount;
+                animationFrameIndex = (animationFrameIndex + 1) % frameCount;
             }
         }
 
         private void ToggleAnimationMWP7Icon()
         {
-            int icnframecount = animatedNewMailMWP7IconFrames.Count;
-            if (ImgBrshNewMailAnimateMWP7 != null && icnframecount > 0)
+            int frameCount = animatedNewMailMWP7IconFrames.Count;
+            if (ImgBrshNewMailAnimateMWP7 != null && frameCount > 0)
             {
                 // SafeGuard !!
-                if (animationFrameIndex < 0 || animationFrameIndex >= icnframecount)
+                if (animationFrameIndex < 0 || animationFrameIndex >= frameCount)
                 {
                     this.animationFrameIndex = 0;
                 }
 
                 ImgBrshNewMailAnimateMWP7.ImageSource = animatedNewMailMWP7IconFrames[animationFrameMWP7Index];
-                animationFrameMWP7Index = (animationFrameMWP7Index + 1) % icnframecount;
+                animationFrameMWP7Index = (animationFrameMWP7Index + 1) % frameCount;
             }
         }
 
