@@ -627,12 +627,12 @@ namespace MailWasherPro
 
             _dragScope.AllowDrop = true;    // allow us to drag
 
-            DragEventHandler draghandler = new DragEventHandler(UserControl_DragOver);
-            _dragScope.PreviewDragOver += draghandler;
-            DragEventHandler draglandler = new DragEventHandler(DragScope_DragLeave);
-            _dragScope.DragLeave += draglandler;
-            QueryContinueDragEventHandler dragQuerhandler = new QueryContinueDragEventHandler(DragScope_QueryContinueDrag);
-            _dragScope.QueryContinueDrag += dragQuerhandler;
+            DragEventHandler dragOverHandler = new DragEventHandler(UserControl_DragOver);
+            _dragScope.PreviewDragOver += dragOverHandler;
+            DragEventHandler dragLeaveHandler = new DragEventHandler(DragScope_DragLeave);
+            _dragScope.DragLeave += dragLeaveHandler;
+            QueryContinueDragEventHandler queryContinueDragHandler = new QueryContinueDragEventHandler(DragScope_QueryContinueDrag);
+            _dragScope.QueryContinueDrag += queryContinueDragHandler;
 
             // create the drag-adorner, a simple opacity rectangle
             Rectangle rectangle = new Rectangle();
@@ -656,9 +656,9 @@ namespace MailWasherPro
             _dragScope.AllowDrop = allowedToDrop;
             AdornerLayer.GetAdornerLayer(_dragScope).Remove(_adorner);
             _adorner = null;
-            _dragScope.DragLeave -= draglandler;
-            _dragScope.QueryContinueDrag -= dragQuerhandler;
-            _dragScope.PreviewDragOver -= draghandler;
+            _dragScope.DragLeave -= dragLeaveHandler;
+            _dragScope.QueryContinueDrag -= queryContinueDragHandler;
+            _dragScope.PreviewDragOver -= dragOverHandler;
 
         }
 
