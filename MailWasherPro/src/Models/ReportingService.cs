@@ -98,7 +98,7 @@ namespace MailWasherPro.Models
 		/// Converts the reporting service to a xml element so it can be written to file
 		/// </summary>
 		/// <param name="doc">Document to insert the element into</param>
-		/// <returns>The document element containing the update account details</returns>
+		/// <returns>The document element containing the service details</returns>
 		public XmlElement ToXmlElement( XmlDocument doc )
 		{
 			// A service without a name is never written, so callers appending the result must
@@ -109,55 +109,55 @@ namespace MailWasherPro.Models
 			}
 
 			// Create element
-			XmlElement accountElement = doc.CreateElement( "Service" );
+			XmlElement serviceElement = doc.CreateElement( "Service" );
 
 			// Set name attribute
-			accountElement.SetAttribute( "Name", name );
+			serviceElement.SetAttribute( "Name", name );
 
 			// Set enabled attribute
-			accountElement.SetAttribute( "Enabled", enabled.ToString() );
+			serviceElement.SetAttribute( "Enabled", enabled.ToString() );
 
 			// Set email to stat value
-			XmlElement emailAddressElement = doc.CreateElement( "EmailTo" );
-			emailAddressElement.InnerText = emailTo;
-			accountElement.AppendChild( emailAddressElement );
+			XmlElement childElement = doc.CreateElement( "EmailTo" );
+			childElement.InnerText = emailTo;
+			serviceElement.AppendChild( childElement );
 
 			// Add service account uid value
-			emailAddressElement = doc.CreateElement( "SendAccount" );
+			childElement = doc.CreateElement( "SendAccount" );
 			// A null UID writes an empty SendAccount element, which the constructor then reads
 			// back as an empty ID rather than skipping the lookup.
-			emailAddressElement.InnerText = ( sendAccount != null ? sendAccount.UID : null );
-			accountElement.AppendChild( emailAddressElement );
+			childElement.InnerText = ( sendAccount != null ? sendAccount.UID : null );
+			serviceElement.AppendChild( childElement );
 
 			// Add symbol colour value
-			emailAddressElement = doc.CreateElement( "SymbolColour" );
-			emailAddressElement.InnerText = symbolColour;
-			accountElement.AppendChild( emailAddressElement );
+			childElement = doc.CreateElement( "SymbolColour" );
+			childElement.InnerText = symbolColour;
+			serviceElement.AppendChild( childElement );
 
 			// Add symbol text colour value
-			emailAddressElement = doc.CreateElement( "TextColour" );
-			emailAddressElement.InnerText = symbolTextColour.ToString();
-			accountElement.AppendChild( emailAddressElement );
+			childElement = doc.CreateElement( "TextColour" );
+			childElement.InnerText = symbolTextColour.ToString();
+			serviceElement.AppendChild( childElement );
 
 			// Add symbol text value
-			emailAddressElement = doc.CreateElement( "SymbolText" );
+			childElement = doc.CreateElement( "SymbolText" );
 			// A null symbolText writes an empty SymbolText element, unlike emailContent which is
 			// omitted.
-			emailAddressElement.InnerText = symbolText;
-			accountElement.AppendChild( emailAddressElement );
+			childElement.InnerText = symbolText;
+			serviceElement.AppendChild( childElement );
 
 			// Add content value
 			if( emailContent != null )
 			{
 				// EmailContent is omitted when null, and the constructor then leaves emailContent
 				// null, so the round trip keeps null distinct from empty.
-				emailAddressElement = doc.CreateElement( "EmailContent" );
-				emailAddressElement.InnerText = emailContent.ToString();
-				accountElement.AppendChild( emailAddressElement );
+				childElement = doc.CreateElement( "EmailContent" );
+				childElement.InnerText = emailContent.ToString();
+				serviceElement.AppendChild( childElement );
 			}
 
 			// Finally return element
-			return accountElement;
+			return serviceElement;
 		}
 		#region Properties
 		public string Name
