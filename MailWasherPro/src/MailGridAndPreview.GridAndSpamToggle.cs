@@ -739,20 +739,20 @@ namespace MailWasherPro
             IList selectedItems = new ArrayList(dataGrid.SelectedItems);
             bool clickedRowSelected = false;
             foreach (object selectedItem in selectedItems) {
-                EmailDataSet.EmailTableRow selectedRow = null;
+                EmailDataSet.EmailTableRow itemRow = null;
 
                 // Selected items can be either a row or a DataRowView, so both forms are compared
                 // with the clicked row.
                 if (selectedItem is EmailDataSet.EmailTableRow) {
-                    selectedRow = (EmailDataSet.EmailTableRow)selectedItem;
+                    itemRow = (EmailDataSet.EmailTableRow)selectedItem;
                 } 
                 else {
                     if (selectedItem is DataRowView) {
-                        selectedRow = ((DataRowView)selectedItem).Row as EmailDataSet.EmailTableRow;
+                        itemRow = ((DataRowView)selectedItem).Row as EmailDataSet.EmailTableRow;
                     }
                 }
                  
-                if (selectedRow != null && selectedRow == clickedRow) {
+                if (itemRow != null && itemRow == clickedRow) {
                     clickedRowSelected = true;
                     break;
                 }

@@ -701,9 +701,9 @@ namespace MailWasherPro
 			}
 			else if (previousLayout == PreviewLayoutTypes.Vertical)
 			{
-				GridLength previewRowLength = ClmDefPreview.Width;
-				if (!previewRowLength.IsAuto)
-					ClmDefPreview.Tag = previewRowLength;
+				GridLength previewColumnWidth = ClmDefPreview.Width;
+				if (!previewColumnWidth.IsAuto)
+					ClmDefPreview.Tag = previewColumnWidth;
 				GrdPreview.Visibility = Visibility.Collapsed;
 				GrdSpltrPreview2.Visibility = Visibility.Collapsed;
 				LayoutRoot.ColumnDefinitions.Remove(this.ClmDefPreview);

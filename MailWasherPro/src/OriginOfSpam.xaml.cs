@@ -357,14 +357,14 @@ namespace MailWasherPro
 
             numSelected = 0;
 
-            foreach (RBLListBoxItem aRLBI in listBoxItems)
+            foreach (RBLListBoxItem serverItem in listBoxItems)
             {
-                if (aRLBI.IsChecked)
+                if (serverItem.IsChecked)
                 {
                     numSelected += 1;
                     XmlNode rblServiceNode = doc.CreateElement("RBLservice");
                     XmlNode aChild = doc.CreateElement("ServiceURL");
-                    aChild.InnerText = aRLBI.ServerAddress;
+                    aChild.InnerText = serverItem.ServerAddress;
                     rblServiceNode.AppendChild(aChild);
 
                     aChild = doc.CreateElement("RBLdeepScan");

@@ -1385,11 +1385,11 @@ namespace MailWasherPro
                             {
                                 if ((child as ListBox).Items[innerLoop] is ListBoxItem)
                                 {
-                                    ListBoxItem cbi = (ListBoxItem)(child as ListBox).Items[innerLoop];
+                                    ListBoxItem lbi = (ListBoxItem)(child as ListBox).Items[innerLoop];
 
-                                    if (cbi != null)
+                                    if (lbi != null)
                                     {
-                                        currentSearchItem = cbi.Content.ToString();
+                                        currentSearchItem = lbi.Content.ToString();
                                     }
                                 }
                                 else if ((child as ListBox).Items[innerLoop] is String)

@@ -290,7 +290,7 @@ namespace MailWasherPro
             if (mwp != null)
             {
                 ItemCollection items = LstBxColumns.Items;
-                ColumnCollection gridColumns = mwp.RecycleBinColumns;
+                ColumnCollection recycleBinColumns = mwp.RecycleBinColumns;
                 // Positions are assigned from 1 in list box order, so the top item becomes the
                 // first column. For three items the positions are 1, 2, 3, whatever they were
                 // before.
@@ -299,7 +299,7 @@ namespace MailWasherPro
                 {
                     // Every list item must name a grid column; LoadColumnsFromRecycleBin only adds
                     // items whose field name came from the grid.
-                    ColumnBase col = gridColumns[item.FieldName];
+                    ColumnBase col = recycleBinColumns[item.FieldName];
                     col.Visible = item.ColumnVisible;
                     col.VisiblePosition = position++;
                 }
@@ -559,10 +559,10 @@ namespace MailWasherPro
                         {
                             if ((visual as ListBox).Items[objCount] is ListBoxItem)
                             {
-                                ListBoxItem objComboBoxItem = (ListBoxItem)(visual as ListBox).Items[objCount];
-                                if (objComboBoxItem != null)
+                                ListBoxItem objListBoxItem = (ListBoxItem)(visual as ListBox).Items[objCount];
+                                if (objListBoxItem != null)
                                 {
-                                    strTemp = objComboBoxItem.Content.ToString();
+                                    strTemp = objListBoxItem.Content.ToString();
                                 }
                             }
                             else if ((visual as ListBox).Items[objCount] is String)

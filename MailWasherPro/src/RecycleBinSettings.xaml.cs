@@ -714,10 +714,10 @@ namespace MailWasherPro
                             {
                                 if ((vis as ListBox).Items[vs] is System.Windows.Controls.ListBoxItem)
                                 {
-                                    System.Windows.Controls.ListBoxItem CBI = (System.Windows.Controls.ListBoxItem)(vis as ListBox).Items[vs];
-                                    if (CBI != null)
+                                    System.Windows.Controls.ListBoxItem listBoxItem = (System.Windows.Controls.ListBoxItem)(vis as ListBox).Items[vs];
+                                    if (listBoxItem != null)
                                     {
-                                        SearchSuggestion = CBI.Content.ToString();
+                                        SearchSuggestion = listBoxItem.Content.ToString();
                                     }
                                 }
                                 else if ((vis as ListBox).Items[vs] is string)
