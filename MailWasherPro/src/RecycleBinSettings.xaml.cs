@@ -36,7 +36,7 @@ namespace MailWasherPro
 
         #region Personal Variables
         SMTPSettings SMTPRestoreSettings = new SMTPSettings();
-        GeneralRecycleBinSettings GRB = new GeneralRecycleBinSettings();
+        GeneralRecycleBinSettings generalRecycleBinSettings = new GeneralRecycleBinSettings();
         /// <summary>
         /// This document is static, so every instance shares it. The static helpers
         /// DefaultFallbackRestore and FindRecycleBinSetting read it, and DefaultFallbackRestore
@@ -85,7 +85,7 @@ namespace MailWasherPro
             // Both child panels route their help-text requests through UpdateHelpInfo, so the
             // right-hand help panel shows whichever panel is active.
             SMTPRestoreSettings.UpdateHelpInfo += new EmailAccountSettingsTabLayout.HelpInfoEventDelegate(UpdateHelpInfo);
-            GRB.UpdateHelpInfo += new EmailAccountSettingsTabLayout.HelpInfoEventDelegate(UpdateHelpInfo);
+            generalRecycleBinSettings.UpdateHelpInfo += new EmailAccountSettingsTabLayout.HelpInfoEventDelegate(UpdateHelpInfo);
 
 
             InitListIcons();
@@ -138,16 +138,16 @@ namespace MailWasherPro
         public void BindToLanguageFile()
         {
             //btn save changes
-            String Format = "";
+            String saveText = "";
             // The text is set once, then looked up again and upper-cased. Only the upper-cased
             // value remains on the button.
             BtnSave.Content = App.FindLanguageString(LanguageXMLSection, "SaveButton", "@Text");
-            Format = App.FindLanguageString(LanguageXMLSection, "SaveButton", "@Text");
-            if (!String.IsNullOrEmpty(Format))
+            saveText = App.FindLanguageString(LanguageXMLSection, "SaveButton", "@Text");
+            if (!String.IsNullOrEmpty(saveText))
             {
-                Format = Format.ToUpper();
+                saveText = saveText.ToUpper();
             }
-            BtnSave.Content = Format;
+            BtnSave.Content = saveText;
 
             //help info
             TxtBlkCapHelpInfo.Text = App.FindLanguageString(LanguageXMLSection, "HelpInfoGroupBox", "@Text").ToUpper();
@@ -163,7 +163,7 @@ namespace MailWasherPro
             LstBxItmGeneral.UnsavedTooltip = unsavedText;
             LstBxItmRestoring.UnsavedTooltip = unsavedText;
             unsavedReminder = App.FindLanguageString(LanguageXMLSection, "Feedback/Warnings", "UnsavedReminder");
-            GRB.BindToLanguageFile();
+            generalRecycleBinSettings.BindToLanguageFile();
             SMTPRestoreSettings.BindToLanguageFile();
             SaveSettingsRecycleBin.BindToLanguageFile();
         }
@@ -383,9 +383,9 @@ namespace MailWasherPro
         {
             if (LstBxItmGeneral.IsUnsaved)
             {
-                // General settings are persisted by GRB itself, not through this XML file.
-                GRB.Save();
-                GRB.Changed = false;
+                // General settings are persisted by generalRecycleBinSettings itself, not through this XML file.
+                generalRecycleBinSettings.Save();
+                generalRecycleBinSettings.Changed = false;
                 LstBxItmGeneral.IsUnsaved = false;
             }
             BtnSave.IsEnabled = false;
@@ -418,10 +418,10 @@ namespace MailWasherPro
             }
             if (LstBxItmGeneral.IsUnsaved)
             {
-                // General settings are restored by reloading them through GRB rather than from
+                // General settings are restored by reloading them through generalRecycleBinSettings rather than from
                 // this file.
-                GRB.LoadFromServerApp(null);
-                GRB.Changed = false;
+                generalRecycleBinSettings.LoadFromServerApp(null);
+                generalRecycleBinSettings.Changed = false;
                 LstBxItmGeneral.IsUnsaved = false;
             }
             BtnSave.IsEnabled = false;
@@ -457,7 +457,7 @@ namespace MailWasherPro
             {
                 FillRestoreEmailSettings();
                 TxtBlkFeedback.Text = "";
-                // If nothing is selected yet, the General pane is selected, which also puts GRB
+                // If nothing is selected yet, the General pane is selected, which also puts generalRecycleBinSettings
                 // into the layout grid.
                 if (LstBxSettings.SelectedItem == null) this.LstBxItmGeneral.IsSelected = true;
                 // Validation runs once up front; its result is not used here.
@@ -466,7 +466,7 @@ namespace MailWasherPro
 
             }
             SMTPRestoreSettings.SettingsChanged += new EventHandler(SMTPRestoreSettings_SettingsChanged);
-            GRB.SettingsChanged += new EventHandler(GRB_SettingsChanged);
+            generalRecycleBinSettings.SettingsChanged += new EventHandler(GeneralRecycleBinSettings_SettingsChanged);
             // The semibold face is applied to the help caption only when the main window uses the
             // Inter UI family.
             FontFamily InterUI = new FontFamily(new Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
@@ -476,7 +476,7 @@ namespace MailWasherPro
             }
         }
 
-        private void GRB_SettingsChanged(object sender, EventArgs e)
+        private void GeneralRecycleBinSettings_SettingsChanged(object sender, EventArgs e)
         {
             BtnSave.IsEnabled = true;
             if (TxtBlkFeedback != null) DisplayUnsavedReminder();
@@ -528,7 +528,7 @@ namespace MailWasherPro
             // Only one panel is hosted at a time. Switching panes clears the feedback and disables
             // Save for General.
             GrdLayoutSettings.Children.Clear();
-            GrdLayoutSettings.Children.Add(GRB);
+            GrdLayoutSettings.Children.Add(generalRecycleBinSettings);
             TxtBlkFeedback.Text = "";
             BtnSave.IsEnabled = false;
         }
@@ -754,7 +754,7 @@ namespace MailWasherPro
             this.ShortcutsButton.FontSize = (this.FontSize * scale);
 
             SMTPRestoreSettings.UpdateScale(scale);
-            GRB.UpdateScale(scale);
+            generalRecycleBinSettings.UpdateScale(scale);
         }
 
         /// <summary>
