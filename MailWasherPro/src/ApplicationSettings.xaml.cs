@@ -397,7 +397,7 @@ namespace MailWasherPro
             }
             else
             {
-                App.MWPMainWindow.RemoveExitSystMenuItem();
+                App.MWPMainWindow.RemoveExitSysMenuItem();
             }
 
             startMinimised = ChkBxStartMinimised.IsChecked.Value;

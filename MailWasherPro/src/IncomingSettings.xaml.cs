@@ -2618,7 +2618,7 @@ namespace MailWasherPro
 					oauth.AuthenticationClient = OauthWindow.AuthenticationClientType.acAOL;
 					oauth.AccessToken = "";
 					oauth.Email = account.GetDefaultEmailAddress();
-					oauth.LoadAOLoken();
+					oauth.LoadAOLToken();
 					if ((String.IsNullOrEmpty(oauth.AccessToken)) && (oauth.LocalTokenLoaded == false))
 					{
 						if (App.MainDispatcher != null)

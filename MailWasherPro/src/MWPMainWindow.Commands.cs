@@ -895,7 +895,7 @@ namespace MailWasherPro
             exitMenuItemAdded = true;
         }
 
-        public void RemoveExitSystMenuItem()
+        public void RemoveExitSysMenuItem()
         {
             if (!exitMenuItemAdded)
             {

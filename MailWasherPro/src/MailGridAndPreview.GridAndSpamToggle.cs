@@ -472,11 +472,11 @@ namespace MailWasherPro
                 ClassificationInfoState = SpamToolSideBar.InfoState.Hidden;
             }
             else {
-                ClassficationInfoSection = section;
+                ClassificationInfoSection = section;
             }
         }
 
-        public SpamToolSideBar.Section ClassficationInfoSection {
+        public SpamToolSideBar.Section ClassificationInfoSection {
             get { return MWPSpamToolSidebar.SelectedSection; }
             set {
                 MWPSpamToolSidebar.SelectedSection = value;

@@ -152,7 +152,7 @@ namespace MailWasherPro
             AccessToken = client.AccessToken;
         }
 
-        public void LoadAOLoken()
+        public void LoadAOLToken()
         {
             LoadYahooToken();
         }

@@ -117,7 +117,7 @@ namespace MailWasherPro
                 Grid.SetColumn(chkEnabled, 0);
 
                 //editable fields
-                editFields.SetButtonVisibile(false); //make sure they're invisible at default
+                editFields.SetButtonsVisible(false); //make sure they're invisible at default
                 Grid.SetColumn(editFields, 1);
 
                 myGrid.Children.Add(chkEnabled);
@@ -177,7 +177,7 @@ namespace MailWasherPro
 
             public bool EditButtonsVisible
             {
-                set { editFields.SetButtonVisibile(value); }
+                set { editFields.SetButtonsVisible(value); }
             }
             #endregion
 
@@ -191,13 +191,13 @@ namespace MailWasherPro
                 {
                     editFields.CancelChanges();
                 }
-                editFields.SetButtonVisibile(false);
+                editFields.SetButtonsVisible(false);
                 base.OnUnselected(e);
             }
 
             protected override void OnSelected(RoutedEventArgs e)
             {
-                editFields.SetButtonVisibile(true);
+                editFields.SetButtonsVisible(true);
                 base.OnSelected(e);
             }
             #endregion

@@ -148,7 +148,7 @@ namespace MailWasherPro
             if (account == null)
                 return;
 
-            this.DetatchEvents();
+            this.DetachEvents();
             this.ResetFields();
 
             // The account is assigned only after ResetFields, so the change handlers also skip the
@@ -254,7 +254,7 @@ namespace MailWasherPro
             }
         }
 
-        private void DetatchEvents()
+        private void DetachEvents()
         {
             this.TxtBxAddress.TextChanged -= this.TxtBxAddress_TextChanged;
             this.TxtBxPortNumber.TextChanged -= this.TxtBxPortNumber_TextChanged;

@@ -135,7 +135,7 @@ namespace MailWasherPro
 			}
 		}
 
-		public void SetButtonVisibile(bool visible)
+		public void SetButtonsVisible(bool visible)
 		{
 			StkPnlButtons.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
 		}
