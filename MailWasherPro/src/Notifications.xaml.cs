@@ -625,7 +625,7 @@ namespace MailWasherPro
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Default, null, false);
         }
 
-        private void LostFocut_ResetHelpInfo(object sender, RoutedEventArgs e)
+        private void LostFocus_ResetHelpInfo(object sender, RoutedEventArgs e)
         {
             InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Reset, null, false);
         }

@@ -335,7 +335,7 @@ namespace MailWasherPro
             this.Close();
         }
 
-        private void btnCacnel_Click(object sender, RoutedEventArgs e)
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
             this.DialogResult = false;
             this.Close();
