@@ -257,7 +257,7 @@ namespace MailWasherPro
             return null;
         }
 
-        private EmailDataSet.EmailTableRow FindRowFromToggle1(ToggleButton toggle)
+        private EmailDataSet.EmailTableRow FindRowFromToggleTemplateParents(ToggleButton toggle)
         {
             var par1 = (FrameworkElement)toggle.Parent;
             par1 = (FrameworkElement)par1.Parent;
