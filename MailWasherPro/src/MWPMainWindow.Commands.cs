@@ -190,7 +190,7 @@ namespace MailWasherPro
         /// </summary>
         public void BtnExportFilters_Click(object sender, RoutedEventArgs e)
         {
-            ShowSettings((int)ESection.SpamTools, 2);
+            ShowSettings((int)ESection.SpamTools, (int)SpamTools.SubSetting.Filters);
         }
 
         private void MnuItmEventLog_Click(object sender, RoutedEventArgs e)

@@ -398,7 +398,7 @@ namespace MailWasherPro
                 int section = int.Parse(page[0]);
                 // The spam tools' First Alert page (4) has no entry of its own.
                 int setting = counts[section]++;
-                if (section == (int)ESection.SpamTools && setting >= 4)
+                if (section == (int)ESection.SpamTools && setting >= (int)SpamTools.SubSetting.FirstAlert)
                 {
                     setting++;
                 }

@@ -601,7 +601,7 @@ namespace MailWasherPro
                 TxtBlkNewMailPopup.FontFamily = ff;
             }
 
-            App.MWPMainWindow.CheckSettingSelection(0, 2);
+            App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.General, 2);
         }
         /// <summary>
         /// Feedback is cleared on unload only when nothing is pending, so an unsaved reminder

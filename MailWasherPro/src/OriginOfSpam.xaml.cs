@@ -1042,7 +1042,7 @@ namespace MailWasherPro
                 App.MWPSettings.MWPSpamTools.UpdateShortcutsButtonState();
                     FontFamily interSemiBoldFontFamily = new FontFamily(new Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
                     // The font object is created but not used.
-                    App.MWPMainWindow.CheckSettingSelection(2, 3);
+                    App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, (int)SpamTools.SubSetting.RBL);
             }
 
 

@@ -389,7 +389,7 @@ namespace MailWasherPro
                 }
 
                 // Select settings list item to match this form
-                App.MWPMainWindow.CheckSettingSelection(0, 4);
+                App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.General, 4);
 
                 // Refreshes shortcut editor.
                 App.MWPSettings.MWPGeneralSettings.UpdateShortcutsButtonState();
