@@ -765,7 +765,7 @@ namespace MailWasherPro
 
                 // Walks up the visual tree from the toggle to its grid row, because the row being
                 // clicked may not be selected yet.
-                DependencyObject current = (DependencyObject)toggleButton;
+                DependencyObject current = toggleButton;
                 while (current != null) {
                     if (current is Xceed.Wpf.DataGrid.DataRow) {
                         clickedDataRow = (Xceed.Wpf.DataGrid.DataRow)current;

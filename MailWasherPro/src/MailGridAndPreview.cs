@@ -423,7 +423,7 @@ namespace MailWasherPro
             // Setting VisiblePosition to 0 moves a column that was just shown to the far left.
             if (mnuItem != null && mnuItem.Tag is Column)
             {
-                ((Column)mnuItem.Tag).Visible = (bool)mnuItem.IsChecked;
+                ((Column)mnuItem.Tag).Visible = mnuItem.IsChecked;
                 ((Column)mnuItem.Tag).VisiblePosition = 0;
             }
         }
@@ -728,7 +728,7 @@ namespace MailWasherPro
         /// </summary>
         public void DeleteAll(bool state)
         {
-            bool showHiddenEmails = App.MWPMainWindow.ShowHiddenEmails ? true : false;
+            bool showHiddenEmails = App.MWPMainWindow.ShowHiddenEmails;
 
             if (table.Count > 0)
             {

@@ -273,7 +273,7 @@ namespace MailWasherPro
 							MWPMailPreview.webViewWI.Visibility = Visibility.Collapsed;
 					}
 					else
-						GrdSpltrPreview.Background = (SolidColorBrush)(FindResource("MainTabControlBackground") as SolidColorBrush);	// original (old Preview) background
+						GrdSpltrPreview.Background = FindResource("MainTabControlBackground") as SolidColorBrush;	// original (old Preview) background
 				}
             }
         }
@@ -322,7 +322,7 @@ namespace MailWasherPro
 		public bool PreserveAddXML { set { this.preserveAddXML = value; } }
 		public bool CanMarkRead { set { this.canMarkRead = value; } }
 
-		public MailPreview.PreviewTab SelectedPreviewTab { get { return MWPMailPreview.SelectedTab; } set { MWPMailPreview.SelectedTab = (MailPreview.PreviewTab)value; } }
+		public MailPreview.PreviewTab SelectedPreviewTab { get { return MWPMailPreview.SelectedTab; } set { MWPMailPreview.SelectedTab = value; } }
 
 		public bool UseMiniSidebarTab
 		{ get { return this.usingMiniSidebarTab; }
@@ -429,7 +429,7 @@ namespace MailWasherPro
 						}
 					}
 					else
-						GrdPreviewLoading.Margin = new Thickness(0, (double)MWPMailPreview.HeaderInfoHeight, 0, 0);
+						GrdPreviewLoading.Margin = new Thickness(0, MWPMailPreview.HeaderInfoHeight, 0, 0);
 				}
 			}
 		}

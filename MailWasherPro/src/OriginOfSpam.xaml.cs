@@ -756,7 +756,7 @@ namespace MailWasherPro
             hideEmails = ChkBxHideEmails.IsChecked.Value;
             RBLSettingsNode.SetAttribute("HideEmails", hideEmails.ToString());
             // Any selection other than the All item maps to MarkedForDelete.
-            hideEmailOption = (MailGridAndPreview.HideEmailOptions)(CmbBxHideEmailsOption.SelectedItem == CmbBxItmHideAll ? MailGridAndPreview.HideEmailOptions.All : MailGridAndPreview.HideEmailOptions.MarkedForDelete);
+            hideEmailOption = CmbBxHideEmailsOption.SelectedItem == CmbBxItmHideAll ? MailGridAndPreview.HideEmailOptions.All : MailGridAndPreview.HideEmailOptions.MarkedForDelete;
             RBLSettingsNode.SetAttribute("HideEmailOption", hideEmailOption.ToString());
             autoDelete = ChkBxAutoDelete.IsChecked.Value;
             RBLSettingsNode.SetAttribute("AutoDelete", autoDelete.ToString());

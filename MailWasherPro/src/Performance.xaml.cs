@@ -33,10 +33,10 @@ namespace MailWasherPro
         }
         private void AttachSaveSettingsControls()
         {
-            BtnSave = (Button)SaveSettingsPerformance.SaveButton;
+            BtnSave = SaveSettingsPerformance.SaveButton;
             BtnSave.Click += new RoutedEventHandler(BtnSave_Click);
 
-            TxtBlkFeedback = (TextBlock)SaveSettingsPerformance.Feedback;
+            TxtBlkFeedback = SaveSettingsPerformance.Feedback;
         }
 
         #region Settings

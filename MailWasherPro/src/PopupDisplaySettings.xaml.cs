@@ -582,7 +582,7 @@ namespace MailWasherPro
 
             // visualList is filled depth first. A CheckBox comes before the TextBlock inside it,
             // so the TextBlock's label text is collected as a separate entry.
-            EnumVisual(this.LayoutRoot as Visual);
+            EnumVisual(this.LayoutRoot);
 
             string strText = "";
 

@@ -125,29 +125,29 @@ namespace MailWasherPro
 				{
 					RectDisplayScale.Visibility =
 					LblDisplayScale.Visibility =
-					GrdZoomSlider.Visibility = ((QuickDisplayElements)value & QuickDisplayElements.Scale) > 0 ? Visibility.Visible : Visibility.Collapsed;
+					GrdZoomSlider.Visibility = (value & QuickDisplayElements.Scale) > 0 ? Visibility.Visible : Visibility.Collapsed;
 
 					RectOpacity.Visibility =
 					LblRowOpacity.Visibility =
-					StkPnlOpacitySlider.Visibility = ((QuickDisplayElements)value & QuickDisplayElements.Opacity) > 0 ? Visibility.Visible : Visibility.Collapsed;
+					StkPnlOpacitySlider.Visibility = (value & QuickDisplayElements.Opacity) > 0 ? Visibility.Visible : Visibility.Collapsed;
 
 					RectDataGrid.Visibility =
 					LblDataGrid.Visibility =
-					GrdHeaderGrouping.Visibility = ((QuickDisplayElements)value & QuickDisplayElements.HeaderGroups) > 0 ? Visibility.Visible : Visibility.Collapsed;
+					GrdHeaderGrouping.Visibility = (value & QuickDisplayElements.HeaderGroups) > 0 ? Visibility.Visible : Visibility.Collapsed;
 
 					RectRowColor.Visibility =
 					LblRowColour.Visibility =
-					StkPnlRowColors.Visibility = ((QuickDisplayElements)value & QuickDisplayElements.MailGridColours) > 0 ? Visibility.Visible : Visibility.Collapsed;
+					StkPnlRowColors.Visibility = (value & QuickDisplayElements.MailGridColours) > 0 ? Visibility.Visible : Visibility.Collapsed;
 
 					RectLayout.Visibility =
 					LblLayout.Visibility =
-					CmbBxLayoutPreset.Visibility= ((QuickDisplayElements)value & QuickDisplayElements.Layout) > 0 ? Visibility.Visible : Visibility.Collapsed;
+					CmbBxLayoutPreset.Visibility= (value & QuickDisplayElements.Layout) > 0 ? Visibility.Visible : Visibility.Collapsed;
 
 					// Under any other preset the layout toggle row stays as the preset handler
 					// left it, which is collapsed.
 					if (this.CmbBxLayoutPreset.SelectedItem == this.CmbBxItmLayoutCustom)
 					{
-						if (((QuickDisplayElements)value & QuickDisplayElements.Layout) > 0) { this.StkPnlLayout.Visibility = Visibility.Visible; }
+						if ((value & QuickDisplayElements.Layout) > 0) { this.StkPnlLayout.Visibility = Visibility.Visible; }
 						else { this.StkPnlLayout.Visibility = Visibility.Collapsed; }
 					}
 				}
@@ -334,8 +334,8 @@ namespace MailWasherPro
 					// matter. If no swatch matches, no radio button changes and null is returned.
 					if (SameColours(brush.Color, colour))
 					{
-						((RadioButton)o).IsChecked = true;
-						return ((RadioButton)o);
+						o.IsChecked = true;
+						return o;
 					}
 				}
 			}
