@@ -257,7 +257,6 @@ namespace MailWasherPro
 
                         stopMultiSelect = false;
 
-                        MultiSelectStateInfo multiSelectStateInfo = new MultiSelectStateInfo(selectedItemsCopy, newState);
                         AddRemoveBlacklist?.Invoke(this, newState);
                     }
                     catch (Exception)

@@ -194,7 +194,6 @@ namespace MailWasherPro
 
                             if (sort.PropertyName.Equals("SentDate"))
                             {
-                                ListSortDirection sortDirection = sort.Direction;
                                 iSentDateIndex = i;
                             }
 
@@ -241,7 +240,6 @@ namespace MailWasherPro
 
                             if (sort.PropertyName.Equals("ReceivedDate"))
                             {
-                                ListSortDirection sortDirection = sort.Direction;
                                 iReceivedDateIndex = i;
                             }
 

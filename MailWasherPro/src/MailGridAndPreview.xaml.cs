@@ -383,7 +383,6 @@ namespace MailWasherPro
 			if (!this.sidebarDragging)
 			{
 				AdjustSidebarColumn();
-				SpamToolSideBar.InfoState sidebarState = ClassificationInfoState;
 			}
 		}
 

@@ -209,9 +209,7 @@ namespace MailWasherPro
                 {
                     this.FontFamily = App.MWPMainWindow.FontFamily;
                 }
-                Brush brushBackground;
-                brushBackground = App.MWPMainWindow.Resources["MainWindowBackground"] as Brush;
-                brdCaption.Background = brushBackground;
+                brdCaption.Background = App.MWPMainWindow.Resources["MainWindowBackground"] as Brush;
                 borderContent.BorderBrush = App.MWPMainWindow.CustomBackground;
                 // FontFamily was already read without a null guard here, so a null font on the
                 // main window throws. The semibold face is applied only when the main window uses

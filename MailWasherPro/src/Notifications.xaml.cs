@@ -652,10 +652,7 @@ namespace MailWasherPro
 
         private void CmbBxNewMailIcon_MouseEnter(object sender, MouseEventArgs e)
         {
-            string hlpText;
-
-            hlpText = App.FindLanguageString(LanguageXMLSection, "NewMailIcon", "Help");
-            InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Update, hlpText, false);
+            InvokeUpdateHelpInfoEvent(EmailAccountSettingsTabLayout.HelpInfoEventArgs.ModifyType.Update, App.FindLanguageString(LanguageXMLSection, "NewMailIcon", "Help"), false);
         }
 
         #endregion
@@ -718,8 +715,7 @@ namespace MailWasherPro
                 {
                     // PirateSoundPlayer returns null if its resource failed to load. The Play call
                     // would then throw, and the catch below would report it.
-                    SoundPlayer sp = PirateSoundPlayer;
-                    sp.Play();
+                    PirateSoundPlayer.Play();
                 }
                 else
                 {

@@ -252,7 +252,6 @@ namespace MailWasherPro
                 Uri uri = new Uri(baseUrl, "common/oauth2/v2.0/token");
                 var response = await client.PostAsync(uri, content);
                 var responseString = await response.Content.ReadAsStringAsync();
-                var statusCode = response.StatusCode;
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     if (!String.IsNullOrEmpty(responseString))
@@ -360,7 +359,6 @@ namespace MailWasherPro
                 {
                     var response = await client.PostAsync(url, content);
                     var responseString = await response.Content.ReadAsStringAsync();
-                    var statusCode = response.StatusCode;
                     if (response.IsSuccessStatusCode)
                     {
                         if (!String.IsNullOrEmpty(responseString))

@@ -452,9 +452,7 @@ namespace MailWasherPro
             // With no subscriber, hover and leave events are simply ignored.
             if (this.UpdateHelpInfo != null)
             {
-                EmailAccountSettingsTabLayout.HelpInfoEventArgs mye =
-                    new EmailAccountSettingsTabLayout.HelpInfoEventArgs(modType, text, setAsDefault);
-                UpdateHelpInfo(mye);
+                UpdateHelpInfo(new EmailAccountSettingsTabLayout.HelpInfoEventArgs(modType, text, setAsDefault));
             }
         }
 

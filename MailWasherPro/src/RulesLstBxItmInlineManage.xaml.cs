@@ -107,13 +107,9 @@ namespace MailWasherPro
         /// </summary>
         private void CmbBxTypeRegEx_Selected(object sender, RoutedEventArgs e)
         {
-            var itmpContains = CmbBxItmOpContains;
-            var itmpNotContains = CmbBxItmOpNotContains;
-            var itmpIs = CmbBxItmOpIs;
-
             Visibility visibility = Visibility.Visible;
-            itmpIs.Visibility = itmpNotContains.Visibility = visibility = Visibility.Visible;
-            itmpContains.Visibility = visibility;
+            CmbBxItmOpIs.Visibility = CmbBxItmOpNotContains.Visibility = visibility = Visibility.Visible;
+            CmbBxItmOpContains.Visibility = visibility;
         }
 
         /// <summary>
@@ -294,13 +290,9 @@ namespace MailWasherPro
         /// </summary>
         private void CmbBxItmTypePlainText_Selected(object sender, RoutedEventArgs e)
         {
-            var itmpContains = CmbBxItmOpContains;
-            var itmpNotContains = CmbBxItmOpNotContains;
-            var itmpIs = CmbBxItmOpIs;
-
             Visibility visibility = Visibility.Visible;
-            itmpIs.Visibility = itmpNotContains.Visibility = visibility = Visibility.Visible;
-            itmpContains.Visibility = visibility;
+            CmbBxItmOpIs.Visibility = CmbBxItmOpNotContains.Visibility = visibility = Visibility.Visible;
+            CmbBxItmOpContains.Visibility = visibility;
         }
 
         #endregion
@@ -540,7 +532,6 @@ namespace MailWasherPro
         /// </summary>
         public async void LoadAccountsForFilter()
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             // Paths already saved in the expression start ticked.
             var checkedPaths = new HashSet<string>();
             if (RuleField == FilterRule.RuleFields.Account && !string.IsNullOrEmpty(TxtBxExpression.Text))
@@ -593,8 +584,6 @@ namespace MailWasherPro
                         checkedPaths);
                 }
             }
-
-            sw.Stop();
         }
 
         /// <summary>
