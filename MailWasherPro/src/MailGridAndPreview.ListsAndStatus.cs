@@ -603,10 +603,7 @@ namespace MailWasherPro
 
         public void UpdateSemiboldControls()
         {
-            //Set the semibold font here
-            Uri resourcesFilePathUri = new Uri(@"pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf");
-            // The font is built but not applied here. Only the preview pane is updated.
-            FontFamily fontSemibold = new FontFamily(resourcesFilePathUri, "./#Inter Semi Bold");
+            // Only the preview pane is updated.
 
             if (MWPMailPreview != null)
             {

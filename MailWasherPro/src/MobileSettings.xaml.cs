@@ -202,7 +202,6 @@ namespace MailWasherPro
             if (App.MWPSettings != null && App.MWPMainWindow != null)
             {
                 App.MWPSettings.MWPSyncSettings.UpdateShortcutsButtonState();
-                FontFamily fontSemiBold = new FontFamily(new Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
             }
         }
 

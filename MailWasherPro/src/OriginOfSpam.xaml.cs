@@ -1040,8 +1040,6 @@ namespace MailWasherPro
             if (App.MWPMainWindow != null && App.MWPSettings != null)
             {
                 App.MWPSettings.MWPSpamTools.UpdateShortcutsButtonState();
-                    FontFamily interSemiBoldFontFamily = new FontFamily(new Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf"), "./#Inter Semi Bold");
-                    // The font object is created but not used.
                     App.MWPMainWindow.CheckSettingSelection((int)MWPMainWindow.ESection.SpamTools, (int)SpamTools.SubSetting.RBL);
             }
 

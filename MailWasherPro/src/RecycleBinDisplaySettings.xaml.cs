@@ -433,10 +433,6 @@ namespace MailWasherPro
 
                 // set keyboard shortcuts state
                 ds.UpdateShortcutsButtonState();
-
-                Uri uriBtnFont = new Uri("pack://application:,,,/MWPResources/Fonts/Inter-UI-SemiBold.ttf");
-                // Create the new font
-                FontFamily btnFont = new FontFamily(uriBtnFont, "./#Inter Semi Bold");
             }
         }
 
