@@ -201,7 +201,7 @@ namespace MailWasherPro
 			// RdoBtnPOP3_Checked, which would call LoadDefaultAccountSettings and then LoadAccount
 			// again. AttachEvents at the end restores the handlers, so an early exit between here
 			// and there would leave the panel without them.
-			DetatchEvents();
+			DetachEvents();
 			this.account = account;
 			bool isGmail = false;
 			bool isYahoo = false;
@@ -445,7 +445,7 @@ namespace MailWasherPro
 				}
 			}
 			ChkBxDownloadRead.IsChecked = account.DownloadReadEmails;
-			// ComBoxFoldering_SelectionChanged is wired in XAML and is not part of DetatchEvents.
+			// ComBoxFoldering_SelectionChanged is wired in XAML and is not part of DetachEvents.
 			// The lock therefore stops it from storing FolderToRemove while the list is cleared
 			// and refilled. Every path below ends with the lock set back to false, either directly
 			// or through RefreshFoldersCb.
@@ -525,7 +525,7 @@ namespace MailWasherPro
 		/// </summary>
 		public void UnloadAccount()
 		{
-			DetatchEvents();
+			DetachEvents();
 			CmbBxItmPOP3.IsSelected = true;
 			TxtBxUsername.Text = null;
 			TxtBxServerAddress.Text = null;
@@ -580,7 +580,7 @@ namespace MailWasherPro
 		#endregion
 		#region Attaching/Detaching events
 
-		private void DetatchEvents()
+		private void DetachEvents()
 		{
 			TxtBxUsername.TextChanged -= new TextChangedEventHandler(TxtBxUsername_TextChanged);
 			TxtBxServerAddress.TextChanged -= new TextChangedEventHandler(TxtBxServerAddress_TextChanged);
@@ -602,7 +602,7 @@ namespace MailWasherPro
 		}
 
 		/// <summary>
-		/// This list must mirror DetatchEvents exactly. A handler added here but not removed there
+		/// This list must mirror DetachEvents exactly. A handler added here but not removed there
 		/// would run once more after every LoadAccount.
 		/// </summary>
 		private void AttachEvents()
@@ -1268,7 +1268,7 @@ namespace MailWasherPro
 		{
 			if (account != null)
 			{
-				DetatchEvents();
+				DetachEvents();
 				ChkBxAPOP.IsChecked = !account.DisableAPOP;
 				ChkbxPipelineDelete.IsChecked = !account.DisablePipelineDelete;
 				ChkBxRETR.IsChecked = account.UseRETR;

@@ -41,7 +41,7 @@ namespace MailWasherPro
 
             if ((bool)e.NewValue == true)
             {
-                c.SetButtonVisibile(true);
+                c.SetButtonsVisible(true);
             }
             else
             {
@@ -51,7 +51,7 @@ namespace MailWasherPro
                 {
                     c.CancelChanges();
                 }
-                c.SetButtonVisibile(false);
+                c.SetButtonsVisible(false);
             }
         }
 
@@ -113,7 +113,7 @@ namespace MailWasherPro
             BtnDeleteCancel.Tag = ButtonTag.Delete;
 #endregion
             // Action buttons stay hidden until the row is selected.
-            this.SetButtonVisibile(false);
+            this.SetButtonsVisible(false);
         }
 
         //Edit/Save button clicked.
@@ -192,7 +192,7 @@ namespace MailWasherPro
         /// <summary>
         /// Sets visibility of the action button
         /// </summary>
-        public void SetButtonVisibile(bool visible)
+        public void SetButtonsVisible(bool visible)
         {
             StkPnlButtons.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
             if (StkPnlButtons.Visibility == Visibility.Visible)

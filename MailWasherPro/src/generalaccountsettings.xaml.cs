@@ -63,7 +63,7 @@ namespace MailWasherPro
 			}
 			// The handlers are detached while the fields are filled, so filling them does not
 			// write back into the account or run validation twice.
-			DetatchEvents();
+			DetachEvents();
 			this.account = account;
 
 			TxtBxAccountName.Text = account.AccountName;
@@ -85,7 +85,7 @@ namespace MailWasherPro
 		/// </summary>
 		public void UnloadAccount()
 		{
-			DetatchEvents();
+			DetachEvents();
 			existingAccountNames.Clear();
 			account = null;
 
@@ -586,7 +586,7 @@ namespace MailWasherPro
 		}
 
 
-		private void DetatchEvents()
+		private void DetachEvents()
 		{
 			TxtBxAccountName.TextChanged -= TxtBxAccountName_TextChanged;
 			TxtBxEmailAddress.TextChanged -= TxtBxEmailAddress_TextChanged;
