@@ -100,7 +100,8 @@ public partial class HtmlViewer : Window
     private string StripRemoteContent(string html, out bool changed)
     {
         var len = html.Length;
-        html = html.Replace("src=", "src_=");
+        html = System.Text.RegularExpressions.Regex.Replace(html, @"src(?=\s*=)|\burl(?=\s*\()", "$0_",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
         changed = html.Length != len;
         return html;
     }
