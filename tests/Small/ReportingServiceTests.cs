@@ -15,5 +15,16 @@ namespace MailWasherPro.Tests
 
             Assert.Equal("", saved["SymbolText"].InnerText);
         }
+
+        // The page's account domain option is saved with the service and read back when the
+        // services load.
+        [Fact]
+        public void Account_domain_only_is_kept_when_a_service_is_saved_and_loaded()
+        {
+            XmlElement saved = new ReportingService("Abuse desk") { AccountDomainOnly = true }.ToXmlElement(new XmlDocument());
+            saved.RemoveChild(saved["SendAccount"]); // finding the account needs the main window
+
+            Assert.True(new ReportingService(saved).AccountDomainOnly);
+        }
     }
 }

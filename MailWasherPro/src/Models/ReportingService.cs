@@ -38,6 +38,13 @@ namespace MailWasherPro.Models
 				enabled = false;
 			}
 
+			XmlNode domainOnlyNode = serviceNode.Attributes.GetNamedItem( "AccountDomainOnly" );
+
+			if( domainOnlyNode != null )
+			{
+				accountDomainOnly = bool.Parse( domainOnlyNode.InnerText );
+			}
+
 			XmlNode emailToNode = serviceNode.SelectSingleNode( "EmailTo" );
 			if( emailToNode != null )
 			{
@@ -116,6 +123,9 @@ namespace MailWasherPro.Models
 
 			// Set enabled attribute
 			serviceElement.SetAttribute( "Enabled", enabled.ToString() );
+
+			// Set account domain only attribute
+			serviceElement.SetAttribute( "AccountDomainOnly", accountDomainOnly.ToString() );
 
 			// Set email to stat value
 			XmlElement childElement = doc.CreateElement( "EmailTo" );
