@@ -280,8 +280,8 @@ namespace MailWasherPro
         }
 
         /// <summary>
-        /// Clears every unsaved mark and Changed flag. Only inbox and warnings reload their values
-        /// from storage here.
+        /// Clears every unsaved mark and Changed flag. Inbox and warnings reload their values from
+        /// storage here, and general from the state it shows when loaded.
         /// </summary>
         public void DiscardAllChanges()
         {
@@ -309,6 +309,7 @@ namespace MailWasherPro
             }
             if (LstBxItmGeneral.IsUnsaved)
             {
+                MWPGeneralDisplaySettings.UserControl_Loaded(null, null);
                 MWPGeneralDisplaySettings.Changed = false;
                 LstBxItmGeneral.IsUnsaved = false;
             }

@@ -957,7 +957,7 @@ namespace MailWasherPro
     /// not mark the page as changed. The flag must be restored at the end; an exception before that
     /// point leaves change notification off.
     /// </summary>
-    private void UserControl_Loaded(object sender, RoutedEventArgs e)
+    internal void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // SettingsModified does nothing while this flag is false. The Checked, ValueChanged
             // and SelectionChanged handlers triggered below therefore raise no SettingsChanged.
