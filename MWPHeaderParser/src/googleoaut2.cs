@@ -92,17 +92,17 @@ namespace MWPHeaderParser
 
                         sFileLine1 = sFileLine1 + sFileLine2;
                         strResult = sFileLine1;
+
+                        // The path must end in a backslash before "cache" is added, or the two
+                        // names would run together.
+                        if (strResult.Length > 0 && strResult[strResult.Length - 1] != '\\')
+                        {
+                            strResult += "\\";
+                        }
+
+                        strResult = strResult + "cache" + Path.DirectorySeparatorChar;
                     }
                 }
-
-                // The path must end in a backslash before "cache" is added, or the two names would
-                // run together.
-                if (strResult.Length > 0 && strResult[strResult.Length - 1] != '\\')
-                {
-                    strResult += "\\";
-                }
-
-                strResult = strResult + "cache" + Path.DirectorySeparatorChar;
             }
 
             return (strResult);

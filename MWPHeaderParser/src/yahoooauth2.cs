@@ -52,15 +52,15 @@ namespace MWPHeaderParser
                         }
                         customUserDirectory += currentUserDirectory;
                         cacheDirectory = customUserDirectory;
+
+                        if (cacheDirectory.Length > 0 && cacheDirectory[cacheDirectory.Length - 1] != '\\')
+                        {
+                            cacheDirectory += "\\";
+                        }
+                        cacheDirectory = cacheDirectory + "cache" + Path.DirectorySeparatorChar;
                     }
                     
                 }
-
-                if (cacheDirectory.Length > 0 && cacheDirectory[cacheDirectory.Length - 1] != '\\')
-                {
-                    cacheDirectory += "\\";
-                }
-                cacheDirectory = cacheDirectory + "cache" + Path.DirectorySeparatorChar;
             }
             return cacheDirectory;
         }

@@ -46,6 +46,11 @@ namespace MailWasherPro.Tests.MWPHeaderParser
                 Assert.Equal("GetYToken: tok42", RunExample(home, "GetYToken", "Acct-1", "jane@yahoo.com"));
                 Assert.Equal("YOAuth2: " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user=jane@yahoo.com\x01" + "auth=Bearer tok42\x01\x01")),
                     RunExample(home, "YOAuth2", "Acct-1", "jane@yahoo.com"));
+
+                // A custom data root with no redirect.dat for this user leaves the cache where it was.
+                Directory.CreateDirectory(home + "/share/Fenrorex/MailWasher");
+                File.WriteAllText(home + "/share/Fenrorex/MailWasher/CustomDateFilesPath.dat", home + "/custom\n");
+                Assert.Equal("GetYToken: tok42", RunExample(home, "GetYToken", "Acct-1", "jane@yahoo.com"));
             }
             finally
             {
@@ -65,14 +70,17 @@ namespace MailWasherPro.Tests.MWPHeaderParser
         }
 
         // The calls first ping yahoo.com: the example runs in a mount namespace of its own, where a
-        // copy of /etc/hosts sends that name to this machine, with its user data folder under home.
+        // copy of /etc/hosts sends that name to this machine, with its user data folder under home
+        // and its common data folder (/usr/share under Mono) in home/share.
         private static string RunExample(string home, params string[] args)
         {
             string hosts = Path.Combine(home, "hosts");
             File.WriteAllText(hosts, File.ReadAllText("/etc/hosts") + "\n127.0.0.1 yahoo.com\n");
+            string share = Path.Combine(home, "share");
+            Directory.CreateDirectory(share);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HeaderParserExample.exe");
             ProcessStartInfo start = new ProcessStartInfo("unshare",
-                "-m sh -c 'mount --bind \"$0\" /etc/hosts && exec mono \"$@\"' " + hosts + " " + exe + " " + string.Join(" ", args));
+                "-m sh -c 'mount --bind \"$0\" /etc/hosts && mount --bind \"$1\" /usr/share && shift && exec mono \"$@\"' " + hosts + " " + share + " " + exe + " " + string.Join(" ", args));
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
