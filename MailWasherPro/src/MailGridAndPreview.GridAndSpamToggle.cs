@@ -281,9 +281,9 @@ namespace MailWasherPro
         /// Called when the inbox grid selection has changed
         private void dataGrid_SelectionChanged(object sender, DataGridSelectionChangedEventArgs e) {
             Stopwatch loadEmailTime = Stopwatch.StartNew();
-            // A selection of more than one row ends the multi-select state set by a toggle click.
+            // A selection of a single row ends the multi-select state set by a toggle click.
             // The event flag is cleared before the suspend check.
-            if (multiSelected && (dataGrid.SelectedItems.Count > 1)) {
+            if (multiSelected && (dataGrid.SelectedItems.Count == 1)) {
                 multiSelected = false;
             }
             if (suspendSelectionChanged) {
